@@ -1,0 +1,17 @@
+namespace Minotra.Domain.Strategy;
+
+/// <summary>Player response captured by the measurement harness.</summary>
+public enum CallOutcome
+{
+    /// <summary>Informational call. Missed later is not a miss.</summary>
+    Info,
+
+    /// <summary>Player acted inside the matching resolution window.</summary>
+    Followed,
+
+    /// <summary>Player did not act inside the matching resolution window.</summary>
+    Ignored,
+
+    /// <summary>Player acted after the matching resolution window closed.</summary>
+    TooLate,
+}

@@ -1,0 +1,13 @@
+namespace Minotra.Domain.Strategy;
+
+/// <summary>Severity class of a detected impact.</summary>
+public enum ImpactKind
+{
+    /// <summary>
+    /// Numbered by rising severity, so numeric comparison ranks impacts.
+    /// </summary>
+    None = 0,
+    Scrape = 1,
+    Hit = 2,
+    Shunt = 3,
+}

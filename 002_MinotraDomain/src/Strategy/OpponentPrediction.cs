@@ -1,0 +1,21 @@
+using System;
+
+namespace Minotra.Domain.Strategy;
+
+/// <summary>
+/// A null PredictedPitLap or StopsLeft leaves that value unset.
+/// </summary>
+public sealed record OpponentPrediction(
+    int Index,
+    string Name,
+    int Position,
+    int Laps,
+    int? PredictedPitLap,
+    int ObservedStints,
+    string StrategyClass,
+    float? PaceGapToPlayerSeconds,
+    bool InPitRush,
+    int RaceNumber = 0,
+    int CarId = -1,
+    bool Estimated = false,
+    int? StopsLeft = null);

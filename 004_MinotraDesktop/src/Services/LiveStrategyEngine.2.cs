@@ -1,0 +1,433 @@
+using Minotra.Domain.Power;
+using Minotra.Domain.Strategy;
+using Minotra.Domain.Strategy.Brain;
+using Telemetry.Core;
+using Telemetry.Core.Hub;
+using Talredex.Telemetry.Snapshot;
+
+namespace Minotra.Desktop.Services;
+
+/// <summary>Subscribes to telemetry, computes the live strategy and maintains the race's end conditions.</summary>
+public sealed partial class LiveStrategyEngine : IDisposable
+{
+    private readonly DeltaRateEstimator _deltaRate = new();
+    private readonly TyreDegradationModel _tyreModel = new();
+    private readonly OpponentStrategyTracker _opponentTracker = new();
+    private readonly PitDeltaMeter _pitDeltaMeter = new();
+    private readonly FuelRateTracker _fuelRate = new();
+    private readonly PitLossModel _pitLoss = new();
+    private float _lapSeconds = DefaultLapSeconds;
+    private const float DefaultLapSeconds = 2f;
+    private readonly SpeechGate _speechGate = new();
+    private int _lastSpokenLap = -1;
+    private string _lastSpokenCall = "";
+
+    private readonly object _sync = new();
+    private string _lastCallKey = "";
+    private int _lastCallLap = -1;
+    private string _lastCallMessage = "";
+    private string _lastFuelCall = "";
+
+    private int _lastAnnouncedGap = -99;
+    private string _lastStintCall = "";
+    private string _lastTyreCall = "";
+    private string _lastWeatherCall = "";
+    private readonly TrackTempTrend _trackTempTrend = new();
+
+    private readonly DriverTimeTracker _driverTime = new();
+
+    private readonly TyreSetTracker _tyreSets = new();
+    private readonly WheelOffDetector _wheelOffs = new();
+    private DateTime _lastWheelOffCall = DateTime.MinValue;
+    private DateTime _lastCautionCall = DateTime.MinValue;
+    private readonly CautionPaceTracker _cautionPace = new();
+    private string _planGame = "", _planCar = "", _planTrack = "", _planCondition = "";
+    private string _remoteCandidateKey = "", _remoteCandidateText = "";
+    private DateTime _lastRemoteUpdate = DateTime.MinValue;
+    private DamageReading _damageReading = DamageReading.NotReported;
+    private double _lastDamageValue = -1;
+    private readonly RaceRoomDamageFilter _raceRoomDamage = new();
+    private float[] _wheelValues = { float.NaN, float.NaN, float.NaN, float.NaN };
+    private string _damageSummary = "";
+    private int _lastDamageLap = -1, _lastWearLap = -1, _lastTempLap = -1;
+    private bool _firstDamageRead = true;
+
+    private bool _firstWearRead = true;
+    private string _lastConditionCall = "";
+    private DateTime _lastConditionTime = DateTime.MinValue;
+    private int _lastPitLap = -1;
+    private DateTime _lastPitCall = DateTime.MinValue;
+    private readonly Dictionary<int, DateTime> _rivalPitTimes = new();
+    private readonly PitStopTracker _pitStops = new();
+    private readonly CarConditionMonitor _carCondition = new();
+    private DateTime _lastConditionCheck = DateTime.MinValue;
+    private bool _awaitingFirstLap = true;
+
+    private int _lastFuelLap = -1;
+    private DateTime _lastFuelWarning = DateTime.MinValue, _lastEnergyWarning = DateTime.MinValue;
+    private readonly List<float> _lapTimes = new();
+    private (int, int, int) _lastPitWindow = (-1, -1, -1);
+    /// <summary>
+    /// int.MinValue matches no real lap, so SetPlan, RescoreBrain and the session reset put it back
+    /// here to make the next update score again.
+    /// </summary>
+    private int _stintNumber = 1, _lastScoredLap = int.MinValue;
+    private float _planFuelPerLap = float.NaN, _planLapTime = float.NaN, _planTyreLife = float.NaN, _planPitLoss = float.NaN;
+    private float _liveFuelPerLap = float.NaN, _liveLapTime = float.NaN, _liveTyreLife = float.NaN;
+    private int _lastCandidateLap = -1;
+    private IReadOnlyList<RemoteCandidateRow> _remoteCandidates = Array.Empty<RemoteCandidateRow>();
+    private float _candidateBaseline = float.NaN;
+    private DateTime _lastCandidateRun = DateTime.MinValue, _lastScoreTime = DateTime.MinValue;
+    private int _lastPublishedLap = -1;
+    private StrategyEngineState _state = StrategyEngineState.Disconnected;
+    private BrainSettings _brainSettings = BrainSettings.Default;
+    private string _calibrationKey = "";
+    private readonly List<float> _calibrationSamples = new();
+    private int _lastCalibrationLap = -1;
+    private readonly List<int> _excludedLaps = new();
+    private int _lastOptimisedLap = -1;
+    private string _lastOptimiseCall = "";
+    private bool _optimiseArmed = true;
+    private int _lastBoxLap = -1, _lastBoxCallLap = -1;
+    private DateTime _lastBoxCall = DateTime.MinValue;
+    private int _lastStayOutLap = -1, _lastStayOutCallLap = -1;
+    private DateTime _lastStayOutCall = DateTime.MinValue;
+    private RaceRules _raceRules = RaceRules.Default;
+    private readonly PlanState _planState = new();
+    private readonly BrainShadow _brainShadow = new();
+    private string _lastBrainCall = "";
+    private readonly EnergyTracker _energy = new();
+    private readonly TyreWearReading _tyreWear = new();
+    private string _standingCall = Minotra.Desktop.Strings.Callout.AllGood;
+    private int _lastSpotterSide = -1;
+    private string _lastRotationKey = "";
+    private string _lastIncidentCall = "";
+    private readonly IncidentDetector _incidents = new();
+    private readonly List<(Incident Incident, string Speech)> _pendingIncidents = new();
+    private readonly SideBySideSpotter _spotter = new();
+    private float _lastGapAhead = float.NaN, _lastGapBehind = float.NaN;
+    private long _lastSpotterMs = -60000;
+    private float _lastTrackPosition = -1f;
+    private int _lastPositionCallLap = -1;
+    private float _fuelAtLapStart = -1f, _fuelAtStintStart = -1f, _fuelAtPitEntry = -1f;
+    private readonly Dictionary<long, DateTime> _rivalCallTimes = new();
+    private DateTime _lastRivalCall = DateTime.MinValue;
+    private string _lastRivalKey = "";
+    private readonly OpponentSpeeds _opponentSpeeds = new();
+    private DateTime _lastBlueFlagCall = DateTime.MinValue, _lastTrafficCall = DateTime.MinValue;
+    private readonly DamageCallCollector _damageCalls = new();
+    private readonly LapDelta _lapDelta = new();
+    private readonly LapCoach _lapCoach = new();
+    private string _lastCoachTip = "";
+    private int _lastSectorLap = -1, _lastSectorIndex = -1, _lastSectorCallLap = -1;
+    private DateTime _lastDeltaCall = DateTime.MinValue, _lastSectorCall = DateTime.MinValue;
+    private float _deltaWindowSeconds = DefaultLapSeconds;
+    private int _lastPaceLap = -1;
+    private float _referenceLapTime = float.NaN;
+    private DateTime _lastPaceCall = DateTime.MinValue;
+    private float _lastLapFuel = -1, _lastLapEnergy = -1, _lastLapWear = -1;
+    private int _lastFlagLap = -1;
+    private DateTime _lastFlagCall = DateTime.MinValue;
+    private readonly Dictionary<int, bool> _flagStates = new();
+    private readonly Dictionary<int, DateTime> _flagTimes = new();
+    private readonly RaceIncidentWatch _incidentWatch = new();
+    private DateTime _lastIncidentWatchCall = DateTime.MinValue;
+
+    public LiveStrategyEngine(AppTelemetryHub hub, CallSpeaker? speaker = null, CallLogWriter? callLog = null, CalibrationStore? calibration = null)
+    {
+        dfe = hub;
+        dff = speaker;
+        dfg = callLog;
+        // Without a store passed in, calibration goes to one rooted at AppPaths.Root.
+        dfh = calibration ?? new CalibrationStore(AppPaths.Root);
+        // Every published snapshot drives Update, and a session change wipes all per-session
+        // state.
+        hub.SnapshotPublished += Update;
+        hub.SessionChanged += OnSessionChanged;
+    }
+
+    /// <summary>Installs the strategy plan.</summary>
+    public void SetPlan(StrategyPlan? plan)
+    {
+        // Installing the same plan instance again does not force a rescore.
+        if (ReferenceEquals(dga, plan)) return;
+        dga = plan;
+        _lastScoredLap = int.MinValue;
+    }
+
+    /// <summary>Records the session identity.</summary>
+    public void SetPlanContext(string game, string car, string track, string condition)
+    {
+        _planGame = game; _planCar = car; _planTrack = track; _planCondition = condition;
+    }
+
+    /// <summary>Forces a stop count, or clears the lock.</summary>
+    public void SetForcedStops(int? stops)
+    {
+        // The with-expression changes only the stop lock and keeps the others.
+        BrainPlan.SetLocks(BrainPlan.Locks with { Stops = stops });
+        // A forced count switches to SetPlan. Clearing it goes back to Auto only when no other
+        // lock is left; otherwise the mode stays as it is.
+        if (stops.HasValue) BrainPlan.SetMode(BrainMode.SetPlan);
+        else if (!BrainPlan.Locks.Any) BrainPlan.SetMode(BrainMode.Auto);
+        PersistBrainSettings();
+        RescoreBrain();
+    }
+
+    public BrainSettings BrainSettings
+    {
+        get => _brainSettings;
+        private set => _brainSettings = value;
+    }
+
+    /// <summary>Persists the pilot's brain settings.</summary>
+    public Action<BrainSettings, CautionPolicy>? SaveBrainSettings
+    {
+        get => dkm;
+        set => dkm = value;
+    }
+
+    /// <summary>Loads saved brain settings into the engine straight to the fields, with no persist round-trip.</summary>
+    public void LoadBrainSettings(BrainSettings settings, CautionPolicy caution)
+    {
+        // Only fields are set here: nothing is saved or rescored, so loading never writes the
+        // settings straight back.
+        BrainSettings = settings;
+        BrainPlan.SetMode(settings.Mode);
+        // The caution policy is stored beside the settings but lives in the plan's locks.
+        BrainPlan.SetLocks(BrainPlan.Locks with { Caution = caution });
+    }
+
+    public void SetBrainSettings(BrainSettings settings)
+    {
+        // Record equality: unchanged settings skip the save and the rescore.
+        if (settings == BrainSettings) return;
+        BrainSettings = settings;
+        BrainPlan.SetMode(settings.Mode);
+        PersistBrainSettings();
+        RescoreBrain();
+    }
+
+    public void SetBrainLocks(PlanLocks locks)
+    {
+        BrainPlan.SetLocks(locks);
+        PersistBrainSettings();
+        RescoreBrain();
+    }
+
+    /// <summary>The pilot accepted the replan folded into <see cref="PlanState.PendingReplan"/>.</summary>
+    public void AcceptReplan()
+    {
+        var call = BrainPlan.AcceptReplan();
+        // The parsed count is stops still to make. Adding the stops already made gives a total;
+        // for example 2 more after 1 made gives 3.
+        if (call is not null && ReplanStopCount(call.Reason) is { } n)
+        {
+            dgb = n + _pitStops.StopsMade;
+            dgc = null;
+            LogCall(Strings.Log.BrainOptionNew, Strings.Log.BrainNewStops(n));
+        }
+        RescoreBrain();
+    }
+
+    public void DeclineReplan()
+    {
+        var call = BrainPlan.PendingReplan;
+        // The pending call has to be read before DeclineReplan runs, so its count can be kept in
+        // dgc.
+        if (call is not null) dgc = ReplanStopCount(call.Reason);
+        BrainPlan.DeclineReplan();
+        RescoreBrain();
+    }
+
+    private static int? ReplanStopCount(string reason)
+    {
+        int n;
+        // Null unless the reason starts with the marker and the text from index 7 on parses as an
+        // integer.
+        return reason.StartsWith(Strings.Brain.ReplanMarker)
+            && int.TryParse(reason.AsSpan(7), out n)
+            ? n : null;
+    }
+
+    private void PersistBrainSettings()
+    {
+        // The current plan mode is copied in first, so the saved settings match the mode the plan
+        // is running.
+        BrainSettings = BrainSettings with { Mode = BrainPlan.Mode };
+        SaveBrainSettings?.Invoke(BrainSettings, BrainPlan.Locks.Caution);
+    }
+
+    /// <summary>Re-score the standing plan under the just-changed setting (mode, locks).</summary>
+    private void RescoreBrain()
+    {
+        // Both sentinels defeat the lap and time throttles, so the next Update scores again. When
+        // dke is set, that happens at once.
+        _lastScoredLap = int.MinValue;
+        _lastScoreTime = DateTime.MinValue;
+        if (dke != null) Update(dke);
+    }
+
+    /// <summary>The team engineer's live call — shown over the standing call and logged.
+    /// Clears on its own 60 s after.</summary>
+    public void SubmitRemoteCall(string kind, string message)
+    {
+        dhi = kind;
+        dhj = message;
+        // The call expires 60 s after submission, by local wall-clock time.
+        dhh = DateTime.Now.AddSeconds(60);
+        dfg?.LogCall("engineer", 0, kind, message, "");
+        // Clears the score throttle so the override appears on this update, not the next scheduled
+        // one.
+        _lastScoreTime = DateTime.MinValue;
+        if (dke != null) Update(dke);
+        else
+            State = State with
+            {
+                CallKind = "remote", CallMessage = "[TEAM] " + message,
+                CallColor = "#6FB6FF", OverrideActive = true, OverrideMessage = message
+            };
+        // Runs on both paths, so the override is published even before any telemetry arrives.
+        PublishSeam(true);
+    }
+
+    internal void ProcessSnapshot(TelemetrySnapshot snapshot)
+    {
+        Update(snapshot);
+    }
+
+    internal void ResetSession()
+    {
+        OnSessionChanged();
+    }
+
+    private void OnSessionChanged()
+    {
+        // Shared state is reset first; the resets below cover state that lasts only for a session.
+        ResetCommon();
+        dkn = null;
+        _calibrationKey = "";
+        dkp = false;
+        _calibrationSamples.Clear();
+        dkr = 0f;
+        _tyreModel.Reset();
+        _opponentTracker.Reset();
+        _pitDeltaMeter.Reset();
+        _fuelRate.Reset();
+        _pitLoss.Reset();
+        _lapSeconds = DefaultLapSeconds;
+        dhn = 0;
+        _pitStops.Reset();
+        _carCondition.Reset();
+        dio = dip = diq = false;
+        _incidents.Reset();
+        _pendingIncidents.Clear();
+        _lastIncidentCall = "";
+        dmg = null;
+        RotationMismatch = null;
+        AutoAdoptedLineup = null;
+        _lastRotationKey = "";
+        _awaitingFirstLap = true;
+        OffLapsExcluded = 0;
+        _optimiseArmed = true;
+        dlb = false;
+        dkw = dkx = dky = dkz = false;
+        _fuelAtStintStart = _fuelAtPitEntry = -1f;
+        _lastLapWear = -1f;
+        _lastFlagLap = -1;
+        _flagStates.Clear();
+        _flagTimes.Clear();
+        _incidentWatch.Reset();
+        _lastIncidentWatchCall = DateTime.MinValue;
+        dlg = false;
+        dlh = null;
+        _lastBoxCall = DateTime.MinValue;
+        _lastStayOutLap = _lastStayOutCallLap = -1;
+        _lastStayOutCall = DateTime.MinValue;
+        // The speaker holds calls until driving resumes, so nothing from the old session is spoken
+        // over the new start.
+        if (dff != null) dff.HoldUntilDriving = true;
+        _damageCalls.Reset();
+        _lapDelta.Reset();
+        _lapCoach.Reset();
+        dnn = null;
+        t = 0;
+        _lastCoachTip = "";
+        dnq = false;
+        u = 0;
+        _lastPositionCallLap = -1;
+        dna = dnb = dnc = false;
+        _rivalCallTimes.Clear();
+        _lastRivalKey = "";
+        _opponentSpeeds.Reset();
+        dlc = null;
+        // Clears the end-of-race flag so the new session's calls are not treated as after the
+        // finish.
+        if (dff != null) dff.Window.RaceOver = false;
+        _energy.Reset();
+        _tyreWear.Reset();
+        dlw = 0f;
+        r = 0;
+        dlv = false;
+        _brainShadow.Reset();
+        // Clears the plan's mode, locks and pending replan state for the new session.
+        BrainPlan.Reset();
+        dgi = null;
+        _trackTempTrend.Reset();
+        dha = 0;
+        dgk = null;
+        _driverTime.Reset();
+        _tyreSets.Reset();
+        dgo = null;
+        dgp = 0;
+        _wheelOffs.Reset();
+        dgx = false;
+        // Both replan stop counts are dropped, so an accepted or declined option does not carry
+        // over.
+        dgb = dgc = null;
+        dgd = null;
+        _lastAnnouncedGap = -99;
+        _lastStintCall = "";
+        _lastSectorIndex = _lastSectorCallLap = -1;
+        _lastLapFuel = _lastLapEnergy = -1f;
+        dnv = dnw = false;
+        _lastOptimiseCall = "";
+        O = 0;
+        _lastBoxLap = _lastBoxCallLap = -1;
+        _raceRoomDamage.Reset();
+        dit = null;
+        diu = null;
+        dix = 0;
+        _lapTimes.Clear();
+        djb = null;
+        djc = null;
+        dje = 0;
+        djf = false;
+        _stintNumber = 1;
+        _remoteCandidateKey = "";
+        _remoteCandidateText = "";
+        _remoteCandidates = Array.Empty<RemoteCandidateRow>();
+        dju = null;
+        // The sentinels make the first snapshot of the new session score straight away.
+        _lastScoredLap = int.MinValue;
+        _lastScoreTime = DateTime.MinValue;
+        _candidateBaseline = float.NaN;
+        djx = 0;
+        djy = false;
+        _lastRemoteUpdate = DateTime.MinValue;
+        // The engineer's message and its expiry are cleared, so an unexpired call does not show in
+        // the new session.
+        dhh = null;
+        dhi = null;
+        dhj = null;
+        djh = 0;
+        dji = null;
+        djz = null;
+        // State goes back to Disconnected before the outputs are refreshed, so they are rebuilt
+        // from the reset values.
+        State = StrategyEngineState.Disconnected;
+        RefreshOutputs();
+        // Invoked last, so listeners only see the fully reset engine.
+        dkg?.Invoke();
+    }
+}

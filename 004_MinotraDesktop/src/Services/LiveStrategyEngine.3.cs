@@ -1,0 +1,1081 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using Minotra.Domain.Catalog;
+using Minotra.Domain.Strategy;
+using Minotra.Domain.Strategy.Brain;
+using Talredex.Telemetry.Snapshot;
+
+namespace Minotra.Desktop.Services;
+
+public sealed partial class LiveStrategyEngine : IDisposable
+{
+    /// <summary>
+    /// Handles one telemetry frame. Pit, damage, lap and opponent bookkeeping run on every frame.
+    /// The display recompute further down runs at most every 100 ms unless the completed-lap count
+    /// changed. State is then rebuilt in full and published.
+    /// </summary>
+    private void a(TelemetrySnapshot snapshot)
+    {
+        LiveStrategyEngine.aqz ctx = new LiveStrategyEngine.aqz();
+        ctx.dqe = snapshot.Player;
+        // A spectated car is not the driver's, so all tracking is skipped. The call is reset only
+        // once, so dkg fires only on the change, while dkh fires on every spectated frame.
+        if (snapshot.Session.Spectating)
+        {
+            if (this.State.CallKind != alz.asu.ND())
+            {
+                this.State = this.State with
+                {
+                    CallKind = alz.asu.ND(),
+                    CallMessage = alz.asu.Nd(),
+                    CallColor = alz.asu.mj()
+                };
+                this.dkg?.Invoke();
+            }
+            this.dkh?.Invoke();
+            return;
+        }
+
+        // Read before Update so a phase change can be seen. On a change dkc is reset, which lets
+        // this frame through the recompute throttle.
+        PitPhase phaseBefore = this.dil.Phase;
+        // Time is in seconds from TickCount64, so wall-clock changes do not affect it. The last
+        // argument comes from the call published on the previous recompute.
+        PitVisit visit = this.dil.Update(ctx.dqe.InPitLane, ctx.dqe.SpeedKmh, ctx.dqe.Fuel, ctx.dqe.CompletedLaps,
+            Environment.TickCount64 / 1000d,
+            this.State.CallKind.StartsWith(alz.asu.fQ(), StringComparison.Ordinal)
+            || this.State.CallKind == alz.asu.x());
+        if (visit != null)
+        {
+            this.dit = visit;
+        }
+
+        if (this.dil.Phase != phaseBefore)
+        {
+            this.dkc = DateTime.MinValue;
+        }
+
+        this.b(snapshot.GameId);
+        // The delegate is read into a local once so it is invoked exactly as checked. It gets last
+        // frame's Rules as input, so an override that is not idempotent compounds every frame.
+        var rulesOverride = this.dgz; if (rulesOverride != null) { this.Rules = rulesOverride(this.Rules); }
+
+        if (this.dff != null && snapshot.Status == GameStatus.Live && !snapshot.IsStale)
+        {
+            bool isRace = snapshot.Session.SessionType.Contains(alz.asu.gQ(), StringComparison.OrdinalIgnoreCase);
+            // A position outside 0 to 1 becomes 0, which fails the > 0.1 test. The last flag needs
+            // a race session, on track, not did, and past the first 10 % of the lap.
+            float radioPosition = ctx.dqe.TrackPosition; float radioFraction = radioPosition >= 0f && radioPosition <= 1f ? ctx.dqe.TrackPosition : 0f;
+            this.dff.Window.Update(ctx.dqe.Gas, ctx.dqe.Brake, ctx.dqe.SteerAngle, ctx.dqe.SpeedKmh,
+                ctx.dqe.InPitLane,
+                isRace && !ctx.dqe.InPitLane && !this.did && radioFraction > 0.1f);
+        }
+
+        // Stale or non-live frames produce no damage events, so frozen data cannot trigger calls.
+        if (snapshot.Status == GameStatus.Live && !snapshot.IsStale)
+        {
+            LiveStrategyEngine.ara damageScope = new LiveStrategyEngine.ara();
+            float[]? carDamage = snapshot.GameId == alz.asu.NE() ? this.dht.Filter(ctx.dqe.CarDamage) : ctx.dqe.CarDamage;
+            // For this game, element 3 of the filtered damage is copied to all four corners. At
+            // least 4 elements are needed; otherwise the raw suspension array is used.
+            float[]? suspensionDamage = (snapshot.GameId == alz.asu.NE() && carDamage is { Length: >= 4 })
+                ? new float[] { carDamage[3], carDamage[3], carDamage[3], carDamage[3] }
+                : ctx.dqe.SuspensionDamage;
+            this.dhp = GameDamage.Read(snapshot.GameId, carDamage, suspensionDamage);
+            // -1 marks engine damage as not available for other games.
+            float engineDamage = snapshot.GameId == alz.asu.NE() ? this.e(snapshot, ctx.dqe) : -1f;
+            if (snapshot.GameId == alz.asu.NE())
+            {
+                this.C(ctx.dqe);
+            }
+            damageScope.dqg = this.dgs.Update(ctx.dqe.Tyres.WheelLoad, ctx.dqe.SpeedKmh, this.dhp.SuspensionArray,
+                ctx.dqe.InPitLane, Environment.TickCount64 / 1000d);
+            bool[]? detached = ctx.dqe.DetachedWheels;
+            // Game flags are used only with exactly four entries. Otherwise dgs's per-wheel result
+            // from wheel load is used.
+            bool[] wheelsLost = (detached != null && detached.Length == 4)
+                ? detached.Select(new Func<bool, int, bool>(damageScope.A)).ToArray()
+                : damageScope.dqg;
+            List<CarEvent> events = this.dim.Update(new CarConditionFrame(this.dhp.CarArray, this.dhp.SuspensionArray, engineDamage,
+                ctx.dqe.Overheating, ctx.dqe.PartDetached, ctx.dqe.FlatTyres, ctx.dqe.WheelsOffTrack,
+                ctx.dqe.Flag, ctx.dqe.InPitLane, this.dhp.Area, this.dhp.Undrivable, wheelsLost),
+                Environment.TickCount64 / 1000d);
+            bool hasVelocity = ctx.dqe.LocalVelocity != null && ctx.dqe.LocalVelocity.Length == 3;
+            if (hasVelocity)
+            {
+                this.A(snapshot, ctx.dqe, carDamage);
+            }
+
+            foreach (CarEvent carEvent in events)
+            {
+                // Every event forces the next frame through the recompute throttle.
+                this.dkc = DateTime.MinValue;
+                if (carEvent.Kind == CarEventKind.Aero || carEvent.Kind == CarEventKind.Suspension
+                    || carEvent.Kind == CarEventKind.Impact || carEvent.Kind == CarEventKind.Puncture)
+                {
+                    // Each event pushes dgt 20 s past itself, so a run of events keeps extending
+                    // it.
+                    this.dgt = DateTime.Now.AddSeconds(20.0);
+                }
+                // Impacts are always queued. Aero events are queued only when the frame has no
+                // three-component velocity.
+                if (carEvent.Kind == CarEventKind.Impact || (carEvent.Kind == CarEventKind.Aero && !hasVelocity))
+                {
+                    this.dnk.Add(carEvent, carEvent.Kind == CarEventKind.Aero ? this.c(snapshot, ctx.dqe) : null,
+                        DateTime.Now);
+                }
+                if (carEvent.Kind == CarEventKind.OffTrack)
+                {
+                    this.din = DateTime.Now.AddSeconds(6.0);
+                    this.dgt = DateTime.Now.AddSeconds(20.0);
+                    this.dio = true;
+                    float offPosition = ctx.dqe.TrackPosition;
+                    // An excursion in the last 15 % of the lap (0.85 to 1.0) sets dip. At lap
+                    // completion dip becomes dio, so the lap that starts next is also treated as
+                    // an off-track lap.
+                    if (offPosition >= 0.85f && offPosition <= 1f) this.dip = true;
+                    // Spoken only on track, above 20 km/h, and while dmh is not collecting.
+                    if (!ctx.dqe.InPitLane && ctx.dqe.SpeedKmh > 20f && !this.dmh.Collecting)
+                    {
+                        this.A(alz.asu.Fm(), VoiceLines.OffTrackCall(this.dim.OffTracks, this.dho, this.d(snapshot) == alz.asu.Ne()));
+                    }
+                }
+            }
+
+            // At most one queued call is spoken per frame.
+            var dueCall = this.dnk.Due(DateTime.Now);
+            if (dueCall.HasValue)
+            {
+                this.A(dueCall.Value.Item1, dueCall.Value.Item2);
+            }
+        }
+
+        // djy still holds the previous frame's pit-lane flag here. It is overwritten at 139, so
+        // the entry and exit edges below compare against wasInPitLane.
+        bool wasInPitLane = this.djy;
+        if (wasInPitLane && !ctx.dqe.InPitLane)
+        {
+            this.djx = 0;
+            BrainPlan.WithdrawReplan();
+            this.dgn.OnStop(this.dgo, this.E(ctx.dqe));
+            // dgq holds dmj from pit entry (210). A rise of 0.1 or more across the stop excludes
+            // it from the stop-loss measurement.
+            this.dgr = this.dgq - this.dmj >= 0.1f;
+            this.dgo = null;
+            this.djw = ctx.dqe.Fuel;
+            this.djg++;
+            this.dfj.Reset();
+        }
+        this.djy = ctx.dqe.InPitLane;
+        // Seeds djw from the first on-track frame with fuel while it is still NaN.
+        if (!this.djy && float.IsNaN(this.djw) && ctx.dqe.Fuel > 0f)
+        {
+            this.djw = ctx.dqe.Fuel;
+        }
+
+        // ── Pit / lap strategy ───────────────────────────────────────────────
+        bool lapCompleted = ctx.dqe.CompletedLaps != this.dfi.A;
+        // Any pit-lane frame during a lap marks it as a pit lap. At lap completion dir restarts
+        // from the current pit flag, so a lap that begins in the pit lane is marked too.
+        if (!lapCompleted && ctx.dqe.InPitLane)
+        {
+            this.dir = true;
+        }
+
+        if (lapCompleted)
+        {
+            this.dfi.A = ctx.dqe.CompletedLaps;
+            bool pitLap = this.dir;
+            this.dir = ctx.dqe.InPitLane;
+            bool offTrackLap = this.dio;
+            this.diq = offTrackLap;
+            // A fuel sample counts only for a clean lap: not a pit lap, not in the pit lane, not
+            // off track, and caution not one of the three listed values.
+            this.dfm.LapCompleted(ctx.dqe.Fuel,
+                !ctx.dqe.InPitLane && !pitLap && !offTrackLap
+                && snapshot.Session.Caution != alz.asu.lR() && snapshot.Session.Caution != alz.asu.lr()
+                && snapshot.Session.Caution != alz.asu.lS());
+            this.dgj.LapCompleted(ctx.dqe.RoadTemp);
+            // dio restarts from the carry-over flag. The lap just closed was already read into
+            // offTrackLap above.
+            this.dio = this.dip;
+            this.dip = false;
+            // Laps without a positive lap time do not advance djx.
+            if (!ctx.dqe.InPitLane && ctx.dqe.LastLapTimeMs > 0)
+            {
+                this.djx++;
+                if (offTrackLap)
+                {
+                    this.OffLapsExcluded++;
+                }
+                else if (!pitLap)
+                {
+                    this.dja.Add(ctx.dqe.LastLapTimeMs / 1000f);
+                    // dja keeps only the last three clean laps. After 90.1, 90.4, 90.2 and 90.6 it
+                    // holds 90.4, 90.2 and 90.6.
+                    if (this.dja.Count > 3)
+                    {
+                        this.dja.RemoveAt(0);
+                    }
+
+                    // djx, reset to 0 at pit exit, is the lap index within the stint for the
+                    // degradation fit.
+                    this.dfj.AddLap(this.djx, ctx.dqe.LastLapTimeMs / 1000f);
+                }
+                // Pit lap time: the first full lap after the out-lap closes the stop measurement.
+                if (this.dji is int pitExitLap && ctx.dqe.CompletedLaps > pitExitLap)
+                {
+                    // Cleared before the checks, so each stop is measured at most once even when
+                    // the sample is rejected below.
+                    this.dji = null;
+                    float fuelledPace = this.e(ctx.dqe) ?? this.A(ctx.dqe);
+                    // Skipped when dgr is set, that is, when dmj rose by 0.1 or more during the
+                    // stop. It is also skipped without an entry lap time, a positive pace, or on
+                    // an off-track lap.
+                    if (this.djh > 0 && ctx.dqe.LastLapTimeMs > 0 && fuelledPace > 0f && !offTrackLap && !this.dgr)
+                    {
+                        // djh is the lap time captured at pit entry (213), converted from ms to
+                        // seconds.
+                        float? stopLoss = this.dfl.AddStop(this.djh / 1000f,
+                                                   ctx.dqe.LastLapTimeMs / 1000f, fuelledPace);
+                        if (stopLoss.HasValue)
+                        {
+                            PitVisit? lastVisit = this.dil.LastVisit;
+                            if (lastVisit != null && lastVisit.IsStop)
+                            {
+                                this.dfn.AddStop(stopLoss.Value, lastVisit.StationarySeconds, lastVisit.FuelAdded);
+                            }
+                        }
+                    }
+                    // Reset whether or not a sample was taken.
+                    this.djh = 0;
+                }
+            }
+        }
+        if (!wasInPitLane && ctx.dqe.InPitLane)
+        {
+            this.dfm.Invalidate();
+            this.B(snapshot);
+            this.dgo = this.E(ctx.dqe);
+            this.dgq = this.dmj;
+            if (ctx.dqe.LastLapTimeMs > 0)
+            {
+                this.djh = ctx.dqe.LastLapTimeMs;
+            }
+        }
+        // Set after the lap block, so a lap completion on the exit frame cannot close the stop
+        // measurement at once. The block at 128 tests the same edge, but it runs before the lap
+        // block.
+        if (wasInPitLane && !ctx.dqe.InPitLane)
+        {
+            this.dji = ctx.dqe.CompletedLaps;
+        }
+
+        OpponentSection? opponents = snapshot.Opponents;
+        if (opponents != null && opponents.Entries.Count > 0)
+        {
+            // Opponent predictions refresh at most every 100 ms.
+            if ((DateTime.Now - this.dkb).TotalMilliseconds >= 100.0)
+            {
+                LiveStrategyEngine.arb classScope = new LiveStrategyEngine.arb();
+                this.dkb = DateTime.Now;
+                classScope.dqh = opponents.Entries.FirstOrDefault(new Func<OpponentEntry, bool>(LiveStrategyEngine.aqy.doh.A));
+                // Filtering by class happens only when dqh was found with a non-empty class name
+                // and the field is multi-class. Otherwise every entry is used.
+                classScope.dqi = classScope.dqh != null && classScope.dqh.ClassName.Length > 0
+                    && ClassTraffic.IsMultiClass(opponents.Entries);
+                List<OpponentEntry> classEntries = classScope.dqi
+                    ? opponents.Entries.Where(new Func<OpponentEntry, bool>(classScope.A)).ToList()
+                    : opponents.Entries.ToList();
+                this.dlv = classScope.dqi;
+
+                List<OpponentFrame> frames = classEntries.Select(new Func<OpponentEntry, OpponentFrame>(classScope.a)).ToList();
+                float bestLap = ctx.dqe.BestLapTimeMs > 0 ? ctx.dqe.BestLapTimeMs / 1000f : 0f;
+                int fuelShortLaps = 0;
+                // div and dfo are written on the previous recompute (315, 327), so this uses last
+                // cycle's rate and reserve. Example: need 12, reserve 2, 3 per lap gives floor(10
+                // / 3) = 3 short laps.
+                if (this.div > 0f)
+                {
+                    float fuelNeed = this.A(ctx.dqe, this.div);
+                    if (fuelNeed > this.dfo)
+                    {
+                        fuelShortLaps = (int)Math.Floor((fuelNeed - this.dfo) / this.div);
+                    }
+                }
+                this.dfk.Update(frames, snapshot.Session.TotalLaps, bestLap, fuelShortLaps);
+            }
+        }
+
+        // Stored before the throttle return so dke always holds the newest frame, even when the
+        // recompute is skipped.
+        this.dke = snapshot;
+
+        // ── Recompute display values, throttled to lap completions + 100 ms ──
+        if (ctx.dqe.CompletedLaps == this.dkd)
+        {
+            // Throttle: within the same lap, frames less than 100 ms after the last recompute stop
+            // here. A new completed-lap count always recomputes. Setting dkc to DateTime.MinValue
+            // anywhere forces the next frame through.
+            if ((DateTime.Now - this.dkc).TotalMilliseconds < 100.0)
+            {
+                return;
+            }
+        }
+        this.dkc = DateTime.Now;
+        this.dkd = ctx.dqe.CompletedLaps;
+
+        float lapTrackPosition = ctx.dqe.TrackPosition;
+        // Out-of-range track position counts as the start of the lap.
+        float lapFraction = lapTrackPosition >= 0f && lapTrackPosition <= 1f ? ctx.dqe.TrackPosition : 0f;
+
+        int lapsLeft = -1;
+        // The session value is used when positive; the player's value is the fallback.
+        float timeLeft = snapshot.Session.SessionTimeLeft > 0f ? snapshot.Session.SessionTimeLeft : ctx.dqe.SessionTimeLeft;
+
+        // Laps left: lap-capped races know laps remaining exactly; timed
+        // sessions project the finish from the current lap pace.
+        int totalLaps = snapshot.Session.TotalLaps;
+        // A lap total of 10000 or more is treated as no lap cap.
+        if (totalLaps > 0 && totalLaps < 10000)
+        {
+            lapsLeft = Math.Max(0, snapshot.Session.TotalLaps - ctx.dqe.CompletedLaps);
+        }
+        else if (timeLeft > 0f && this.e(ctx.dqe) is float lapPace)
+        {
+            (float? referencePace, float referenceOffset) = this.E(snapshot);
+            lapsLeft = TimedRace.LapsRemaining(timeLeft, lapPace, lapFraction, referencePace, referenceOffset, 0f);
+
+            // Stops still to come cost time in a timed race, so they shorten the lap count.
+            if (this.dho && lapsLeft > 0 && ctx.dqe.FuelPerLap > 0f)
+            {
+                // Fuel used so far this lap is added back to get a start-of-lap figure. For
+                // example, 20 L at half a lap and 3 L per lap gives 21.5 L.
+                TankWindow projected = TankWindow.Compute(lapsLeft, ctx.dqe.Fuel + lapFraction * ctx.dqe.FuelPerLap,
+                    ctx.dqe.FuelPerLap, this.A(ctx.dqe, ctx.dqe.FuelPerLap), 2f);
+                int refuelStops = this.Rules.RefuelAllowed ? projected.StopsNeeded : 0;
+                // Refuel stops count toward mandatory ones. Mandatory 2, none made and 1 refuel
+                // stop gives 1 + max(0, 2 - 0 - 1) = 2.
+                int stopsLeft = refuelStops + Math.Max(0, this.Rules.MandatoryStops - this.dil.StopsMade - refuelStops);
+                if (stopsLeft > 0)
+                {
+                    // Laps are recounted with stopsLeft times this.H() as extra time, so each stop
+                    // shortens the lap count.
+                    lapsLeft = TimedRace.LapsRemaining(timeLeft, lapPace, lapFraction, referencePace, referenceOffset,
+                        stopsLeft * this.H());
+                }
+            }
+        }
+        this.dlt.Update(ctx.dqe.CompletedLaps, ctx.dqe.EnergyLeft, ctx.dqe.InPitLane);
+        if (wasInPitLane && !ctx.dqe.InPitLane)
+        {
+            this.dlu.NewStint();
+        }
+
+        DegradationFit degFit = this.dfj.Fit();
+
+        DegradationFactors factors = new DegradationFactors(
+            ctx.dqe.RoadTemp > 0f ? ctx.dqe.RoadTemp : ctx.dqe.AirTemp, null,
+            ctx.dqe.Fuel,
+            ctx.dqe.MaxFuel > 0f ? ctx.dqe.MaxFuel : 0f, 0.15f, 2f);
+        IReadOnlyList<RemoteCandidateRow> candidateRows = this.A(snapshot, ctx.dqe, degFit, lapsLeft);
+        this.a(snapshot, ctx.dqe);
+        this.B(snapshot, ctx.dqe);
+
+        float fuelPerLap = FuelLapEstimate.Resolve(ctx.dqe.FuelPerLap, this.djx, this.a(ctx.dqe), this.dkn, ctx.dqe.Fuel,
+                                             ctx.dqe.FuelEstimatedLaps, this.dfm.PerLap);
+        // lapsLeft is -1 when unknown, so only an exact 0 (or dlb) means finished.
+        bool finished = lapsLeft == 0 || this.dlb;
+        // Kept for the opponent block, which runs before the throttle on later frames.
+        this.div = fuelPerLap;
+        this.diw = lapsLeft;
+        bool stopNeeded = false;
+        int lapsOfFuel = 0;
+        int? windowOpen = null;
+        int? windowClose = null;
+        string lapsLeftText = lapsLeft < 0 ? alz.asu.Cv() : $"{lapsLeft}{alz.asu.my()}";
+        string energyKind = alz.asu.cW();
+        float fuelAvailable = ctx.dqe.Fuel + lapFraction * fuelPerLap;
+        float perLap = fuelPerLap, tankCapacity = this.A(ctx.dqe, fuelPerLap);
+        // Reserve comes from dfm only when rate and laps are known, with laps capped at whole laps
+        // in the tank. Example: 30 left, 20 L at 3 L per lap gives min(30, 6) = 6. Otherwise it is
+        // 2.
+        float reserve = (fuelPerLap > 0f && lapsLeft > 0)
+            ? this.dfm.Reserve(2f, Math.Min(lapsLeft, (int)(ctx.dqe.Fuel / fuelPerLap))) : 2f;
+        this.dfo = reserve;
+
+        // Electric: the energy store runs out before the fuel does, so it drives the window.
+        if (ctx.dqe.EnergyCapacity > 0f && this.dlt.PerLap is float energyPerLap && energyPerLap > 0f
+            && this.dlt.LapsLeft(ctx.dqe.EnergyLeft, ctx.dqe.EnergyCapacity) is int energyLaps
+            && (fuelPerLap <= 0f || energyLaps < (int)Math.Floor(Math.Max(0f, ctx.dqe.Fuel - reserve) / fuelPerLap)))
+        {
+            // Energy takes over when there is no fuel rate, or it lasts fewer laps than the fuel
+            // beyond reserve. Example: 30 L, reserve 2, 3 L per lap gives 9 laps, so 7 energy laps
+            // wins. The reserve becomes 2 % of capacity.
+            energyKind = alz.asu.NF();
+            fuelAvailable = ctx.dqe.EnergyLeft + lapFraction * energyPerLap;
+            perLap = energyPerLap; tankCapacity = ctx.dqe.EnergyCapacity;
+            reserve = ctx.dqe.EnergyCapacity * 0.02f;
+        }
+        this.dlx = energyKind;
+
+        TankWindow tankWindow = default;
+        float? mustSave = null, saveTarget = null;
+        int mandatoryStops = 0;
+        int? mandatoryOpen = null, mandatoryClose = null;
+        // No window without a positive rate and a known lap count, or once finished.
+        if (!finished && perLap > 0f && lapsLeft >= 0)
+        {
+            tankWindow = TankWindow.Compute(lapsLeft, fuelAvailable, perLap, tankCapacity, reserve);
+            lapsOfFuel = tankWindow.LapsOfFuel;
+            if (this.Rules.RefuelAllowed)
+            {
+                stopNeeded = tankWindow.StopsNeeded > 0;
+                if (stopNeeded)
+                {
+                    // A positive value from this.E() can only move the close earlier, never later.
+                    int closeLap = this.E() is int lockedClose && lockedClose > 0 ? Math.Min(tankWindow.CloseLap, lockedClose) : tankWindow.CloseLap;
+                    // Last boxable lap: a critical fuel margin pulls the close forward.
+                    closeLap = Math.Max(1, closeLap - (FuelCritical.Laps(this.A(ctx.dqe)) - 1));
+                    // Open is never after close. Both are laps from now made absolute: close 8 at
+                    // 20 completed laps is lap 28. Close is at least 1.
+                    windowOpen = Math.Min(tankWindow.OpenLap, closeLap) + ctx.dqe.CompletedLaps;
+                    windowClose = closeLap + ctx.dqe.CompletedLaps;
+                }
+
+                var skip = FuelSave.ToSkipAStop(lapsLeft, fuelAvailable, perLap, tankCapacity, reserve, tankWindow.StopsNeeded);
+                if (skip.HasValue)
+                {
+                    var (must, target) = skip.Value;
+                    saveTarget = target;
+                    mustSave = must;
+                }
+            }
+            else if (tankWindow.StopsNeeded > 0)
+            {
+                // No refuelling: finish within the current tank.
+                float allowed = Math.Max(0f, fuelAvailable - reserve) / lapsLeft;
+                // lapsLeft is at least 1 here, because 0 means finished. Example: 30 available,
+                // reserve 2, 10 laps gives 2.8 allowed per lap; at 3.2 per lap, save 0.4.
+                mustSave = perLap - allowed;
+                saveTarget = allowed;
+                // The tank cannot be topped up, so no laps-of-fuel figure is shown.
+                lapsOfFuel = 0;
+            }
+        }
+
+        if (this.dho && !finished && this.Rules.MandatoryStops > 0 && lapsLeft > 2)
+        {
+            int mandatoryLeft = Math.Max(0, this.Rules.MandatoryStops - this.dil.StopsMade);
+            int refuelMapped = this.Rules.RefuelAllowed ? tankWindow.StopsNeeded : 0;
+            // Stops already forced by fuel satisfy the mandatory count first.
+            mandatoryStops = Math.Max(0, mandatoryLeft - refuelMapped);
+            if (mandatoryStops > 0)
+            {
+                // Example: 10 laps done and 30 left gives a window from lap 20 to lap 38. A third
+                // of laps left is at least 1.
+                mandatoryOpen = ctx.dqe.CompletedLaps + Math.Max(1, lapsLeft / 3);
+                mandatoryClose = ctx.dqe.CompletedLaps + lapsLeft - 2;
+            }
+        }
+        this.r = (this.Rules.RefuelAllowed ? tankWindow.StopsNeeded : 0) + mandatoryStops;
+
+        // ── Rival pit predictions ────────────────────────────────────────────
+        List<OpponentPrediction> pitting = this.dfk.Predictions.Where(new Func<OpponentPrediction, bool>(ctx.A)).ToList();
+        // Laps from now to the earliest predicted rival stop, or null if none.
+        int? nextRivalStop = pitting.Count > 0
+            ? pitting.Min(new Func<OpponentPrediction, int>(LiveStrategyEngine.aqy.doh.A)) - ctx.dqe.CompletedLaps
+            : null;
+
+        PitRushWindow? rush = this.dfk.PitRushWindows.FirstOrDefault(new Func<PitRushWindow, bool>(ctx.A));
+        string rushText;
+        if (rush != null)
+        {
+            rushText = $"{rush.RivalCount}{alz.asu.Nf()}{rush.OpenLap}{alz.asu.fm()}{rush.CloseLap}{alz.asu.NG()}";
+        }
+        else if (nextRivalStop is int soonStop && soonStop <= 3)
+        {
+            rushText = $"{pitting.Count(new Func<OpponentPrediction, bool>(ctx.a))}{alz.asu.Ng()}";
+        }
+        else if (nextRivalStop is int laterStop)
+        {
+            rushText = $"{alz.asu.HR()}{laterStop}{alz.asu.my()}";
+        }
+        else
+        {
+            rushText = alz.asu.NH();
+        }
+
+        bool onWets = ctx.dqe.Tyres.Compound.Contains(alz.asu.Nh(), StringComparison.OrdinalIgnoreCase) || ctx.dqe.Tyres.RainTyres > 0;
+        WeatherAdvice weather = WeatherAdvisor.Evaluate(snapshot.Session.Weather, onWets);
+
+        // Remember the worst intensity reached and the lap the rain was last seen.
+        bool raining = snapshot.Session.Weather == alz.asu.fT() || snapshot.Session.Weather == alz.asu.NI() || ctx.dqe.RainIntensity > 0;
+        if (raining)
+        {
+            this.djz = ctx.dqe.CompletedLaps;
+            // Keeps the worst intensity seen, capped at 1. Rain reported by weather with no
+            // positive intensity counts as 1.
+            this.dlw = Math.Max(this.dlw, ctx.dqe.RainIntensity <= 0 ? 1f : Math.Min(1f, ctx.dqe.RainIntensity));
+        }
+
+        // Wet-to-dry switch: advised once the track has dried, never by a fixed lap count.
+        string trackText = alz.asu.Cv();
+        bool switchToDry = false;
+        string? recommended = null;
+        if (this.djz is int rainLap && rainLap >= 0)
+        {
+            // While it rains, wetness is at least 0.1.
+            float wetness = raining ? Math.Max(0.1f, this.dlw) : this.dlw;
+            float surfaceTemp = ctx.dqe.RoadTemp > 0f ? ctx.dqe.RoadTemp : ctx.dqe.AirTemp;
+            int lapsSinceRain = raining ? 0 : Math.Max(0, ctx.dqe.CompletedLaps - rainLap);
+            DryingAdvice drying = WeatherAdvisor.AssessDrying(wetness, surfaceTemp, lapsSinceRain);
+            // djz is refreshed on every raining frame, so a dry switch needs at least one
+            // completed lap after the rain was last seen.
+            switchToDry = onWets && !raining && drying.RecommendedCompound == alz.asu.Ni()
+                && ctx.dqe.CompletedLaps - rainLap >= 1;
+            recommended = drying.RecommendedCompound;
+            trackText = drying.RecommendedCompound == alz.asu.Ni() ? alz.asu.NL()
+                : drying.RecommendedCompound == alz.asu.NJ() ? $"{alz.asu.Nk()}{drying.LapsUntilDry}{alz.asu.NK()}"
+                : $"{alz.asu.Nj()}{drying.LapsUntilInter}{alz.asu.NK()}";
+        }
+
+        TyreKind? tyreSwitch = null;
+        if (recommended != null && ctx.dqe.Tyres.Compound.Length > 0)
+        {
+            bool hasInters = CarTypeClassifier.ProfileFor(this.dhe).Compounds.Contains(alz.asu.NJ());
+            tyreSwitch = TyreChoice.SwitchTo(TyreChoice.Fitted(ctx.dqe.Tyres.Compound, ctx.dqe.Tyres.RainTyres),
+                TyreChoice.Wanted(recommended, hasInters), raining);
+        }
+
+        // Temperature trend is shown only when there is no drying text and the trend is at least
+        // 0.1 per lap.
+        if (trackText == alz.asu.Cv() && this.dgj.PerLap is float tempTrend && Math.Abs(tempTrend) >= 0.1f)
+        {
+            trackText = $"{alz.asu.Nl()}{(tempTrend > 0f ? alz.asu.Nm() : alz.asu.NM())}{alz.asu.bc()}{Math.Abs(tempTrend).ToString(alz.asu.Ho())}{alz.asu.NN()}";
+        }
+
+        // Unserved penalty: remember the lap it was first seen.
+        PenaltyInfo? penalty = PenaltyModel.Classify(ctx.dqe.PenaltyTime);
+        if (penalty != null && penalty.Type == alz.asu.fv())
+        {
+            // First-seen lap stays fixed until the penalty is no longer of that type.
+            if (this.dgi == null) { this.dgi = ctx.dqe.CompletedLaps; }
+        }
+        else { this.dgi = null; }
+        this.dhb.Update(snapshot.Session.Caution ?? alz.asu.I(), ctx.dqe.SpeedKmh, ctx.dqe.InPitLane,
+                        Environment.TickCount64 / 1000d);
+        string penaltyText = penalty?.Message ?? alz.asu.I();
+        string penaltyColor = penalty != null && penalty.Type == alz.asu.fv() ? alz.asu.No()
+            : penalty != null && penalty.Type == alz.asu.Nn() ? alz.asu.NO() : alz.asu.mj();
+
+        bool hasFuelRate = ctx.dqe.FuelPerLap > 0f || this.a(ctx.dqe) > 0f;
+        bool hasGaps = ctx.dqe.GapAhead > 0f || ctx.dqe.GapBehind > 0f;
+        ConfidenceInfo confidence = ConfidenceMeter.Evaluate(hasFuelRate, degFit.SampleCount, this.dfl.StopCount > 0, hasGaps, this.dga != null);
+        var missing = new List<string>();
+        if (!(ctx.dqe.FuelPerLap > 0f) && !(this.a(ctx.dqe) > 0f))
+        {
+            missing.Add(alz.asu.NP());
+        }
+        // The list flags fewer than 10 samples, although the undercut and racecraft checks accept
+        // 5.
+        if (degFit.SampleCount < 10)
+        {
+            missing.Add(alz.asu.Np());
+        }
+        if (this.dfl.StopCount == 0)
+        {
+            missing.Add(alz.asu.NQ());
+        }
+        if (!(ctx.dqe.GapAhead > 0f) && !(ctx.dqe.GapBehind > 0f))
+        {
+            missing.Add(alz.asu.aE());
+        }
+        if (this.dga == null)
+        {
+            missing.Add(alz.asu.Nq());
+        }
+        string confidenceText = missing.Count == 0 ? confidence.Label
+            : string.Concat(confidence.Label, alz.asu.NR(), string.Join(alz.asu.Ft(), missing));
+        // Thresholds: 0.75 and above, then 0.45 and above, otherwise the last color.
+        string confidenceColor = confidence.Score >= 0.75f ? alz.asu.Nr() : confidence.Score >= 0.45f ? alz.asu.NO() : alz.asu.mj();
+
+        // Compound advice from the planned stint length and track temperature.
+        float stintLength = this.dga != null && this.dga.LapsPerStint > 0f ? this.dga.LapsPerStint : this.djx;
+        IReadOnlyList<string> compounds = CarTypeClassifier.ProfileFor(this.dhe).Compounds;
+        float compoundTemp = ctx.dqe.RoadTemp > 0f ? ctx.dqe.RoadTemp : ctx.dqe.AirTemp;
+        CompoundAdvice compoundAdvice = CompoundAdvisor.Recommend(stintLength, compoundTemp, compounds);
+        string compoundText = this.dga != null && this.dga.LapsPerStint > 0f
+            ? string.Concat(compoundAdvice.Label, alz.asu.bg(), compoundAdvice.Reason, alz.asu.H())
+            : (ctx.dqe.Tyres.Compound.Length > 0 ? ctx.dqe.Tyres.Compound : compoundAdvice.Label) ?? alz.asu.I();
+
+        // Undercut on the car ahead: gap against the fresh-tyre gain before the rival stops.
+        float? undercutGain = null;
+        string? undercutTarget = null;
+        bool undercutConfident = false;
+        // Without a fit the gain is 0.5 s. Otherwise it is the slope times stint laps (at least
+        // 1), floored at 0.3. Example: slope 0.08 over 6 laps gives 0.48; over 2 laps, 0.16
+        // becomes 0.3.
+        float freshTyreGain = !degFit.HasFit ? 0.5f
+            : Math.Max(0.3f, DegradationModel.AdjustedSlopePerLap(degFit, factors) * Math.Max(1, this.djx));
+        ctx.dqf = this.G(snapshot, ctx.dqe);
+        float gapAhead = this.g(snapshot, ctx.dqe);
+        if (gapAhead > 0f && ctx.dqf > 1)
+        {
+            OpponentPrediction? undercutRival = this.dfk.Predictions.FirstOrDefault(new Func<OpponentPrediction, bool>(ctx.B));
+            // Only rivals with an observed, not estimated, pit lap after the current lap are used.
+            if (undercutRival != null && !undercutRival.Estimated && undercutRival.PredictedPitLap is int rivalPit && rivalPit > ctx.dqe.CompletedLaps)
+            {
+                int boxLap = UnderCutAdvisor.ClampBoxLap(ctx.dqe.CompletedLaps, windowOpen, windowClose);
+                if (boxLap < rivalPit)
+                {
+                    // 1 s is taken off the expected gain as a margin.
+                    undercutGain = UnderCutAdvisor.Evaluate(gapAhead, rivalPit - boxLap, freshTyreGain).ExpectedGainSeconds - 1f;
+                    undercutTarget = undercutRival.Name;
+                    // Spoken as confident only with 5 or more samples, a fit, a measured stop, and
+                    // at least one observed rival stint.
+                    undercutConfident = degFit.SampleCount >= 5 && degFit.HasFit && this.dfl.StopCount > 0 && undercutRival.ObservedStints >= 1;
+                }
+            }
+        }
+
+        // ── Racecraft: battles + clean air ───────────────────────────────────
+        BattleCall? battle = null;
+        int? cleanAirLap = null;
+        if (this.dho && !finished && !ctx.dqe.InPitLane)
+        {
+            LiveStrategyEngine.arc rivalScope = new LiveStrategyEngine.arc();
+            List<RivalCar> rivals = this.f(snapshot, ctx.dqe);
+            float pitLoss = this.H();
+            this.dha = FinishProjection.Position(rivals, lapsLeft, this.r, pitLoss,
+                penalty != null && penalty.Type == alz.asu.Nn() ? penalty.TimeSeconds : 0f);
+            bool evidence = degFit.HasFit && degFit.SampleCount >= 5 && this.dfl.StopCount > 0;
+            rivalScope.dqj = this.dfk.Predictions.FirstOrDefault(new Func<OpponentPrediction, bool>(ctx.b));
+            RivalCar? coverRival = rivalScope.dqj != null ? rivals.FirstOrDefault(new Func<RivalCar, bool>(rivalScope.A)) : null;
+            RivalCar? overcutRival = null;
+            // Overcut is looked for only when there is no undercut target.
+            if (undercutTarget == null && ctx.dqf > 1)
+            {
+                rivalScope.dqk = this.dfk.Predictions.FirstOrDefault(new Func<OpponentPrediction, bool>(ctx.C));
+                if (rivalScope.dqk != null)
+                {
+                    overcutRival = rivals.FirstOrDefault(new Func<RivalCar, bool>(rivalScope.a));
+                }
+            }
+
+            if (evidence && stopNeeded && coverRival != null && coverRival.Observed && windowOpen is int openLap)
+            {
+                // Box lap: a locked lap first, then window close, then window open.
+                int coverBox = BrainPlan.EffectiveLocks.BoxLap ?? windowClose.GetValueOrDefault(openLap);
+                battle = Racecraft.Cover(ctx.dqe.CompletedLaps, coverRival, coverBox, windowOpen, windowClose, freshTyreGain, 1f);
+            }
+            // A null undercut gain counts as not positive here.
+            if (battle == null && evidence && !(undercutGain > 0f) && overcutRival != null && overcutRival.Observed)
+            {
+                battle = Racecraft.Overcut(ctx.dqe.CompletedLaps, overcutRival, pitLoss, freshTyreGain, 1f, rivals);
+            }
+            if (stopNeeded && windowOpen is int cleanOpen && windowClose is int cleanClose)
+            {
+                cleanAirLap = Racecraft.CleanAirLap(ctx.dqe.CompletedLaps, cleanOpen, cleanClose, pitLoss, rivals);
+            }
+
+            // The diagnostic record is written once per completed lap, tracked in s.
+            if (ctx.dqe.CompletedLaps != this.s)
+            {
+                this.s = ctx.dqe.CompletedLaps;
+                this.A(snapshot, ctx.dqe, new
+                {
+                    Evidence = evidence,
+                    Samples = degFit.SampleCount,
+                    HasFit = degFit.HasFit,
+                    HasStops = this.dfl.StopCount > 0,
+                    PitLoss = pitLoss,
+                    TyreGain = freshTyreGain,
+                    StopNeeded = stopNeeded,
+                    WindowOpen = windowOpen,
+                    WindowClose = windowClose,
+                    AheadIndex = ctx.dqf,
+                    Cover = coverRival != null
+                        ? new { coverRival.Name, coverRival.GapToMe, coverRival.PredictedPitLap, coverRival.Observed } : null,
+                    CoverPrediction = rivalScope.dqj != null
+                        ? new { rivalScope.dqj.Name, rivalScope.dqj.PredictedPitLap, rivalScope.dqj.ObservedStints, rivalScope.dqj.Estimated } : null,
+                    Overcut = overcutRival != null
+                        ? new { overcutRival.Name, overcutRival.GapToMe, overcutRival.PredictedPitLap, overcutRival.Observed } : null,
+                    UndercutGain = undercutGain,
+                    Battle = battle != null
+                        ? $"{battle.Kind}{alz.asu.bc()}{battle.Rival}{alz.asu.hW()}{battle.BoxLap}{alz.asu.NS()}{battle.GainSeconds.ToString(alz.asu.Ho())}"
+                        : null,
+                    CleanAirLap = cleanAirLap,
+                });
+            }
+        }
+
+        // A null from this.E(ctx.dqe) passes, because the lifted comparison is false.
+        bool tyreLifeKnown = degFit.HasFit && degFit.SampleCount >= 5 && !(this.E(ctx.dqe) < 0.5f);
+        // Example: end of life at stint lap 18 with djx 16 leaves 2 laps, so tyres are near the
+        // end.
+        bool tyresNearEnd = tyreLifeKnown
+            && DegradationModel.EndOfLifeLapInStint(degFit, factors, 0f, 0f) is int endOfLife
+            && Math.Max(0, endOfLife - Math.Max(1, this.djx)) <= 2;
+
+        if (!this.dho && this.dgl?.Stints is { Count: > 1 })
+        {
+            this.C(string.Concat(alz.asu.Ns(), snapshot.Session.SessionType, alz.asu.NT()));
+        }
+        DriverSwap? driverSwap = this.dho ? this.F(snapshot, ctx.dqe) : null;
+
+        bool underCaution = snapshot.Session.Caution == alz.asu.lR() || snapshot.Session.Caution == alz.asu.lr()
+            || snapshot.Session.Caution == alz.asu.lS();
+        bool cautionStopMapped = this.A(tankWindow, lapsLeft, perLap, tankCapacity, reserve, mandatoryStops);
+        // True for the exit lap and the lap after it.
+        bool justPitted = this.dji is int exitLap && exitLap >= 0 && ctx.dqe.CompletedLaps - exitLap < 2;
+        CallInputs callInputs = new CallInputs(ctx.dqe.CompletedLaps, lapsOfFuel, stopNeeded, windowOpen, windowClose,
+            undercutGain, undercutTarget, nextRivalStop, tyresNearEnd, weather.Level == alz.asu.Nt(), this.d(snapshot),
+            CautionStop.Worth(underCaution, this.r, lapsLeft, cautionStopMapped, justPitted),
+            mandatoryStops, mandatoryOpen, mandatoryClose, this.E(ctx.dqe), switchToDry, mustSave, saveTarget,
+            undercutConfident, energyKind);
+        StrategyCall call = UnderCutAdvisor.Compose(callInputs);
+
+        bool onOutLap = this.dji is int exitLapNow && ctx.dqe.CompletedLaps <= exitLapNow;
+        int criticalLaps = FuelCritical.Laps(this.A(ctx.dqe));
+        CautionDecision? cautionDecision = null;
+        if (this.dho)
+        {
+            string cautionNow = snapshot.Session.Caution ?? alz.asu.I();
+            bool cautionMapped = this.A(tankWindow, lapsLeft, perLap, tankCapacity, reserve, mandatoryStops);
+            bool recentStop = this.dji is int recentExit && ctx.dqe.CompletedLaps - recentExit < 2;
+            int slowCars = snapshot.Opponents?.Entries.Count(new Func<OpponentEntry, bool>(LiveStrategyEngine.aqy.doh.a)) ?? 0;
+            cautionDecision = CautionPlanner.Decide(cautionNow, this.r, lapsLeft, cautionMapped, recentStop,
+                this.Rules.PitsClosedUnderCaution, this.H(), this.A(snapshot, ctx.dqe), BrainPlan.EffectiveLocks.Caution, slowCars);
+        }
+
+        string cautionState = snapshot.Session.Caution ?? alz.asu.I();
+        PenaltyPlan? penaltyPlan = this.dho && this.dgi is int penaltyLap
+            ? PenaltyPlanner.Plan(penalty, penaltyLap, ctx.dqe.CompletedLaps, lapsLeft) : null;
+        RepairAdvice? repair = this.I();
+        bool repairDue = repair != null && repair.Kind == alz.asu.NU();
+        float? stretchTarget = !this.dho || !this.Rules.RefuelAllowed || stopNeeded
+            ? null : this.A(lapsLeft, fuelAvailable, perLap, reserve);
+        int? tyreSetsLeft = this.dgn.SetsLeft(this.Rules.NewTyreSets);
+        FeedHealth feedHealth = this.D(snapshot);
+        CarTrouble carTrouble = this.f();
+        TrackState trackState = this.A(snapshot, ctx.dqe, lapsLeft, finished);
+        PenaltyState penaltyState = this.A(ctx.dqe, penalty);
+        RainForecast forecast = new RainForecast(snapshot.Session.RainIn10Min, snapshot.Session.RainIn30Min,
+            TyreChoice.Fitted(snapshot.Player.Tyres.Compound, snapshot.Player.Tyres.RainTyres) == TyreKind.Slick,
+            ctx.dqe.RainIntensity > 0);
+        SessionRun? sessionRun = null;
+        if (!this.dho)
+        {
+            float runTimeLeft = snapshot.Session.SessionTimeLeft;
+            float runFuel = this.A(ctx.dqe);
+            // True only while completed laps still equal the exit lap.
+            bool firstLapOut = this.dji is int runExit && runExit >= 0 && ctx.dqe.CompletedLaps - runExit < 1;
+            sessionRun = new SessionRun(runTimeLeft, runFuel, ctx.dqe.InPitLane, firstLapOut, false, this.djx,
+                this.E(ctx.dqe) ?? -1f);
+        }
+        // Example: 20 available, reserve 2, 6 laps at 3.1 leaves -0.6, which is short.
+        bool fuelShort = this.dho && this.Rules.RefuelAllowed && !stopNeeded && mandatoryStops == 0 && lapsLeft > 0 && perLap > 0f
+            && fuelAvailable - reserve - lapsLeft * perLap < 0f;
+
+        BrainContext brainContext = new BrainContext(this.Rules, finished, underCaution, this.djx, 0f, this.r, battle,
+            cleanAirLap, onOutLap, cautionDecision, cautionState, penaltyPlan, repairDue, lapsLeft, stretchTarget,
+            tyreSwitch, criticalLaps, driverSwap, tyreSetsLeft, feedHealth, carTrouble, trackState, penaltyState,
+            forecast, sessionRun, null, fuelShort);
+
+        PlanLocks locks = BrainPlan.EffectiveLocks;
+        // A selected stop count never overrides an existing stop lock.
+        if (this.SelectedStops is int selectedStops && !locks.Stops.HasValue)
+        {
+            locks = locks with { Stops = selectedStops };
+        }
+
+        BrainDecision decision = StrategyBrain.Decide(callInputs, brainContext, locks);
+
+        if (!ctx.dqe.InPitLane)
+        {
+            this.dlp.Observe(snapshot.GameId, snapshot.Session.TrackName, ctx.dqe.CompletedLaps, call, callInputs, brainContext, locks);
+        }
+
+        // The brain's call replaces the legacy one when its kind differs or it owns its wording,
+        // but never once finished.
+        bool brainWords = StrategyBrain.LegacyKind(decision.Call.Kind) != call.Kind || BrainCallText.OwnsWording(decision.Call);
+        if (brainWords && !finished)
+        {
+            call = new StrategyCall(StrategyBrain.LegacyKind(decision.Call.Kind),
+                                     BrainCallText.Message(decision.Call));
+        }
+
+        string why = decision.Events.FirstOrDefault(new Func<BrainEvent, bool>(LiveStrategyEngine.aqy.doh.A))?.Reason ?? alz.asu.I();
+        // Logged only when the reason changes and is not empty. dgg also records empty, so a
+        // reason that returns later is logged again.
+        if (why != this.dgg && why != alz.asu.I())
+        {
+            this.dfg?.LogCall(alz.asu.Nu(), ctx.dqe.CompletedLaps, alz.asu.NV(), why, alz.asu.I());
+        }
+        this.dgg = why;
+
+        string paceText = PaceAdvisor.Text(decision.Pace, decision.PaceReason);
+        string paceKey = $"{decision.Pace}{alz.asu.Bs()}{decision.PaceReason}";
+        // The key updates even when nothing is spoken, so a change seen in the pit lane is not
+        // spoken later.
+        if (paceKey != this.dgh)
+        {
+            this.dgh = paceKey;
+            if (this.dho && !ctx.dqe.InPitLane && !finished && paceText.Length > 0
+                && decision.PaceReason != alz.asu.Nv() && decision.PaceReason != alz.asu.NW() && decision.PaceReason != alz.asu.Nw())
+            {
+                this.A(alz.asu.Fi(), paceText);
+            }
+        }
+
+        string advisoryText = alz.asu.I();
+        BrainCall? advisory = decision.Advisory;
+        if (advisory != null && !finished && !ctx.dqe.InPitLane)
+        {
+            advisoryText = BrainCallText.Advisory(advisory);
+            string advisoryKey = $"{advisory.Kind}{alz.asu.Bs()}{advisory.Reason}{alz.asu.Bs()}{advisory.TargetLap}";
+            // Repeats when the key changes, or after 5 laps on the same one.
+            if (BrainSettings.SpeakAdvisories && this.dho && (advisoryKey != this.dgd || ctx.dqe.CompletedLaps - this.dge >= 5))
+            {
+                this.dgd = advisoryKey;
+                this.dge = ctx.dqe.CompletedLaps;
+                this.A(alz.asu.Ez(), advisoryText);
+            }
+        }
+
+        if (finished)
+        {
+            call = new StrategyCall(alz.asu.fr(), alz.asu.NX());
+        }
+        else if (!brainWords)
+        {
+            call = this.A(call, windowOpen, windowClose, pitting);
+        }
+
+        // In the pit lane this replaces both the brain and legacy calls.
+        if (ctx.dqe.InPitLane && !finished && this.dho)
+        {
+            call = this.A(ctx.dqe, fuelPerLap, lapsLeft);
+        }
+        else if (!finished)
+        {
+            call = this.A(call, decision.Call.Reason);
+        }
+
+        // Same window as last time: hold the earlier wording.
+        if (call.Kind == alz.asu.w() && windowOpen is int heldOpen && windowClose is int heldClose)
+        {
+            // A shift of up to one lap at either end keeps the old message. Held 24–28 and new
+            // 25–29 keeps it; any larger move stores the new one.
+            if (this.djb is { } held && Math.Abs(heldOpen - held.Item1) <= 1 && Math.Abs(heldClose - held.Item2) <= 1)
+            {
+                call = call with { Message = held.Item3 };
+            }
+            else
+            {
+                this.djb = (heldOpen, heldClose, call.Message);
+            }
+        }
+
+        // After-stop amnesty: ends when it expires or when a fuel call breaks through.
+        bool amnesty = this.dhh.HasValue && DateTime.Now < this.dhh.Value;
+        bool amnestyExpired = this.dhh.HasValue && DateTime.Now >= this.dhh.Value;
+        // Only calls of kind v() whose message contains either text break the amnesty.
+        bool amnestyBroken = amnesty && call.Kind == alz.asu.v()
+            && (call.Message.Contains(alz.asu.cW(), StringComparison.OrdinalIgnoreCase)
+                || call.Message.Contains(alz.asu.Nx(), StringComparison.OrdinalIgnoreCase));
+        // All three amnesty fields clear together, so dhj never outlives the deadline.
+        if (amnestyBroken || amnestyExpired)
+        {
+            this.dhh = null;
+            this.dhi = null;
+            this.dhj = null;
+            amnesty = false;
+        }
+        if (amnesty)
+        {
+            call = new StrategyCall(alz.asu.dw(), string.Concat(alz.asu.NC(), this.dhj));
+        }
+
+        string callKind = call.Kind;
+        string callMessage = call.Message;
+        // The first match wins, so order matters where kinds share a color.
+        string callColor = callKind == alz.asu.v() ? alz.asu.No()
+            : callKind == alz.asu.dw() ? alz.asu.Nc()
+            : callKind == alz.asu.x() || callKind == alz.asu.W() || callKind == alz.asu.EV() || callKind == alz.asu.ej() ? alz.asu.NO()
+            : callKind == alz.asu.Ew() ? alz.asu.Nr()
+            : callKind == alz.asu.eD() ? alz.asu.Br()
+            : alz.asu.mj();
+
+        string statusText;
+        if (finished)
+        {
+            statusText = alz.asu.NX();
+        }
+        else if (fuelPerLap <= 0f)
+        {
+            statusText = alz.asu.NY();
+        }
+        else if (amnesty)
+        {
+            statusText = alz.asu.Ny();
+        }
+        else if (callKind == alz.asu.v())
+        {
+            statusText = alz.asu.fP();
+        }
+        else if (callKind == alz.asu.w())
+        {
+            statusText = windowOpen is int boxOpen && windowClose is int boxClose
+                ? $"{alz.asu.NZ()}{boxOpen}{alz.asu.HK()}{boxClose}" : alz.asu.nc();
+        }
+        else if (callKind == alz.asu.x())
+        {
+            statusText = alz.asu.Nz();
+        }
+        else if (callKind == alz.asu.W())
+        {
+            statusText = alz.asu.nA();
+        }
+        else if (callKind == alz.asu.Ew())
+        {
+            statusText = alz.asu.na();
+        }
+        else if (callKind == alz.asu.fr())
+        {
+            statusText = stopNeeded && windowOpen is int firstBox
+                ? $"{alz.asu.nB()}{firstBox}{alz.asu.nb()}" : alz.asu.nC();
+        }
+        else
+        {
+            statusText = alz.asu.nc();
+        }
+
+        float slope = DegradationModel.AdjustedSlopePerLap(degFit, factors);
+        string degradationText = !degFit.HasFit ? alz.asu.Cv()
+            : $"{degFit.FalloffPer10Laps.ToString(alz.asu.nD())}{alz.asu.nd()}{degFit.SampleCount}{alz.asu.nE()}{(slope * 10f).ToString(alz.asu.nD())}{alz.asu.ne()}";
+
+        string endOfLifeText = tyreLifeKnown && DegradationModel.EndOfLifeLapInStint(degFit, factors, 0f, 0f) is int endOfLifeLap
+            ? $"{alz.asu.nF()}{ctx.dqe.CompletedLaps + Math.Max(0, endOfLifeLap - Math.Max(1, this.djx))}"
+            : alz.asu.Cv();
+
+        string planText = alz.asu.Cv();
+        string planColor = alz.asu.mj();
+        if (this.dga != null && this.dga.EstimatedRaceTimeSeconds > 0f && lapsLeft >= 0
+            && ctx.dqe.LastLapTimeMs > 0)
+        {
+            // The projection is total laps times the last lap. Example: 20 done and 30 left at 92
+            // s gives 4600 s against the plan.
+            PlanHealth health = PlanHealthMeter.Evaluate((lapsLeft + ctx.dqe.CompletedLaps) * (ctx.dqe.LastLapTimeMs / 1000f), this.dga.EstimatedRaceTimeSeconds);
+            planText = health.Level == alz.asu.nf() ? $"{(-health.DeltaSeconds).ToString(alz.asu.Dj())}{alz.asu.ng()}"
+                : health.Level == alz.asu.KU() ? $"{alz.asu.nH()}{health.DeltaSeconds.ToString(alz.asu.nh())}{alz.asu.nI()}"
+                : health.Level == alz.asu.nG() ? $"{health.DeltaSeconds.ToString(alz.asu.Dj())}{alz.asu.ni()}"
+                : $"{health.DeltaSeconds.ToString(alz.asu.Dj())}{alz.asu.nJ()}";
+            planColor = health.Level == alz.asu.Ku() ? alz.asu.No() : health.Level == alz.asu.nG() ? alz.asu.NO() : alz.asu.Nr();
+        }
+
+        string replanText = alz.asu.I();
+        string selectionText = alz.asu.I();
+        string replanDetail = alz.asu.I();
+
+        // Replan offer: the simulation found a better stop count than the one being run.
+        if (BrainPlan.Mode == BrainMode.Brain && !finished && this.dga != null
+            && this.dga.Stops >= 0 && this.dhc is { } simulation && simulation.Candidates.Count > 0)
+        {
+            // With nothing selected, this is the plan's stop count minus stops already made.
+            int plannedStops = this.SelectedStops ?? Math.Max(0, this.dga.Stops - this.dil.StopsMade);
+            ReplanAdvice? advice = StrategyReplanner.Recommend(simulation, plannedStops, 2f);
+            int bestStops = simulation.Best.Stops;
+            float? winShare = this.dgk?.For(bestStops)?.WinShare;
+            // A missing win share counts as 1, so it never blocks the offer. The same best count
+            // as dgc is not offered again.
+            if (advice != null && bestStops != this.dgc && winShare.GetValueOrDefault(1f) >= ReplanMinWinShare)
+            {
+                BrainCall replanCall = new BrainCall(BrainCallKind.ReplanOffered, BrainPriority.Strategic,
+                    $"{alz.asu.NB()}{bestStops}", null,
+                    new BrainFacts(null, alz.asu.cW(), null, null, null, null, null, null, null, null, null,
+                        advice.ExpectedGainSeconds, null, null, null, null, null, null, null, null, null, null, null, null, null),
+                    false, false);
+                bool proposed = BrainPlan.ProposeReplan(replanCall, BrainSettings.Replan);
+                if (proposed)
+                {
+                    // dgb is the total for the race, including stops already made.
+                    this.dgb = bestStops + this.dil.StopsMade;
+                }
+                string replanSpoken = BrainCallText.Replan(bestStops, advice.ExpectedGainSeconds, proposed, winShare);
+                replanText = proposed ? replanSpoken
+                    : $"{alz.asu.nj()}{advice.ToStrategy}{alz.asu.nK()}{advice.ExpectedGainSeconds.ToString(alz.asu.bx())}{alz.asu.FQ()}";
+                if (!proposed) replanDetail = replanSpoken;
+                string replanKey = $"{bestStops}{alz.asu.Bs()}{proposed}";
+                // Spoken once per combination of best count and whether it was proposed.
+                if (this.dho && !ctx.dqe.InPitLane && replanKey != this.dgf)
+                {
+                    this.dgf = replanKey;
+                    this.A(alz.asu.EW(), replanSpoken);
+                }
+            }
+            else if (advice == null && BrainPlan.PendingReplan != null) { BrainPlan.WithdrawReplan(); }
+        }
+
+        if (this.SelectedStops is int chosenStops)
+        {
+            selectionText = BrainPlan.Mode != BrainMode.Brain
+                ? $"{alz.asu.nk()}{chosenStops}{alz.asu.nL()}{this.dhc?.Best.Stops}{alz.asu.nl()}"
+                : $"{alz.asu.nM()}{chosenStops}{alz.asu.nm()}";
+        }
+
+        string stopsText = BrainPlan.Mode != BrainMode.Brain
+                   ? (this.SelectedStops is int modeStops ? $"{modeStops}{alz.asu.nn()}" : alz.asu.nN())
+                   : (this.SelectedStops is int brainStops ? $"{alz.asu.nO()}{brainStops}{alz.asu.nn()}" : alz.asu.Ed());
+        // -1 stands for a missing window or clean-air lap.
+        this.djd = (windowOpen ?? -1, windowClose ?? -1, cleanAirLap ?? -1);
+
+        // Fuel to finish uses a fixed 2 reserve here, not the computed one.
+        string fuelToFinishText = finished || !(fuelPerLap > 0f) || lapsLeft < 0 ? alz.asu.Cv()
+            : $"{LiveStrategyMath.FuelToFinish(lapsLeft, fuelPerLap, 2f).ToString(alz.asu.bx())}{alz.asu.no()}";
+        string surplusText;
+        if (finished || !(fuelPerLap > 0f) || lapsLeft < 0)
+        {
+            surplusText = alz.asu.Cv();
+        }
+        else
+        {
+            float surplus = LiveStrategyMath.FuelSurplus(ctx.dqe.Fuel, LiveStrategyMath.FuelToFinish(lapsLeft, fuelPerLap, 2f));
+            surplusText = surplus >= 0f
+                ? $"{alz.asu.CU()}{surplus.ToString(alz.asu.bx())}{alz.asu.no()}"
+                : $"{surplus.ToString(alz.asu.bx())}{alz.asu.no()}";
+        }
+        string weatherColor = weather.Level == alz.asu.Nt() ? alz.asu.No()
+            : weather.Level == alz.asu.nP() || weather.Level == alz.asu.np() ? alz.asu.NO() : alz.asu.Nr();
+        string finishText = !this.dho || this.dha <= 0 || finished ? alz.asu.I() : $"{alz.asu.nQ()}{this.dha}";
+        string fuelConfidence = energyKind == alz.asu.cW()
+            ? FuelConfidence.Text(this.dfm.Count, this.dfm.PerLap, this.dfm.Sigma, alz.asu.nq())
+            : alz.asu.I();
+
+        this.State = new StrategyEngineState(true, snapshot.GameId, ctx.dqe.Position, ctx.dqe.TotalDrivers,
+            ctx.dqe.CompletedLaps, lapsLeft, callKind, callMessage, callColor, amnesty, this.dhj ?? alz.asu.I(),
+            statusText, lapsLeftText, fuelToFinishText, surplusText, lapsOfFuel, rushText, weather.Message, weatherColor,
+            trackText, compoundText, confidenceText, confidenceColor, penaltyText, penaltyColor, degradationText,
+            endOfLifeText, planText, planColor, replanText, selectionText, stopsText,
+            this.dfk.Predictions.ToList(), candidateRows, this.dil.StopsMade, this.D(ctx.dqe), this.g(),
+            this.c(ctx.dqe), this.G(), this.A().Item1, this.A().Item2, BrainPlan.Mode.ToString(), advisoryText,
+            BrainPlan.PendingReplan != null ? replanDetail : alz.asu.I(), this.A(BrainPlan.EffectiveLocks), paceText,
+            finishText, this.h(), fuelConfidence, driverSwap);
+
+        // 2,500,000 ticks of 100 ns is 0.25 s, so dkh fires at most four times a second however
+        // often State is rebuilt.
+        if (DateTime.UtcNow.Ticks - this.dki >= 2500000L)
+        {
+            this.dki = DateTime.UtcNow.Ticks;
+            this.dkh?.Invoke();
+        }
+
+        this.A(false);
+
+        this.A(snapshot, ctx.dqe, degFit, undercutGain, nextRivalStop, penalty);
+        this.A(snapshot, callKind, windowOpen, windowClose, undercutConfident ? undercutGain : null, undercutTarget,
+               nextRivalStop, endOfLifeText, weather.Message, confidenceText, candidateRows, lapsLeft, lapsOfFuel, mandatoryStops);
+    }
+}

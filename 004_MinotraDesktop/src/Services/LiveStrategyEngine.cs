@@ -1,0 +1,263 @@
+using System.Linq;
+using alz;
+using Minotra.Domain.Strategy;
+using Minotra.Domain.Strategy.Brain;
+using Telemetry.Core.Hub;
+using Talredex.Telemetry.Snapshot;
+using MinotraBrain = Minotra.Domain.Strategy.Brain;
+
+namespace Minotra.Desktop.Services;
+
+public sealed partial class LiveStrategyEngine : IDisposable
+{
+    public const int OverrideHoldSeconds = 60;
+    private const int MMFProduce=5000, BrainBeat=100;
+    private readonly AppTelemetryHub     _hub;
+    private readonly CallSpeaker         _speaker;
+    private readonly CallLogWriter       _log;
+    private readonly CalibrationStore    _memory;
+
+    private int? _playedCategory;
+    private int  _playedStep;
+    private StrategyPlan? _plan;
+    private int?  _pitStopsRequired;
+    private int?  _driverSwitchesRequired;
+    private string? _pitWindowText;
+    private int?  _strategistPitLap;
+    private RaceOddsResult _raceOdds;
+    private DriverRotation? _driverRotation;
+    private float? _pitLossS;
+    private double _lastPitPredictedS;
+    private float _fuelUsedPerLap;
+    private bool  _fuelLocked;
+    internal const double OddsHorizonLaps = 20d;
+    internal const float  MaxPitLossS     = 250f;
+    internal const float  MinStintSeconds = 60f;
+    private bool  _flatOutActive;
+    public const float CautionChancePerLap = 0.005f;
+    public const float ReplanMinWinShare   = 0.55f;
+    private Func<RaceRules, RaceRules>? _testRaceRules;
+    private int _recLap;
+    private SimulationResult _lastSimulation;
+    private System.DateTime? _pitLapChangedAt;
+    private string? _straightShotRec;
+    private string? _straightShotMax;
+    private int   _lastPitStopSec;
+    private bool  _coachSpoke;
+    private const float AmberStart = 3.5f;
+    private const float AmberHalf  = 40f;
+    private PlayerSection? _player;
+
+    private DateTime _sessionStart;
+    private int   _completedLaps;
+    private int   _lapBase;
+    private bool  _lapBaseIsHint;
+    private bool  _pitVisitOpen;
+    private bool  _pitVisitCounts;
+    private bool  _pitArmed;
+    private PitVisit?  _currentVisit;
+    private int?  _tyreChangeMs;
+    private float _repairAddS;
+    private int   _snapshotLap;
+    private (int, int, string)? _pendingCall;
+    private (int, int, int)? _snapshotKey;
+    private int   _snapshotStops;
+    private bool  _snapshotArmed;
+    private int   _postRestoreLap;
+    private int?  _nextPlannedBox;
+    private RaceRules _raceRules;
+    private int?  _pitLapOutput;
+    private SimulationResult _brainSimulation;
+    private int _cautionRecentAt;
+    private bool _hadLead;
+    private int? _ageOrigin;
+    private float _peakAmberS;
+    private Talredex.Telemetry.Snapshot.TelemetrySnapshot? _lastSnap;
+    private bool _driverInCar;
+    private long _lastStateTicks;
+    private System.Action<BrainSettings, CautionPolicy>? _brainInvalidateCoach;
+    private CalibrationProfile _calibrationProfile;
+    private bool _calibrationDirty;
+    private float _wearDebtS;
+    private const int   PaceMinLaps = 5;
+    private const int BrainCallsPerMinute = 4;
+    private bool _brainSpeakerMuted;
+    private bool _prevSpotterClear;
+    private bool _flatOutSuppressedByPitReq;
+    private bool _strategistFlatOut;
+    private bool _fuelMarginTight;
+    private int  _fuelMarginLaps;
+    private System.DateTime? _lastBrainHeadsUpAt;
+    private bool _deferNoteShown;
+    private bool  _staleFuel;
+    private const float FuelWarnPercent = 85f;
+    private bool _pitMarginTight;
+    private System.DateTime? _pitRecUpdatedAt;
+    private int    _stintBase;
+    internal const int MinRotationStints = 2;
+    private const long RebuildIntervalMs = 5_000;
+    private (int,int,float,float,float) _brainFp;
+    private long _lastBrainRebuildTicks;
+    private Dictionary<string, RaceRules>? _rulesBySlug;
+    private System.Action? _brainRetarget;
+    private bool _raceStarted;
+    private int   _stintLaps;
+    private float _stintSumS;
+    internal const float  MinPaceDeltaS      = 1f;
+    internal const float  HalfLapWeight      = 0.5f;
+    internal const double DegradationMinLaps = 6d;
+    internal const float  MaxPitLaneS        = 120f;
+    private string? _flatOutTrigger;
+    private IReadOnlyList<string>? _driverNames;
+    private (int, string, int)? _lastSpokenCall;
+    private float _lastLapTimeSec;
+    private string? _pitNowReason;
+    internal const int RecentLapWindow = 10;
+    private float _snapshotWear;
+    private float _liveWearPerLap;
+    private bool  _hasDriven;
+    public const double PitTalkPart2After = 12d;
+    private bool  _ownIncident;
+    private bool  _forcedPitUntrusted;
+    private float _pitFuelStart;
+    private float _pitFuelAdded;
+    private bool _strategistStrikeExhausted;
+    private bool _pitRequested;
+    private bool _pitServed;
+    private const float MaxFuelPercent = 110f;
+    private CoachAdvice? _coachAdvice;
+    private float _lastCoachSuppression;
+    private int   _coachStrikes;
+    private bool _brainMuteRequested;
+    private int   _lastLapNum;
+    private const float WearDeltaThreshold = 0.3f;
+    private bool _raceFinished;
+    private bool _checkeredSeen;
+
+    public Minotra.Domain.Strategy.DegradationFit DegradationFit => dfj.Fit();
+
+    public StrategyEngineState State { get => dkj; private set => dkj = value; }
+
+    public StrategyInputs Inputs { get; private set; }
+
+    public EngineerWriter? StrategistWriter {get;set;}
+    private (string,int) ServedKeys()
+    {lock(dft) return (dfu, dfv);}
+    private void ResetReceipts()
+    {lock(dft){dfr=-1;dfs=alz.asu.I();dfu=alz.asu.I();dfv=-1;
+     dfw=alz.asu.I();_playedCategory=null;_playedStep=0;dfz=alz.asu.I();}}
+    private bool OwnIncident=>DateTime.Now<dgt;
+    public void ApplyTest(string spec)
+    {
+        // Keys match case-insensitively, and entries that do not split into exactly two parts are
+        // dropped. A key given twice, even in different case, makes ToDictionary throw, so nothing
+        // in the spec is applied.
+        var kv = spec.Split(';', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries)
+            .Select(p => p.Split(alz.asu.Ft())).Where(p => p.Length == 2)
+            .ToDictionary(p => p[0].Trim(), p => p[1].Trim(), StringComparer.OrdinalIgnoreCase);
+        // Values that fail to parse are ignored and leave the current setting unchanged. This
+        // holds for every key below.
+        if (kv.TryGetValue(alz.asu.mk(), out var mode) && Enum.TryParse<BrainMode>(mode, true, out var parsedMode)) { BrainSettings = BrainSettings with { Mode = parsedMode }; BrainPlan.SetMode(parsedMode); }
+        // Only the one matching value selects Deviation; any other value, including a typo,
+        // selects Automatic.
+        if (kv.TryGetValue(alz.asu.mL(), out var replan)) BrainSettings = BrainSettings with { Replan = replan.Equals(alz.asu.ml(), StringComparison.OrdinalIgnoreCase) ? ReplanPolicy.Deviation : ReplanPolicy.Automatic };
+        // Lock edits build up on one copy and are applied together by the single SetLocks call
+        // below.
+        var locks = BrainPlan.Locks;
+        if (kv.TryGetValue(alz.asu.mM(), out var bl) && int.TryParse(bl, out var iBl)) locks = locks with {BoxLap=iBl};
+        if (kv.TryGetValue(alz.asu.mm(), out var st) && int.TryParse(st, out var iSt)) locks = locks with {Stops=iSt};
+        // FuelSave becomes false for any value other than the matching one, so a bad value clears
+        // an existing lock.
+        if (kv.TryGetValue(alz.asu.mN(), out var fs)) locks = locks with {FuelSave=fs.Equals(alz.asu.mn(), StringComparison.OrdinalIgnoreCase)};
+        if (kv.TryGetValue(alz.asu.mO(), out var pace) && Enum.TryParse<PaceMode>(pace, true, out var paceMode)) locks = locks with {Pace=paceMode};
+        if (kv.TryGetValue(alz.asu.mo(), out var cp) && Enum.TryParse<CautionPolicy>(cp, true, out var cautionPolicy)) locks = locks with {Caution=cautionPolicy};
+        BrainPlan.SetLocks(locks);
+        // This plan carries only the stop count: every numeric field is zero and it has no stints.
+        if (kv.TryGetValue(alz.asu.mP(), out var planned) && int.TryParse(planned, out var stops)) SetPlan(new StrategyPlan(0f,0f,stops,0,0f,0f,0f,0f,Array.Empty<StintPlan>(),alz.asu.mp()+stops+alz.asu.mQ()));
+        int? raceLaps=kv.TryGetValue(alz.asu.mq(),out var rl)&&int.TryParse(rl,out var parsedRaceLaps)?parsedRaceLaps:null;
+        int? raceMin=kv.TryGetValue(alz.asu.mR(),out var rm)&&int.TryParse(rm,out var parsedRaceMin)?parsedRaceMin:null;
+        // A value that was not supplied keeps what the rules already hold. The override is stored
+        // as a function and applied to rules later, not here.
+        if (raceLaps is not null || raceMin is not null) _testRaceRules=rules=>rules with {RaceLaps=raceLaps??rules.RaceLaps,RaceMin=raceMin??rules.RaceMin};
+        // The rotation is replaced only when the text parses into a valid rotation; otherwise the
+        // current one stays.
+        if (kv.TryGetValue(alz.asu.mr(), out var rot) && ParseDriverRotation(rot) is { } driverRotation) SetDriverRotation(driverRotation);
+
+        Telemetry.Core.AppLog.Info(alz.asu.mS() + spec);
+    }
+    /// <summary>Test dev: parses "A:21-33,B:33-40" into an explicit rotation.</summary>
+    internal static DriverRotation? ParseDriverRotation(string raw)
+    {
+        var planned = new List<PlannedStint>();
+        foreach (var part in raw.Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries))
+        {
+            // LastIndexOf lets a driver name contain ':' or '-'. The final dash still splits start
+            // from end, so "A-B:21-33" gives driver "A-B".
+            var colon = part.LastIndexOf(':'); var dash = part.LastIndexOf('-');
+            // Skips parts with no name before the colon, no colon, or nothing between the colon
+            // and the dash.
+            if (colon < 1 || dash <= colon + 1) continue;
+            var driver = part[..colon].Trim();
+            if (!(double.TryParse(part[(colon + 1)..dash].Trim(), out var start)
+                  && double.TryParse(part[(dash + 1)..].Trim(), out var end)
+                  && driver.Length > 0 && end > start && start >= 0)) continue;
+            // Stint numbers are 1-based and count only accepted parts, so skipped parts leave no
+            // gaps.
+            planned.Add(new PlannedStint(planned.Count + 1, driver, start, end));
+        }
+        // A rotation needs at least two stints and two distinct drivers, compared
+        // case-insensitively. Otherwise null is returned and the caller keeps its old rotation.
+        if (planned.Count < 2 || planned.Select(stint => stint.Driver).Distinct(StringComparer.OrdinalIgnoreCase).Count() < 2) return null;
+        // Totals group names case-insensitively, so "a" and "A" share one total under the first
+        // spelling seen.
+        var totals = planned.GroupBy(stint => stint.Driver, StringComparer.OrdinalIgnoreCase)
+            .Select(group => new DriverTotal(group.Key, group.Sum(stint => stint.StintLaps))).ToList();
+        return new DriverRotation(planned, totals, Array.Empty<string>());
+    }
+    /// <summary>Swaps in an explicit driver rotation.</summary>
+    public void SetDriverRotation(DriverRotation rotation) => _driverRotation = rotation;
+    private float? CautionSpeedRatio(TelemetrySnapshot snap, PlayerSection me)
+    {
+        var carLaps = PitSpeedLimit(me);
+        // Gives null unless the pit speed limit, the track length and an average speed are all
+        // known.
+        if (carLaps > 0f && snap.Session.TrackLengthM > 0f && (dhb.AverageKmh is { } avgKmh))
+        {
+            var estimate = CautionPit.Estimate(Conf(), carLaps, snap.Session.TrackLengthM, avgKmh);
+            return estimate is null ? null : (float)estimate.SpeedRatio;
+        }
+        return null;
+    }
+    // Explicit brain lock, else the stops still required in Standard mode; null = unknown.
+    private System.Nullable<int> SelectedStops => BrainPlan.EffectiveLocks.Stops ?? ((BrainPlan.Mode==BrainMode.Standard&&_pitStopsRequired is {} target)?(int?)Math.Max(0,target-dil.StopsMade):null);
+    internal static string StatusLine(string carName, PlayerSection me, StrategyEngineState eng)
+    {
+        var lines = new List<string> { carName, alz.asu.ms() + eng.CompletedLaps };
+        if (carName == alz.asu.ac())
+        {
+            lines.Add(alz.asu.mT() + eng.Position + alz.asu.mt() + eng.TotalDrivers);
+            // Lines whose values are zero or negative are left out rather than shown as zero.
+            if (me.GapAhead > 0f)  lines.Add(alz.asu.mU() + me.GapAhead.ToString(alz.asu.Ho())  + alz.asu.mu());
+            if (me.GapBehind > 0f) lines.Add(alz.asu.mV() + me.GapBehind.ToString(alz.asu.Ho()) + alz.asu.mu());
+            if (eng.RaceLapsLeftText.Length > 0) lines.Add(eng.RaceLapsLeftText);
+            if (eng.PitStatusText.Length > 0) lines.Add(eng.PitStatusText);
+        }
+        else
+        {
+            lines.Add(alz.asu.mv() + eng.Position + alz.asu.mt() + eng.TotalDrivers + alz.asu.mW());
+            if (me.BestLapTimeMs > 0) lines.Add(alz.asu.mw() + LapTime(me.BestLapTimeMs));
+            if (me.LastLapTimeMs > 0) lines.Add(alz.asu.mX() + LapTime(me.LastLapTimeMs));
+            // The value is divided by 60 before formatting, so 1800 shows as 30.
+            if (me.SessionTimeLeft > 0f) lines.Add((me.SessionTimeLeft/60f).ToString(alz.asu.BZ()) + alz.asu.mx());
+        }
+        if (eng.LapsOfFuelLeft > 0) lines.Add(alz.asu.mY() + eng.LapsOfFuelLeft + alz.asu.my());
+        return string.Join(alz.asu.Ft(), lines);
+    }
+    /// <summary>
+    /// For example, 83456 ms splits into 1 minute, 23 seconds and 456 ms.
+    /// </summary>
+    private static string LapTime(int ms) => (ms / 60000) + alz.asu.Cw() + (ms % 60000 / 1_000).ToString(alz.asu.mZ()) + alz.asu.Cx() + (ms % 1_000).ToString(alz.asu.mz());
+    public int OffLapsExcluded { get; private set; }
+    public event System.Action? Changed;
+    public event System.Action? StateUpdated;
+}
