@@ -28,6 +28,9 @@ public sealed class LicenceClient
     /// <summary>The key that issued tokens are verified with.</summary>
     public const string PublicKeyPem = "-----BEGIN PUBLIC KEY-----\r\nMFkwEwYHKoZIzj0CAQYIKoZIzj0DAQcDQgAEPb5vaqMD7kYoqowWDnSp2ENUu3JI\r\nDsYhNulcA2dRP3vvzPKZjrpX8lG5Rot5EFvExM/4m8qgsSAygekO0CBkEQ==\r\n-----END PUBLIC KEY-----";
 
+    /// <summary>The product identifier the desktop app licenses.</summary>
+    public const string DefaultProduct = "minotra";
+
     /// <summary>Protocol version sent with requests.</summary>
     public const int Protocol = 2;
 
@@ -70,7 +73,7 @@ public sealed class LicenceClient
     /// <param name="now">Clock override (used by tests).</param>
     /// <param name="machineId">Override the machine fingerprint (used by tests).</param>
     /// <param name="publicKeyPem">Verification key to use instead of the shipped one (used by tests).</param>
-    /// <param name="sessionToken">
+    /// <param name="sessionTokenProvider">
     /// Where the sign-in session lives. Injected so an app can choose a backing
     /// store. When nothing is injected, no session is assumed.
     /// </param>
@@ -82,11 +85,11 @@ public sealed class LicenceClient
         Func<DateTimeOffset>? now = null,
         string? machineId = null,
         string? publicKeyPem = null,
-        Func<string?>? sessionToken = null)
+        Func<string?>? sessionTokenProvider = null)
     {
         // The default provider returns null, so with nothing injected SignedIn is false and
         // Current reports None.
-        this.sessionToken = sessionToken ?? (() => null);
+        this.sessionToken = sessionTokenProvider ?? (() => null);
         this.publicKeyPem = publicKeyPem ?? StringTable.GetString10();
         this.product = product;
         // Precedence is the explicit argument, then the environment variable, then the built-in
@@ -248,11 +251,11 @@ public sealed class LicenceClient
             // An explicitly passed session wins; otherwise the injected provider is asked on every
             // request, so a session that changes later is picked up.
             sessionToken ??= this.sessionToken();
-            if (!string.IsNullOrEmpty(sessionToken)) request.Headers.Add(StringTable.GetString82(), sessionToken);
+            if (!string.IsNullOrEmpty(sessionToken)) request.Headers.TryAddWithoutValidation(StringTable.GetString82(), sessionToken);
 
             res = await http.SendAsync(request, ct);
         }
-        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException) && !ct.IsCancellationRequested)
+        catch (Exception ex) when ((ex is HttpRequestException or TaskCanceledException or InvalidOperationException) && !ct.IsCancellationRequested)
         {
             throw new LicenceException(StringTable.GetString83(), retryable: true);
         }
@@ -325,16 +328,16 @@ public sealed class LicenceClient
             // Expiry is strict: when nowSec equals ValidUntil the licence already counts as
             // expired. Within validity, a failed refresh reports Grace instead of Licensed.
             if (nowSec < t.ValidUntil)
-                return new(product, lastRefreshFailed ? LicenceState.Grace : LicenceState.Licensed, validUntil, t.KeyDisplay, t.Email, dest);
+                return new(product, lastRefreshFailed ? LicenceState.OfflineGrace : LicenceState.Licensed, validUntil, t.KeyDisplay, t.Email, dest);
             return new(product, LicenceState.None, validUntil, t.KeyDisplay, t.Email, dest, StringTable.GetString28());
         }
         if (status == StringTable.GetString20() && nowSec < t.ValidUntil)
-            return new(product, LicenceState.Trial, validUntil, Portal: dest);
+            return new(product, LicenceState.Trial, validUntil, PortalUrl: dest);
         // A trial status past ValidUntil, and the second status, both report TrialExpired.
         if (status == StringTable.GetString20() || status == StringTable.GetString26())
-            return new(product, LicenceState.TrialExpired, validUntil, Message: StringTable.GetString29(), Portal: dest);
+            return new(product, LicenceState.TrialExpired, validUntil, Message: StringTable.GetString29(), PortalUrl: dest);
         if (status == StringTable.GetString27())
-            return new(product, LicenceState.VersionOutdated, Portal: dest, Message: StringTable.GetString30());
+            return new(product, LicenceState.VersionOutdated, PortalUrl: dest, Message: StringTable.GetString30());
         // Any status not recognised above yields None rather than throwing.
         return new(product, LicenceState.None);
     }
@@ -370,7 +373,7 @@ public sealed class LicenceClient
                 return null;
             return payload;
         }
-        catch (Exception ex) when (ex is FormatException or JsonException or CryptographicException)
+        catch (Exception ex) when (ex is FormatException or JsonException or CryptographicException or ArgumentException)
         { return null; }
     }
 

@@ -10,10 +10,10 @@ namespace Talredex.Licensing
         /// Offline defaults to false and Code to null when omitted, so callers must null-check
         /// Code.
         /// </summary>
-        public LicenceException(string message, bool offline = false, string code = null) : base(message)
+        public LicenceException(string message, bool retryable = false, string badge = null) : base(message)
         {
-            this.offline = offline;
-            this.code = code;
+            this.offline = retryable;
+            this.code = badge;
         }
         public bool Offline {
             get {

@@ -24,4 +24,10 @@ public enum LicenceState
 
     /// <summary>The licence was revoked.</summary>
     Revoked,
+
+    /// <summary>This build is older than the licence server accepts.</summary>
+    VersionOutdated,
+
+    /// <summary>A developer unlock; not an active licence.</summary>
+    Dev,
 }

@@ -20,7 +20,7 @@ public sealed class TalredexAccount {
         Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData),
         StringTable.GetString13(), StringTable.GetString64());
 
-    _http.DefaultRequestHeaders.Add(StringTable.GetString65(), StringTable.GetString66());
+    _http.DefaultRequestHeaders.TryAddWithoutValidation(StringTable.GetString65(), StringTable.GetString66());
   }
 
   /// <summary>The session bearer token, or null when not signed in.</summary>

@@ -23,7 +23,7 @@ public static class LicenceUi
             // call time, so a token from sign-in is seen by both.
             var account = new TalredexAccount();
             var lic = new LicenceClient(
-                server: "minotra",
+                product: "minotra",
                 sessionTokenProvider: () => account.SessionToken);
             var win = new LicenceWindow(
                 lic,
