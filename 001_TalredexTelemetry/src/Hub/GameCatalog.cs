@@ -16,6 +16,15 @@ public static class GameCatalog
     /// <summary>The replay pseudo-source: reads a recorded TelemetryCapture file.</summary>
     public const string ReplayId = "replay";
 
+    /// <summary>Game ids that callers compare snapshots with.</summary>
+    public static class Ids
+    {
+        /// <summary>rFactor 2, as in <see cref="Games"/>.</summary>
+        public const string RF2 = "rfactor2";
+        /// <summary>Project CARS 2, which has no catalogued reader.</summary>
+        public const string PCARS2 = "pcars2";
+    }
+
     /// <summary>The games this build can capture.</summary>
     public static readonly GameInfo[] Games =
     [

@@ -18,7 +18,7 @@ public interface ITelemetryFrameSink {
     /// <summary>
     /// Each frame carries the three raw pages plus timestamped broadcast packets.
     /// </summary>
-    void AddFrame(long timestampMs, byte[] physics, byte[] graphics, byte[] staticData, IReadOnlyList<(DateTime, byte[])> broadcastPackets);
+    void AddFrame(long timestampMs, byte[]? physics, byte[]? graphics, byte[]? staticData, IReadOnlyList<(DateTime ReceivedAt, byte[] Packet)>? broadcastPackets);
 }
 
 public interface ITelemetrySource : IDisposable {
@@ -26,7 +26,7 @@ public interface ITelemetrySource : IDisposable {
     bool IsConnected { get; }
     bool TryConnect();
     void Disconnect();
-    TelemetrySourceFrame TryReadFrame();
+    TelemetrySourceFrame? TryReadFrame();
 }
 
 public interface ITelemetrySourceError {

@@ -41,6 +41,19 @@ public sealed class FlatTelemetrySnapshot
     // Snapshot lifecycle
     // -------------------------------------------------------------------------
 
+    /// <summary>A new snapshot holding the metadata columns _game, _ts and _frame.</summary>
+    public static FlatTelemetrySnapshot Create(string gameId, DateTime ts, long frame)
+    {
+        var s = new FlatTelemetrySnapshot();
+        s._values["_game"] = gameId;
+        s._values["_ts"] = ts;
+        s._values["_frame"] = frame;
+        return s;
+    }
+
+    /// <summary>Number of columns written so far.</summary>
+    public int Count { get { lock (_lock) return _values.Count; } }
+
     /// <summary>Returns an independent copy of the current flat snapshot.</summary>
     public FlatTelemetrySnapshot Clone()
     {
