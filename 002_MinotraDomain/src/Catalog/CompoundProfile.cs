@@ -23,6 +23,12 @@ public sealed record CompoundProfile(
 
 public static class CompoundCatalog
 {
+    /// <summary>Keys of the dry compounds, and the prefix they share.</summary>
+    public const string Soft = "dry_soft";
+    public const string Medium = "dry_medium";
+    public const string Hard = "dry_hard";
+    public const string VisualWetPrefix = "dry_";
+
     /// <summary>
     /// Null, blank or unknown keys all fall back to Dry Medium, and key matching is exact and
     /// case-sensitive.

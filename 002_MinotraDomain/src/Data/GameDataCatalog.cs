@@ -26,10 +26,11 @@ public static class GameDataCatalog
             // The gameId keys both the cache and the resource name, e.g. "abc" reads
             // Minotra.Domain.Resources.GameData.abc.json.
             var resourceName = $"Minotra.Domain.Resources.GameData.{gameId}.json";
-            // An unknown game throws here and caches nothing, so each later call retries the
-            // lookup.
-            using var stream = assembly.GetManifestResourceStream(resourceName)
-                ?? throw new FileNotFoundException($"Embedded data resource not found: {resourceName}");
+            // A game without data gets an empty catalogue and caches nothing, so each later call
+            // retries the lookup.
+            using var stream = assembly.GetManifestResourceStream(resourceName);
+            if (stream is null)
+                return new GameData(gameId, [], [], []);
             using var reader = new StreamReader(stream);
             var json = reader.ReadToEnd();
             using var doc = JsonDocument.Parse(json);

@@ -14,4 +14,13 @@ public enum CallOutcome
 
     /// <summary>Player acted after the matching resolution window closed.</summary>
     TooLate,
+
+    /// <summary>The stop came inside the call's window.</summary>
+    Confirmed = Followed,
+
+    /// <summary>The stop came after the call's window: the call was early.</summary>
+    Early = TooLate,
+
+    /// <summary>The stop came before the call, or never.</summary>
+    Miscalled = Ignored,
 }

@@ -17,7 +17,7 @@ public static class FuelSave
     /// The save (L/lap) and average burn (L/lap) behind the one-stop-down count, or
     /// null when no stop is needed or no save within the cap skips one.
     /// </summary>
-    public static (float save, float avg)? ToSkipAStop(
+    public static (float SavePerLap, float TargetPerLap)? ToSkipAStop(
         int lapsRemaining, float fuel, float fuelPerLap, float tank, float reserve, int stopsNeeded)
     {
         if (stopsNeeded <= 0 || lapsRemaining <= 0 || fuelPerLap <= 0) return null;

@@ -10,4 +10,8 @@ public enum ImpactKind
     Scrape = 1,
     Hit = 2,
     Shunt = 3,
+    /// <summary>Light contact; the same class as <see cref="Scrape"/>.</summary>
+    Contact = Scrape,
+    /// <summary>A real hit; the same class as <see cref="Hit"/>.</summary>
+    Collision = Hit,
 }

@@ -114,14 +114,14 @@ public sealed class OpponentStrategyTracker
                 RaceNumber: t.RaceNumber,
                 CarId: t.CarId,
                 Position: t.Position,
-                LapsObserved: t.Laps,
-                CompletedPitStops: t.CompletedStops,
+                Laps: t.Laps,
+                ObservedStints: t.CompletedStops,
                 PredictedPitLap: PredictLap(t) ?? EstimatePitLap(t, priorStintLaps, raceTotalLaps),
-                StopsRemaining: StopsRemaining(t, priorStintLaps, raceTotalLaps),
-                BestLapSeconds: BestLapSeconds(t),
+                StopsLeft: StopsRemaining(t, priorStintLaps, raceTotalLaps),
+                PaceGapToPlayerSeconds: BestLapSeconds(t),
                 InPitRush: false,
                 Estimated: PredictLap(t) is null,
-                Strategy: StrategyLabel(t, raceTotalLaps - (t.LastStopLap ?? 0))
+                StrategyClass: StrategyLabel(t, raceTotalLaps - (t.LastStopLap ?? 0))
             ))
             .OrderBy(t => t.Position)
             .ToList();

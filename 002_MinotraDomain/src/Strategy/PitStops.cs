@@ -11,8 +11,6 @@ namespace Minotra.Domain.Strategy;
 public sealed record PitVisit(int Number, int Lap, float FuelAdded,
     double StationarySeconds, double LaneSeconds, bool Planned, bool IsStop);
 
-public enum PitPhase { OnTrack, PitLane, Stopped }
-
 /// <summary>
 /// Turns the car's pit flag plus speed into pit-lane visits with their stationary and total time.
 /// </summary>

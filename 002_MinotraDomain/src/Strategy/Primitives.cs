@@ -60,6 +60,6 @@ public sealed record RelativeCar(CarTiming Car, float GapSeconds);
 public sealed record RejoinPrediction(
     int Position,
     int PositionsLost,
-    RelativeCar Ahead,
-    RelativeCar Behind,
+    RelativeCar? Ahead,
+    RelativeCar? Behind,
     float PitLossSeconds);

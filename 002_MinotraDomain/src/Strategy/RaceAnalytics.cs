@@ -1,15 +1,5 @@
 namespace Minotra.Domain.Strategy;
 
-/// <summary>Gaps expressed relative to the player (ahead negative, behind positive).</summary>
-public sealed record RelativeCar(CarTiming Car, float GapSeconds);
-
-/// <summary>Where the player would re-emerge after a pit stop.</summary>
-/// <param name="Position">Position after the stop.</param>
-/// <param name="CarsBetween">Number of cars now behind the player that would be ahead after the stop.</param>
-/// <param name="CarAhead">Nearest car ahead after the stop, with the gap the player would have to it.</param>
-/// <param name="CarBehind">Nearest car behind after the stop (its gap to the player).</param>
-public sealed record RejoinPrediction(int Position, int CarsBetween, RelativeCar? CarAhead, RelativeCar? CarBehind, float PitLossSeconds);
-
 /// <summary>
 /// The pit window for the rest of the stint: you can run until
 /// <see cref="LatestLap"/> on the fuel you have, and stopping before
@@ -76,20 +66,20 @@ public static class RaceAnalytics
         // A car left exactly level after the stop counts as behind, not ahead.
         var behind = all.Where(c => c.GapSeconds >= 0).OrderBy(c => c.GapSeconds).FirstOrDefault();
 
-        // The ahead gap is flipped so CarAhead carries a positive distance to chase; Position
+        // The ahead gap is flipped so Ahead carries a positive distance to chase; Position
         // never drops below 1.
         return new RejoinPrediction(
             Position: Math.Max(1, player.Position + carsBetween),
-            CarsBetween: carsBetween,
-            CarAhead: ahead is null ? null : ahead with { GapSeconds = -ahead.GapSeconds },
-            CarBehind: behind,
+            PositionsLost: carsBetween,
+            Ahead: ahead is null ? null : ahead with { GapSeconds = -ahead.GapSeconds },
+            Behind: behind,
             PitLossSeconds: pitLossSeconds);
     }
 
     /// <summary>
     /// Where the next stop sits, given the fuel the player has: the latest
     /// lap the current stint reaches
-    /// (<paramref name="currentLap"/> + <see cref="Driving.TankWindow.LapsOfFuel"/>),
+    /// (<paramref name="currentLap"/> + <see cref="TankWindow.LapsOfFuel"/>),
     /// and the earliest lap that still leaves the remaining stops, each at
     /// most <c>floor((tankCapacity - reserve) / fuelPerLap)</c> laps long,
     /// enough to reach the finish.
@@ -104,7 +94,7 @@ public static class RaceAnalytics
         {
             return null;
         }
-        var window = Driving.TankWindow.Compute(lapsRemaining, fuel, fuelPerLap, tankCapacity, reserve);
+        var window = TankWindow.Compute(lapsRemaining, fuel, fuelPerLap, tankCapacity, reserve);
         if (window.StopsNeeded == 0)
         {
             // The fuel on board reaches the finish: no stop to place.
@@ -144,7 +134,7 @@ public static class RaceAnalytics
         {
             return null;
         }
-        var window = Driving.TankWindow.Compute(lapsRemaining, fuel, fuelPerLap, tankCapacity, reserve);
+        var window = TankWindow.Compute(lapsRemaining, fuel, fuelPerLap, tankCapacity, reserve);
         if (window.StopsNeeded == 0)
         {
             return new FuelSaveTarget(0, null, fuelPerLap);

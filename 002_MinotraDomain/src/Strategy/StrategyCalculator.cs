@@ -13,13 +13,14 @@ public static class StrategyCalculator
 
     public static StrategyPlan Calculate(StrategyInput input, TrackInfo track, CarModelInfo car)
     {
-        // Matching ignores case; any other condition name leaves consumption unscaled.
+        // Matching ignores case; any other condition name takes the game catalogue's multiplier
+        // for it, and a name the catalogue lacks leaves consumption unscaled.
         var weatherMultiplier = input.ConditionName.ToLowerInvariant() switch
         {
             "dry" => 0.98f,
             "wet" => 1.02f,
             "mixed" => 1.05f,
-            _ => 1f
+            _ => GameDataCatalog.Get(input.GameId).Conditions.FirstOrDefault(c => c.Name == input.ConditionName)?.Multiplier ?? 1f
         };
         var adjustedConsumption = car.Consumption * track.Multiplier * weatherMultiplier;
         // Full tank less the safety reserve, in whole laps: 100 L, 2 L reserve, 3.5 L/lap gives
@@ -95,13 +96,13 @@ public static class StrategyCalculator
 
         return new StrategyPlan(
             FuelPerLap: adjustedConsumption,
-            MaxStintLaps: maxLapsByTyre,
-            RecommendedPitStops: pitStops,
-            EstimatedRaceLaps: (int)raceLaps,
-            TotalFuelLiters: totalFuel,
+            LapsPerStint: maxLapsByTyre,
+            Stops: pitStops,
+            TotalLaps: (int)raceLaps,
+            TotalFuel: totalFuel,
             TotalTyrePenaltySeconds: totalTyre,
-            TotalPitTimeSeconds: pitTime,
-            RacePaceSeconds: totalRaceTime,
+            TotalPitDeltaSeconds: pitTime,
+            EstimatedRaceTimeSeconds: totalRaceTime,
             Stints: stints,
             Note: note);
     }
@@ -248,13 +249,13 @@ public static class StrategyCalculator
         // Tyre and pit totals stay 0 because telemetry mode models neither.
         return new StrategyPlan(
             FuelPerLap: input.FuelPerLap,
-            MaxStintLaps: maxLapsByFuel,
-            RecommendedPitStops: pitStops,
-            EstimatedRaceLaps: (int)raceLaps,
-            TotalFuelLiters: totalFuelNeeded,
+            LapsPerStint: maxLapsByFuel,
+            Stops: pitStops,
+            TotalLaps: (int)raceLaps,
+            TotalFuel: totalFuelNeeded,
             TotalTyrePenaltySeconds: 0f,
-            TotalPitTimeSeconds: 0f,
-            RacePaceSeconds: raceLaps * input.ReferenceLapTimeSeconds,
+            TotalPitDeltaSeconds: 0f,
+            EstimatedRaceTimeSeconds: raceLaps * input.ReferenceLapTimeSeconds,
             Stints: stints,
             Note: note);
     }

@@ -1,5 +1,3 @@
-using Minotra.Domain.Enums;
-
 namespace Minotra.Domain.Strategy;
 
 /// <summary>

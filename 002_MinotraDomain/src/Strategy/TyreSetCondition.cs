@@ -11,6 +11,12 @@ public sealed record TyreSetCondition(string Name, float LifeModifier, float Pen
     public static readonly TyreSetCondition Used = new("Used", 0.80f, 1.5f, "Used (20% life lost, slower warm-up)");
     public static readonly TyreSetCondition KeepExisting = new("Keep existing", 1.0f, 0.0f, "Keep existing set");
 
+    /// <summary>The set choices the race setup offers, each a name <see cref="Parse"/> reads.</summary>
+    public const string NewSet = "New";
+    public const string ThreeQuarter = "Scrubbed";
+    public const string HalfUsed = "Used";
+    public const string AgedSet = "Keep";
+
     public static TyreSetCondition Parse(string name) => (name ?? "").ToLowerInvariant() switch
     {
         "new" => New,

@@ -13,12 +13,12 @@ public static class UnderCutAdvisor
     /// </summary>
     public static UnderCutAdvice Evaluate(float gapToAheadSeconds, int rivalPitsInLaps, float freshTyreDeltaPerLap)
     {
-        // Zero or negative inputs never give a confident call. The reported loss is the negated
+        // Zero or negative inputs never give a confident call. The reported gain is the negated
         // gap and the other fields are clamped to zero.
         if (gapToAheadSeconds <= 0f || rivalPitsInLaps <= 0 || freshTyreDeltaPerLap <= 0f)
             return new UnderCutAdvice(
-                Confident: false,
-                PitLossSeconds: -gapToAheadSeconds,
+                UndercutAvailable: false,
+                ExpectedGainSeconds: -gapToAheadSeconds,
                 RivalPitsInLaps: Math.Max(0, rivalPitsInLaps),
                 FreshTyreDeltaPerLap: Math.Max(0f, freshTyreDeltaPerLap));
 

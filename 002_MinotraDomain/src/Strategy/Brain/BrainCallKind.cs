@@ -46,4 +46,10 @@ public enum BrainCallKind
     /// New kinds go after Retire, starting at 31; existing values are never reused.
     /// </summary>
     Retire = 30,
+    /// <summary>Hold everything: the feed, the flag or the session stops the race.</summary>
+    Standby = 31,
+    /// <summary>Rain is on its way while the car is on slicks.</summary>
+    RainIncoming = 32,
+    /// <summary>A warning to heed without stopping: incidents, track limits, damage.</summary>
+    Warning = 33,
 }

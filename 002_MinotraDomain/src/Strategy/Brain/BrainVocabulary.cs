@@ -94,6 +94,10 @@ public enum FeedHealth
     Stale = 1,
     Paused = 2,
     Spectating = 3,
+    /// <summary>The game froze its readings, as while paused.</summary>
+    Frozen = 4,
+    /// <summary>No feed: the game is off or its readings stopped moving.</summary>
+    Off = 5,
 }
 
 /// <summary>

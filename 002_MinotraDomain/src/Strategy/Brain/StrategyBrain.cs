@@ -48,7 +48,7 @@ namespace Minotra.Domain.Strategy.Brain
             // null, not as a number. Repair takes the driver's answer first; the context flag can
             // only add true, never false.
             var facts = new BrainFacts(
-                FuelLapsLeft: i.LapsOfFuelLeft > 0 ? i.LapsOfFuelLeft : null,
+                LapsOfFuel: i.LapsOfFuelLeft > 0 ? i.LapsOfFuelLeft : null,
                 Limiter: i.Limiter,
                 WindowOpenLap: i.FuelWindowOpenLap,
                 WindowCloseLap: i.FuelWindowCloseLap,
@@ -57,7 +57,7 @@ namespace Minotra.Domain.Strategy.Brain
                 Compound: locks.Compound,
                 Repair: locks.Repair ?? (ctx.RepairAtStop ? true : null),
                 TyreWorn: i.TyreWorn,
-                LapsRemaining: ctx.LapsRemaining >= 0 ? ctx.LapsRemaining : null,
+                LapsToGo: ctx.LapsRemaining >= 0 ? ctx.LapsRemaining : null,
                 TyreSetsLeft: ctx.TyreSetsLeft);
 
             // No tyre sets left: the stop still happens, but it cannot fit tyres.
@@ -81,10 +81,12 @@ namespace Minotra.Domain.Strategy.Brain
             switch (ctx.Feed)
             {
                 case FeedHealth.Stale:
+                case FeedHealth.Off:
                     return BrainDecision.Of(
                         new BrainCall(BrainCallKind.Standby, BrainPriority.Critical, "hold_stale", null, facts, false, false), null);
 
                 case FeedHealth.Paused:
+                case FeedHealth.Frozen:
                     return BrainDecision.Of(
                         new BrainCall(BrainCallKind.Standby, BrainPriority.Info, "hold_paused", null, facts, false, false), null);
 
@@ -743,18 +745,18 @@ namespace Minotra.Domain.Strategy.Brain
         public static string LegacyKind(BrainCallKind kind) => kind switch
         {
             BrainCallKind.BoxNow or BrainCallKind.BoxThisLap or BrainCallKind.RepairStop or BrainCallKind.ServePenalty or BrainCallKind.CautionStop or BrainCallKind.SwitchCompound => "call_kind_box_now",
-            BrainCallKind.BoxNextLap or BrainCallKind.BoxSoon => "call_kind_box_lap",
+            BrainCallKind.BoxNextLap or BrainCallKind.BoxSoon or BrainCallKind.RainIncoming => "call_kind_box_lap",
             BrainCallKind.BoxWindowOpen or BrainCallKind.MandatoryStop => "call_kind_window_open",
             BrainCallKind.Undercut => "call_kind_undercut",
             BrainCallKind.Overcut => "call_kind_overcut",
             BrainCallKind.Cover => "call_kind_cover",
             BrainCallKind.FuelSave or BrainCallKind.EnergySave => "call_kind_save",
-            BrainCallKind.StayOut or BrainCallKind.CautionStayOut => "call_kind_stay_out",
+            BrainCallKind.StayOut or BrainCallKind.CautionStayOut or BrainCallKind.Warning => "call_kind_stay_out",
             BrainCallKind.BringItHome => "call_kind_push",
             BrainCallKind.Retire => "call_kind_box_now",
             BrainCallKind.LetThemBy => "call_kind_let_go",
             BrainCallKind.LiftAndCoast => "call_kind_coast",
-            BrainCallKind.Hold or BrainCallKind.OutLap or BrainCallKind.CoolDown => "call_kind_push",
+            BrainCallKind.Hold or BrainCallKind.OutLap or BrainCallKind.CoolDown or BrainCallKind.Standby => "call_kind_push",
             _ => "call_kind_push"
         };
     }
