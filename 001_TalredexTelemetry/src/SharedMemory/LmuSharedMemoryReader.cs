@@ -68,13 +68,14 @@ public sealed class LmuSharedMemoryReader : MappedPagesReader
     public static LmuScoring? ParseScoring(byte[] block) =>
         LmuScoringParser.Parse(block, block.Length, InfoBase, VehicleBase, PlayerTelem(block), -1);
 
+    /// <summary>The player's telemetry slot; empty while the player has no car (spectating), so the
+    /// scoring is still read.</summary>
     public override bool TryReadPhysics(out SPageFilePhysicsEvo physics)
     {
         physics = default;
         if (!Refresh()) return false;
-        int t = PlayerTelem(_block);
-        if (t >= 0) physics = ParsePhysics(_block, t);
-        return t >= 0;
+        if (Telem is var t and >= 0) physics = ParsePhysics(_block, t);
+        return true;
     }
 
     /// <summary>A live graphics page; LiveGameSource lays the scoring over it.</summary>
