@@ -1,3 +1,4 @@
+using Minotra.Domain;
 using Minotra.Domain.Power;
 using Minotra.Domain.Strategy;
 using Minotra.Domain.Strategy.Brain;
@@ -10,7 +11,7 @@ namespace Minotra.Desktop.Services;
 /// <summary>Subscribes to telemetry, computes the live strategy and maintains the race's end conditions.</summary>
 public sealed partial class LiveStrategyEngine : IDisposable
 {
-    private readonly DeltaRateEstimator _deltaRate = new();
+    private readonly aqw _deltaRate = new();
     private readonly TyreDegradationModel _tyreModel = new();
     private readonly OpponentStrategyTracker _opponentTracker = new();
     private readonly PitDeltaMeter _pitDeltaMeter = new();
@@ -38,17 +39,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
     private readonly TyreSetTracker _tyreSets = new();
     private readonly WheelOffDetector _wheelOffs = new();
-    private DateTime _lastWheelOffCall = DateTime.MinValue;
+    private DateTime _incidentHoldUntil = DateTime.MinValue;
     private DateTime _lastCautionCall = DateTime.MinValue;
     private readonly CautionPaceTracker _cautionPace = new();
     private string _planGame = "", _planCar = "", _planTrack = "", _planCondition = "";
     private string _remoteCandidateKey = "", _remoteCandidateText = "";
     private DateTime _lastRemoteUpdate = DateTime.MinValue;
-    private DamageReading _damageReading = DamageReading.NotReported;
+    private DamageReading _damage = DamageReading.NotReported;
     private double _lastDamageValue = -1;
     private readonly RaceRoomDamageFilter _raceRoomDamage = new();
     private float[] _wheelValues = { float.NaN, float.NaN, float.NaN, float.NaN };
-    private string _damageSummary = "";
+    private string _eraPhase = "";
     private int _lastDamageLap = -1, _lastWearLap = -1, _lastTempLap = -1;
     private bool _firstDamageRead = true;
 
@@ -58,12 +59,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private int _lastPitLap = -1;
     private DateTime _lastPitCall = DateTime.MinValue;
     private readonly Dictionary<int, DateTime> _rivalPitTimes = new();
-    private readonly PitStopTracker _pitStops = new();
+    private readonly PitStopTracker _pit = new();
     private readonly CarConditionMonitor _carCondition = new();
     private DateTime _lastConditionCheck = DateTime.MinValue;
     private bool _awaitingFirstLap = true;
 
-    private int _lastFuelLap = -1;
+    private int _lapsRemaining = -1;
     private DateTime _lastFuelWarning = DateTime.MinValue, _lastEnergyWarning = DateTime.MinValue;
     private readonly List<float> _lapTimes = new();
     private (int, int, int) _lastPitWindow = (-1, -1, -1);
@@ -102,11 +103,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private int _lastSpotterSide = -1;
     private string _lastRotationKey = "";
     private string _lastIncidentCall = "";
-    private readonly IncidentDetector _incidents = new();
-    private readonly List<(Incident Incident, string Speech)> _pendingIncidents = new();
-    private readonly SideBySideSpotter _spotter = new();
-    private float _lastGapAhead = float.NaN, _lastGapBehind = float.NaN;
-    private long _lastSpotterMs = -60000;
+    private readonly IncidentDetector _incidentDetector = new();
+    private readonly List<(Incident Incident, string Speech)> _incidents = new();
+    private readonly SideBySideSpotter _radar = new();
+    private float _lastPosX = float.NaN, _lastPosZ = float.NaN;
+    private long _lastSpotterWarm = -60000;
     private float _lastTrackPosition = -1f;
     private int _lastPositionCallLap = -1;
     private float _fuelAtLapStart = -1f, _fuelAtStintStart = -1f, _fuelAtPitEntry = -1f;
@@ -135,11 +136,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
     public LiveStrategyEngine(AppTelemetryHub hub, CallSpeaker? speaker = null, CallLogWriter? callLog = null, CalibrationStore? calibration = null)
     {
-        dfe = hub;
-        dff = speaker;
-        dfg = callLog;
+        _hub = hub;
+        _speaker = speaker;
+        _log = callLog;
         // Without a store passed in, calibration goes to one rooted at AppPaths.Root.
-        dfh = calibration ?? new CalibrationStore(AppPaths.Root);
+        _memory = calibration ?? new CalibrationStore(AppPaths.Root);
         // Every published snapshot drives Update, and a session change wipes all per-session
         // state.
         hub.SnapshotPublished += Update;
@@ -150,8 +151,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     public void SetPlan(StrategyPlan? plan)
     {
         // Installing the same plan instance again does not force a rescore.
-        if (ReferenceEquals(dga, plan)) return;
-        dga = plan;
+        if (ReferenceEquals(_plan, plan)) return;
+        _plan = plan;
         _lastScoredLap = int.MinValue;
     }
 
@@ -183,8 +184,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// <summary>Persists the pilot's brain settings.</summary>
     public Action<BrainSettings, CautionPolicy>? SaveBrainSettings
     {
-        get => dkm;
-        set => dkm = value;
+        get => _brainInvalidateCoach;
+        set => _brainInvalidateCoach = value;
     }
 
     /// <summary>Loads saved brain settings into the engine straight to the fields, with no persist round-trip.</summary>
@@ -223,8 +224,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // for example 2 more after 1 made gives 3.
         if (call is not null && ReplanStopCount(call.Reason) is { } n)
         {
-            dgb = n + _pitStops.StopsMade;
-            dgc = null;
+            _pitStopsRequired = n + _pit.StopsMade;
+            _driverSwitchesRequired = null;
             LogCall(Strings.Log.BrainOptionNew, Strings.Log.BrainNewStops(n));
         }
         RescoreBrain();
@@ -235,7 +236,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         var call = BrainPlan.PendingReplan;
         // The pending call has to be read before DeclineReplan runs, so its count can be kept in
         // dgc.
-        if (call is not null) dgc = ReplanStopCount(call.Reason);
+        if (call is not null) _driverSwitchesRequired = ReplanStopCount(call.Reason);
         BrainPlan.DeclineReplan();
         RescoreBrain();
     }
@@ -249,6 +250,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
             && int.TryParse(reason.AsSpan(7), out n)
             ? n : null;
     }
+
+    /// <summary>Writes an engine-side entry to the call log, against the current game and lap.</summary>
+    private void LogCall(string kind, string message) => _log?.LogCall(State.GameId, State.CompletedLaps, kind, message);
 
     private void PersistBrainSettings()
     {
@@ -265,22 +269,22 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // dke is set, that happens at once.
         _lastScoredLap = int.MinValue;
         _lastScoreTime = DateTime.MinValue;
-        if (dke != null) Update(dke);
+        if (_lastSnap != null) Update(_lastSnap);
     }
 
     /// <summary>The team engineer's live call — shown over the standing call and logged.
     /// Clears on its own 60 s after.</summary>
     public void SubmitRemoteCall(string kind, string message)
     {
-        dhi = kind;
-        dhj = message;
+        _straightShotRec = kind;
+        _straightShotMax = message;
         // The call expires 60 s after submission, by local wall-clock time.
-        dhh = DateTime.Now.AddSeconds(60);
-        dfg?.LogCall("engineer", 0, kind, message, "");
+        _pitLapChangedAt = DateTime.Now.AddSeconds(60);
+        _log?.LogCall("engineer", 0, kind, message, "");
         // Clears the score throttle so the override appears on this update, not the next scheduled
         // one.
         _lastScoreTime = DateTime.MinValue;
-        if (dke != null) Update(dke);
+        if (_lastSnap != null) Update(_lastSnap);
         else
             State = State with
             {
@@ -288,7 +292,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 CallColor = "#6FB6FF", OverrideActive = true, OverrideMessage = message
             };
         // Runs on both paths, so the override is published even before any telemetry arrives.
-        PublishSeam(true);
+        AnnounceCall(true);
     }
 
     internal void ProcessSnapshot(TelemetrySnapshot snapshot)
@@ -304,34 +308,34 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private void OnSessionChanged()
     {
         // Shared state is reset first; the resets below cover state that lasts only for a session.
-        ResetCommon();
-        dkn = null;
+        ResetReceipts();
+        _calibrationProfile = null;
         _calibrationKey = "";
-        dkp = false;
+        _calibrationDirty = false;
         _calibrationSamples.Clear();
-        dkr = 0f;
+        _wearDebtS = 0f;
         _tyreModel.Reset();
         _opponentTracker.Reset();
         _pitDeltaMeter.Reset();
         _fuelRate.Reset();
         _pitLoss.Reset();
         _lapSeconds = DefaultLapSeconds;
-        dhn = 0;
-        _pitStops.Reset();
+        _lastPitStopSec = 0;
+        _pit.Reset();
         _carCondition.Reset();
-        dio = dip = diq = false;
-        _incidents.Reset();
-        _pendingIncidents.Clear();
+        _pitVisitOpen = _pitVisitCounts = _pitArmed = false;
+        _incidentDetector.Reset();
+        _incidents.Clear();
         _lastIncidentCall = "";
-        dmg = null;
+        _pendingSwap = null;
         RotationMismatch = null;
         AutoAdoptedLineup = null;
         _lastRotationKey = "";
         _awaitingFirstLap = true;
         OffLapsExcluded = 0;
         _optimiseArmed = true;
-        dlb = false;
-        dkw = dkx = dky = dkz = false;
+        _fuelMarginTight = false;
+        _brainSpeakerMuted = _prevSpotterClear = _flatOutSuppressedByPitReq = _strategistFlatOut = false;
         _fuelAtStintStart = _fuelAtPitEntry = -1f;
         _lastLapWear = -1f;
         _lastFlagLap = -1;
@@ -339,95 +343,98 @@ public sealed partial class LiveStrategyEngine : IDisposable
         _flagTimes.Clear();
         _incidentWatch.Reset();
         _lastIncidentWatchCall = DateTime.MinValue;
-        dlg = false;
-        dlh = null;
+        _pitMarginTight = false;
+        _pitRecUpdatedAt = null;
         _lastBoxCall = DateTime.MinValue;
         _lastStayOutLap = _lastStayOutCallLap = -1;
         _lastStayOutCall = DateTime.MinValue;
         // The speaker holds calls until driving resumes, so nothing from the old session is spoken
         // over the new start.
-        if (dff != null) dff.HoldUntilDriving = true;
+        if (_speaker != null) _speaker.HoldUntilDriving = true;
         _damageCalls.Reset();
         _lapDelta.Reset();
         _lapCoach.Reset();
-        dnn = null;
-        t = 0;
+        _coachAdvice = null;
+        _coachStrikes = 0;
         _lastCoachTip = "";
-        dnq = false;
-        u = 0;
+        _brainMuteRequested = false;
+        _lastLapNum = 0;
         _lastPositionCallLap = -1;
-        dna = dnb = dnc = false;
+        _strategistStrikeExhausted = _pitRequested = _pitServed = false;
         _rivalCallTimes.Clear();
         _lastRivalKey = "";
         _opponentSpeeds.Reset();
-        dlc = null;
+        _lastBrainHeadsUpAt = null;
         // Clears the end-of-race flag so the new session's calls are not treated as after the
         // finish.
-        if (dff != null) dff.Window.RaceOver = false;
+        if (_speaker != null) _speaker.Window.RaceOver = false;
         _energy.Reset();
         _tyreWear.Reset();
-        dlw = 0f;
-        r = 0;
-        dlv = false;
+        _stintSumS = 0f;
+        _stintLaps = 0;
+        _raceStarted = false;
         _brainShadow.Reset();
         // Clears the plan's mode, locks and pending replan state for the new session.
         BrainPlan.Reset();
-        dgi = null;
+        _strategistPitLap = null;
         _trackTempTrend.Reset();
-        dha = 0;
-        dgk = null;
+        _recLap = 0;
+        _raceOdds = null;
         _driverTime.Reset();
         _tyreSets.Reset();
-        dgo = null;
-        dgp = 0;
+        _pitLossS = null;
+        _lastPitPredictedS = 0;
         _wheelOffs.Reset();
-        dgx = false;
+        _flatOutActive = false;
         // Both replan stop counts are dropped, so an accepted or declined option does not carry
         // over.
-        dgb = dgc = null;
-        dgd = null;
+        _pitStopsRequired = _driverSwitchesRequired = null;
+        _pitWindowText = null;
         _lastAnnouncedGap = -99;
         _lastStintCall = "";
         _lastSectorIndex = _lastSectorCallLap = -1;
         _lastLapFuel = _lastLapEnergy = -1f;
-        dnv = dnw = false;
+        _raceFinished = _checkeredSeen = false;
         _lastOptimiseCall = "";
-        O = 0;
+        _fuelMarginLaps = 0;
         _lastBoxLap = _lastBoxCallLap = -1;
         _raceRoomDamage.Reset();
-        dit = null;
-        diu = null;
-        dix = 0;
+        _lastPitVisit = null;
+        _tyreChangeMs = null;
+        _snapshotLap = 0;
         _lapTimes.Clear();
-        djb = null;
-        djc = null;
-        dje = 0;
-        djf = false;
+        _pendingCall = null;
+        _snapshotKey = null;
+        _snapshotStops = 0;
+        _snapshotArmed = false;
         _stintNumber = 1;
         _remoteCandidateKey = "";
         _remoteCandidateText = "";
         _remoteCandidates = Array.Empty<RemoteCandidateRow>();
-        dju = null;
+        _brainSimulation = null;
         // The sentinels make the first snapshot of the new session score straight away.
         _lastScoredLap = int.MinValue;
         _lastScoreTime = DateTime.MinValue;
         _candidateBaseline = float.NaN;
-        djx = 0;
-        djy = false;
+        _cleanLaps = 0;
+        _hadLead = false;
         _lastRemoteUpdate = DateTime.MinValue;
         // The engineer's message and its expiry are cleared, so an unexpired call does not show in
         // the new session.
-        dhh = null;
-        dhi = null;
-        dhj = null;
-        djh = 0;
-        dji = null;
-        djz = null;
+        _pitLapChangedAt = null;
+        _straightShotRec = null;
+        _straightShotMax = null;
+        _postRestoreLap = 0;
+        _nextPlannedBox = null;
+        _ageOrigin = null;
         // State goes back to Disconnected before the outputs are refreshed, so they are rebuilt
         // from the reset values.
         State = StrategyEngineState.Disconnected;
         RefreshOutputs();
         // Invoked last, so listeners only see the fully reset engine.
-        dkg?.Invoke();
+        Changed?.Invoke();
     }
+
+    /// <summary>Hands the current state to the listeners of <see cref="StateUpdated"/>.</summary>
+    private void RefreshOutputs() => StateUpdated?.Invoke();
 }

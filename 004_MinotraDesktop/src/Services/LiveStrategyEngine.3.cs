@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using Minotra.Domain;
 using Minotra.Domain.Catalog;
 using Minotra.Domain.Strategy;
 using Minotra.Domain.Strategy.Brain;
@@ -10,12 +11,14 @@ namespace Minotra.Desktop.Services;
 
 public sealed partial class LiveStrategyEngine : IDisposable
 {
+    private int _lastSnapLap = -1;
+
     /// <summary>
     /// Handles one telemetry frame. Pit, damage, lap and opponent bookkeeping run on every frame.
     /// The display recompute further down runs at most every 100 ms unless the completed-lap count
     /// changed. State is then rebuilt in full and published.
     /// </summary>
-    private void a(TelemetrySnapshot snapshot)
+    private void Update(TelemetrySnapshot snapshot)
     {
         LiveStrategyEngine.aqz ctx = new LiveStrategyEngine.aqz();
         ctx.dqe = snapshot.Player;
@@ -31,65 +34,65 @@ public sealed partial class LiveStrategyEngine : IDisposable
                     CallMessage = alz.asu.Nd(),
                     CallColor = alz.asu.mj()
                 };
-                this.dkg?.Invoke();
+                this.Changed?.Invoke();
             }
-            this.dkh?.Invoke();
+            this.StateUpdated?.Invoke();
             return;
         }
 
         // Read before Update so a phase change can be seen. On a change dkc is reset, which lets
         // this frame through the recompute throttle.
-        PitPhase phaseBefore = this.dil.Phase;
+        PitPhase phaseBefore = this._pit.Phase;
         // Time is in seconds from TickCount64, so wall-clock changes do not affect it. The last
         // argument comes from the call published on the previous recompute.
-        PitVisit visit = this.dil.Update(ctx.dqe.InPitLane, ctx.dqe.SpeedKmh, ctx.dqe.Fuel, ctx.dqe.CompletedLaps,
+        PitVisit visit = this._pit.Update(ctx.dqe.InPitLane, ctx.dqe.SpeedKmh, ctx.dqe.Fuel, ctx.dqe.CompletedLaps,
             Environment.TickCount64 / 1000d,
             this.State.CallKind.StartsWith(alz.asu.fQ(), StringComparison.Ordinal)
             || this.State.CallKind == alz.asu.x());
         if (visit != null)
         {
-            this.dit = visit;
+            this._lastPitVisit = visit;
         }
 
-        if (this.dil.Phase != phaseBefore)
+        if (this._pit.Phase != phaseBefore)
         {
-            this.dkc = DateTime.MinValue;
+            this._lastScoreTime = DateTime.MinValue;
         }
 
-        this.b(snapshot.GameId);
+        this.SelectRules(snapshot.GameId);
         // The delegate is read into a local once so it is invoked exactly as checked. It gets last
         // frame's Rules as input, so an override that is not idempotent compounds every frame.
-        var rulesOverride = this.dgz; if (rulesOverride != null) { this.Rules = rulesOverride(this.Rules); }
+        var rulesOverride = this._testRaceRules; if (rulesOverride != null) { this.Rules = rulesOverride(this.Rules); }
 
-        if (this.dff != null && snapshot.Status == GameStatus.Live && !snapshot.IsStale)
+        if (this._speaker != null && snapshot.Status == GameStatus.Live && !snapshot.IsStale)
         {
             bool isRace = snapshot.Session.SessionType.Contains(alz.asu.gQ(), StringComparison.OrdinalIgnoreCase);
             // A position outside 0 to 1 becomes 0, which fails the > 0.1 test. The last flag needs
             // a race session, on track, not did, and past the first 10 % of the lap.
             float radioPosition = ctx.dqe.TrackPosition; float radioFraction = radioPosition >= 0f && radioPosition <= 1f ? ctx.dqe.TrackPosition : 0f;
-            this.dff.Window.Update(ctx.dqe.Gas, ctx.dqe.Brake, ctx.dqe.SteerAngle, ctx.dqe.SpeedKmh,
+            this._speaker.Window.Update(ctx.dqe.Gas, ctx.dqe.Brake, ctx.dqe.SteerAngle, ctx.dqe.SpeedKmh,
                 ctx.dqe.InPitLane,
-                isRace && !ctx.dqe.InPitLane && !this.did && radioFraction > 0.1f);
+                isRace && !ctx.dqe.InPitLane && !this._firstDamageRead && radioFraction > 0.1f);
         }
 
         // Stale or non-live frames produce no damage events, so frozen data cannot trigger calls.
         if (snapshot.Status == GameStatus.Live && !snapshot.IsStale)
         {
             LiveStrategyEngine.ara damageScope = new LiveStrategyEngine.ara();
-            float[]? carDamage = snapshot.GameId == alz.asu.NE() ? this.dht.Filter(ctx.dqe.CarDamage) : ctx.dqe.CarDamage;
+            float[]? carDamage = snapshot.GameId == alz.asu.NE() ? this._raceRoomDamage.Filter(ctx.dqe.CarDamage) : ctx.dqe.CarDamage;
             // For this game, element 3 of the filtered damage is copied to all four corners. At
             // least 4 elements are needed; otherwise the raw suspension array is used.
             float[]? suspensionDamage = (snapshot.GameId == alz.asu.NE() && carDamage is { Length: >= 4 })
                 ? new float[] { carDamage[3], carDamage[3], carDamage[3], carDamage[3] }
                 : ctx.dqe.SuspensionDamage;
-            this.dhp = GameDamage.Read(snapshot.GameId, carDamage, suspensionDamage);
+            this._damage = GameDamage.Read(snapshot.GameId, carDamage, suspensionDamage);
             // -1 marks engine damage as not available for other games.
-            float engineDamage = snapshot.GameId == alz.asu.NE() ? this.e(snapshot, ctx.dqe) : -1f;
+            float engineDamage = snapshot.GameId == alz.asu.NE() ? this.SecondsSinceHardCornering(snapshot, ctx.dqe) : -1f;
             if (snapshot.GameId == alz.asu.NE())
             {
-                this.C(ctx.dqe);
+                this.LogDamageChange(ctx.dqe);
             }
-            damageScope.dqg = this.dgs.Update(ctx.dqe.Tyres.WheelLoad, ctx.dqe.SpeedKmh, this.dhp.SuspensionArray,
+            damageScope.dqg = this._wheelOffs.Update(ctx.dqe.Tyres.WheelLoad, ctx.dqe.SpeedKmh, this._damage.SuspensionArray,
                 ctx.dqe.InPitLane, Environment.TickCount64 / 1000d);
             bool[]? detached = ctx.dqe.DetachedWheels;
             // Game flags are used only with exactly four entries. Otherwise dgs's per-wheel result
@@ -97,171 +100,171 @@ public sealed partial class LiveStrategyEngine : IDisposable
             bool[] wheelsLost = (detached != null && detached.Length == 4)
                 ? detached.Select(new Func<bool, int, bool>(damageScope.A)).ToArray()
                 : damageScope.dqg;
-            List<CarEvent> events = this.dim.Update(new CarConditionFrame(this.dhp.CarArray, this.dhp.SuspensionArray, engineDamage,
+            List<CarEvent> events = this._carCondition.Update(new CarConditionFrame(this._damage.CarArray, this._damage.SuspensionArray, engineDamage,
                 ctx.dqe.Overheating, ctx.dqe.PartDetached, ctx.dqe.FlatTyres, ctx.dqe.WheelsOffTrack,
-                ctx.dqe.Flag, ctx.dqe.InPitLane, this.dhp.Area, this.dhp.Undrivable, wheelsLost),
+                ctx.dqe.Flag, ctx.dqe.InPitLane, this._damage.Area, this._damage.Undrivable, wheelsLost),
                 Environment.TickCount64 / 1000d);
             bool hasVelocity = ctx.dqe.LocalVelocity != null && ctx.dqe.LocalVelocity.Length == 3;
             if (hasVelocity)
             {
-                this.A(snapshot, ctx.dqe, carDamage);
+                this.ObserveIncident(snapshot, ctx.dqe, carDamage);
             }
 
             foreach (CarEvent carEvent in events)
             {
                 // Every event forces the next frame through the recompute throttle.
-                this.dkc = DateTime.MinValue;
+                this._lastScoreTime = DateTime.MinValue;
                 if (carEvent.Kind == CarEventKind.Aero || carEvent.Kind == CarEventKind.Suspension
                     || carEvent.Kind == CarEventKind.Impact || carEvent.Kind == CarEventKind.Puncture)
                 {
                     // Each event pushes dgt 20 s past itself, so a run of events keeps extending
                     // it.
-                    this.dgt = DateTime.Now.AddSeconds(20.0);
+                    this._incidentHoldUntil = DateTime.Now.AddSeconds(20.0);
                 }
                 // Impacts are always queued. Aero events are queued only when the frame has no
                 // three-component velocity.
                 if (carEvent.Kind == CarEventKind.Impact || (carEvent.Kind == CarEventKind.Aero && !hasVelocity))
                 {
-                    this.dnk.Add(carEvent, carEvent.Kind == CarEventKind.Aero ? this.c(snapshot, ctx.dqe) : null,
+                    this._damageCalls.Add(carEvent, carEvent.Kind == CarEventKind.Aero ? NearbyCarRelation(snapshot, ctx.dqe) : null,
                         DateTime.Now);
                 }
                 if (carEvent.Kind == CarEventKind.OffTrack)
                 {
-                    this.din = DateTime.Now.AddSeconds(6.0);
-                    this.dgt = DateTime.Now.AddSeconds(20.0);
-                    this.dio = true;
+                    this._lastConditionCheck = DateTime.Now.AddSeconds(6.0);
+                    this._incidentHoldUntil = DateTime.Now.AddSeconds(20.0);
+                    this._pitVisitOpen = true;
                     float offPosition = ctx.dqe.TrackPosition;
                     // An excursion in the last 15 % of the lap (0.85 to 1.0) sets dip. At lap
                     // completion dip becomes dio, so the lap that starts next is also treated as
                     // an off-track lap.
-                    if (offPosition >= 0.85f && offPosition <= 1f) this.dip = true;
+                    if (offPosition >= 0.85f && offPosition <= 1f) this._pitVisitCounts = true;
                     // Spoken only on track, above 20 km/h, and while dmh is not collecting.
-                    if (!ctx.dqe.InPitLane && ctx.dqe.SpeedKmh > 20f && !this.dmh.Collecting)
+                    if (!ctx.dqe.InPitLane && ctx.dqe.SpeedKmh > 20f && !this._incidentDetector.Collecting)
                     {
-                        this.A(alz.asu.Fm(), VoiceLines.OffTrackCall(this.dim.OffTracks, this.dho, this.d(snapshot) == alz.asu.Ne()));
+                        this.Announce(alz.asu.Fm(), VoiceLines.OffTrackCall(this._carCondition.OffTracks, this._isRace, Classify(snapshot) == alz.asu.Ne()));
                     }
                 }
             }
 
             // At most one queued call is spoken per frame.
-            var dueCall = this.dnk.Due(DateTime.Now);
+            var dueCall = this._damageCalls.Due(DateTime.Now);
             if (dueCall.HasValue)
             {
-                this.A(dueCall.Value.Item1, dueCall.Value.Item2);
+                this.Announce(dueCall.Value.Item1, dueCall.Value.Item2);
             }
         }
 
         // djy still holds the previous frame's pit-lane flag here. It is overwritten at 139, so
         // the entry and exit edges below compare against wasInPitLane.
-        bool wasInPitLane = this.djy;
+        bool wasInPitLane = this._hadLead;
         if (wasInPitLane && !ctx.dqe.InPitLane)
         {
-            this.djx = 0;
+            this._cleanLaps = 0;
             BrainPlan.WithdrawReplan();
-            this.dgn.OnStop(this.dgo, this.E(ctx.dqe));
+            this._tyreSets.OnStop(this._pitLossS, this.ObserveWear(ctx.dqe));
             // dgq holds dmj from pit entry (210). A rise of 0.1 or more across the stop excludes
             // it from the stop-loss measurement.
-            this.dgr = this.dgq - this.dmj >= 0.1f;
-            this.dgo = null;
-            this.djw = ctx.dqe.Fuel;
-            this.djg++;
-            this.dfj.Reset();
+            this._fuelLocked = this._fuelUsedPerLap - this._worstDamageFrac >= 0.1f;
+            this._pitLossS = null;
+            this._candidateBaseline = ctx.dqe.Fuel;
+            this._stintNumber++;
+            this._tyreModel.Reset();
         }
-        this.djy = ctx.dqe.InPitLane;
+        this._hadLead = ctx.dqe.InPitLane;
         // Seeds djw from the first on-track frame with fuel while it is still NaN.
-        if (!this.djy && float.IsNaN(this.djw) && ctx.dqe.Fuel > 0f)
+        if (!this._hadLead && float.IsNaN(this._candidateBaseline) && ctx.dqe.Fuel > 0f)
         {
-            this.djw = ctx.dqe.Fuel;
+            this._candidateBaseline = ctx.dqe.Fuel;
         }
 
         // ── Pit / lap strategy ───────────────────────────────────────────────
-        bool lapCompleted = ctx.dqe.CompletedLaps != this.dfi.A;
+        bool lapCompleted = ctx.dqe.CompletedLaps != this._deltaRate.A;
         // Any pit-lane frame during a lap marks it as a pit lap. At lap completion dir restarts
         // from the current pit flag, so a lap that begins in the pit lane is marked too.
         if (!lapCompleted && ctx.dqe.InPitLane)
         {
-            this.dir = true;
+            this._awaitingFirstLap = true;
         }
 
         if (lapCompleted)
         {
-            this.dfi.A = ctx.dqe.CompletedLaps;
-            bool pitLap = this.dir;
-            this.dir = ctx.dqe.InPitLane;
-            bool offTrackLap = this.dio;
-            this.diq = offTrackLap;
+            this._deltaRate.A = ctx.dqe.CompletedLaps;
+            bool pitLap = this._awaitingFirstLap;
+            this._awaitingFirstLap = ctx.dqe.InPitLane;
+            bool offTrackLap = this._pitVisitOpen;
+            this._pitArmed = offTrackLap;
             // A fuel sample counts only for a clean lap: not a pit lap, not in the pit lane, not
             // off track, and caution not one of the three listed values.
-            this.dfm.LapCompleted(ctx.dqe.Fuel,
+            this._fuelRate.LapCompleted(ctx.dqe.Fuel,
                 !ctx.dqe.InPitLane && !pitLap && !offTrackLap
                 && snapshot.Session.Caution != alz.asu.lR() && snapshot.Session.Caution != alz.asu.lr()
                 && snapshot.Session.Caution != alz.asu.lS());
-            this.dgj.LapCompleted(ctx.dqe.RoadTemp);
+            this._trackTempTrend.LapCompleted(ctx.dqe.RoadTemp);
             // dio restarts from the carry-over flag. The lap just closed was already read into
             // offTrackLap above.
-            this.dio = this.dip;
-            this.dip = false;
+            this._pitVisitOpen = this._pitVisitCounts;
+            this._pitVisitCounts = false;
             // Laps without a positive lap time do not advance djx.
             if (!ctx.dqe.InPitLane && ctx.dqe.LastLapTimeMs > 0)
             {
-                this.djx++;
+                this._cleanLaps++;
                 if (offTrackLap)
                 {
                     this.OffLapsExcluded++;
                 }
                 else if (!pitLap)
                 {
-                    this.dja.Add(ctx.dqe.LastLapTimeMs / 1000f);
+                    this._lapTimes.Add(ctx.dqe.LastLapTimeMs / 1000f);
                     // dja keeps only the last three clean laps. After 90.1, 90.4, 90.2 and 90.6 it
                     // holds 90.4, 90.2 and 90.6.
-                    if (this.dja.Count > 3)
+                    if (this._lapTimes.Count > 3)
                     {
-                        this.dja.RemoveAt(0);
+                        this._lapTimes.RemoveAt(0);
                     }
 
                     // djx, reset to 0 at pit exit, is the lap index within the stint for the
                     // degradation fit.
-                    this.dfj.AddLap(this.djx, ctx.dqe.LastLapTimeMs / 1000f);
+                    this._tyreModel.AddLap(this._cleanLaps, ctx.dqe.LastLapTimeMs / 1000f);
                 }
                 // Pit lap time: the first full lap after the out-lap closes the stop measurement.
-                if (this.dji is int pitExitLap && ctx.dqe.CompletedLaps > pitExitLap)
+                if (this._nextPlannedBox is int pitExitLap && ctx.dqe.CompletedLaps > pitExitLap)
                 {
                     // Cleared before the checks, so each stop is measured at most once even when
                     // the sample is rejected below.
-                    this.dji = null;
-                    float fuelledPace = this.e(ctx.dqe) ?? this.A(ctx.dqe);
+                    this._nextPlannedBox = null;
+                    float fuelledPace = this.PtPaceRef(ctx.dqe) ?? this.LapTimeEstimateS(ctx.dqe);
                     // Skipped when dgr is set, that is, when dmj rose by 0.1 or more during the
                     // stop. It is also skipped without an entry lap time, a positive pace, or on
                     // an off-track lap.
-                    if (this.djh > 0 && ctx.dqe.LastLapTimeMs > 0 && fuelledPace > 0f && !offTrackLap && !this.dgr)
+                    if (this._postRestoreLap > 0 && ctx.dqe.LastLapTimeMs > 0 && fuelledPace > 0f && !offTrackLap && !this._fuelLocked)
                     {
                         // djh is the lap time captured at pit entry (213), converted from ms to
                         // seconds.
-                        float? stopLoss = this.dfl.AddStop(this.djh / 1000f,
+                        float? stopLoss = this._pitDeltaMeter.AddStop(this._postRestoreLap / 1000f,
                                                    ctx.dqe.LastLapTimeMs / 1000f, fuelledPace);
                         if (stopLoss.HasValue)
                         {
-                            PitVisit? lastVisit = this.dil.LastVisit;
+                            PitVisit? lastVisit = this._pit.LastVisit;
                             if (lastVisit != null && lastVisit.IsStop)
                             {
-                                this.dfn.AddStop(stopLoss.Value, lastVisit.StationarySeconds, lastVisit.FuelAdded);
+                                this._pitLoss.AddStop(stopLoss.Value, lastVisit.StationarySeconds, lastVisit.FuelAdded);
                             }
                         }
                     }
                     // Reset whether or not a sample was taken.
-                    this.djh = 0;
+                    this._postRestoreLap = 0;
                 }
             }
         }
         if (!wasInPitLane && ctx.dqe.InPitLane)
         {
-            this.dfm.Invalidate();
-            this.B(snapshot);
-            this.dgo = this.E(ctx.dqe);
-            this.dgq = this.dmj;
+            this._fuelRate.Invalidate();
+            this.RecordFuelCalibration(snapshot);
+            this._pitLossS = this.ObserveWear(ctx.dqe);
+            this._fuelUsedPerLap = this._worstDamageFrac;
             if (ctx.dqe.LastLapTimeMs > 0)
             {
-                this.djh = ctx.dqe.LastLapTimeMs;
+                this._postRestoreLap = ctx.dqe.LastLapTimeMs;
             }
         }
         // Set after the lap block, so a lap completion on the exit frame cannot close the stop
@@ -269,17 +272,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // block.
         if (wasInPitLane && !ctx.dqe.InPitLane)
         {
-            this.dji = ctx.dqe.CompletedLaps;
+            this._nextPlannedBox = ctx.dqe.CompletedLaps;
         }
 
         OpponentSection? opponents = snapshot.Opponents;
         if (opponents != null && opponents.Entries.Count > 0)
         {
             // Opponent predictions refresh at most every 100 ms.
-            if ((DateTime.Now - this.dkb).TotalMilliseconds >= 100.0)
+            if ((DateTime.Now - this._lastCandidateRun).TotalMilliseconds >= 100.0)
             {
                 LiveStrategyEngine.arb classScope = new LiveStrategyEngine.arb();
-                this.dkb = DateTime.Now;
+                this._lastCandidateRun = DateTime.Now;
                 classScope.dqh = opponents.Entries.FirstOrDefault(new Func<OpponentEntry, bool>(LiveStrategyEngine.aqy.doh.A));
                 // Filtering by class happens only when dqh was found with a non-empty class name
                 // and the field is multi-class. Otherwise every entry is used.
@@ -288,7 +291,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 List<OpponentEntry> classEntries = classScope.dqi
                     ? opponents.Entries.Where(new Func<OpponentEntry, bool>(classScope.A)).ToList()
                     : opponents.Entries.ToList();
-                this.dlv = classScope.dqi;
+                this._raceStarted = classScope.dqi;
 
                 List<OpponentFrame> frames = classEntries.Select(new Func<OpponentEntry, OpponentFrame>(classScope.a)).ToList();
                 float bestLap = ctx.dqe.BestLapTimeMs > 0 ? ctx.dqe.BestLapTimeMs / 1000f : 0f;
@@ -296,35 +299,35 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 // div and dfo are written on the previous recompute (315, 327), so this uses last
                 // cycle's rate and reserve. Example: need 12, reserve 2, 3 per lap gives floor(10
                 // / 3) = 3 short laps.
-                if (this.div > 0f)
+                if (this._fuelPerLap > 0f)
                 {
-                    float fuelNeed = this.A(ctx.dqe, this.div);
-                    if (fuelNeed > this.dfo)
+                    float fuelNeed = this.TankCapacity(ctx.dqe, this._fuelPerLap);
+                    if (fuelNeed > this._lapSeconds)
                     {
-                        fuelShortLaps = (int)Math.Floor((fuelNeed - this.dfo) / this.div);
+                        fuelShortLaps = (int)Math.Floor((fuelNeed - this._lapSeconds) / this._fuelPerLap);
                     }
                 }
-                this.dfk.Update(frames, snapshot.Session.TotalLaps, bestLap, fuelShortLaps);
+                this._opponentTracker.Update(frames, snapshot.Session.TotalLaps, bestLap, fuelShortLaps);
             }
         }
 
         // Stored before the throttle return so dke always holds the newest frame, even when the
         // recompute is skipped.
-        this.dke = snapshot;
+        this._lastSnap = snapshot;
 
         // ── Recompute display values, throttled to lap completions + 100 ms ──
-        if (ctx.dqe.CompletedLaps == this.dkd)
+        if (ctx.dqe.CompletedLaps == this._lastPublishedLap)
         {
             // Throttle: within the same lap, frames less than 100 ms after the last recompute stop
             // here. A new completed-lap count always recomputes. Setting dkc to DateTime.MinValue
             // anywhere forces the next frame through.
-            if ((DateTime.Now - this.dkc).TotalMilliseconds < 100.0)
+            if ((DateTime.Now - this._lastScoreTime).TotalMilliseconds < 100.0)
             {
                 return;
             }
         }
-        this.dkc = DateTime.Now;
-        this.dkd = ctx.dqe.CompletedLaps;
+        this._lastScoreTime = DateTime.Now;
+        this._lastPublishedLap = ctx.dqe.CompletedLaps;
 
         float lapTrackPosition = ctx.dqe.TrackPosition;
         // Out-of-range track position counts as the start of the lap.
@@ -342,54 +345,54 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             lapsLeft = Math.Max(0, snapshot.Session.TotalLaps - ctx.dqe.CompletedLaps);
         }
-        else if (timeLeft > 0f && this.e(ctx.dqe) is float lapPace)
+        else if (timeLeft > 0f && this.PtPaceRef(ctx.dqe) is float lapPace)
         {
-            (float? referencePace, float referenceOffset) = this.E(snapshot);
+            (float? referencePace, float referenceOffset) = LeaderPace(snapshot);
             lapsLeft = TimedRace.LapsRemaining(timeLeft, lapPace, lapFraction, referencePace, referenceOffset, 0f);
 
             // Stops still to come cost time in a timed race, so they shorten the lap count.
-            if (this.dho && lapsLeft > 0 && ctx.dqe.FuelPerLap > 0f)
+            if (this._isRace && lapsLeft > 0 && ctx.dqe.FuelPerLap > 0f)
             {
                 // Fuel used so far this lap is added back to get a start-of-lap figure. For
                 // example, 20 L at half a lap and 3 L per lap gives 21.5 L.
                 TankWindow projected = TankWindow.Compute(lapsLeft, ctx.dqe.Fuel + lapFraction * ctx.dqe.FuelPerLap,
-                    ctx.dqe.FuelPerLap, this.A(ctx.dqe, ctx.dqe.FuelPerLap), 2f);
+                    ctx.dqe.FuelPerLap, this.TankCapacity(ctx.dqe, ctx.dqe.FuelPerLap), 2f);
                 int refuelStops = this.Rules.RefuelAllowed ? projected.StopsNeeded : 0;
                 // Refuel stops count toward mandatory ones. Mandatory 2, none made and 1 refuel
                 // stop gives 1 + max(0, 2 - 0 - 1) = 2.
-                int stopsLeft = refuelStops + Math.Max(0, this.Rules.MandatoryStops - this.dil.StopsMade - refuelStops);
+                int stopsLeft = refuelStops + Math.Max(0, this.Rules.MandatoryStops - this._pit.StopsMade - refuelStops);
                 if (stopsLeft > 0)
                 {
                     // Laps are recounted with stopsLeft times this.H() as extra time, so each stop
                     // shortens the lap count.
                     lapsLeft = TimedRace.LapsRemaining(timeLeft, lapPace, lapFraction, referencePace, referenceOffset,
-                        stopsLeft * this.H());
+                        stopsLeft * this.PitLossSeconds());
                 }
             }
         }
-        this.dlt.Update(ctx.dqe.CompletedLaps, ctx.dqe.EnergyLeft, ctx.dqe.InPitLane);
+        this._energy.Update(ctx.dqe.CompletedLaps, ctx.dqe.EnergyLeft, ctx.dqe.InPitLane);
         if (wasInPitLane && !ctx.dqe.InPitLane)
         {
-            this.dlu.NewStint();
+            this._tyreWear.NewStint();
         }
 
-        DegradationFit degFit = this.dfj.Fit();
+        DegradationFit degFit = this._tyreModel.Fit();
 
         DegradationFactors factors = new DegradationFactors(
             ctx.dqe.RoadTemp > 0f ? ctx.dqe.RoadTemp : ctx.dqe.AirTemp, null,
             ctx.dqe.Fuel,
             ctx.dqe.MaxFuel > 0f ? ctx.dqe.MaxFuel : 0f, 0.15f, 2f);
         IReadOnlyList<RemoteCandidateRow> candidateRows = this.A(snapshot, ctx.dqe, degFit, lapsLeft);
-        this.a(snapshot, ctx.dqe);
-        this.B(snapshot, ctx.dqe);
+        this.RecordMemory(snapshot, ctx.dqe);
+        this.AnnounceCalibration(snapshot, ctx.dqe);
 
-        float fuelPerLap = FuelLapEstimate.Resolve(ctx.dqe.FuelPerLap, this.djx, this.a(ctx.dqe), this.dkn, ctx.dqe.Fuel,
-                                             ctx.dqe.FuelEstimatedLaps, this.dfm.PerLap);
+        float fuelPerLap = FuelLapEstimate.Resolve(ctx.dqe.FuelPerLap, this._cleanLaps, this.FuelPerLapEstimate(ctx.dqe), this._calibrationProfile, ctx.dqe.Fuel,
+                                             ctx.dqe.FuelEstimatedLaps, this._fuelRate.PerLap);
         // lapsLeft is -1 when unknown, so only an exact 0 (or dlb) means finished.
-        bool finished = lapsLeft == 0 || this.dlb;
+        bool finished = lapsLeft == 0 || this._fuelMarginTight;
         // Kept for the opponent block, which runs before the throttle on later frames.
-        this.div = fuelPerLap;
-        this.diw = lapsLeft;
+        this._fuelPerLap = fuelPerLap;
+        this._lapsRemaining = lapsLeft;
         bool stopNeeded = false;
         int lapsOfFuel = 0;
         int? windowOpen = null;
@@ -397,17 +400,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string lapsLeftText = lapsLeft < 0 ? alz.asu.Cv() : $"{lapsLeft}{alz.asu.my()}";
         string energyKind = alz.asu.cW();
         float fuelAvailable = ctx.dqe.Fuel + lapFraction * fuelPerLap;
-        float perLap = fuelPerLap, tankCapacity = this.A(ctx.dqe, fuelPerLap);
+        float perLap = fuelPerLap, tankCapacity = this.TankCapacity(ctx.dqe, fuelPerLap);
         // Reserve comes from dfm only when rate and laps are known, with laps capped at whole laps
         // in the tank. Example: 30 left, 20 L at 3 L per lap gives min(30, 6) = 6. Otherwise it is
         // 2.
         float reserve = (fuelPerLap > 0f && lapsLeft > 0)
-            ? this.dfm.Reserve(2f, Math.Min(lapsLeft, (int)(ctx.dqe.Fuel / fuelPerLap))) : 2f;
-        this.dfo = reserve;
+            ? this._fuelRate.Reserve(2f, Math.Min(lapsLeft, (int)(ctx.dqe.Fuel / fuelPerLap))) : 2f;
+        this._lapSeconds = reserve;
 
         // Electric: the energy store runs out before the fuel does, so it drives the window.
-        if (ctx.dqe.EnergyCapacity > 0f && this.dlt.PerLap is float energyPerLap && energyPerLap > 0f
-            && this.dlt.LapsLeft(ctx.dqe.EnergyLeft, ctx.dqe.EnergyCapacity) is int energyLaps
+        if (ctx.dqe.EnergyCapacity > 0f && this._energy.PerLap is float energyPerLap && energyPerLap > 0f
+            && this._energy.LapsLeft(ctx.dqe.EnergyLeft, ctx.dqe.EnergyCapacity) is int energyLaps
             && (fuelPerLap <= 0f || energyLaps < (int)Math.Floor(Math.Max(0f, ctx.dqe.Fuel - reserve) / fuelPerLap)))
         {
             // Energy takes over when there is no fuel rate, or it lasts fewer laps than the fuel
@@ -418,7 +421,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             perLap = energyPerLap; tankCapacity = ctx.dqe.EnergyCapacity;
             reserve = ctx.dqe.EnergyCapacity * 0.02f;
         }
-        this.dlx = energyKind;
+        this._standingCall = energyKind;
 
         TankWindow tankWindow = default;
         float? mustSave = null, saveTarget = null;
@@ -435,9 +438,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 if (stopNeeded)
                 {
                     // A positive value from this.E() can only move the close earlier, never later.
-                    int closeLap = this.E() is int lockedClose && lockedClose > 0 ? Math.Min(tankWindow.CloseLap, lockedClose) : tankWindow.CloseLap;
+                    int closeLap = this.SelectedStopsLive() is int lockedClose && lockedClose > 0 ? Math.Min(tankWindow.CloseLap, lockedClose) : tankWindow.CloseLap;
                     // Last boxable lap: a critical fuel margin pulls the close forward.
-                    closeLap = Math.Max(1, closeLap - (FuelCritical.Laps(this.A(ctx.dqe)) - 1));
+                    closeLap = Math.Max(1, closeLap - (FuelCritical.Laps(this.LapTimeEstimateS(ctx.dqe)) - 1));
                     // Open is never after close. Both are laps from now made absolute: close 8 at
                     // 20 completed laps is lap 28. Close is at least 1.
                     windowOpen = Math.Min(tankWindow.OpenLap, closeLap) + ctx.dqe.CompletedLaps;
@@ -465,9 +468,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
             }
         }
 
-        if (this.dho && !finished && this.Rules.MandatoryStops > 0 && lapsLeft > 2)
+        if (this._isRace && !finished && this.Rules.MandatoryStops > 0 && lapsLeft > 2)
         {
-            int mandatoryLeft = Math.Max(0, this.Rules.MandatoryStops - this.dil.StopsMade);
+            int mandatoryLeft = Math.Max(0, this.Rules.MandatoryStops - this._pit.StopsMade);
             int refuelMapped = this.Rules.RefuelAllowed ? tankWindow.StopsNeeded : 0;
             // Stops already forced by fuel satisfy the mandatory count first.
             mandatoryStops = Math.Max(0, mandatoryLeft - refuelMapped);
@@ -479,16 +482,16 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 mandatoryClose = ctx.dqe.CompletedLaps + lapsLeft - 2;
             }
         }
-        this.r = (this.Rules.RefuelAllowed ? tankWindow.StopsNeeded : 0) + mandatoryStops;
+        this._stintLaps = (this.Rules.RefuelAllowed ? tankWindow.StopsNeeded : 0) + mandatoryStops;
 
         // ── Rival pit predictions ────────────────────────────────────────────
-        List<OpponentPrediction> pitting = this.dfk.Predictions.Where(new Func<OpponentPrediction, bool>(ctx.A)).ToList();
+        List<OpponentPrediction> pitting = this._opponentTracker.Predictions.Where(new Func<OpponentPrediction, bool>(ctx.A)).ToList();
         // Laps from now to the earliest predicted rival stop, or null if none.
         int? nextRivalStop = pitting.Count > 0
             ? pitting.Min(new Func<OpponentPrediction, int>(LiveStrategyEngine.aqy.doh.A)) - ctx.dqe.CompletedLaps
             : null;
 
-        PitRushWindow? rush = this.dfk.PitRushWindows.FirstOrDefault(new Func<PitRushWindow, bool>(ctx.A));
+        PitRushWindow? rush = this._opponentTracker.PitRushWindows.FirstOrDefault(new Func<PitRushWindow, bool>(ctx.A));
         string rushText;
         if (rush != null)
         {
@@ -514,20 +517,20 @@ public sealed partial class LiveStrategyEngine : IDisposable
         bool raining = snapshot.Session.Weather == alz.asu.fT() || snapshot.Session.Weather == alz.asu.NI() || ctx.dqe.RainIntensity > 0;
         if (raining)
         {
-            this.djz = ctx.dqe.CompletedLaps;
+            this._ageOrigin = ctx.dqe.CompletedLaps;
             // Keeps the worst intensity seen, capped at 1. Rain reported by weather with no
             // positive intensity counts as 1.
-            this.dlw = Math.Max(this.dlw, ctx.dqe.RainIntensity <= 0 ? 1f : Math.Min(1f, ctx.dqe.RainIntensity));
+            this._stintSumS = Math.Max(this._stintSumS, ctx.dqe.RainIntensity <= 0 ? 1f : Math.Min(1f, ctx.dqe.RainIntensity));
         }
 
         // Wet-to-dry switch: advised once the track has dried, never by a fixed lap count.
         string trackText = alz.asu.Cv();
         bool switchToDry = false;
         string? recommended = null;
-        if (this.djz is int rainLap && rainLap >= 0)
+        if (this._ageOrigin is int rainLap && rainLap >= 0)
         {
             // While it rains, wetness is at least 0.1.
-            float wetness = raining ? Math.Max(0.1f, this.dlw) : this.dlw;
+            float wetness = raining ? Math.Max(0.1f, this._stintSumS) : this._stintSumS;
             float surfaceTemp = ctx.dqe.RoadTemp > 0f ? ctx.dqe.RoadTemp : ctx.dqe.AirTemp;
             int lapsSinceRain = raining ? 0 : Math.Max(0, ctx.dqe.CompletedLaps - rainLap);
             DryingAdvice drying = WeatherAdvisor.AssessDrying(wetness, surfaceTemp, lapsSinceRain);
@@ -544,14 +547,14 @@ public sealed partial class LiveStrategyEngine : IDisposable
         TyreKind? tyreSwitch = null;
         if (recommended != null && ctx.dqe.Tyres.Compound.Length > 0)
         {
-            bool hasInters = CarTypeClassifier.ProfileFor(this.dhe).Compounds.Contains(alz.asu.NJ());
+            bool hasInters = CarTypeClassifier.ProfileFor(this._planCar).Compounds.Contains(alz.asu.NJ());
             tyreSwitch = TyreChoice.SwitchTo(TyreChoice.Fitted(ctx.dqe.Tyres.Compound, ctx.dqe.Tyres.RainTyres),
                 TyreChoice.Wanted(recommended, hasInters), raining);
         }
 
         // Temperature trend is shown only when there is no drying text and the trend is at least
         // 0.1 per lap.
-        if (trackText == alz.asu.Cv() && this.dgj.PerLap is float tempTrend && Math.Abs(tempTrend) >= 0.1f)
+        if (trackText == alz.asu.Cv() && this._trackTempTrend.PerLap is float tempTrend && Math.Abs(tempTrend) >= 0.1f)
         {
             trackText = $"{alz.asu.Nl()}{(tempTrend > 0f ? alz.asu.Nm() : alz.asu.NM())}{alz.asu.bc()}{Math.Abs(tempTrend).ToString(alz.asu.Ho())}{alz.asu.NN()}";
         }
@@ -561,20 +564,20 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (penalty != null && penalty.Type == alz.asu.fv())
         {
             // First-seen lap stays fixed until the penalty is no longer of that type.
-            if (this.dgi == null) { this.dgi = ctx.dqe.CompletedLaps; }
+            if (this._strategistPitLap == null) { this._strategistPitLap = ctx.dqe.CompletedLaps; }
         }
-        else { this.dgi = null; }
-        this.dhb.Update(snapshot.Session.Caution ?? alz.asu.I(), ctx.dqe.SpeedKmh, ctx.dqe.InPitLane,
+        else { this._strategistPitLap = null; }
+        this._cautionPace.Update(snapshot.Session.Caution ?? alz.asu.I(), ctx.dqe.SpeedKmh, ctx.dqe.InPitLane,
                         Environment.TickCount64 / 1000d);
         string penaltyText = penalty?.Message ?? alz.asu.I();
         string penaltyColor = penalty != null && penalty.Type == alz.asu.fv() ? alz.asu.No()
             : penalty != null && penalty.Type == alz.asu.Nn() ? alz.asu.NO() : alz.asu.mj();
 
-        bool hasFuelRate = ctx.dqe.FuelPerLap > 0f || this.a(ctx.dqe) > 0f;
+        bool hasFuelRate = ctx.dqe.FuelPerLap > 0f || this.FuelPerLapEstimate(ctx.dqe) > 0f;
         bool hasGaps = ctx.dqe.GapAhead > 0f || ctx.dqe.GapBehind > 0f;
-        ConfidenceInfo confidence = ConfidenceMeter.Evaluate(hasFuelRate, degFit.SampleCount, this.dfl.StopCount > 0, hasGaps, this.dga != null);
+        ConfidenceInfo confidence = ConfidenceMeter.Evaluate(hasFuelRate, degFit.SampleCount, this._pitDeltaMeter.StopCount > 0, hasGaps, this._plan != null);
         var missing = new List<string>();
-        if (!(ctx.dqe.FuelPerLap > 0f) && !(this.a(ctx.dqe) > 0f))
+        if (!(ctx.dqe.FuelPerLap > 0f) && !(this.FuelPerLapEstimate(ctx.dqe) > 0f))
         {
             missing.Add(alz.asu.NP());
         }
@@ -584,7 +587,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             missing.Add(alz.asu.Np());
         }
-        if (this.dfl.StopCount == 0)
+        if (this._pitDeltaMeter.StopCount == 0)
         {
             missing.Add(alz.asu.NQ());
         }
@@ -592,7 +595,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             missing.Add(alz.asu.aE());
         }
-        if (this.dga == null)
+        if (this._plan == null)
         {
             missing.Add(alz.asu.Nq());
         }
@@ -602,11 +605,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string confidenceColor = confidence.Score >= 0.75f ? alz.asu.Nr() : confidence.Score >= 0.45f ? alz.asu.NO() : alz.asu.mj();
 
         // Compound advice from the planned stint length and track temperature.
-        float stintLength = this.dga != null && this.dga.LapsPerStint > 0f ? this.dga.LapsPerStint : this.djx;
-        IReadOnlyList<string> compounds = CarTypeClassifier.ProfileFor(this.dhe).Compounds;
+        float stintLength = this._plan != null && this._plan.LapsPerStint > 0f ? this._plan.LapsPerStint : this._cleanLaps;
+        IReadOnlyList<string> compounds = CarTypeClassifier.ProfileFor(this._planCar).Compounds;
         float compoundTemp = ctx.dqe.RoadTemp > 0f ? ctx.dqe.RoadTemp : ctx.dqe.AirTemp;
         CompoundAdvice compoundAdvice = CompoundAdvisor.Recommend(stintLength, compoundTemp, compounds);
-        string compoundText = this.dga != null && this.dga.LapsPerStint > 0f
+        string compoundText = this._plan != null && this._plan.LapsPerStint > 0f
             ? string.Concat(compoundAdvice.Label, alz.asu.bg(), compoundAdvice.Reason, alz.asu.H())
             : (ctx.dqe.Tyres.Compound.Length > 0 ? ctx.dqe.Tyres.Compound : compoundAdvice.Label) ?? alz.asu.I();
 
@@ -618,12 +621,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // 1), floored at 0.3. Example: slope 0.08 over 6 laps gives 0.48; over 2 laps, 0.16
         // becomes 0.3.
         float freshTyreGain = !degFit.HasFit ? 0.5f
-            : Math.Max(0.3f, DegradationModel.AdjustedSlopePerLap(degFit, factors) * Math.Max(1, this.djx));
-        ctx.dqf = this.G(snapshot, ctx.dqe);
-        float gapAhead = this.g(snapshot, ctx.dqe);
+            : Math.Max(0.3f, DegradationModel.AdjustedSlopePerLap(degFit, factors) * Math.Max(1, this._cleanLaps));
+        ctx.dqf = this.ClassPosition(snapshot, ctx.dqe);
+        float gapAhead = this.GapAhead(snapshot, ctx.dqe);
         if (gapAhead > 0f && ctx.dqf > 1)
         {
-            OpponentPrediction? undercutRival = this.dfk.Predictions.FirstOrDefault(new Func<OpponentPrediction, bool>(ctx.B));
+            OpponentPrediction? undercutRival = this._opponentTracker.Predictions.FirstOrDefault(new Func<OpponentPrediction, bool>(ctx.B));
             // Only rivals with an observed, not estimated, pit lap after the current lap are used.
             if (undercutRival != null && !undercutRival.Estimated && undercutRival.PredictedPitLap is int rivalPit && rivalPit > ctx.dqe.CompletedLaps)
             {
@@ -635,7 +638,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                     undercutTarget = undercutRival.Name;
                     // Spoken as confident only with 5 or more samples, a fit, a measured stop, and
                     // at least one observed rival stint.
-                    undercutConfident = degFit.SampleCount >= 5 && degFit.HasFit && this.dfl.StopCount > 0 && undercutRival.ObservedStints >= 1;
+                    undercutConfident = degFit.SampleCount >= 5 && degFit.HasFit && this._pitDeltaMeter.StopCount > 0 && undercutRival.ObservedStints >= 1;
                 }
             }
         }
@@ -643,21 +646,21 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // ── Racecraft: battles + clean air ───────────────────────────────────
         BattleCall? battle = null;
         int? cleanAirLap = null;
-        if (this.dho && !finished && !ctx.dqe.InPitLane)
+        if (this._isRace && !finished && !ctx.dqe.InPitLane)
         {
             LiveStrategyEngine.arc rivalScope = new LiveStrategyEngine.arc();
-            List<RivalCar> rivals = this.f(snapshot, ctx.dqe);
-            float pitLoss = this.H();
-            this.dha = FinishProjection.Position(rivals, lapsLeft, this.r, pitLoss,
+            List<RivalCar> rivals = this.Rivals(snapshot, ctx.dqe);
+            float pitLoss = this.PitLossSeconds();
+            this._recLap = FinishProjection.Position(rivals, lapsLeft, this._stintLaps, pitLoss,
                 penalty != null && penalty.Type == alz.asu.Nn() ? penalty.TimeSeconds : 0f);
-            bool evidence = degFit.HasFit && degFit.SampleCount >= 5 && this.dfl.StopCount > 0;
-            rivalScope.dqj = this.dfk.Predictions.FirstOrDefault(new Func<OpponentPrediction, bool>(ctx.b));
+            bool evidence = degFit.HasFit && degFit.SampleCount >= 5 && this._pitDeltaMeter.StopCount > 0;
+            rivalScope.dqj = this._opponentTracker.Predictions.FirstOrDefault(new Func<OpponentPrediction, bool>(ctx.b));
             RivalCar? coverRival = rivalScope.dqj != null ? rivals.FirstOrDefault(new Func<RivalCar, bool>(rivalScope.A)) : null;
             RivalCar? overcutRival = null;
             // Overcut is looked for only when there is no undercut target.
             if (undercutTarget == null && ctx.dqf > 1)
             {
-                rivalScope.dqk = this.dfk.Predictions.FirstOrDefault(new Func<OpponentPrediction, bool>(ctx.C));
+                rivalScope.dqk = this._opponentTracker.Predictions.FirstOrDefault(new Func<OpponentPrediction, bool>(ctx.C));
                 if (rivalScope.dqk != null)
                 {
                     overcutRival = rivals.FirstOrDefault(new Func<RivalCar, bool>(rivalScope.a));
@@ -681,15 +684,15 @@ public sealed partial class LiveStrategyEngine : IDisposable
             }
 
             // The diagnostic record is written once per completed lap, tracked in s.
-            if (ctx.dqe.CompletedLaps != this.s)
+            if (ctx.dqe.CompletedLaps != this._lastSnapLap)
             {
-                this.s = ctx.dqe.CompletedLaps;
-                this.A(snapshot, ctx.dqe, new
+                this._lastSnapLap = ctx.dqe.CompletedLaps;
+                WriteSnap(snapshot, ctx.dqe, new
                 {
                     Evidence = evidence,
                     Samples = degFit.SampleCount,
                     HasFit = degFit.HasFit,
-                    HasStops = this.dfl.StopCount > 0,
+                    HasStops = this._pitDeltaMeter.StopCount > 0,
                     PitLoss = pitLoss,
                     TyreGain = freshTyreGain,
                     StopNeeded = stopNeeded,
@@ -712,74 +715,74 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
 
         // A null from this.E(ctx.dqe) passes, because the lifted comparison is false.
-        bool tyreLifeKnown = degFit.HasFit && degFit.SampleCount >= 5 && !(this.E(ctx.dqe) < 0.5f);
+        bool tyreLifeKnown = degFit.HasFit && degFit.SampleCount >= 5 && !(this.ObserveWear(ctx.dqe) < 0.5f);
         // Example: end of life at stint lap 18 with djx 16 leaves 2 laps, so tyres are near the
         // end.
         bool tyresNearEnd = tyreLifeKnown
             && DegradationModel.EndOfLifeLapInStint(degFit, factors, 0f, 0f) is int endOfLife
-            && Math.Max(0, endOfLife - Math.Max(1, this.djx)) <= 2;
+            && Math.Max(0, endOfLife - Math.Max(1, this._cleanLaps)) <= 2;
 
-        if (!this.dho && this.dgl?.Stints is { Count: > 1 })
+        if (!this._isRace && this._driverRotation?.Stints is { Count: > 1 })
         {
-            this.C(string.Concat(alz.asu.Ns(), snapshot.Session.SessionType, alz.asu.NT()));
+            this.ExplainRotation(string.Concat(alz.asu.Ns(), snapshot.Session.SessionType, alz.asu.NT()));
         }
-        DriverSwap? driverSwap = this.dho ? this.F(snapshot, ctx.dqe) : null;
+        DriverSwap? driverSwap = this._isRace ? this.NextDriverSwap(snapshot, ctx.dqe) : null;
 
         bool underCaution = snapshot.Session.Caution == alz.asu.lR() || snapshot.Session.Caution == alz.asu.lr()
             || snapshot.Session.Caution == alz.asu.lS();
-        bool cautionStopMapped = this.A(tankWindow, lapsLeft, perLap, tankCapacity, reserve, mandatoryStops);
+        bool cautionStopMapped = this.WindowCovers(tankWindow, lapsLeft, perLap, tankCapacity, reserve, mandatoryStops);
         // True for the exit lap and the lap after it.
-        bool justPitted = this.dji is int exitLap && exitLap >= 0 && ctx.dqe.CompletedLaps - exitLap < 2;
+        bool justPitted = this._nextPlannedBox is int exitLap && exitLap >= 0 && ctx.dqe.CompletedLaps - exitLap < 2;
         CallInputs callInputs = new CallInputs(ctx.dqe.CompletedLaps, lapsOfFuel, stopNeeded, windowOpen, windowClose,
-            undercutGain, undercutTarget, nextRivalStop, tyresNearEnd, weather.Level == alz.asu.Nt(), this.d(snapshot),
-            CautionStop.Worth(underCaution, this.r, lapsLeft, cautionStopMapped, justPitted),
-            mandatoryStops, mandatoryOpen, mandatoryClose, this.E(ctx.dqe), switchToDry, mustSave, saveTarget,
+            undercutGain, undercutTarget, nextRivalStop, tyresNearEnd, weather.Level == alz.asu.Nt(), Classify(snapshot),
+            CautionStop.Worth(underCaution, this._stintLaps, lapsLeft, cautionStopMapped, justPitted),
+            mandatoryStops, mandatoryOpen, mandatoryClose, this.ObserveWear(ctx.dqe), switchToDry, mustSave, saveTarget,
             undercutConfident, energyKind);
         StrategyCall call = UnderCutAdvisor.Compose(callInputs);
 
-        bool onOutLap = this.dji is int exitLapNow && ctx.dqe.CompletedLaps <= exitLapNow;
-        int criticalLaps = FuelCritical.Laps(this.A(ctx.dqe));
+        bool onOutLap = this._nextPlannedBox is int exitLapNow && ctx.dqe.CompletedLaps <= exitLapNow;
+        int criticalLaps = FuelCritical.Laps(this.LapTimeEstimateS(ctx.dqe));
         CautionDecision? cautionDecision = null;
-        if (this.dho)
+        if (this._isRace)
         {
             string cautionNow = snapshot.Session.Caution ?? alz.asu.I();
-            bool cautionMapped = this.A(tankWindow, lapsLeft, perLap, tankCapacity, reserve, mandatoryStops);
-            bool recentStop = this.dji is int recentExit && ctx.dqe.CompletedLaps - recentExit < 2;
+            bool cautionMapped = this.WindowCovers(tankWindow, lapsLeft, perLap, tankCapacity, reserve, mandatoryStops);
+            bool recentStop = this._nextPlannedBox is int recentExit && ctx.dqe.CompletedLaps - recentExit < 2;
             int slowCars = snapshot.Opponents?.Entries.Count(new Func<OpponentEntry, bool>(LiveStrategyEngine.aqy.doh.a)) ?? 0;
-            cautionDecision = CautionPlanner.Decide(cautionNow, this.r, lapsLeft, cautionMapped, recentStop,
-                this.Rules.PitsClosedUnderCaution, this.H(), this.A(snapshot, ctx.dqe), BrainPlan.EffectiveLocks.Caution, slowCars);
+            cautionDecision = CautionPlanner.Decide(cautionNow, this._stintLaps, lapsLeft, cautionMapped, recentStop,
+                this.Rules.PitsClosedUnderCaution, this.PitLossSeconds(), this.CautionSpeedRatio(snapshot, ctx.dqe), BrainPlan.EffectiveLocks.Caution, slowCars);
         }
 
         string cautionState = snapshot.Session.Caution ?? alz.asu.I();
-        PenaltyPlan? penaltyPlan = this.dho && this.dgi is int penaltyLap
+        PenaltyPlan? penaltyPlan = this._isRace && this._strategistPitLap is int penaltyLap
             ? PenaltyPlanner.Plan(penalty, penaltyLap, ctx.dqe.CompletedLaps, lapsLeft) : null;
-        RepairAdvice? repair = this.I();
+        RepairAdvice? repair = this.AdviseRepair();
         bool repairDue = repair != null && repair.Kind == alz.asu.NU();
-        float? stretchTarget = !this.dho || !this.Rules.RefuelAllowed || stopNeeded
-            ? null : this.A(lapsLeft, fuelAvailable, perLap, reserve);
-        int? tyreSetsLeft = this.dgn.SetsLeft(this.Rules.NewTyreSets);
-        FeedHealth feedHealth = this.D(snapshot);
-        CarTrouble carTrouble = this.f();
-        TrackState trackState = this.A(snapshot, ctx.dqe, lapsLeft, finished);
-        PenaltyState penaltyState = this.A(ctx.dqe, penalty);
+        float? stretchTarget = !this._isRace || !this.Rules.RefuelAllowed || stopNeeded
+            ? null : this.SaveToFlag(lapsLeft, fuelAvailable, perLap, reserve);
+        int? tyreSetsLeft = this._tyreSets.SetsLeft(this.Rules.NewTyreSets);
+        FeedHealth feedHealth = this.ReadFeedHealth(snapshot);
+        CarTrouble carTrouble = this.BuildCarTrouble();
+        TrackState trackState = this.BuildTrackState(snapshot, ctx.dqe, lapsLeft, finished);
+        PenaltyState penaltyState = this.BuildPenaltyState(ctx.dqe, penalty);
         RainForecast forecast = new RainForecast(snapshot.Session.RainIn10Min, snapshot.Session.RainIn30Min,
             TyreChoice.Fitted(snapshot.Player.Tyres.Compound, snapshot.Player.Tyres.RainTyres) == TyreKind.Slick,
             ctx.dqe.RainIntensity > 0);
         SessionRun? sessionRun = null;
-        if (!this.dho)
+        if (!this._isRace)
         {
             float runTimeLeft = snapshot.Session.SessionTimeLeft;
-            float runFuel = this.A(ctx.dqe);
+            float runFuel = this.LapTimeEstimateS(ctx.dqe);
             // True only while completed laps still equal the exit lap.
-            bool firstLapOut = this.dji is int runExit && runExit >= 0 && ctx.dqe.CompletedLaps - runExit < 1;
-            sessionRun = new SessionRun(runTimeLeft, runFuel, ctx.dqe.InPitLane, firstLapOut, false, this.djx,
-                this.E(ctx.dqe) ?? -1f);
+            bool firstLapOut = this._nextPlannedBox is int runExit && runExit >= 0 && ctx.dqe.CompletedLaps - runExit < 1;
+            sessionRun = new SessionRun(runTimeLeft, runFuel, ctx.dqe.InPitLane, firstLapOut, false, this._cleanLaps,
+                this.ObserveWear(ctx.dqe) ?? -1f);
         }
         // Example: 20 available, reserve 2, 6 laps at 3.1 leaves -0.6, which is short.
-        bool fuelShort = this.dho && this.Rules.RefuelAllowed && !stopNeeded && mandatoryStops == 0 && lapsLeft > 0 && perLap > 0f
+        bool fuelShort = this._isRace && this.Rules.RefuelAllowed && !stopNeeded && mandatoryStops == 0 && lapsLeft > 0 && perLap > 0f
             && fuelAvailable - reserve - lapsLeft * perLap < 0f;
 
-        BrainContext brainContext = new BrainContext(this.Rules, finished, underCaution, this.djx, 0f, this.r, battle,
+        BrainContext brainContext = new BrainContext(this.Rules, finished, underCaution, this._cleanLaps, 0f, this._stintLaps, battle,
             cleanAirLap, onOutLap, cautionDecision, cautionState, penaltyPlan, repairDue, lapsLeft, stretchTarget,
             tyreSwitch, criticalLaps, driverSwap, tyreSetsLeft, feedHealth, carTrouble, trackState, penaltyState,
             forecast, sessionRun, null, fuelShort);
@@ -795,7 +798,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         if (!ctx.dqe.InPitLane)
         {
-            this.dlp.Observe(snapshot.GameId, snapshot.Session.TrackName, ctx.dqe.CompletedLaps, call, callInputs, brainContext, locks);
+            this._brainShadow.Observe(snapshot.GameId, snapshot.Session.TrackName, ctx.dqe.CompletedLaps, call, callInputs, brainContext, locks);
         }
 
         // The brain's call replaces the legacy one when its kind differs or it owns its wording,
@@ -810,23 +813,23 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string why = decision.Events.FirstOrDefault(new Func<BrainEvent, bool>(LiveStrategyEngine.aqy.doh.A))?.Reason ?? alz.asu.I();
         // Logged only when the reason changes and is not empty. dgg also records empty, so a
         // reason that returns later is logged again.
-        if (why != this.dgg && why != alz.asu.I())
+        if (why != this._lastTyreCall && why != alz.asu.I())
         {
-            this.dfg?.LogCall(alz.asu.Nu(), ctx.dqe.CompletedLaps, alz.asu.NV(), why, alz.asu.I());
+            this._log?.LogCall(alz.asu.Nu(), ctx.dqe.CompletedLaps, alz.asu.NV(), why, alz.asu.I());
         }
-        this.dgg = why;
+        this._lastTyreCall = why;
 
         string paceText = PaceAdvisor.Text(decision.Pace, decision.PaceReason);
         string paceKey = $"{decision.Pace}{alz.asu.Bs()}{decision.PaceReason}";
         // The key updates even when nothing is spoken, so a change seen in the pit lane is not
         // spoken later.
-        if (paceKey != this.dgh)
+        if (paceKey != this._lastWeatherCall)
         {
-            this.dgh = paceKey;
-            if (this.dho && !ctx.dqe.InPitLane && !finished && paceText.Length > 0
+            this._lastWeatherCall = paceKey;
+            if (this._isRace && !ctx.dqe.InPitLane && !finished && paceText.Length > 0
                 && decision.PaceReason != alz.asu.Nv() && decision.PaceReason != alz.asu.NW() && decision.PaceReason != alz.asu.Nw())
             {
-                this.A(alz.asu.Fi(), paceText);
+                this.Announce(alz.asu.Fi(), paceText);
             }
         }
 
@@ -837,11 +840,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
             advisoryText = BrainCallText.Advisory(advisory);
             string advisoryKey = $"{advisory.Kind}{alz.asu.Bs()}{advisory.Reason}{alz.asu.Bs()}{advisory.TargetLap}";
             // Repeats when the key changes, or after 5 laps on the same one.
-            if (BrainSettings.SpeakAdvisories && this.dho && (advisoryKey != this.dgd || ctx.dqe.CompletedLaps - this.dge >= 5))
+            if (BrainSettings.SpeakAdvisories && this._isRace && (advisoryKey != this._pitWindowText || ctx.dqe.CompletedLaps - this._lastAnnouncedGap >= 5))
             {
-                this.dgd = advisoryKey;
-                this.dge = ctx.dqe.CompletedLaps;
-                this.A(alz.asu.Ez(), advisoryText);
+                this._pitWindowText = advisoryKey;
+                this._lastAnnouncedGap = ctx.dqe.CompletedLaps;
+                this.Announce(alz.asu.Ez(), advisoryText);
             }
         }
 
@@ -851,17 +854,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
         else if (!brainWords)
         {
-            call = this.A(call, windowOpen, windowClose, pitting);
+            call = Reconcile(call, windowOpen, windowClose, pitting);
         }
 
         // In the pit lane this replaces both the brain and legacy calls.
-        if (ctx.dqe.InPitLane && !finished && this.dho)
+        if (ctx.dqe.InPitLane && !finished && this._isRace)
         {
-            call = this.A(ctx.dqe, fuelPerLap, lapsLeft);
+            call = this.BuildFuelCall(ctx.dqe, fuelPerLap, lapsLeft);
         }
         else if (!finished)
         {
-            call = this.A(call, decision.Call.Reason);
+            call = this.ApplyCarCondition(call, decision.Call.Reason);
         }
 
         // Same window as last time: hold the earlier wording.
@@ -869,19 +872,19 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             // A shift of up to one lap at either end keeps the old message. Held 24–28 and new
             // 25–29 keeps it; any larger move stores the new one.
-            if (this.djb is { } held && Math.Abs(heldOpen - held.Item1) <= 1 && Math.Abs(heldClose - held.Item2) <= 1)
+            if (this._pendingCall is { } held && Math.Abs(heldOpen - held.Item1) <= 1 && Math.Abs(heldClose - held.Item2) <= 1)
             {
                 call = call with { Message = held.Item3 };
             }
             else
             {
-                this.djb = (heldOpen, heldClose, call.Message);
+                this._pendingCall = (heldOpen, heldClose, call.Message);
             }
         }
 
         // After-stop amnesty: ends when it expires or when a fuel call breaks through.
-        bool amnesty = this.dhh.HasValue && DateTime.Now < this.dhh.Value;
-        bool amnestyExpired = this.dhh.HasValue && DateTime.Now >= this.dhh.Value;
+        bool amnesty = this._pitLapChangedAt.HasValue && DateTime.Now < this._pitLapChangedAt.Value;
+        bool amnestyExpired = this._pitLapChangedAt.HasValue && DateTime.Now >= this._pitLapChangedAt.Value;
         // Only calls of kind v() whose message contains either text break the amnesty.
         bool amnestyBroken = amnesty && call.Kind == alz.asu.v()
             && (call.Message.Contains(alz.asu.cW(), StringComparison.OrdinalIgnoreCase)
@@ -889,14 +892,14 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // All three amnesty fields clear together, so dhj never outlives the deadline.
         if (amnestyBroken || amnestyExpired)
         {
-            this.dhh = null;
-            this.dhi = null;
-            this.dhj = null;
+            this._pitLapChangedAt = null;
+            this._straightShotRec = null;
+            this._straightShotMax = null;
             amnesty = false;
         }
         if (amnesty)
         {
-            call = new StrategyCall(alz.asu.dw(), string.Concat(alz.asu.NC(), this.dhj));
+            call = new StrategyCall(alz.asu.dw(), string.Concat(alz.asu.NC(), this._straightShotMax));
         }
 
         string callKind = call.Kind;
@@ -958,17 +961,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
             : $"{degFit.FalloffPer10Laps.ToString(alz.asu.nD())}{alz.asu.nd()}{degFit.SampleCount}{alz.asu.nE()}{(slope * 10f).ToString(alz.asu.nD())}{alz.asu.ne()}";
 
         string endOfLifeText = tyreLifeKnown && DegradationModel.EndOfLifeLapInStint(degFit, factors, 0f, 0f) is int endOfLifeLap
-            ? $"{alz.asu.nF()}{ctx.dqe.CompletedLaps + Math.Max(0, endOfLifeLap - Math.Max(1, this.djx))}"
+            ? $"{alz.asu.nF()}{ctx.dqe.CompletedLaps + Math.Max(0, endOfLifeLap - Math.Max(1, this._cleanLaps))}"
             : alz.asu.Cv();
 
         string planText = alz.asu.Cv();
         string planColor = alz.asu.mj();
-        if (this.dga != null && this.dga.EstimatedRaceTimeSeconds > 0f && lapsLeft >= 0
+        if (this._plan != null && this._plan.EstimatedRaceTimeSeconds > 0f && lapsLeft >= 0
             && ctx.dqe.LastLapTimeMs > 0)
         {
             // The projection is total laps times the last lap. Example: 20 done and 30 left at 92
             // s gives 4600 s against the plan.
-            PlanHealth health = PlanHealthMeter.Evaluate((lapsLeft + ctx.dqe.CompletedLaps) * (ctx.dqe.LastLapTimeMs / 1000f), this.dga.EstimatedRaceTimeSeconds);
+            PlanHealth health = PlanHealthMeter.Evaluate((lapsLeft + ctx.dqe.CompletedLaps) * (ctx.dqe.LastLapTimeMs / 1000f), this._plan.EstimatedRaceTimeSeconds);
             planText = health.Level == alz.asu.nf() ? $"{(-health.DeltaSeconds).ToString(alz.asu.Dj())}{alz.asu.ng()}"
                 : health.Level == alz.asu.KU() ? $"{alz.asu.nH()}{health.DeltaSeconds.ToString(alz.asu.nh())}{alz.asu.nI()}"
                 : health.Level == alz.asu.nG() ? $"{health.DeltaSeconds.ToString(alz.asu.Dj())}{alz.asu.ni()}"
@@ -981,17 +984,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string replanDetail = alz.asu.I();
 
         // Replan offer: the simulation found a better stop count than the one being run.
-        if (BrainPlan.Mode == BrainMode.Brain && !finished && this.dga != null
-            && this.dga.Stops >= 0 && this.dhc is { } simulation && simulation.Candidates.Count > 0)
+        if (BrainPlan.Mode == BrainMode.Brain && !finished && this._plan != null
+            && this._plan.Stops >= 0 && this._lastSimulation is { } simulation && simulation.Candidates.Count > 0)
         {
             // With nothing selected, this is the plan's stop count minus stops already made.
-            int plannedStops = this.SelectedStops ?? Math.Max(0, this.dga.Stops - this.dil.StopsMade);
+            int plannedStops = this.SelectedStops ?? Math.Max(0, this._plan.Stops - this._pit.StopsMade);
             ReplanAdvice? advice = StrategyReplanner.Recommend(simulation, plannedStops, 2f);
             int bestStops = simulation.Best.Stops;
-            float? winShare = this.dgk?.For(bestStops)?.WinShare;
+            float? winShare = this._raceOdds?.For(bestStops)?.WinShare;
             // A missing win share counts as 1, so it never blocks the offer. The same best count
             // as dgc is not offered again.
-            if (advice != null && bestStops != this.dgc && winShare.GetValueOrDefault(1f) >= ReplanMinWinShare)
+            if (advice != null && bestStops != this._driverSwitchesRequired && winShare.GetValueOrDefault(1f) >= ReplanMinWinShare)
             {
                 BrainCall replanCall = new BrainCall(BrainCallKind.ReplanOffered, BrainPriority.Strategic,
                     $"{alz.asu.NB()}{bestStops}", null,
@@ -1002,7 +1005,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 if (proposed)
                 {
                     // dgb is the total for the race, including stops already made.
-                    this.dgb = bestStops + this.dil.StopsMade;
+                    this._pitStopsRequired = bestStops + this._pit.StopsMade;
                 }
                 string replanSpoken = BrainCallText.Replan(bestStops, advice.ExpectedGainSeconds, proposed, winShare);
                 replanText = proposed ? replanSpoken
@@ -1010,10 +1013,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 if (!proposed) replanDetail = replanSpoken;
                 string replanKey = $"{bestStops}{alz.asu.Bs()}{proposed}";
                 // Spoken once per combination of best count and whether it was proposed.
-                if (this.dho && !ctx.dqe.InPitLane && replanKey != this.dgf)
+                if (this._isRace && !ctx.dqe.InPitLane && replanKey != this._lastStintCall)
                 {
-                    this.dgf = replanKey;
-                    this.A(alz.asu.EW(), replanSpoken);
+                    this._lastStintCall = replanKey;
+                    this.Announce(alz.asu.EW(), replanSpoken);
                 }
             }
             else if (advice == null && BrainPlan.PendingReplan != null) { BrainPlan.WithdrawReplan(); }
@@ -1022,7 +1025,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (this.SelectedStops is int chosenStops)
         {
             selectionText = BrainPlan.Mode != BrainMode.Brain
-                ? $"{alz.asu.nk()}{chosenStops}{alz.asu.nL()}{this.dhc?.Best.Stops}{alz.asu.nl()}"
+                ? $"{alz.asu.nk()}{chosenStops}{alz.asu.nL()}{this._lastSimulation?.Best.Stops}{alz.asu.nl()}"
                 : $"{alz.asu.nM()}{chosenStops}{alz.asu.nm()}";
         }
 
@@ -1030,7 +1033,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                    ? (this.SelectedStops is int modeStops ? $"{modeStops}{alz.asu.nn()}" : alz.asu.nN())
                    : (this.SelectedStops is int brainStops ? $"{alz.asu.nO()}{brainStops}{alz.asu.nn()}" : alz.asu.Ed());
         // -1 stands for a missing window or clean-air lap.
-        this.djd = (windowOpen ?? -1, windowClose ?? -1, cleanAirLap ?? -1);
+        this._lastPitWindow = (windowOpen ?? -1, windowClose ?? -1, cleanAirLap ?? -1);
 
         // Fuel to finish uses a fixed 2 reserve here, not the computed one.
         string fuelToFinishText = finished || !(fuelPerLap > 0f) || lapsLeft < 0 ? alz.asu.Cv()
@@ -1049,33 +1052,115 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
         string weatherColor = weather.Level == alz.asu.Nt() ? alz.asu.No()
             : weather.Level == alz.asu.nP() || weather.Level == alz.asu.np() ? alz.asu.NO() : alz.asu.Nr();
-        string finishText = !this.dho || this.dha <= 0 || finished ? alz.asu.I() : $"{alz.asu.nQ()}{this.dha}";
+        string finishText = !this._isRace || this._recLap <= 0 || finished ? alz.asu.I() : $"{alz.asu.nQ()}{this._recLap}";
         string fuelConfidence = energyKind == alz.asu.cW()
-            ? FuelConfidence.Text(this.dfm.Count, this.dfm.PerLap, this.dfm.Sigma, alz.asu.nq())
+            ? FuelConfidence.Text(this._fuelRate.Count, this._fuelRate.PerLap, this._fuelRate.Sigma, alz.asu.nq())
             : alz.asu.I();
 
         this.State = new StrategyEngineState(true, snapshot.GameId, ctx.dqe.Position, ctx.dqe.TotalDrivers,
-            ctx.dqe.CompletedLaps, lapsLeft, callKind, callMessage, callColor, amnesty, this.dhj ?? alz.asu.I(),
+            ctx.dqe.CompletedLaps, lapsLeft, callKind, callMessage, callColor, amnesty, this._straightShotMax ?? alz.asu.I(),
             statusText, lapsLeftText, fuelToFinishText, surplusText, lapsOfFuel, rushText, weather.Message, weatherColor,
             trackText, compoundText, confidenceText, confidenceColor, penaltyText, penaltyColor, degradationText,
             endOfLifeText, planText, planColor, replanText, selectionText, stopsText,
-            this.dfk.Predictions.ToList(), candidateRows, this.dil.StopsMade, this.D(ctx.dqe), this.g(),
-            this.c(ctx.dqe), this.G(), this.A().Item1, this.A().Item2, BrainPlan.Mode.ToString(), advisoryText,
-            BrainPlan.PendingReplan != null ? replanDetail : alz.asu.I(), this.A(BrainPlan.EffectiveLocks), paceText,
-            finishText, this.h(), fuelConfidence, driverSwap);
+            this._opponentTracker.Predictions.ToList(), candidateRows, this._pit.StopsMade, this.PitPhaseLine(ctx.dqe), this.PitHistoryLine(),
+            this.BuildCarConditionText(ctx.dqe), this.CurrentWarning(), this.ServedKeys().Item1, this.ServedKeys().Item2, BrainPlan.Mode.ToString(), advisoryText,
+            BrainPlan.PendingReplan != null ? replanDetail : alz.asu.I(), SaveDetail(BrainPlan.EffectiveLocks), paceText,
+            finishText, this.OddsLine(), fuelConfidence, driverSwap);
 
         // 2,500,000 ticks of 100 ns is 0.25 s, so dkh fires at most four times a second however
         // often State is rebuilt.
-        if (DateTime.UtcNow.Ticks - this.dki >= 2500000L)
+        if (DateTime.UtcNow.Ticks - this._lastStateTicks >= 2500000L)
         {
-            this.dki = DateTime.UtcNow.Ticks;
-            this.dkh?.Invoke();
+            this._lastStateTicks = DateTime.UtcNow.Ticks;
+            this.StateUpdated?.Invoke();
         }
 
-        this.A(false);
+        this.AnnounceCall(false);
 
-        this.A(snapshot, ctx.dqe, degFit, undercutGain, nextRivalStop, penalty);
-        this.A(snapshot, callKind, windowOpen, windowClose, undercutConfident ? undercutGain : null, undercutTarget,
+        this.SpeakPosition(snapshot, ctx.dqe, degFit, undercutGain, nextRivalStop, penalty);
+        this.RequestStrategistAdvice(snapshot, callKind, windowOpen, windowClose, undercutConfident ? undercutGain : null, undercutTarget,
                nextRivalStop, endOfLifeText, weather.Message, confidenceText, candidateRows, lapsLeft, lapsOfFuel, mandatoryStops);
+    }
+
+    // The closures of Update: the frame's own player section and class position, and the filters and
+    // projections its LINQ calls take over the field. The names are those Update already uses.
+
+    /// <summary>The player's section and class position for one frame, with the filters over the rival predictions.</summary>
+    private sealed class aqz
+    {
+        public PlayerSection dqe = null!;
+        public int dqf;
+
+        /// <summary>A rival predicted to stop on this lap or later.</summary>
+        public bool A(OpponentPrediction o) => o.PredictedPitLap is int lap && lap >= dqe.CompletedLaps;
+
+        /// <summary>A pit rush that has not closed yet.</summary>
+        public bool A(PitRushWindow w) => w.CloseLap >= dqe.CompletedLaps;
+
+        /// <summary>A rival stop due within three laps.</summary>
+        public bool a(OpponentPrediction o) => o.PredictedPitLap - dqe.CompletedLaps <= 3;
+
+        /// <summary>The car directly ahead in class, the undercut target.</summary>
+        public bool B(OpponentPrediction o) => o.Position == dqf - 1;
+
+        /// <summary>The car directly behind in class, the one to cover.</summary>
+        public bool b(OpponentPrediction o) => o.Position == dqf + 1;
+
+        /// <summary>The car directly ahead in class, the overcut target.</summary>
+        public bool C(OpponentPrediction o) => o.Position == dqf - 1;
+    }
+
+    /// <summary>The wheel-load verdict of one frame, merged with the game's own lost-wheel flags.</summary>
+    private sealed class ara
+    {
+        public bool[] dqg = Array.Empty<bool>();
+
+        /// <summary>A wheel counts as lost when the game flags it or the wheel-load check does.</summary>
+        public bool A(bool flagged, int wheel) => flagged || dqg[wheel];
+    }
+
+    /// <summary>The player's own entry and whether the field is filtered to its class.</summary>
+    private sealed class arb
+    {
+        public OpponentEntry? dqh;
+        public bool dqi;
+
+        /// <summary>An entry in the player's class.</summary>
+        public bool A(OpponentEntry e) => e.ClassName == dqh!.ClassName;
+
+        /// <summary>The tracker's frame for an entry, placed in class when the field is filtered by class.</summary>
+        public OpponentFrame a(OpponentEntry e) => new(e.Index, e.DriverName,
+            dqi && e.PositionInClass > 0 ? e.PositionInClass : e.Position, e.Laps, e.PitStatus, e.IsPlayer,
+            e.BestLapTime ?? 0f, e.RaceNumber, e.CarId);
+    }
+
+    /// <summary>The predictions of the car to cover and of the overcut target.</summary>
+    private sealed class arc
+    {
+        public OpponentPrediction? dqj, dqk;
+
+        /// <summary>The rival car of the cover prediction.</summary>
+        public bool A(RivalCar r) => r.Name == dqj!.Name;
+
+        /// <summary>The rival car of the overcut prediction.</summary>
+        public bool a(RivalCar r) => r.Name == dqk!.Name;
+    }
+
+    /// <summary>The filters and projections of Update that read nothing of the frame.</summary>
+    private sealed class aqy
+    {
+        public static readonly aqy doh = new();
+
+        /// <summary>The player's own entry.</summary>
+        public bool A(OpponentEntry e) => e.IsPlayer;
+
+        /// <summary>The predicted stop lap of a rival that has one.</summary>
+        public int A(OpponentPrediction o) => o.PredictedPitLap.GetValueOrDefault();
+
+        /// <summary>The brain's reason for overriding a lock.</summary>
+        public bool A(BrainEvent e) => e.Kind == BrainEventKind.LockOverridden;
+
+        /// <summary>A rival in the pits right now.</summary>
+        public bool a(OpponentEntry e) => !e.IsPlayer && (e.PitStatus == alz.asu.Pc() || e.PitStatus == alz.asu.Pp());
     }
 }

@@ -12,7 +12,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 {
     private string BuildContextLine()
     {
-        PlayerSection? player = dhw;
+        PlayerSection? player = _player;
         if (player == null)
         {
             string note = BuildAdviceNote();
@@ -21,11 +21,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
 
         StrategyEngineState core = State;
-        var parts = new List<string> { dhv, alz.asu.ms() + core.CompletedLaps };
+        var parts = new List<string> { _eraPhase, alz.asu.ms() + core.CompletedLaps };
         var secondary = new List<string>();
         var status = new List<string>();
 
-        if (dhv == alz.asu.ac())
+        if (_eraPhase == alz.asu.ac())
         {
             parts.Add(alz.asu.mT() + core.Position + alz.asu.mt() + core.TotalDrivers);
             if (player.GapAhead > 0f) secondary.Add(alz.asu.mU() + player.GapAhead.ToString(alz.asu.Ho()) + alz.asu.mu());
@@ -36,8 +36,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
         else
         {
             parts.Add(alz.asu.mv() + core.Position + alz.asu.mt() + core.TotalDrivers + alz.asu.mW());
-            if (player.BestLapTimeMs > 0) parts.Add(alz.asu.mw() + A(player.BestLapTimeMs));
-            if (player.LastLapTimeMs > 0) parts.Add(alz.asu.mX() + A(player.LastLapTimeMs));
+            if (player.BestLapTimeMs > 0) parts.Add(alz.asu.mw() + LapTime(player.BestLapTimeMs));
+            if (player.LastLapTimeMs > 0) parts.Add(alz.asu.mX() + LapTime(player.LastLapTimeMs));
             if (player.SessionTimeLeft > 0f) parts.Add((player.SessionTimeLeft / 60f).ToString(alz.asu.BZ()) + alz.asu.mx());
         }
 
@@ -56,7 +56,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (State.Candidates.Count > 0)
             parts.Add(alz.asu.Oi() + string.Join(alz.asu.OJ(), State.Candidates.Take(3).Select(c => c.Name)));
         string note;
-        lock (dft) note = dfs;
+        lock (_sync) note = _lastSpokenCall;
         if (!string.IsNullOrEmpty(note))
             parts.Add(note);
 
@@ -66,12 +66,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
     }
     private void RequestStrategistAdvice(Talredex.Telemetry.Snapshot.TelemetrySnapshot snapshot, string callKind, int? pitLap, int? windowEndLap, float? fuelNeeded, string rivalName, int? rivalPosition, string tyreNote, string weatherNote, string paceNote, IReadOnlyList<RemoteCandidateRow> candidates, int lapsLeft, int raceLaps, int position)
     {
-        if (!dho || StrategistWriter is not {Model.Length: > 0} writer || dff is not { } speaker || speaker.EngineerLines != alz.asu.dn() || !speaker.Enabled || snapshot.Status != Talredex.Telemetry.Snapshot.GameStatus.Racing || snapshot.IsStale)
+        if (!_isRace || StrategistWriter is not {Model.Length: > 0} writer || _speaker is not { } speaker || speaker.EngineerLines != alz.asu.dn() || !speaker.Enabled || snapshot.Status != Talredex.Telemetry.Snapshot.GameStatus.Racing || snapshot.IsStale)
             return;
 
         int laps = snapshot.Player.CompletedLaps;
         // At most one request per completed lap.
-        if (laps == this.dfr)
+        if (laps == this._lastSpokenLap)
             return;
         if (callKind != alz.asu.w() && callKind != alz.asu.W() && callKind != alz.asu.x() && callKind != alz.asu.Ff() && callKind != alz.asu.Ew() && callKind != alz.asu.fr())
             return;
@@ -82,25 +82,25 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         // The lap is claimed only after every guard passes, so a rejected kind or a busy writer
         // does not use up this lap's single request.
-        dfr = laps;
-        int? lastStopLap = dil.StopsMade > 0 ? dil.Visits.Last(visit => visit.IsRealStop).Lap : (int?)null;
+        _lastSpokenLap = laps;
+        int? lastStopLap = _pit.StopsMade > 0 ? _pit.Visits.Last(visit => visit.IsRealStop).Lap : (int?)null;
         // Laps since the last real stop, never negative. For example, lap 12 with a stop on lap 8
         // gives 4.
         int stint = lastStopLap is {} box ? Math.Max(0, laps - box) : laps;
         string note;
-        lock (dft)
+        lock (_sync)
         {
             // Clearing dfx makes the outcome join the note only once. It runs under the same lock
             // BuildAdviceNote reads with.
-            string outcome = EngineerWriter.AdviceOutcome(dfx, dfy, dil.StopsMade, lastStopLap, laps);
+            string outcome = EngineerWriter.AdviceOutcome(_playedCategory, _playedStep, _pit.StopsMade, lastStopLap, laps);
             if (outcome.Length > 0)
             {
-                dfs = dfz + alz.asu.Oj() + outcome;
-                dfx = null;
+                _lastSpokenCall = _lastFuelCall + alz.asu.Oj() + outcome;
+                _playedCategory = null;
             }
-            note = dfs;
+            note = _lastSpokenCall;
         }
-        PlayerSection? live = dhw;
+        PlayerSection? live = _player;
         EngineerWriter.StrategistRequest request = new(
             laps,
             lapsLeft,
@@ -117,18 +117,18 @@ public sealed partial class LiveStrategyEngine : IDisposable
             paceNote,
             candidates.Take(3).Select(c => new EngineerWriter.StrategistCandidate(c.Name, c.CarName, c.Interval, c.Position, c.PacePositions, c.Number, c.Starting)).ToList(),
             live != null
-                ? A(dhv, live, State)
+                ? StatusLine(_eraPhase, live, State)
                 : alz.asu.I(),
-            speaker.a(),
+            speaker.RecentlySpoken(),
             note,
             callKind,
             snapshot.Player.GapAhead is > 0f and < 120f ? snapshot.Player.GapAhead : 0f,
             Math.Max(0f, snapshot.Player.GapBehind),
             stint,
-            dil.StopsMade);
+            _pit.StopsMade);
         // The stop count is captured now, so the answer is handled against the stops made when it
         // was asked.
-        int pitted = dil.StopsMade;
+        int pitted = _pit.StopsMade;
         // The request runs on the thread pool and is not awaited.
         _ = Task.Run(() => writer.ask(request, answer =>
             A(answer, pitted)));
@@ -139,10 +139,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // A combined lateral and longitudinal load of 3.5 g or more counts only above 40 km/h
         // outside the pit lane. For example, (3, 2) gives √13 ≈ 3.61, which counts.
         if (player.AccG is {Length: >= 2} g && !player.InPitLane && player.SpeedKmh >= 40f && MathF.Sqrt(g[0] * g[0] + g[1] * g[1]) >= 3.5f)
-            dhs = seconds;
+            _lastDamageValue = seconds;
 
         // -1 while dhs is negative.
-        return dhs < 0 ? -1 : (float)(seconds - dhs);
+        return _lastDamageValue < 0 ? -1 : (float)(seconds - _lastDamageValue);
     }
     private void LogDamageChange(Talredex.Telemetry.Snapshot.PlayerSection player)
     {
@@ -152,14 +152,14 @@ public sealed partial class LiveStrategyEngine : IDisposable
         bool changed = false;
         // A NaN baseline forces the first reading to log, and changes of 0.01 or less are ignored.
         for (int i = 0; i < 4; i++)
-            if (float.IsNaN(dhu[i]) || MathF.Abs(readings[i] - dhu[i]) > 0.01f)
+            if (float.IsNaN(_wheelValues[i]) || MathF.Abs(readings[i] - _wheelValues[i]) > 0.01f)
                 changed = true;
 
         if (!changed)
             return;
 
         // The baseline moves only when a change is logged.
-        Array.Copy(readings, dhu, 4);
+        Array.Copy(readings, _wheelValues, 4);
         float accel = player.AccG is { Length: >= 2 } g ? MathF.Sqrt(player.AccG[0] * player.AccG[0] + player.AccG[1] * player.AccG[1]) : 0f;
         AppLog.Info(alz.asu.OK() + readings[0].ToString(alz.asu.iS())
             + alz.asu.Ok() + readings[1].ToString(alz.asu.iS())
@@ -175,9 +175,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
     }
     private float DamagePenaltyPerLap(Talredex.Telemetry.Snapshot.TelemetrySnapshot snapshot)
     {
-        float perLap = Minotra.Domain.Strategy.DamageModel.PenaltyPerLap(dhp.CarArray, dhp.SuspensionArray);
+        float perLap = Minotra.Domain.Strategy.DamageModel.PenaltyPerLap(_damage.CarArray, _damage.SuspensionArray);
         return perLap;
     }
+    private int _urgentRepeats;
+
     private void AnnounceCall(bool force)
     {
         string key = State.CallKind + alz.asu.Bs() + State.CallMessage;
@@ -185,57 +187,57 @@ public sealed partial class LiveStrategyEngine : IDisposable
         bool repeatAllowed = false;
         // An urgent call with an unchanged key may repeat after 30 s, at most twice, since q
         // counts 0→1→2 and resets only when the key changes.
-        if (SpeechGate.IsUrgent(State.CallKind) && key == dhk && (now - dhm).TotalSeconds >= 30 && q < 2)
+        if (SpeechGate.IsUrgent(State.CallKind) && key == _remoteCandidateKey && (now - _lastRemoteUpdate).TotalSeconds >= 30 && _urgentRepeats < 2)
             repeatAllowed = true;
 
         if (repeatAllowed)
-            q++;
-        else if (key != dhk)
-            q = 0;
+            _urgentRepeats++;
+        else if (key != _remoteCandidateKey)
+            _urgentRepeats = 0;
 
         if (!force && !repeatAllowed)
         {
-            bool gapElapsed = (now - dhm).TotalMilliseconds >= 5000;
+            bool gapElapsed = (now - _lastRemoteUpdate).TotalMilliseconds >= 5000;
             // Without force or an urgent repeat, a call matching the current or previous key is
             // dropped within 5 s, and one matching the current key is dropped after that too. This
             // stops two alternating calls from flip-flopping, while the previous key may speak
             // again after 5 s.
-            if ((!gapElapsed && (key == dhk || key == dhl)) || (gapElapsed && key == dhk))
+            if ((!gapElapsed && (key == _remoteCandidateKey || key == _remoteCandidateText)) || (gapElapsed && key == _remoteCandidateKey))
                 return;
         }
 
         // dhl takes the old key only on a change, so the current and previous keys always differ.
-        if (key != dhk)
+        if (key != _remoteCandidateKey)
         {
-            dhl = dhk;
-            dhk = key;
+            _remoteCandidateText = _remoteCandidateKey;
+            _remoteCandidateKey = key;
         }
 
         // The time is stamped even if speech is later suppressed by override or replay, so the 5 s
         // and 30 s gaps count from this attempt.
-        dhm = now;
+        _lastRemoteUpdate = now;
         bool replaying = false;
         if (State.CallKind == alz.asu.w())
         {
-            var current = djd;
+            var current = _lastPitWindow;
             // A tyre call counts as a replay when Item2 is within 1, Item1 has not dropped by more
             // than 1 and Item3 matches. For example, last (10, 20, x) and now (9, 21, x) is a
             // replay. djc is kept then, so drift is measured against the last call actually taken.
-            if (djc is var lastTyre && lastTyre is {} t && Math.Abs(current.Item2 - t.Item2) <= 1 && current.Item1 >= t.Item1 - 1 && current.Item3 == t.Item3)
+            if (_snapshotKey is var lastTyre && lastTyre is {} t && Math.Abs(current.Item2 - t.Item2) <= 1 && current.Item1 >= t.Item1 - 1 && current.Item3 == t.Item3)
                 replaying = true;
 
             if (!replaying)
-                djc = current;
+                _snapshotKey = current;
         }
 
         // Speech is skipped here, but the call log and dkg below still run.
-        if (dff != null && !State.OverrideActive && !replaying && (dho || !VoiceLines.IsRaceOnly(State.CallKind)) && (State.CallKind != alz.asu.EV() || !dmt))
-            dff.Speak(State.CallKind, State.CallMessage, BuildContextLine(), dhv, alz.asu.I());
+        if (_speaker != null && !State.OverrideActive && !replaying && (_isRace || !VoiceLines.IsRaceOnly(State.CallKind)) && (State.CallKind != alz.asu.EV() || !_hasDriven))
+            _speaker.Speak(State.CallKind, State.CallMessage, BuildContextLine(), _eraPhase, alz.asu.I());
 
-        if (dfg != null && State.GameId != alz.asu.I())
-            dfg.LogCall(State.GameId, State.CompletedLaps, State.CallKind, State.CallMessage, State.ConfidenceText);
+        if (_log != null && State.GameId != alz.asu.I())
+            _log.LogCall(State.GameId, State.CompletedLaps, State.CallKind, State.CallMessage, State.ConfidenceText);
 
-        dkg?.Invoke();
+        Changed?.Invoke();
     }
     /// <summary>
     /// Priority runs from protected kinds, wheel off, flat, detached and repair to an existing call
@@ -246,16 +248,16 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (IsProtectedCallKind(callKind))
             return call;
 
-        if (dim.WheelOff)
-            return new StrategyCall(alz.asu.v(), alz.asu.On() + string.Join(alz.asu.HK(), dim.WheelOffCorners));
+        if (_carCondition.WheelOff)
+            return new StrategyCall(alz.asu.v(), alz.asu.On() + string.Join(alz.asu.HK(), _carCondition.WheelOffCorners));
 
-        if (dim.HasFlat)
-            return new StrategyCall(alz.asu.v(), alz.asu.OO() + string.Join(alz.asu.HK(), dim.FlatCorners));
+        if (_carCondition.HasFlat)
+            return new StrategyCall(alz.asu.v(), alz.asu.OO() + string.Join(alz.asu.HK(), _carCondition.FlatCorners));
 
-        if (dim.Detached)
+        if (_carCondition.Detached)
             return new StrategyCall(alz.asu.v(), alz.asu.Oo());
 
-        var repair = I();
+        var repair = AdviseRepair();
         if (repair != null && repair.Kind == alz.asu.v())
         {
             // The time loss is spoken only from 5 s upward.
@@ -268,13 +270,13 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         // Each blue-flag sighting pushes the shared 6 s hold forward. BuildTrackState extends the
         // same deadline.
-        if (dim.BlueFlag)
-            dgy = DateTime.Now.AddSeconds(6);
+        if (_carCondition.BlueFlag)
+            _lastCautionCall = DateTime.Now.AddSeconds(6);
 
-        if (DateTime.Now < dgy)
+        if (DateTime.Now < _lastCautionCall)
             return new StrategyCall(alz.asu.eD(), alz.asu.Oq());
 
-        if (dim.Overheating)
+        if (_carCondition.Overheating)
             return new StrategyCall(alz.asu.ej(), alz.asu.OR());
 
         return call;
@@ -310,12 +312,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
         long now = Environment.TickCount64;
         // Any change in these five readings resets the timer. If they stay unchanged for more than
         // 5 s, the feed is reported Off even while the status says racing.
-        if (!current.Equals(dll))
+        if (!current.Equals(_brainFp))
         {
-            dll = current;
-            dlm = now;
+            _brainFp = current;
+            _lastBrainRebuildTicks = now;
         }
-        else if (dlm > 0 && now - dlm > 5000) // readings that have not moved while the status says racing
+        else if (_lastBrainRebuildTicks > 0 && now - _lastBrainRebuildTicks > 5000) // readings that have not moved while the status says racing
         {
             return Minotra.Domain.Strategy.Brain.FeedHealth.Off;
         }
@@ -324,7 +326,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     }
     private Minotra.Domain.Strategy.Brain.CarTrouble BuildCarTrouble()
     {
-        var repair = I();
+        var repair = AdviseRepair();
         string? repairKind = repair?.Kind;
         string repairText = repairKind == alz.asu.v() ? alz.asu.GI()
             : repairKind == alz.asu.NU() ? alz.asu.Oy()
@@ -332,18 +334,18 @@ public sealed partial class LiveStrategyEngine : IDisposable
             : alz.asu.I();
 
         // Returns null when nothing is wrong and no repair applies.
-        if (!dim.HasFlat && !dim.WheelOff && !dim.Detached && !dim.Undrivable && !dim.Overheating && repairText.Length == 0)
+        if (!_carCondition.HasFlat && !_carCondition.WheelOff && !_carCondition.Detached && !_carCondition.Undrivable && !_carCondition.Overheating && repairText.Length == 0)
             return null!;
 
-        return new Minotra.Domain.Strategy.Brain.CarTrouble(dim.HasFlat, dim.WheelOff, dim.Detached, dim.Undrivable, dim.Overheating, repairText, Minotra.Domain.Strategy.DamageModel.PenaltyPerLap(dhp.CarArray, dhp.SuspensionArray), repair?.LossToFlagS ?? 0, dim.WheelOff ? string.Join(alz.asu.HK(), dim.WheelOffCorners) : dim.HasFlat ? string.Join(alz.asu.HK(), dim.FlatCorners) : alz.asu.I());
+        return new Minotra.Domain.Strategy.Brain.CarTrouble(_carCondition.HasFlat, _carCondition.WheelOff, _carCondition.Detached, _carCondition.Undrivable, _carCondition.Overheating, repairText, Minotra.Domain.Strategy.DamageModel.PenaltyPerLap(_damage.CarArray, _damage.SuspensionArray), repair?.LossToFlagS ?? 0, _carCondition.WheelOff ? string.Join(alz.asu.HK(), _carCondition.WheelOffCorners) : _carCondition.HasFlat ? string.Join(alz.asu.HK(), _carCondition.FlatCorners) : alz.asu.I());
     }
     private Minotra.Domain.Strategy.Brain.TrackState BuildTrackState(Talredex.Telemetry.Snapshot.TelemetrySnapshot snapshot, Talredex.Telemetry.Snapshot.PlayerSection player, int position, bool finished)
     {
-        if (dim.BlueFlag)
-            dgy = DateTime.Now.AddSeconds(6);
+        if (_carCondition.BlueFlag)
+            _lastCautionCall = DateTime.Now.AddSeconds(6);
 
         string sessionType = snapshot.Session.Phase ?? alz.asu.I();
-        return new Minotra.Domain.Strategy.Brain.TrackState(sessionType, string.Equals(player.Flag, alz.asu.Oz(), StringComparison.OrdinalIgnoreCase), DateTime.Now < dgy, dho && !finished && sessionType == alz.asu.BR(), dho && !finished && position == 1 && player.CompletedLaps > 0);
+        return new Minotra.Domain.Strategy.Brain.TrackState(sessionType, string.Equals(player.Flag, alz.asu.Oz(), StringComparison.OrdinalIgnoreCase), DateTime.Now < _lastCautionCall, _isRace && !finished && sessionType == alz.asu.BR(), _isRace && !finished && position == 1 && player.CompletedLaps > 0);
     }
     private Minotra.Domain.Strategy.Brain.PenaltyState BuildPenaltyState(Talredex.Telemetry.Snapshot.PlayerSection player, Minotra.Domain.Strategy.PenaltyInfo penalty)
     {
@@ -356,18 +358,18 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private string BuildCarConditionText(Talredex.Telemetry.Snapshot.PlayerSection player)
     {
         var parts = new List<string>();
-        if (!dhp.Reported)
+        if (!_damage.Reported)
         {
             parts.Add(alz.asu.oA());
         }
         else
         {
-            float worst = dim.WorstDamage;
+            float worst = _carCondition.WorstDamage;
             if (worst > 0)
             {
                 // Severity bands are 0.75 and above, 0.4 and above, then below 0.4.
                 string area = worst >= 0.75f ? alz.asu.ob() : worst >= 0.4f ? alz.asu.oB() : alz.asu.oa();
-                float perLap = Minotra.Domain.Strategy.DamageModel.PenaltyPerLap(dhp.CarArray, dhp.SuspensionArray);
+                float perLap = Minotra.Domain.Strategy.DamageModel.PenaltyPerLap(_damage.CarArray, _damage.SuspensionArray);
                 // The per-lap cost is added only at 0.1 or more.
                 parts.Add(perLap < 0.1f ? alz.asu.oC() + area : alz.asu.oC() + area + alz.asu.oc() + perLap.ToString(alz.asu.Ho()) + alz.asu.oD());
             }
@@ -383,26 +385,26 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (player.OilTempC > 0)
             parts.Add(alz.asu.oF() + player.OilTempC.ToString(alz.asu.BZ()) + alz.asu.oe());
 
-        if (dim.Contacts > 0)
-            parts.Add(alz.asu.of() + dim.Contacts);
+        if (_carCondition.Contacts > 0)
+            parts.Add(alz.asu.of() + _carCondition.Contacts);
 
-        if (dim.OffTracks > 0)
-            parts.Add(alz.asu.oG() + dim.OffTracks);
+        if (_carCondition.OffTracks > 0)
+            parts.Add(alz.asu.oG() + _carCondition.OffTracks);
 
         return string.Join(alz.asu.bC(), parts);
     }
     private string CurrentWarning()
     {
-        if (dim.HasFlat) return alz.asu.oI();
-        if (dim.Detached) return alz.asu.oh();
-        if (dim.BlueFlag) return alz.asu.ep();
-        if (dim.Overheating) return alz.asu.oH();
-        if (DateTime.Now < din) return alz.asu.og();
+        if (_carCondition.HasFlat) return alz.asu.oI();
+        if (_carCondition.Detached) return alz.asu.oh();
+        if (_carCondition.BlueFlag) return alz.asu.ep();
+        if (_carCondition.Overheating) return alz.asu.oH();
+        if (DateTime.Now < _lastConditionCheck) return alz.asu.og();
         return alz.asu.I();
     }
     private StrategyCall BuildFuelCall(PlayerSection player, float fuelPerLap, int lapsLeft)
     {
-        string label = dil.Phase == PitPhase.InPit ? alz.asu.oJ() : alz.asu.oi();
+        string label = _pit.Phase == PitPhase.InPit ? alz.asu.oJ() : alz.asu.oi();
         if (lapsLeft < 0)
             return new StrategyCall(alz.asu.EV(), label);
 
@@ -412,11 +414,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // For example, a 42.3 finish figure with 20 in the tank needs 22.3. With max 60 the room
         // is 40 and the call says 23. With max 35 the room is 15, the call reports the room and
         // diu becomes 1.
-        float needed = Minotra.Domain.Strategy.LiveStrategyMath.FuelToFinish(lapsLeft, fuelPerLap, dfo) - player.Fuel;
+        float needed = Minotra.Domain.Strategy.LiveStrategyMath.FuelToFinish(lapsLeft, fuelPerLap, _lapSeconds) - player.Fuel;
         // When MaxFuel is unknown the room is unlimited, so the tank-too-small branch cannot fire.
         float room = player.MaxFuel > 0f ? player.MaxFuel - player.Fuel : float.MaxValue;
         // diu is set before the early returns, so every call with a usable estimate refreshes it.
-        diu = needed > 0.5f && needed > room ? 1 : 0;
+        _tyreChangeMs = needed > 0.5f && needed > room ? 1 : 0;
         // Shortfalls up to 0.5 are treated as already covered.
         if (needed <= 0.5f)
             return new StrategyCall(alz.asu.EV(), label + alz.asu.oK());

@@ -18,12 +18,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// Where the player's car is in its pit stop, with the work being done and the time left
     /// (or spent) while it's stationary. Empty when it isn't stopping.
     /// </summary>
-    string PitPhaseLine(PlayerSection player) => dil.Phase switch
+    string PitPhaseLine(PlayerSection player) => _pit.Phase switch
     {
         PitPhase.Entering => alz.asu.oO(),
         PitPhase.InPit => player.PitStopTotalSeconds > 0f && player.PitStopElapsedSeconds >= 0f
             ? alz.asu.om() + WorkDone(player) + alz.asu.bC() + Math.Max(0f, player.PitStopTotalSeconds - player.PitStopElapsedSeconds).ToString(alz.asu.BZ()) + alz.asu.oN()
-            : alz.asu.on() + dil.StationaryNow(Environment.TickCount64 / 1000.0).ToString(alz.asu.BZ()) + alz.asu.FQ(),
+            : alz.asu.on() + _pit.StationaryNow(Environment.TickCount64 / 1000.0).ToString(alz.asu.BZ()) + alz.asu.FQ(),
         _ => alz.asu.I(),
     };
 
@@ -35,12 +35,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// </summary>
     string PitHistoryLine()
     {
-        if (dil.StopsMade == 0)
+        if (_pit.StopsMade == 0)
             return alz.asu.oP();
-        var last = dil.Visits.Last(v => v.FuelAdded > 0);
+        var last = _pit.Visits.Last(v => v.FuelAdded > 0);
         var fuel = last.FuelAdded > 0 ? alz.asu.oR() + last.FuelAdded.ToString(alz.asu.BZ()) + alz.asu.no() : alz.asu.oq();
 
-        return alz.asu.op() + dil.StopsMade + alz.asu.oQ() + last.Lap + fuel +
+        return alz.asu.op() + _pit.StopsMade + alz.asu.oQ() + last.Lap + fuel +
                alz.asu.Ft() + last.StationarySeconds.ToString(alz.asu.Ho()) + alz.asu.@or() +
                (last.Planned ? alz.asu.I() : alz.asu.oS());
     }
@@ -48,39 +48,39 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// <summary>The active game's house rules.</summary>
     public RaceRules Rules
     {
-        get => dln;
-        set => dln = value;
+        get => _raceRules;
+        set => _raceRules = value;
     }
 
     /// <summary>The plan the last update reached.</summary>
-    public PlanState BrainPlan => dlo;
+    public PlanState BrainPlan => _planState;
 
     /// <summary>Every game's rules, for when the game changes.</summary>
     public Dictionary<string, RaceRules> RulesByGame
     {
-        get => dlq;
-        set => dlq = value;
+        get => _rulesBySlug;
+        set => _rulesBySlug = value;
     }
 
     /// <summary>Persists the stored rules.</summary>
     public Action SaveRules
     {
-        get => dlr;
-        set => dlr = value;
+        get => _brainRetarget;
+        set => _brainRetarget = value;
     }
 
     /// <summary>The game the rules belong to.</summary>
-    public string RulesGame => dls;
+    public string RulesGame => _lastBrainCall;
 
     /// <summary>Replaces the rules outright, and makes sure they are the ones stored for this game.</summary>
     public void SetRules(RaceRules rules)
     {
         Rules = rules;
-        dkc = DateTime.MinValue;
+        _lastScoreTime = DateTime.MinValue;
         // Stored and saved only when the game is known and a store has been set.
-        if (RulesByGame != null && dls.Length > 0)
+        if (RulesByGame != null && _lastBrainCall.Length > 0)
         {
-            RulesByGame[dls] = rules;
+            RulesByGame[_lastBrainCall] = rules;
             SaveRules?.Invoke();
         }
     }
@@ -90,17 +90,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         // An empty or unchanged game keeps the current rules, so rules set by SetRules aren't
         // replaced on every frame.
-        if (game.Length == 0 || game == dls)
+        if (game.Length == 0 || game == _lastBrainCall)
             return;
 
-        dls = game;
+        _lastBrainCall = game;
         Rules = RulesByGame != null && RulesByGame.TryGetValue(game, out var stored)
             ? stored
             : RaceRules.Default;
     }
 
     // the kind of session, read from the game's session type
-    static string SessionKind(TelemetrySnapshot snap)
+    static string Classify(TelemetrySnapshot snap)
     {
         var type = snap.Session.SessionType ?? alz.asu.I();
         if (type.Contains(alz.asu.gQ(), StringComparison.OrdinalIgnoreCase))
@@ -114,9 +114,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
     // the time a stop costs: measured if possible, else the plan's average, else the player's history
     float PitLossSeconds() =>
-        dfl.Measured
-        ?? (dga != null && dga.TotalPitDeltaSeconds > 0f && dga.Stops > 0 ? dga.TotalPitDeltaSeconds / dga.Stops : (float?)null)
-        ?? (dkn != null && dkn.PitLossSeconds > 0f ? dkn.PitLossSeconds : (float?)null)
+        _pitDeltaMeter.Measured
+        ?? (_plan != null && _plan.TotalPitDeltaSeconds > 0f && _plan.Stops > 0 ? _plan.TotalPitDeltaSeconds / _plan.Stops : (float?)null)
+        ?? (_calibrationProfile != null && _calibrationProfile.PitLossSeconds > 0f ? _calibrationProfile.PitLossSeconds : (float?)null)
         ?? 25f;
 
     // the tank's size, when the game doesn't report it: the plan's stint, or ten laps over what's in it
@@ -124,8 +124,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         if (player.MaxFuel > 0f)
             return player.MaxFuel;
-        if (dga != null && dga.FuelPerLap > 0f && dga.LapsPerStint > 0f)
-            return dga.FuelPerLap * dga.LapsPerStint;
+        if (_plan != null && _plan.FuelPerLap > 0f && _plan.LapsPerStint > 0f)
+            return _plan.FuelPerLap * _plan.LapsPerStint;
         // E.g. 40 in the tank at 3 per lap gives 70; 0 when there's no consumption to go on.
         return fuelPerLap > 0f ? player.Fuel + 10f * fuelPerLap : 0f;
     }
@@ -147,7 +147,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     // the three likeliest outcomes of the last odds run
     string OddsLine()
     {
-        var odds = dgk;
+        var odds = _raceOdds;
         if (odds == null || odds.Runs <= 0 || odds.Odds.Count < 2)
             return alz.asu.I();
 
@@ -161,8 +161,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         // The last argument is 0.75 when saving was on last frame and 0.5 otherwise, so the state
         // keeps to one side near the boundary instead of flipping every frame.
-        var save = FinishFuel.SaveToFlag(laps, fuel, fuelPerLap, margin, dgx ? 0.75f : 0.5f);
-        dgx = save.HasValue;
+        var save = FinishFuel.SaveToFlag(laps, fuel, fuelPerLap, margin, _flatOutActive ? 0.75f : 0.5f);
+        _flatOutActive = save.HasValue;
         return save;
     }
 
@@ -172,7 +172,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// </summary>
     DriverSwap NextDriverSwap(TelemetrySnapshot snap, PlayerSection player)
     {
-        var rotation = dgl;
+        var rotation = _driverRotation;
         if (rotation?.Stints is not { Count: > 1 })
         {
             ExplainRotation(alz.asu.ov());
@@ -181,7 +181,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         AdoptRotation(snap, rotation);
         // Reread, since AdoptRotation may have replaced the rotation with one for the real lineup.
-        rotation = dgl;
+        rotation = _driverRotation;
 
         var driver = snap.Opponents?.Entries.FirstOrDefault(e => e.IsPlayer)?.DriverName ?? alz.asu.I();
         if (driver.Length == 0)
@@ -189,21 +189,21 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // The name counts as reported only when the game gives a driver index too; otherwise the
         // remembered driver is used.
         var reported = snap.Player.DriverIndex >= 0 && driver.Length > 0;
-        if (!reported && dmf.Length > 0)
-            driver = dmf;
+        if (!reported && _lastIncidentCall.Length > 0)
+            driver = _lastIncidentCall;
 
         // When the game doesn't report who is driving, a swap due within a lap is held until a
         // stop beyond the count at that moment, and then the next driver is taken as seated.
-        if (dmg is { } pending && dil.StopsMade > pending.Item3)
+        if (_pendingSwap is { } pending && _pit.StopsMade > pending.Item3)
         {
-            dmf = pending.Item2;
-            dmg = null;
+            _lastIncidentCall = pending.Item2;
+            _pendingSwap = null;
             if (!reported)
-                driver = dmf;
+                driver = _lastIncidentCall;
         }
 
         // Counts as driving when out of the pit lane or moving above 1 km/h.
-        dgm.Update(driver, Environment.TickCount64 / 1000.0, !player.InPitLane || player.SpeedKmh > 1f);
+        _driverTime.Update(driver, Environment.TickCount64 / 1000.0, !player.InPitLane || player.SpeedKmh > 1f);
 
         var total = rotation.Stints[rotation.Stints.Count - 1].EndSeconds;
         var left = snap.Session.SessionTimeLeft;
@@ -224,13 +224,13 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         // Only ever grows, so it holds the most time left seen this session and isn't thrown off
         // by the clock counting down.
-        dgp = Math.Max(dgp, left);
+        _lastPitPredictedS = Math.Max(_lastPitPredictedS, left);
         // The session clock must agree with the rotation's length to within 300 s or 5% of it,
         // whichever is larger. For a 6 h rotation (21600 s) that is 1080 s; for a 1 h rotation 5%
         // is only 180 s, so 300 s applies.
-        if (Math.Abs(dgp - total) > Math.Max(300.0, total * 0.05))
+        if (Math.Abs(_lastPitPredictedS - total) > Math.Max(300.0, total * 0.05))
         {
-            ExplainRotation(alz.asu.oy() + dgp.ToString(alz.asu.BZ()) + alz.asu.oZ() + total.ToString(alz.asu.BZ()) + alz.asu.oz() + alz.asu.PA());
+            ExplainRotation(alz.asu.oy() + _lastPitPredictedS.ToString(alz.asu.BZ()) + alz.asu.oZ() + total.ToString(alz.asu.BZ()) + alz.asu.oz() + alz.asu.PA());
             return null;
         }
 
@@ -238,28 +238,28 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // Clamped to 0..total, so time left above the rotation length gives 0 elapsed rather than
         // a negative.
         var elapsed = Math.Clamp(total - left, 0.0, total);
-        var swap = DriverSwapPlanner.Next(rotation, elapsed, driver, dgm.For(driver), player.CompletedLaps, LapTimeEstimate(player));
+        var swap = DriverSwapPlanner.Next(rotation, elapsed, driver, _driverTime.For(driver), player.CompletedLaps, LapTimeEstimateS(player));
         // Held only when the seat isn't reported, keeping the swap lap, the incoming driver and
         // the stops made so far.
         if (swap != null && swap.Lap <= player.CompletedLaps + 1 && !reported)
-            dmg = (swap.Lap, swap.NextDriver, dil.StopsMade);
+            _pendingSwap = (swap.Lap, swap.NextDriver, _pit.StopsMade);
         return swap;
     }
 
     /// <summary>Why the rotation can't be followed with the driver in the seat. Null when it can.</summary>
     public string RotationMismatch
     {
-        get => dmc;
-        private set => dmc = value;
+        get => _flatOutTrigger;
+        private set => _flatOutTrigger = value;
     }
 
     void ExplainRotation(string reason)
     {
         // Logged only when the reason changes, so a steady state doesn't repeat every frame.
-        if (reason == dmd)
+        if (reason == _lastRotationKey)
             return;
 
-        dmd = reason;
+        _lastRotationKey = reason;
         AppLog.Milestone(reason == null ? alz.asu.PB() : alz.asu.Pa() + reason);
     }
 
@@ -268,8 +268,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// </summary>
     public IReadOnlyList<string>? AutoAdoptedLineup
     {
-        get => dme;
-        private set => dme = value;
+        get => _driverNames;
+        private set => _driverNames = value;
     }
 
     void AdoptRotation(TelemetrySnapshot snap, DriverRotation rot)
@@ -280,7 +280,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (lineup == null || CoverageFromRotation(rot, lineup) is not { } adopted)
             return;
 
-        dgl = adopted;
+        _driverRotation = adopted;
         AutoAdoptedLineup = lineup;
         RotationMismatch = null;
         AppLog.Milestone(alz.asu.Pb() + string.Join(alz.asu.Ft(), lineup));
@@ -319,10 +319,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             if (entry.IsPlayer || entry.PitStatus == alz.asu.Pc())
                 continue;
-            if (dlv && own != null && entry.ClassName != own.ClassName)
+            if (_raceStarted && own != null && entry.ClassName != own.ClassName)
                 continue;
 
-            var prediction = dfk.Predictions.FirstOrDefault(pr => pr.DriverName == entry.DriverName);
+            var prediction = _opponentTracker.Predictions.FirstOrDefault(pr => pr.DriverName == entry.DriverName);
             var paceDelta = ownLap > 0f && entry.LastLapTime is float lap && lap > 0f ? lap - ownLap : 0f;
             // Positive means the rival is slower, e.g. 92.3 s against 90.0 s gives 2.3; capped at
             // ±5 s.
@@ -335,7 +335,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     // the position in class when racing by class and the field reports it, else the overall one
     int ClassPosition(TelemetrySnapshot snap, PlayerSection player)
     {
-        if (dlv && snap.Opponents?.Entries.FirstOrDefault(e => e.IsPlayer) is { PositionInClass: > 0 } own)
+        if (_raceStarted && snap.Opponents?.Entries.FirstOrDefault(e => e.IsPlayer) is { PositionInClass: > 0 } own)
             return own.PositionInClass;
         return player.Position;
     }
@@ -343,7 +343,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     // the gap to the car ahead, in class when racing by class
     float GapAhead(TelemetrySnapshot snap, PlayerSection player)
     {
-        if (!dlv)
+        if (!_raceStarted)
             return player.GapAhead;
 
         var own = snap.Opponents?.Entries.FirstOrDefault(e => e.IsPlayer);
@@ -373,7 +373,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     }
 
     /// <summary>The incidents seen so far, each with its description.</summary>
-    public IReadOnlyList<(Incident, string)> Incidents => dmi;
+    public IReadOnlyList<(Incident, string)> Incidents => _incidents;
 
     // damage by part: lost and flat wheels, then the game's own per-area damage where it has it
     Dictionary<string, float> DamageParts(string game, float[] carDamage, PlayerSection p = null)
@@ -402,8 +402,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
             return parts;
         }
 
-        parts[alz.asu.PI()] = dhp.Body;
-        parts[alz.asu.Ph()] = dhp.Suspension;
+        parts[alz.asu.PI()] = _damage.Body;
+        parts[alz.asu.Ph()] = _damage.Suspension;
         return parts;
     }
 }

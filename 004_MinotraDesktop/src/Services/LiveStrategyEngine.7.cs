@@ -50,6 +50,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
         catch { /* diagnostics only */ }
     }
 
+    private string? _incidentNearby;
+    private DateTime _lastMinorIncidentAt, _incidentFollowUpAt;
+
     /* per-frame incident detection: feed the detector, then speak and log
        what it closes */
     private void ObserveIncident(TelemetrySnapshot t, PlayerSection p, float[] carDamage)
@@ -63,7 +66,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             ? (float)(Math.Atan2(lateral, forward) * 180d / Math.PI)
             : null;
         float latG = p.AccG == null || p.AccG.Length < 1 ? 0f : p.AccG[0];
-        Dictionary<string, float> damage = DamageByPart(t.GameId, carDamage, p);
+        Dictionary<string, float> damage = DamageParts(t.GameId, carDamage, p);
         _worstDamageFrac = damage.Count != 0 ? damage.Values.Max() : 0f;
         // A value outside 0..1 is passed as -1, which also never reaches the late-lap flag below.
         float frac = p.TrackPosition >= 0f && p.TrackPosition <= 1f ? p.TrackPosition : -1f;
@@ -81,7 +84,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
         if (inc is null) return;
 
-        string where = VoiceLines.WhereOnLap(inc.LapFrac, _trackMap.Corners);
+        string where = VoiceLines.WhereOnLap(inc.LapFrac, _lapCoach.Corners);
         _incidentHoldUntil = DateTime.Now.AddSeconds(20);
         _incidents.Add((inc, where));
         WriteIncident(t, inc, where, _incidentDetector.Triggers);
@@ -93,8 +96,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // Spins never set these flags; the second one needs LapFrac of 0.85 or more.
         if (inc.Impact != ImpactKind.Spin)
         {
-            _carOnOwnIncidents = true;
-            if (inc.LapFrac >= 0.85f) _carOnOwnIncidents15s = true;
+            _pitVisitOpen = true;
+            if (inc.LapFrac >= 0.85f) _pitVisitCounts = true;
         }
         _incidentFollowUpAt = DateTime.MinValue;
 
@@ -115,7 +118,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
         if (minor) _lastMinorIncidentAt = DateTime.Now;
 
-        EngineerSay(damaged ? "incident_damage" : "incident",
+        Announce(damaged ? "incident_damage" : "incident",
             VoiceLines.IncidentCall(inc, where, penPerLap, _isRace, _incidentNearby));
         _incidentNearby = null;
 
@@ -124,7 +127,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             RepairAdvice advice = AdviseRepair();
             if (advice != null && advice.Kind != "skip")
-                EngineerSay(VoiceLines.EventKeys.RepairOffer, VoiceLines.RepairCall(advice, penPerLap));
+                Announce(VoiceLines.EventKeys.RepairOffer, VoiceLines.RepairCall(advice, penPerLap));
         }
     }
 
@@ -134,8 +137,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
         float penPerLap = DamageModel.PenaltyPerLap(_damage.CarArray, _damage.SuspensionArray);
         // With laps remaining unknown, 10 laps are assumed.
         int laps = _lapsRemaining > 0 ? _lapsRemaining : 10;
-        return RepairDecision.Evaluate(penPerLap, laps, PitLaneLoss(),
-            _pitStopsLeft.GetValueOrDefault() > 0, _worstDamageFrac);
+        return RepairDecision.Evaluate(penPerLap, laps, PitLossSeconds(),
+            SelectedStops.GetValueOrDefault() > 0, _worstDamageFrac);
     }
 
     /* the car closest to us (within 6 m), with the side it is on once
@@ -174,19 +177,22 @@ public sealed partial class LiveStrategyEngine : IDisposable
         return "une voiture " + side;
     }
 
+    private bool _headingKnown;
+    private float _carFwdX, _carFwdZ;
+
     /* =============================================================
        Radar: heading from our own movement, every nearby car projected
        into the car frame, the radar decides what to call.
        ============================================================= */
     private void UpdateRadar(TelemetrySnapshot t, PlayerSection p)
     {
-        bool spotterOn = _spotter != null && _spotter.RolesFor(_eraPhase).HasFlag(RadioRole.Spotter);
+        bool spotterOn = _speaker != null && _speaker.RolesFor(_eraPhase).HasFlag(RadioRole.Spotter);
         bool placed = Math.Abs(p.PosX) > 0.1 || Math.Abs(p.PosZ) > 0.1;
         OpponentSection opp = t.Opponents;
         if (!spotterOn || !placed || p.InPitLane || p.SpeedKmh < 30f || opp == null || opp.IsStale)
         {
             _radar.Reset();
-            _spotter?.SetCarAlongside(false);
+            _speaker?.SetCarAlongside(false);
             // NaN drops the stored position, so the next heading is never taken across the gap
             // where the radar was off.
             _lastPosX = float.NaN;
@@ -214,7 +220,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (Environment.TickCount64 - _lastSpotterWarm > 30000L)
         {
             _lastSpotterWarm = Environment.TickCount64;
-            _spotter.WarmSpotter();
+            _speaker.WarmSpotter();
         }
         // No calls until one step over 0.3 has given a heading.
         if (!_headingKnown) return;
@@ -233,8 +239,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
             near.Add(SpotterMath.ProjectToCarFrame(dx, dz, _carFwdX, _carFwdZ));
         }
         string call = _radar.Update(near, Environment.TickCount64 / 1000d);
-        _spotter.SetCarAlongside(_radar.Left || _radar.Right);
-        if (call != null) EngineerSay("spotter", call);
+        _speaker.SetCarAlongside(_radar.Left || _radar.Right);
+        if (call != null) Announce("spotter", call);
     }
 
     private static void WriteSnap(Talredex.Telemetry.Snapshot.TelemetrySnapshot t, Talredex.Telemetry.Snapshot.PlayerSection p, object data)
@@ -253,16 +259,21 @@ public sealed partial class LiveStrategyEngine : IDisposable
         catch { }
     }
 
+    private float _worstTyreWorn;
+
     private float? ObserveWear(Talredex.Telemetry.Snapshot.PlayerSection p)
     {
-        string game = _session?.GameId;
+        string game = _lastSnap?.GameId;
         if (game == "iracing" || game == "lmu")
-            _wearTrend.KnownDirection(-1);
-        float? worn = _wearTrend.Worn(p.Tyres.TyreWear, p.InPitLane);
+            _tyreWear.KnownDirection(-1);
+        float? worn = _tyreWear.Worn(p.Tyres.TyreWear, p.InPitLane);
         // A null reading keeps the last known wear.
         if (worn is float w) _worstTyreWorn = w;
         return worn;
     }
+
+    private bool _ptPart1Fired, _ptPart2Fired;
+    private float _ptGapAheadAtIn, _ptGapBehindAtIn, _ptWornAtIn;
 
     /* Part 2 of the pit talk at roughly 40% of the stop, clamped
        [6s, stop-8s]; short stops get no part 2. */
@@ -296,13 +307,13 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (!_ptPart1Fired && stationary >= 1.5)
         {
             _ptPart1Fired = true;
-            EngineerSay("pit_talk", VoiceLines.PitTalk(PtFacts(t, p), 1));
+            Announce("pit_talk", VoiceLines.PitTalk(PtFacts(t, p), 1));
         }
         else if (_ptPart1Fired && !_ptPart2Fired &&
                  stationary >= Part2At(p.PitStopTotalSeconds))
         {
             _ptPart2Fired = true;
-            EngineerSay("pit_talk", VoiceLines.PitTalk(PtFacts(t, p), 2));
+            Announce("pit_talk", VoiceLines.PitTalk(PtFacts(t, p), 2));
         }
     }
 
@@ -315,7 +326,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         int needStops = -1; float topUp = 0f;
         if (_isRace && r > 0 && per > 0 && p.MaxFuel > 0)
         {
-            float need = LiveStrategyMath.FuelToFinish(r, per, _fuelPlan);
+            float need = LiveStrategyMath.FuelToFinish(r, per, _lapSeconds);
             if (need <= p.MaxFuel) { needStops = 0; topUp = Math.Max(0, need - p.Fuel); }
             else
             {
@@ -324,7 +335,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 topUp = Math.Max(0, p.MaxFuel - p.Fuel);
             }
         }
-        var fit = _degEstimator.Fit();
+        var fit = _tyreModel.Fit();
         return new VoiceLines.PitTalkFacts(
             _eraPhase, p.Position, r,
             s.SessionTimeLeft > 60 ? (int)(s.SessionTimeLeft / 60f) : 0,
@@ -349,10 +360,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
     private float? PtPaceRef(Talredex.Telemetry.Snapshot.PlayerSection p)
     {
-        if (_cleanPaceSamples.Count > 0)
+        if (_lapTimes.Count > 0)
         {
             // Median of a sorted copy; with an even count the upper middle value is taken.
-            var s = _cleanPaceSamples.OrderBy(x => x).ToList();
+            var s = _lapTimes.OrderBy(x => x).ToList();
             return s[s.Count / 2];
         }
         if (p.LastLapTimeMs > 0) return p.LastLapTimeMs / 1000f;
@@ -361,6 +372,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
         return null;
     }
 
+    private float _lastPenalty;
+    private int _lastPosition, _prevPosition, _prevBest, _trafficCalledLap = -1;
+    private DateTime _positionChangedAt, _posAnnouncedAt;
+    private bool _wasInPitLane;
+
     /// <summary>Per-frame engineer pass: runs the frame's checks, then penalties, position
     /// changes, the pit-exit call and lapped traffic near the end of the race.</summary>
     private void SpeakPosition(Talredex.Telemetry.Snapshot.TelemetrySnapshot t, Talredex.Telemetry.Snapshot.PlayerSection p, DegradationFit fit, float? fuelPlanLocal, int? lapsLocal, PenaltyInfo penalty)
@@ -368,25 +384,25 @@ public sealed partial class LiveStrategyEngine : IDisposable
         _isRace = PitWallViewModel.IsRace(t);
         _eraPhase = EngineerWriter.PhaseOf(t.Session.SessionType, _isRace);
         _player = p;
-        if (_spotter == null) return;
-        if (!AcceptFrame(t, p)) return;
+        if (_speaker == null) return;
+        if (!DrivingGate(t, p)) return;
 
         ReportLap(p);
-        UpdateFuel(p);
-        UpdateStint(p);
+        PitLaneCalls(p);
+        LapSummaryCall(p);
         PitTalk(t, p);
         UpdateRadar(t, p);
-        UpdateWeather(t, p);
+        RainForecastAlert(t, p);
         UpdateFlags(t, p);
-        UpdateTyres(t, p);
-        UpdateDamage(t, p);
-        UpdateOpponents(t, p);
-        UpdateStrategy(t, p);
-        UpdateQualifying(t, p);
-        UpdateSession(t, p);
-        UpdateGaps(t, p);
+        OnFlagCall(t, p);
+        Analyse(t, p);
+        OnOpponentPit(t, p);
+        OnIncidents(t, p);
+        OnFasterClassBehind(t, p);
+        OnSessionCall(t, p);
+        OnTimeToGo(t, p);
         UpdateDash(t, p);
-        UpdateRaceEnd(t, p);
+        FinishCalls(t, p);
 
         /* penalties: a new pit penalty is announced, a growing time penalty too */
         float penNow = penalty?.TimeSeconds ?? 0f;
@@ -394,11 +410,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // every frame.
         if (penalty?.Type == "long_pit_stop" && _lastPenalty < 1f)
         {
-            EngineerSay("overly_aggressive_causing_contact", $"Penalité : {penalty.TimeSeconds:0} secondes, à purger au stand.");
+            Announce("overly_aggressive_causing_contact", $"Penalité : {penalty.TimeSeconds:0} secondes, à purger au stand.");
         }
         else if (penalty?.Type == "none" && penNow > _lastPenalty + 2f)
         {
-            EngineerSay("overly_aggressive_causing_contact",
+            Announce("overly_aggressive_causing_contact",
                 "Pénalité purgée, c'est réglé.");
         }
         _lastPenalty = penalty?.TimeSeconds ?? 0f;
@@ -419,7 +435,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             string places = Math.Abs(delta) != 1 ? $"{Math.Abs(delta)} places" : "une place";
             string bank = delta > 0 ? "net_position_gain" : "net_position_loss";
             string txt = delta > 0 ? $"Belle remontée, {places}, P{p.Position}" : $"Tu viens de perdre {places}, P{p.Position}";
-            EngineerSay(bank, txt);
+            Announce(bank, txt);
             _prevPosition = p.Position;
             _posAnnouncedAt = now;
         }
@@ -440,7 +456,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             else if (_lastPitVisit is { IsStop: true } visit)
                 stopTxt = $"Arrêt {visit.Number} fait" + (visit.Planned ? "" : ", imprévu") + ". ";
             else if (_lastPitVisit != null) stopTxt = "Passage aux stands. ";
-            else stopTxt = $"Sortie {_pitExits}. ";
+            else stopTxt = $"Sortie {_stintNumber}. ";
             // Example: 2.6 laps of fuel is spoken as 3.
             string fuelTxt = lapsLeftNow > 0 ? $"{Math.Max(0, (int)Math.Round(lapsLeftNow))} tours de fuel. " : "";
             string saveTxt = "";
@@ -452,7 +468,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                         ? $"Encore {save.StopsNeeded} arrêt{(save.StopsNeeded > 1 ? "s" : "")} à faire."
                         : "Plus d'arrêt, on va au bout.";
             }
-            EngineerSay(VoiceLines.EventKeys.StintStopComplete, stopTxt + fuelTxt + saveTxt);
+            Announce(VoiceLines.EventKeys.StintStopComplete, stopTxt + fuelTxt + saveTxt);
             // Cleared so a later exit does not repeat this stop.
             _lastPitVisit = null;
         }
@@ -462,14 +478,19 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (_isRace && _trafficCalledLap != p.CompletedLaps && lapsLocal is int lapsLeft &&
             lapsLeft <= 3 && lapsLeft >= 0)
         {
-            int traffic = _opponentModel.Predictions.Count(o => ClosesOn(o, p));
+            int traffic = _opponentTracker.Predictions.Count(o => ClosesOn(o, p));
             if (traffic >= 2)
             {
-                EngineerSay("traffic", VoiceLines.Traffic(traffic));
+                Announce("traffic", VoiceLines.Traffic(traffic));
                 _trafficCalledLap = p.CompletedLaps;
             }
         }
     }
+
+    private int _lapReported = -1, _lapPending = -1, _lapStartPosition, _lastLapTimeSeen;
+    private bool _lapInPit, _prevLapInPit;
+    private DateTime _lapPendingSince;
+    private float _prevGapAheadLap, _prevGapBehindLap;
 
     /* one short line per completed lap, gated by the chattiness level */
     private void ReportLap(Talredex.Telemetry.Snapshot.PlayerSection p)
@@ -517,7 +538,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             // _prevLapInPit is the pit state when the previous lap closed, i.e. this lap started
             // in the pit lane; such untimed out-laps stay silent.
             if (!_prevLapInPit)
-                EngineerSay("lap_report", VoiceLines.LapNotCounted(lapsLeftByFuel));
+                Announce("lap_report", VoiceLines.LapNotCounted(lapsLeftByFuel));
             return;
         }
 
@@ -534,7 +555,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         bool speak = pbL || gained != 0 || gapTrend.Notable || fuelLow;
 
         // global chattiness throttle: gate the per-lap line by level.
-        Chattiness chatLevel = _spotter.Window.Level;
+        Chattiness chatLevel = _speaker.Window.Level;
         if (chatLevel == Chattiness.Quiet && !(pbL || fuelLow)) return;
         // Normal speaks a quiet lap only every third lap; Quiet speaks only on a best lap or low
         // fuel.
@@ -542,6 +563,6 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         string txt = VoiceLines.LapReport(p.LastLapTimeMs, p.BestLapTimeMs, pbL, _isRace, p.Position,
             gained, gapAhead, lapsLeftByFuel, gapBehind, gapTrend.AheadRate, gapTrend.BehindRate);
-        if (txt.Length > 0) EngineerSay("lap_report", txt);
+        if (txt.Length > 0) Announce("lap_report", txt);
     }
 }

@@ -11,46 +11,46 @@ namespace Minotra.Desktop.Services;
 public sealed partial class LiveStrategyEngine : IDisposable
 {
     /// <summary>Mute the engineer for this long.</summary>
-    public void MuteEngineer(double seconds) => dff?.MuteFor(TimeSpan.FromSeconds(seconds));
+    public void MuteEngineer(double seconds) => _speaker?.MuteFor(TimeSpan.FromSeconds(seconds));
 
     /// <summary>Turn the engineer's voice back on now.</summary>
-    public void UnmuteEngineer() => dff?.Window.Unmute();
+    public void UnmuteEngineer() => _speaker?.Window.Unmute();
 
     /// <summary>How much of the mute is left (zero when live).</summary>
-    public TimeSpan EngineerMutedFor => dff?.Window.MutedFor ?? TimeSpan.Zero;
+    public TimeSpan EngineerMutedFor => _speaker?.Window.MutedFor ?? TimeSpan.Zero;
 
     // ── End of session, from the game's own flag + laps ─────────────────────
 
     private void OnSessionCall(TelemetrySnapshot s, PlayerSection P)
     {
-        if (dho) return;
+        if (_isRace) return;
         float left = s.Session.SessionTimeLeft > 0 ? s.Session.SessionTimeLeft : P.SessionTimeLeft;
         // The flag latches once the clock has been seen above zero, so a session whose clock never
         // ran is not declared over by a zero reading.
-        if (left > 0) dna = true;
+        if (left > 0) _strategistStrikeExhausted = true;
 
         // The game's own flag or phase ends it; a timed session also ends once
         // its clock, seen running, has run out.
         bool over = s.Session.Phase == alz.asu.BR()
                  || P.Flag == alz.asu.BR()
-                 || (dna && left <= 0);
+                 || (_strategistStrikeExhausted && left <= 0);
 
         // The lap count is stored before the returns below, so a crossing made in the pit lane is
         // used up and not replayed on a later tick.
-        bool newLap = P.CompletedLaps != T;
-        T = P.CompletedLaps;
-        if (!newLap || P.InPitLane || dnb) return;
+        bool newLap = P.CompletedLaps != _lastPositionCallLap;
+        _lastPositionCallLap = P.CompletedLaps;
+        if (!newLap || P.InPitLane || _pitRequested) return;
 
         if (over)
         {
-            dnb = true;
+            _pitRequested = true;
             bool won = Classify(s) == alz.asu.Ne();
-            Speak(alz.asu.eH(), VoiceLines.SessionEndCall(won, P.Position, P.BestLapTimeMs));
+            Announce(alz.asu.eH(), VoiceLines.SessionEndCall(won, P.Position, P.BestLapTimeMs));
         }
-        else if (!dnc && left > 0 && FinalLapThreshold(P) is float need && left < need)
+        else if (!_pitServed && left > 0 && PtPaceRef(P) is float need && left < need)
         {
-            dnc = true;
-            Speak(alz.asu.Ey(), VoiceLines.SessionLastLapCall(Classify(s) == alz.asu.Ne()));
+            _pitServed = true;
+            Announce(alz.asu.Ey(), VoiceLines.SessionLastLapCall(Classify(s) == alz.asu.Ne()));
         }
     }
 
@@ -61,26 +61,26 @@ public sealed partial class LiveStrategyEngine : IDisposable
         DateTime now = DateTime.Now;
         // Called only on the change to this flag, only when the game gives no yellow sectors or
         // distance, and at most every 20 s.
-        if (!P.InPitLane && P.Flag == alz.asu.BQ() && dnf != alz.asu.BQ()
+        if (!P.InPitLane && P.Flag == alz.asu.BQ() && _lastRivalKey != alz.asu.BQ()
             && s.Session.YellowSectors.Length == 0 && s.Session.YellowDistanceM < 0
-            && now - dih >= TimeSpan.FromSeconds(20) && !OwnIncident)
+            && now - _lastConditionTime >= TimeSpan.FromSeconds(20) && !OwnIncident)
         {
-            Speak(alz.asu.Fk(), VoiceLines.YellowFlagShown());
-            dih = now;
+            Announce(alz.asu.Fk(), VoiceLines.YellowFlagShown());
+            _lastConditionTime = now;
         }
         // The previous flag is updated on every tick, so the change is found on the next one.
-        dnf = P.Flag;
+        _lastRivalKey = P.Flag;
 
         // The speed tracker is fed before the early returns so its readings stay current;
         // TickCount64 is monotonic, unlike the wall clock.
         if (s.Opponents is not null)
-            dng.Update(s.Opponents.Entries, System.Environment.TickCount64 / 1000.0);
+            _opponentSpeeds.Update(s.Opponents.Entries, System.Environment.TickCount64 / 1000.0);
 
         if (s.Opponents is null || P.InPitLane || P.SpeedKmh < 80 || s.Session.TrackLengthM <= 0) return;
         string phase = s.Session.Phase;
         if (phase == alz.asu.nr() || phase == alz.asu.ns() || phase == alz.asu.nS()) return;
 
-        if (now - dne < TimeSpan.FromSeconds(6)) return; // one call at a time
+        if (now - _lastRivalCall < TimeSpan.FromSeconds(6)) return; // one call at a time
         if (OwnIncident) return;
 
         float mine = ClassTraffic.Fraction(P.TrackPosition);
@@ -93,7 +93,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             if (e.IsPlayer) continue;
             string ps = e.PitStatus;
             if (ps == alz.asu.Pc() || ps == alz.asu.Pp() || ps == alz.asu.PQ()) continue;
-            float? kmh = dng.Kmh(e);
+            float? kmh = _opponentSpeeds.Kmh(e);
             // Crawling means under 50 km/h and under 40% of the player's speed, so at 100 km/h a
             // car must be below 40 km/h; a car with no reading yet is skipped.
             if (kmh is null or < 0 or >= 50 || kmh >= P.SpeedKmh * 0.4f) continue;   // only cars that are crawling
@@ -104,27 +104,27 @@ public sealed partial class LiveStrategyEngine : IDisposable
             float m = aheadBy * s.Session.TrackLengthM;
             if (m is < 20 or > 600 || m >= best) continue;       // within 20–600 m and the closest one so far
             long ck = e.CarId >= 0 ? e.CarId : e.RaceNumber * 1000L + e.Index;
-            if (dnd.TryGetValue(ck, out var last) && now - last < TimeSpan.FromSeconds(30)) continue; // per car, once per 30 s
+            if (_rivalCallTimes.TryGetValue(ck, out var last) && now - last < TimeSpan.FromSeconds(30)) continue; // per car, once per 30 s
             found = e; best = m; bestKmh = kmh.Value;
         }
         if (found is null) return;
 
-        dnd[found.CarId >= 0 ? found.CarId : found.RaceNumber * 1000L + found.Index] = now;
-        dne = now;
-        Speak(alz.asu.EZ(), VoiceLines.SlowCarAhead(best, bestKmh < 5));
+        _rivalCallTimes[found.CarId >= 0 ? found.CarId : found.RaceNumber * 1000L + found.Index] = now;
+        _lastRivalCall = now;
+        Announce(alz.asu.EZ(), VoiceLines.SlowCarAhead(best, bestKmh < 5));
     }
 
     /// <summary>The coach's current mood; the no-engine case reads neutral.</summary>
-    string CoachMood => CoachStyle.Normalize(dff?.Writer?.Mood);
+    string CoachMood => CoachStyle.Normalize(_speaker?.Writer?.Mood);
 
     /// <summary>The session phase the engineer is working to.</summary>
-    public string Phase => dhv;
+    public string Phase => _eraPhase;
 
     /// <summary>Is the coach up to speaking in this phase? The radio must be on,
     /// the coach role set for the phase, and the voice not silenced.</summary>
-    bool Coaching => dff is { Enabled: true }
-        && dff.RolesFor(dhv).HasFlag(RadioRole.Coach)
-        && dff.Window.Level != Chattiness.Silent;
+    bool Coaching => _speaker is { Enabled: true }
+        && _speaker.RolesFor(_eraPhase).HasFlag(RadioRole.Coach)
+        && _speaker.Window.Level != Chattiness.Silent;
 
     /// <summary>Where a track+car+game's coach notes live on disk.</summary>
     static string CoachNotesPath(string key) =>
@@ -137,29 +137,29 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string car = s.Opponents?.Entries.FirstOrDefault(e => e.IsPlayer)?.CarModel ?? alz.asu.I();
         string track = LapCoach.KeyFor(s.GameId, s.Session.TrackName ?? alz.asu.I(),
                                        s.Session.TrackConfiguration ?? alz.asu.I(), car);
-        if (track != dnp)
+        if (track != _lastCoachTip)
         {
             // A new key is adopted only once the track name is known; until then the old key and
             // its state stay.
             if ((s.Session.TrackName ?? alz.asu.I()).Length > 0)
             {
                 // A new track+car+game: start over and restore its saved reference lap.
-                dnp = track;
-                dnm.Reset();
-                dnn = null; t = 0; dnq = false; u = 0;
+                _lastCoachTip = track;
+                _lapCoach.Reset();
+                _coachAdvice = null; _coachStrikes = 0; _brainMuteRequested = false; _lastLapNum = 0;
                 string notesPath = CoachNotesPath(track);
-                if (dnm.ImportReference(LapCoach.Load(notesPath)))
-                    Telemetry.Core.AppLog.Info(alz.asu.pB() + dnm.ReferenceLapS.ToString(alz.asu.iS()) + alz.asu.pb() + track);
+                if (_lapCoach.ImportReference(LapCoach.Load(notesPath)))
+                    Telemetry.Core.AppLog.Info(alz.asu.pB() + _lapCoach.ReferenceLapS.ToString(alz.asu.iS()) + alz.asu.pb() + track);
             }
         }
-        LapReview? review = dnm.Sample(P.CompletedLaps, frac, P.CurrentLapTimeMs, P.SpeedKmh, P.Gas, P.Brake,
+        LapReview? review = _lapCoach.Sample(P.CompletedLaps, frac, P.CurrentLapTimeMs, P.SpeedKmh, P.Gas, P.Brake,
             P.WheelsOffTrack > 2, P.InPitLane, s.Session.TrackLengthM);
-        if (dnm.ReferenceChanged && dnp.Length > 0)
+        if (_lapCoach.ReferenceChanged && _lastCoachTip.Length > 0)
         {
-            string? notes = dnm.ExportReference();
+            string? notes = _lapCoach.ExportReference();
             if (notes is not null)
             {
-                string notesPath = CoachNotesPath(dnp);
+                string notesPath = CoachNotesPath(_lastCoachTip);
                 // The write is not awaited, so the tick never waits on the disk.
                 _ = System.Threading.Tasks.Task.Run(() => File.WriteAllText(notesPath, notes));
             }
@@ -167,28 +167,28 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (!Coaching)
         {
             // The pending live corner is still taken, and dropped, while coaching is off.
-            dnm.TakeLive();
+            _lapCoach.TakeLive();
             return;
         }
 
         // Introduce the coach once, when the car first moves on a known track.
-        if (!dnq && P.SpeedKmh > 30 && dnp.Length > 0)
+        if (!_brainMuteRequested && P.SpeedKmh > 30 && _lastCoachTip.Length > 0)
         {
-            dnq = true;
-            string refSpoken = dnm.HasReference
-                ? alz.asu.pc() + VoiceLines.SpokenLapTime((int)(dnm.ReferenceLapS * 1000)) + alz.asu.pD()
+            _brainMuteRequested = true;
+            string refSpoken = _lapCoach.HasReference
+                ? alz.asu.pc() + VoiceLines.SpokenLapTime((int)(_lapCoach.ReferenceLapS * 1000)) + alz.asu.pD()
                 : alz.asu.pC();
-            dff!.Speak(alz.asu.eI(),
+            _speaker!.Speak(alz.asu.eI(),
                 CoachStyle.Wrap(CoachMood, alz.asu.Jm(), refSpoken),
-                alz.asu.pd() + (dnm.HasReference
-                    ? alz.asu.pe() + dnm.ReferenceLapS.ToString(alz.asu.iS()) + alz.asu.pF()
-                    : alz.asu.pE()), dhv,
-                dnm.HasReference
-                    ? alz.asu.pG() + dnm.ReferenceLapS.ToString(alz.asu.iS()) + alz.asu.pg()
+                alz.asu.pd() + (_lapCoach.HasReference
+                    ? alz.asu.pe() + _lapCoach.ReferenceLapS.ToString(alz.asu.iS()) + alz.asu.pF()
+                    : alz.asu.pE()), _eraPhase,
+                _lapCoach.HasReference
+                    ? alz.asu.pG() + _lapCoach.ReferenceLapS.ToString(alz.asu.iS()) + alz.asu.pg()
                     : alz.asu.pf());
         }
 
-        CornerLive? live = dnm.TakeLive();
+        CornerLive? live = _lapCoach.TakeLive();
         if (live is not null)
             VoiceLiveCall(live, P.CompletedLaps);
         if (review is not null)
@@ -197,68 +197,68 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
     private void VoiceLiveCall(CornerLive live, int lap)
     {
-        bool chatty = dff!.Window.Level == Chattiness.Chatty;
-        var advice = LapCoach.AdviseLive(live, dnn, chatty, CoachMood);
+        bool chatty = _speaker!.Window.Level == Chattiness.Chatty;
+        var advice = LapCoach.AdviseLive(live, _coachAdvice, chatty, CoachMood);
         if (advice is null) return;
 
-        bool sameSpot = dnn?.Corner == live.Corner.Number;
+        bool sameSpot = _coachAdvice?.Corner == live.Corner.Number;
         // A new corner gets one live call per lap; more advice on the same corner as the last one
         // is not limited.
-        if (!sameSpot && U == lap) return;  // one live call a lap, then the debrief's turn
-        if (!sameSpot) U = lap;
+        if (!sameSpot && _lastPaceLap == lap) return;  // one live call a lap, then the debrief's turn
+        if (!sameSpot) _lastPaceLap = lap;
 
-        dff.Speak(alz.asu.ea(), advice.Spoken, alz.asu.pH() + CoachMood + alz.asu.ph(), dhv, advice.Facts);
+        _speaker.Speak(alz.asu.ea(), advice.Spoken, alz.asu.pH() + CoachMood + alz.asu.ph(), _eraPhase, advice.Facts);
     }
 
     private void VoiceLapCall(LapReview review)
     {
         string mood = CoachMood;
-        CoachProgress? progress = dnm.Progress();
+        CoachProgress? progress = _lapCoach.Progress();
         // Every four clean laps, a progress read takes the place of the lap debrief.
-        if (progress is not null && dnm.CleanLaps >= u + 4)
+        if (progress is not null && _lapCoach.CleanLaps >= _lastLapNum + 4)
         {
-            u = dnm.CleanLaps;
+            _lastLapNum = _lapCoach.CleanLaps;
             var push = LapCoach.ProgressAdvice(progress, mood);
             // A logging failure is swallowed so it cannot stop the spoken call.
-            try { dfg?.LogCall(State.GameId, review.Lap, alz.asu.eI(), push.Facts, alz.asu.I()); } catch { }
-            dff!.Speak(alz.asu.eI(), push.Spoken, PackageReview(review, push.Facts, progress), dhv, push.Facts);
+            try { _log?.LogCall(State.GameId, review.Lap, alz.asu.eI(), push.Facts, alz.asu.I()); } catch { }
+            _speaker!.Speak(alz.asu.eI(), push.Spoken, PackageReview(review, push.Facts, progress), _eraPhase, push.Facts);
             return;
         }
 
-        var advice = LapCoach.Advise(review, dnn, dno, mood);
+        var advice = LapCoach.Advise(review, _coachAdvice, _lastCoachSuppression, mood);
         if (advice is null)
         {
             // Clean but nothing more to say → the car is the limit.
-            if (++t >= 3 && review.Clean && review.ReferenceS - review.IdealS >= 0.2f)
+            if (++_coachStrikes >= 3 && review.Clean && review.ReferenceS - review.IdealS >= 0.2f)
             {
-                t = 0;
+                _coachStrikes = 0;
                 var worst = review.Corners
                     .OrderByDescending(c => c.LostS).Take(2)
                     .Select(LapCoach.NameCorner).ToList();
                 string lab = alz.asu.pI() + VoiceLines.SpokenGap(review.ReferenceS - review.IdealS) + alz.asu.bc()
                            + alz.asu.pi() + string.Join(alz.asu.HK(), worst) + alz.asu.Cx();
-                dff!.Speak(alz.asu.eI(),
+                _speaker!.Speak(alz.asu.eI(),
                     CoachStyle.Wrap(mood, alz.asu.Kj(), lab),
                     PackageReview(review, alz.asu.pJ() + review.IdealS.ToString(alz.asu.iS()) + alz.asu.pj()
                         + review.ReferenceS.ToString(alz.asu.iS()) + alz.asu.pF(), progress),
-                    dhv, alz.asu.pK() + review.IdealS.ToString(alz.asu.iS()) + alz.asu.pk()
+                    _eraPhase, alz.asu.pK() + review.IdealS.ToString(alz.asu.iS()) + alz.asu.pk()
                         + review.ReferenceS.ToString(alz.asu.iS()) + alz.asu.pL() + alz.asu.pl()
                         + string.Join(alz.asu.HK(), review.Corners.OrderByDescending(c => c.LostS).Take(2).Select(LapCoach.NameCorner))
                         + alz.asu.Cx());
             }
             return;
         }
-        t = 0;
+        _coachStrikes = 0;
         // Only these two kinds are kept as the last advice, with the time lost at that corner (0
         // if the corner is missing), for the next lap's advice to compare against.
         if (advice.Kind == alz.asu.Jo() || advice.Kind == alz.asu.JR())
         {
-            dnn = advice;
-            dno = review.Corners.FirstOrDefault(c => c.Number == advice.Corner)?.LostS ?? 0;
+            _coachAdvice = advice;
+            _lastCoachSuppression = review.Corners.FirstOrDefault(c => c.Number == advice.Corner)?.LostS ?? 0;
         }
 
-        try { dfg?.LogCall(State.GameId, review.Lap, alz.asu.eI(), advice.Facts, alz.asu.I()); } catch { }
-        dff!.Speak(alz.asu.eI(), advice.Spoken, PackageReview(review, advice.Facts, progress), dhv,
+        try { _log?.LogCall(State.GameId, review.Lap, alz.asu.eI(), advice.Facts, alz.asu.I()); } catch { }
+        _speaker!.Speak(alz.asu.eI(), advice.Spoken, PackageReview(review, advice.Facts, progress), _eraPhase,
             advice.Kind + alz.asu.bg() + advice.Cause + alz.asu.pM() + advice.Facts);
     }
 
@@ -272,7 +272,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                           .Select(c => $"{LapCoach.NameCorner(c)} {c.Steering.ToString().ToLowerInvariant()}"));
         string packageFacts = alz.asu.pN() + CoachMood + alz.asu.pn() + review.Lap + alz.asu.bc()
             + review.LapS.ToString(alz.asu.iS()) + alz.asu.pj() + review.ReferenceS.ToString(alz.asu.iS()) + alz.asu.FQ()
-            + (dnm.ReferenceFromEarlier ? alz.asu.pO() : alz.asu.I())
+            + (_lapCoach.ReferenceFromEarlier ? alz.asu.pO() : alz.asu.I())
             + alz.asu.Hi()
             + verdict
             + alz.asu.bc()
@@ -285,8 +285,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// <summary>How close a car behind must be, in seconds, for the defend call.</summary>
     public float CarBehindAlertSeconds
     {
-        get => dnt;
-        set => dnt = value;
+        get => _deltaWindowSeconds;
+        set => _deltaWindowSeconds = value;
     }
 
     /// <summary>The per-tick watchers. <c>t</c> is the car's lap fraction (-1 when
@@ -294,7 +294,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private void Analyse(TelemetrySnapshot s, PlayerSection P)
     {
         float t = P.TrackPosition is >= 0 and <= 1 ? P.TrackPosition : -1;
-        dnl.Sample(P.CompletedLaps, t, P.CurrentLapTimeMs, P.LastLapTimeMs, P.BestLapTimeMs, P.InPitLane);
+        _lapDelta.Sample(P.CompletedLaps, t, P.CurrentLapTimeMs, P.LastLapTimeMs, P.BestLapTimeMs, P.InPitLane);
         VoiceLapCoachCalls(s, P, t);
 
         if (P.InPitLane || t < 0) return;
@@ -303,26 +303,26 @@ public sealed partial class LiveStrategyEngine : IDisposable
         int third = t >= (2f / 3) ? 2 : t >= (1f / 3) ? 1 : 0;
         // A new lap resets the third to 0, and the third only moves up, so calls come at the 1/3
         // and 2/3 marks, each at most once a lap.
-        if (v != P.CompletedLaps) { v = P.CompletedLaps; V = 0; }
-        if (third > V)
+        if (_lastSectorLap != P.CompletedLaps) { _lastSectorLap = P.CompletedLaps; _lastSectorIndex = 0; }
+        if (third > _lastSectorIndex)
         {
-            V = third;
-            if (dnl.DeltaNow(t, P.CurrentLapTimeMs) is float d)
+            _lastSectorIndex = third;
+            if (_lapDelta.DeltaNow(t, P.CurrentLapTimeMs) is float d)
             {
-                Chattiness level = dff!.Window.Level;
+                Chattiness level = _speaker!.Window.Level;
                 // Big means 0.25 s gained or 0.8 s lost; moved needs 0.3 s of change from the last
                 // spoken delta, and NaN counts as moved.
                 bool big = d <= -0.25f || d >= 0.8f;
-                bool moved = float.IsNaN(dnx) || Math.Abs(d - dnx) >= 0.3f;
+                bool moved = float.IsNaN(_referenceLapTime) || Math.Abs(d - _referenceLapTime) >= 0.3f;
                 // chatty calls the small ones too; normal only the big ones
                 if ((level == Chattiness.Chatty || (level == Chattiness.Normal && big))
                     && moved
-                    && W != P.CompletedLaps)
+                    && _lastSectorCallLap != P.CompletedLaps)
                 {
                     // Both marks are checked, but this lap stamp allows only one split call per
                     // lap.
-                    W = P.CompletedLaps; dnx = d;
-                    Speak(alz.asu.ei(), VoiceLines.SplitCall(d, dho));
+                    _lastSectorCallLap = P.CompletedLaps; _referenceLapTime = d;
+                    Announce(alz.asu.ei(), VoiceLines.SplitCall(d, _isRace));
                 }
             }
         }
@@ -342,54 +342,54 @@ public sealed partial class LiveStrategyEngine : IDisposable
             {
                 // The reading must stay hot for 15 s in a row; any cool or missing reading
                 // restarts the wait.
-                if (dni == DateTime.MinValue) dni = DateTime.Now;
-                if (DateTime.Now - dni > TimeSpan.FromSeconds(15)
-                    && DateTime.Now - dnj > TimeSpan.FromMinutes(3))
+                if (_lastBlueFlagCall == DateTime.MinValue) _lastBlueFlagCall = DateTime.Now;
+                if (DateTime.Now - _lastBlueFlagCall > TimeSpan.FromSeconds(15)
+                    && DateTime.Now - _lastTrafficCall > TimeSpan.FromMinutes(3))
                 {
-                    dnj = DateTime.Now;
+                    _lastTrafficCall = DateTime.Now;
                     // The hottest corner's index is 0–3; on a tie, the first one is taken.
                     int worst = Array.IndexOf(tp, tp.Max());
-                    Speak(alz.asu.eC(), VoiceLines.HotTyresCall(worst));
+                    Announce(alz.asu.eC(), VoiceLines.HotTyresCall(worst));
                 }
             }
-            else dni = DateTime.MinValue;
+            else _lastBlueFlagCall = DateTime.MinValue;
         }
-        else dni = DateTime.MinValue;
+        else _lastBlueFlagCall = DateTime.MinValue;
 
-        if (!dho || P.CompletedLaps < 1) return;
+        if (!_isRace || P.CompletedLaps < 1) return;
 
         DateTime now = DateTime.Now;
         // The same 5 s idle gate holds back both the attack and the defend calls.
-        bool attackIdle = now - diy > TimeSpan.FromSeconds(5);
+        bool attackIdle = now - _lastFuelWarning > TimeSpan.FromSeconds(5);
 
         // Attack: a clear gap ahead arms the call, closing it in speaks it.
         if (P.GapAhead >= 1.3f)
-            dnv = true;
+            _raceFinished = true;
 
         // Hysteresis: the gap must first open to 1.3 s, then close to 0.2–1.0 s; the flag is
         // cleared on speaking, so the gap must open again before a repeat.
-        if (dnv && attackIdle && P.GapAhead is >= 0.2f and < 1f && P.Position > 1
-            && now - dnr > TimeSpan.FromSeconds(45))
+        if (_raceFinished && attackIdle && P.GapAhead is >= 0.2f and < 1f && P.Position > 1
+            && now - _lastDeltaCall > TimeSpan.FromSeconds(45))
         {
-            dnv = false; dnr = now;
-            Speak(alz.asu.Fj(), VoiceLines.AttackCall(P.GapAhead));
+            _raceFinished = false; _lastDeltaCall = now;
+            Announce(alz.asu.Fj(), VoiceLines.AttackCall(P.GapAhead));
         }
 
         // Defend: the same two gates for a car closing in behind.
         if (P.GapBehind >= CarBehindAlertSeconds + 0.3f)
-            dnw = true;
+            _checkeredSeen = true;
 
         // With a 1.0 s alert, the call is armed at 1.3 s and fires between 0.2 and 1.0 s.
-        if (dnw && attackIdle && P.GapBehind >= 0.2f && P.GapBehind < CarBehindAlertSeconds
-            && now - dns > TimeSpan.FromSeconds(45))
+        if (_checkeredSeen && attackIdle && P.GapBehind >= 0.2f && P.GapBehind < CarBehindAlertSeconds
+            && now - _lastSectorCall > TimeSpan.FromSeconds(45))
         {
-            dnw = false; dns = now;
-            Speak(alz.asu.FJ(), VoiceLines.DefendCall(P.GapBehind));
+            _checkeredSeen = false; _lastSectorCall = now;
+            Announce(alz.asu.FJ(), VoiceLines.DefendCall(P.GapBehind));
         }
 
         // Zero or negative gaps are not stored; the last positive one stays.
-        if (P.GapAhead > 0) dnz = P.GapAhead;
-        if (P.GapBehind > 0) doa = P.GapBehind;
+        if (P.GapAhead > 0) _lastLapFuel = P.GapAhead;
+        if (P.GapBehind > 0) _lastLapEnergy = P.GapBehind;
     }
 
     // Minutes to go in a timed race (20, 10, 5), laps to go in a lap race
@@ -399,9 +399,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
         float left = s.Session.SessionTimeLeft;
         // The last time left is still tracked while no call is made, so a mark passed in the pits
         // is not called on leaving.
-        if (!dho || P.InPitLane)
+        if (!_isRace || P.InPitLane)
         {
-            dob = left;
+            _lastLapWear = left;
             return;
         }
 
@@ -409,37 +409,37 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // A lap count of 10000 or more is treated as a timed race.
         bool lapBased = totalLaps > 0 && totalLaps < 10000;
         string? call = null;
-        if (!lapBased && left > 0 && dob > 0)
+        if (!lapBased && left > 0 && _lastLapWear > 0)
         {
             // A mark is called when the previous and current readings straddle it; if one tick
             // crosses several, the last one in the list wins.
             foreach (int minutes in new[] { 20, 10, 5 })
-                if (dob > minutes * OverrideHoldSeconds && left <= minutes * OverrideHoldSeconds)
+                if (_lastLapWear > minutes * OverrideHoldSeconds && left <= minutes * OverrideHoldSeconds)
                     call = VoiceLines.MinutesToGo(minutes);
         }
-        else if (lapBased && (diw == 5 || diw == 10) && diw != w && P.CompletedLaps >= 1)
+        else if (lapBased && (_lapsRemaining == 5 || _lapsRemaining == 10) && _lapsRemaining != _lastFlagLap && P.CompletedLaps >= 1)
         {
             // Each lap mark (10, then 5) is called once.
-            w = diw;
-            call = VoiceLines.LapsToGo(diw);
+            _lastFlagLap = _lapsRemaining;
+            call = VoiceLines.LapsToGo(_lapsRemaining);
         }
-        dob = left;
+        _lastLapWear = left;
         if (call is null) return;
 
-        Speak(alz.asu.eb(), call + alz.asu.bc() + VoiceLines.FuelVerdict(P.Fuel, div, diw));
+        Announce(alz.asu.eb(), call + alz.asu.bc() + VoiceLines.FuelVerdict(P.Fuel, _fuelPerLap, _lapsRemaining));
     }
 
     // A faster class closing in behind, once per 40 s at most.
     private void OnFasterClassBehind(TelemetrySnapshot s, PlayerSection P)
     {
         if (s.Opponents is null || P.InPitLane || P.SpeedKmh < 60) return;
-        if (DateTime.Now - doc < TimeSpan.FromSeconds(40)) return;
+        if (DateTime.Now - _lastFlagCall < TimeSpan.FromSeconds(40)) return;
 
-        var behind = ClassTraffic.FasterClassBehind(s.Opponents.Entries, P.TrackPosition, s.Session.TrackLengthM, 3f, dng.Kmh, P.SpeedKmh);
+        var behind = ClassTraffic.FasterClassBehind(s.Opponents.Entries, P.TrackPosition, s.Session.TrackLengthM, 3f, _opponentSpeeds.Kmh, P.SpeedKmh);
         if (behind is null) return;
 
-        doc = DateTime.Now;
-        Speak(alz.asu.eK(), VoiceLines.FasterClassCall(behind.Value.Item1, behind.Value.Item2, behind.Value.Item3));
+        _lastFlagCall = DateTime.Now;
+        Announce(alz.asu.eK(), VoiceLines.FasterClassCall(behind.Value.Item1, behind.Value.Item2, behind.Value.Item3));
     }
 
     // A rival just ahead, just behind or leading has gone into the pits —
@@ -458,10 +458,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
             bool inPit = ps == alz.asu.Pc() || ps == alz.asu.Pp();
             // Pit state is stored for every car before any filter, so "just went in" is always
             // judged against the previous tick.
-            bool wasInPit = dod.TryGetValue(car, out bool was) && was;
-            dod[car] = inPit;
+            bool wasInPit = _flagStates.TryGetValue(car, out bool was) && was;
+            _flagStates[car] = inPit;
 
-            if (!inPit || wasInPit || !dho || P.CompletedLaps < 1 || P.InPitLane || me is null) continue;
+            if (!inPit || wasInPit || !_isRace || P.CompletedLaps < 1 || P.InPitLane || me is null) continue;
             if (multiClass && e.ClassName != me.ClassName) continue;
 
             int myPos = multiClass && me.PositionInClass > 0 ? me.PositionInClass : P.Position;
@@ -474,9 +474,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
                         : null;
             if (who is null) continue;
 
-            if (doe.TryGetValue(car, out var last) && DateTime.Now - last < TimeSpan.FromMinutes(2)) continue;
-            doe[car] = DateTime.Now;
-            Speak(alz.asu.ek(), VoiceLines.OpponentPitCall(who, e.DriverName));
+            if (_flagTimes.TryGetValue(car, out var last) && DateTime.Now - last < TimeSpan.FromMinutes(2)) continue;
+            _flagTimes[car] = DateTime.Now;
+            Announce(alz.asu.ek(), VoiceLines.OpponentPitCall(who, e.DriverName));
         }
     }
 
@@ -486,11 +486,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (s.Opponents is null || s.Opponents.IsStale) return;
 
         // The tracker is updated before the gates, so it sees every fresh snapshot.
-        var incidents = dof.Update(s.Opponents.Entries, System.Environment.TickCount64 / 1000.0);
-        if (incidents.Count == 0 || !dho || P.CompletedLaps < 1) return;
+        var incidents = _incidentWatch.Update(s.Opponents.Entries, System.Environment.TickCount64 / 1000.0);
+        if (incidents.Count == 0 || !_isRace || P.CompletedLaps < 1) return;
         string phase = s.Session.Phase;
         if (phase == alz.asu.nr() || phase == alz.asu.ns() || phase == alz.asu.nS()) return;
-        if (DateTime.Now - dog < TimeSpan.FromSeconds(10)) return;
+        if (DateTime.Now - _lastIncidentWatchCall < TimeSpan.FromSeconds(10)) return;
 
         OpponentEntry? me = s.Opponents.Entries.FirstOrDefault(e => e.IsPlayer);
         bool multiClass = ClassTraffic.IsMultiClass(s.Opponents.Entries);
@@ -514,11 +514,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (pick.Who is null) return;
 
         string call = VoiceLines.IncidentCall(pick.Incident.Kind, pick.Who, pick.Incident.Car.DriverName, pick.Position,
-            VoiceLines.WhereOnLap(pick.Incident.LapFrac, dnm.Corners));
+            VoiceLines.WhereOnLap(pick.Incident.LapFrac, _lapCoach.Corners));
         // An empty line is not spoken and does not restart the 10 s wait.
         if (call.Length == 0) return;
 
-        dog = DateTime.Now;
-        Speak(alz.asu.eF(), call);
+        _lastIncidentWatchCall = DateTime.Now;
+        Announce(alz.asu.eF(), call);
     }
 }

@@ -9,24 +9,25 @@ using Minotra.Domain.Strategy.Brain;
 using Telemetry.Core;
 using Telemetry.Core.Hub;
 using Talredex.Telemetry.Snapshot;
+using YellowLine = alz.asu;
 
 namespace Minotra.Desktop.Services;
 
 public sealed partial class LiveStrategyEngine : IDisposable
 {
-    private void m(TelemetrySnapshot snapshot, PlayerSection player)
+    private void UpdateFlags(TelemetrySnapshot snapshot, PlayerSection player)
     {
         if (snapshot.Session.Caution == YellowLine.lR())
         {
-            if (!dig)
-                A(YellowLine.Fk(), VoiceLines.FullCourseYellow());
-            dig = true;
+            if (!_lapBaseIsHint)
+                Announce(YellowLine.Fk(), VoiceLines.FullCourseYellow());
+            _lapBaseIsHint = true;
             return;
         }
-        if (dig)
+        if (_lapBaseIsHint)
         {
-            dig = false;
-            A(YellowLine.FM(), VoiceLines.GreenFlag());
+            _lapBaseIsHint = false;
+            Announce(YellowLine.FM(), VoiceLines.GreenFlag());
         }
         if (snapshot.Session.YellowDistanceM >= 0 && snapshot.Session.TrackLengthM > 0 && !player.InPitLane)
         {
@@ -51,18 +52,18 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 // s unless it moves to another bucket.
                 if (OwnIncident || nearAndSlow)
                 {
-                    dii = yellowBucket;
-                    dij = now;
+                    _lastPitLap = yellowBucket;
+                    _lastPitCall = now;
                     return;
                 }
                 // Speaks only within 1 km ahead, for a new bucket or after 60 s, and never within
                 // 8 s of the last callout.
-                if (distanceAhead > 0 && distanceAhead < 1000 && (yellowBucket != dii || now - dij >= TimeSpan.FromSeconds(60)) && now - dih >= TimeSpan.FromSeconds(8))
+                if (distanceAhead > 0 && distanceAhead < 1000 && (yellowBucket != _lastPitLap || now - _lastPitCall >= TimeSpan.FromSeconds(60)) && now - _lastConditionTime >= TimeSpan.FromSeconds(8))
                 {
-                    A(YellowLine.Fk(), VoiceLines.YellowAheadMetres(distanceAhead));
-                    dii = yellowBucket;
-                    dij = now;
-                    dih = now;
+                    Announce(YellowLine.Fk(), VoiceLines.YellowAheadMetres(distanceAhead));
+                    _lastPitLap = yellowBucket;
+                    _lastPitCall = now;
+                    _lastConditionTime = now;
                 }
                 // While distance data is usable, the sector-based callouts below are never
                 // reached.
@@ -74,7 +75,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // leaving the pits.
         if (sector < 1 || sector > 3 || player.InPitLane)
         {
-            dif = YellowLine.I();
+            _lastConditionCall = YellowLine.I();
             return;
         }
         if (OwnIncident)
@@ -82,8 +83,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
             // Stamps every yellow sector so the 90 s per-sector hold mutes the player's own
             // incident.
             foreach (var yellowSector in snapshot.Session.YellowSectors)
-                dik[yellowSector] = DateTime.Now;
-            dif = snapshot.Session.YellowSectors.Contains(sector) ? $"{YellowLine.Ib()}{sector}" : YellowLine.I();
+                _rivalPitTimes[yellowSector] = DateTime.Now;
+            _lastConditionCall = snapshot.Session.YellowSectors.Contains(sector) ? $"{YellowLine.Ib()}{sector}" : YellowLine.I();
             return;
         }
         // Sector 3 wraps to 1.
@@ -95,14 +96,14 @@ public sealed partial class LiveStrategyEngine : IDisposable
         var alertTime = DateTime.Now;
         // A callout needs to be non-empty and differ from the last one, at least 30 s after any
         // callout, and at least 90 s after this sector's last alert.
-        if (callout.Length > 0 && callout != dif && alertTime - dih >= TimeSpan.FromSeconds(30) && (!dik.TryGetValue(alertSector, out var lastAlert) || alertTime - lastAlert >= TimeSpan.FromSeconds(90)))
+        if (callout.Length > 0 && callout != _lastConditionCall && alertTime - _lastConditionTime >= TimeSpan.FromSeconds(30) && (!_rivalPitTimes.TryGetValue(alertSector, out var lastAlert) || alertTime - lastAlert >= TimeSpan.FromSeconds(90)))
         {
-            A(YellowLine.Fk(), callout.StartsWith(YellowLine.Ib()) ? VoiceLines.YellowHere() : VoiceLines.YellowAhead(nextSector));
-            dik[alertSector] = alertTime;
-            dih = alertTime;
+            Announce(YellowLine.Fk(), callout.StartsWith(YellowLine.Ib()) ? VoiceLines.YellowHere() : VoiceLines.YellowAhead(nextSector));
+            _rivalPitTimes[alertSector] = alertTime;
+            _lastConditionTime = alertTime;
         }
         // Stored even when muted, so a held callout is not replayed later unless it changes.
-        dif = callout;
+        _lastConditionCall = callout;
     }
 
     private IReadOnlyList<RemoteCandidateRow> A(
@@ -113,45 +114,45 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         if (lapsLeft <= 0)
             return Array.Empty<RemoteCandidateRow>();
-        var paceSeconds = A(player);
+        var paceSeconds = LapTimeEstimateS(player);
         if (paceSeconds <= 0)
             return Array.Empty<RemoteCandidateRow>();
-        var fuelPerLap = FuelLapEstimate.Resolve(player.FuelPerLap, djx, a(player), dkn, player.Fuel, player.FuelEstimatedLaps, dfm.PerLap);
-        var fuelNeed = A(player, fuelPerLap);
-        var stopLoss = H();
+        var fuelPerLap = FuelLapEstimate.Resolve(player.FuelPerLap, _cleanLaps, FuelPerLapEstimate(player), _calibrationProfile, player.Fuel, player.FuelEstimatedLaps, _fuelRate.PerLap);
+        var fuelNeed = TankCapacity(player, fuelPerLap);
+        var stopLoss = PitLossSeconds();
         var rainRate = snapshot.GameId == YellowLine.Eq() ? 0.03f : 0f;
-        var trackTemp = c(snapshot);
+        var trackTemp = DamagePenaltyPerLap(snapshot);
         float falloff;
         if (!fit.HasFit)
         {
-            var strategyPlan = dga;
+            var strategyPlan = _plan;
             // Fallback: the plan's tyre penalty per 10 laps, e.g. 12 s over 40 laps gives 3.
-            falloff = strategyPlan != null && strategyPlan.TotalTyrePenaltySeconds > 0f && strategyPlan.TotalLaps > 0 ? 10 * dga.TotalTyrePenaltySeconds / dga.TotalLaps : 0f;
+            falloff = strategyPlan != null && strategyPlan.TotalTyrePenaltySeconds > 0f && strategyPlan.TotalLaps > 0 ? 10 * _plan.TotalTyrePenaltySeconds / _plan.TotalLaps : 0f;
         }
         else
             falloff = fit.FalloffPer10Laps;
-        falloff *= dgj.FalloffScale(lapsLeft);
+        falloff *= _trackTempTrend.FalloffScale(lapsLeft);
         var fuelOnBoard = player.Fuel > 0 ? player.Fuel : 0f;
-        var mandatoryLeft = Math.Max(0, Rules.MandatoryStops - dil.StopsMade);
-        Inputs = new StrategyInputs(fuelPerLap, fuelNeed, stopLoss, dfl.StopCount > 0, lapsLeft, paceSeconds, falloff, rainRate, trackTemp, fuelOnBoard, Rules.RefuelAllowed, mandatoryLeft, Rules.MaxStintLaps ?? 0);
+        var mandatoryLeft = Math.Max(0, Rules.MandatoryStops - _pit.StopsMade);
+        Inputs = new StrategyInputs(fuelPerLap, fuelNeed, stopLoss, _pitDeltaMeter.StopCount > 0, lapsLeft, paceSeconds, falloff, rainRate, trackTemp, fuelOnBoard, Rules.RefuelAllowed, mandatoryLeft, Rules.MaxStintLaps ?? 0);
         // Rounded inputs let small telemetry jitter reuse the cached rows. The int.MinValue check
         // forces a first run, and Inputs is set before this so it stays current.
-        if (lapsLeft == djj && MathF.Round(paceSeconds, 1) == djk && MathF.Round(fuelPerLap, 2) == djl && MathF.Round(fuelNeed, 1) == djm && MathF.Round(stopLoss, 1) == djn && MathF.Round(falloff, 3) == djo && MathF.Round(trackTemp, 2) == djp && MathF.Round(player.Fuel) == djq && dil.StopsMade == djr && Rules == djs && djt == SelectedStops && djj != int.MinValue)
-            return djv;
-        djj = lapsLeft;
-        djk = MathF.Round(paceSeconds, 1);
-        djl = MathF.Round(fuelPerLap, 2);
-        djm = MathF.Round(fuelNeed, 1);
-        djn = MathF.Round(stopLoss, 1);
-        djo = MathF.Round(falloff, 3);
-        djp = MathF.Round(trackTemp, 2);
-        djq = MathF.Round(player.Fuel);
-        djr = dil.StopsMade;
-        djs = Rules;
-        djt = SelectedStops;
+        if (lapsLeft == _lastScoredLap && MathF.Round(paceSeconds, 1) == _planFuelPerLap && MathF.Round(fuelPerLap, 2) == _planLapTime && MathF.Round(fuelNeed, 1) == _planTyreLife && MathF.Round(stopLoss, 1) == _planPitLoss && MathF.Round(falloff, 3) == _liveFuelPerLap && MathF.Round(trackTemp, 2) == _liveLapTime && MathF.Round(player.Fuel) == _liveTyreLife && _pit.StopsMade == _lastCandidateLap && Rules == _candidateRules && _pitLapOutput == SelectedStops && _lastScoredLap != int.MinValue)
+            return _remoteCandidates;
+        _lastScoredLap = lapsLeft;
+        _planFuelPerLap = MathF.Round(paceSeconds, 1);
+        _planLapTime = MathF.Round(fuelPerLap, 2);
+        _planTyreLife = MathF.Round(fuelNeed, 1);
+        _planPitLoss = MathF.Round(stopLoss, 1);
+        _liveFuelPerLap = MathF.Round(falloff, 3);
+        _liveLapTime = MathF.Round(trackTemp, 2);
+        _liveTyreLife = MathF.Round(player.Fuel);
+        _lastCandidateLap = _pit.StopsMade;
+        _candidateRules = Rules;
+        _pitLapOutput = SelectedStops;
         // Only 85% of the modelled tyre life is used.
         var tyreLife = fit.HasFit ? DegradationModel.TyreLifeLaps(fit, new DegradationFactors(20f, null, 0f, 0f, 0.15f, 2f), 0f) * 0.85f : 0f;
-        var hasEnergy = player.EnergyCapacity > 0f && dlt.PerLap > 0f;
+        var hasEnergy = player.EnergyCapacity > 0f && _energy.PerLap > 0f;
         var simulationInput = new SimulationInput(
             lapsLeft,
             0f,
@@ -161,25 +162,25 @@ public sealed partial class LiveStrategyEngine : IDisposable
             stopLoss,
             rainRate,
             falloff,
-            dfo,
+            _lapSeconds,
             trackTemp,
             fuelOnBoard,
             Rules.RefuelAllowed,
             mandatoryLeft,
-            hasEnergy ? dlt.PerLap.Value : 0f,
+            hasEnergy ? _energy.PerLap.Value : 0f,
             hasEnergy ? player.EnergyLeft : 0f,
             hasEnergy ? player.EnergyCapacity : 0f,
             tyreLife,
             2f,
-            Math.Max(0, djx),
+            Math.Max(0, _cleanLaps),
             Rules.MaxStintLaps ?? 0,
-            dfn.CanPriceFuel ? dfn.LaneLossSeconds.Value : 0f,
-            dfn.CanPriceFuel ? dfn.RefuelSecondsPerLiter.Value : 0f,
-            dfn.TyreChangeSeconds ?? 0f);
+            _pitLoss.CanPriceFuel ? _pitLoss.LaneLossSeconds.Value : 0f,
+            _pitLoss.CanPriceFuel ? _pitLoss.RefuelSecondsPerLiter.Value : 0f,
+            _pitLoss.TyreChangeSeconds ?? 0f);
         var simulation = RaceSimulator.Simulate(simulationInput);
-        dhc = simulation;
+        _lastSimulation = simulation;
         // The odds use the simulator's own candidates before any chosen stop count is applied.
-        dgk = RaceOdds.Run(simulationInput, simulation.Candidates, Rules.PitsClosedUnderCaution ? 0f : CautionChancePerLap, 0.45f, fit.HasFit && fit.SampleCount >= 10 ? 0.15f : 0.3f, 400, 20261124);
+        _raceOdds = RaceOdds.Run(simulationInput, simulation.Candidates, Rules.PitsClosedUnderCaution ? 0f : CautionChancePerLap, 0.45f, fit.HasFit && fit.SampleCount >= 10 ? 0.15f : 0.3f, 400, 20261124);
         if (SelectedStops is int selectedStops)
         {
             // With no candidate at the chosen stop count, the simulator's best is kept.
@@ -187,11 +188,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
             if (strategyCandidate != null)
                 simulation = new SimulationResult(strategyCandidate, simulation.Candidates, simulation.FuelLimited, simulation.TimeBased);
         }
-        dju = simulation;
+        _brainSimulation = simulation;
         // Deltas and IsBest are measured against the chosen plan once one is applied.
-        djv = simulation.Candidates.Select(candidate =>
+        _remoteCandidates = simulation.Candidates.Select(candidate =>
         {
-            var source = candidate.Stints.Where(s => s.Driver.Length > 0 && c(s.Driver)).ToList();
+            var source = candidate.Stints.Where(s => s.Driver.Length > 0 && IsPlaceholderDriver(s.Driver)).ToList();
 
             return new RemoteCandidateRow(
                 Stops: candidate.Stops,
@@ -203,19 +204,19 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 Drivers: source.GroupBy(x => x.Driver).Select(x => new Minotra.Domain.Strategy.DriverTotal(x.Key, x.Sum(static s => s.Seconds), 0, 0, true, false)).ToList(),
                 FuelEnds: [..candidate.FuelEnds.Select(x => x * FuelWin.Efficiency(Rules.FuelMultiplier))]);
         }).ToList();
-        return djv;
+        return _remoteCandidates;
     }
 
     public void Dispose()
     {
         // Repeat calls do nothing.
-        if (dkf)
+        if (_driverInCar)
             return;
-        dkf = true;
-        D();
+        _driverInCar = true;
+        FlushSessionProfile();
         // New delegates on the same target and method still match the subscribed handlers.
-        dfe.SnapshotPublished -= new Action<TelemetrySnapshot>(a);
-        dfe.SessionChanged -= new Action(c);
+        _hub.SnapshotPublished -= new Action<TelemetrySnapshot>(Update);
+        _hub.SessionChanged -= new Action(OnSessionChanged);
     }
 
     internal static int d(string kind)

@@ -43,7 +43,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private string? _straightShotRec;
     private string? _straightShotMax;
     private int   _lastPitStopSec;
-    private bool  _coachSpoke;
+    private bool  _isRace;
     private const float AmberStart = 3.5f;
     private const float AmberHalf  = 40f;
     private PlayerSection? _player;
@@ -55,9 +55,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private bool  _pitVisitOpen;
     private bool  _pitVisitCounts;
     private bool  _pitArmed;
-    private PitVisit?  _currentVisit;
+    private PitVisit?  _lastPitVisit;
     private int?  _tyreChangeMs;
-    private float _repairAddS;
+    private float _fuelPerLap;
     private int   _snapshotLap;
     private (int, int, string)? _pendingCall;
     private (int, int, int)? _snapshotKey;
@@ -65,10 +65,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private bool  _snapshotArmed;
     private int   _postRestoreLap;
     private int?  _nextPlannedBox;
-    private RaceRules _raceRules;
+    private RaceRules _candidateRules;
     private int?  _pitLapOutput;
     private SimulationResult _brainSimulation;
-    private int _cautionRecentAt;
+    private int _cleanLaps;
     private bool _hadLead;
     private int? _ageOrigin;
     private float _peakAmberS;
@@ -109,8 +109,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     internal const float  MaxPitLaneS        = 120f;
     private string? _flatOutTrigger;
     private IReadOnlyList<string>? _driverNames;
-    private (int, string, int)? _lastSpokenCall;
-    private float _lastLapTimeSec;
+    private (int, string, int)? _pendingSwap;
+    private float _worstDamageFrac;
     private string? _pitNowReason;
     internal const int RecentLapWindow = 10;
     private float _snapshotWear;
@@ -134,19 +134,19 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private bool _raceFinished;
     private bool _checkeredSeen;
 
-    public Minotra.Domain.Strategy.DegradationFit DegradationFit => dfj.Fit();
+    public Minotra.Domain.Strategy.DegradationFit DegradationFit => _tyreModel.Fit();
 
-    public StrategyEngineState State { get => dkj; private set => dkj = value; }
+    public StrategyEngineState State { get => _state; private set => _state = value; }
 
     public StrategyInputs Inputs { get; private set; }
 
     public EngineerWriter? StrategistWriter {get;set;}
     private (string,int) ServedKeys()
-    {lock(dft) return (dfu, dfv);}
+    {lock(_sync) return (_lastCallKey, _lastCallLap);}
     private void ResetReceipts()
-    {lock(dft){dfr=-1;dfs=alz.asu.I();dfu=alz.asu.I();dfv=-1;
-     dfw=alz.asu.I();_playedCategory=null;_playedStep=0;dfz=alz.asu.I();}}
-    private bool OwnIncident=>DateTime.Now<dgt;
+    {lock(_sync){_lastSpokenLap=-1;_lastSpokenCall=alz.asu.I();_lastCallKey=alz.asu.I();_lastCallLap=-1;
+     _lastCallMessage=alz.asu.I();_playedCategory=null;_playedStep=0;_lastFuelCall=alz.asu.I();}}
+    private bool OwnIncident=>DateTime.Now<_incidentHoldUntil;
     public void ApplyTest(string spec)
     {
         // Keys match case-insensitively, and entries that do not split into exactly two parts are
@@ -218,18 +218,18 @@ public sealed partial class LiveStrategyEngine : IDisposable
     public void SetDriverRotation(DriverRotation rotation) => _driverRotation = rotation;
     private float? CautionSpeedRatio(TelemetrySnapshot snap, PlayerSection me)
     {
-        var carLaps = PitSpeedLimit(me);
-        // Gives null unless the pit speed limit, the track length and an average speed are all
+        var carLaps = LapTimeEstimateS(me);
+        // Gives null unless a lap time, the track length and an average speed are all
         // known.
-        if (carLaps > 0f && snap.Session.TrackLengthM > 0f && (dhb.AverageKmh is { } avgKmh))
+        if (carLaps > 0f && snap.Session.TrackLengthM > 0f && (_cautionPace.AverageKmh is { } avgKmh))
         {
-            var estimate = CautionPit.Estimate(Conf(), carLaps, snap.Session.TrackLengthM, avgKmh);
+            var estimate = CautionPit.Estimate(PitLossSeconds(), carLaps, snap.Session.TrackLengthM, avgKmh);
             return estimate is null ? null : (float)estimate.SpeedRatio;
         }
         return null;
     }
     // Explicit brain lock, else the stops still required in Standard mode; null = unknown.
-    private System.Nullable<int> SelectedStops => BrainPlan.EffectiveLocks.Stops ?? ((BrainPlan.Mode==BrainMode.Standard&&_pitStopsRequired is {} target)?(int?)Math.Max(0,target-dil.StopsMade):null);
+    private System.Nullable<int> SelectedStops => BrainPlan.EffectiveLocks.Stops ?? ((BrainPlan.Mode==BrainMode.Standard&&_pitStopsRequired is {} target)?(int?)Math.Max(0,target-_pit.StopsMade):null);
     internal static string StatusLine(string carName, PlayerSection me, StrategyEngineState eng)
     {
         var lines = new List<string> { carName, alz.asu.ms() + eng.CompletedLaps };
