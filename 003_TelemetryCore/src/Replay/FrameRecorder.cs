@@ -19,7 +19,7 @@ public sealed class FrameRecorder : ITelemetryFrameSink
     public void Start(string gameId, string name, string source = "live")
     {
         _frames.Clear();
-        _startMs = Environment.TickCount64;
+        _startMs = -1;
         _frameCount = 0;
         _header = new FixtureHeader(
             1,
@@ -41,6 +41,9 @@ public sealed class FrameRecorder : ITelemetryFrameSink
     {
         // Frames arriving while not recording are dropped.
         if (!IsRecording) return;
+        // The hub passes its loop's uptime; the first frame becomes 0 so replay starts at once.
+        if (_startMs < 0) _startMs = tMs;
+        tMs -= _startMs;
 
         List<BroadcastPacketDump>? dump = null;
         if (packets != null && packets.Count > 0)

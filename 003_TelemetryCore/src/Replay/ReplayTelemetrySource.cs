@@ -11,7 +11,7 @@ namespace Telemetry.Core.Replay;
 /// feed byte buffers qua shared-memory parser + các gói UDP qua IngestPacket.
 /// Headless, không delay thực.
 /// </summary>
-public sealed class ReplayTelemetrySource : ITelemetrySource, ITelemetrySourceError
+public sealed class ReplayTelemetrySource : ITelemetrySource, ITelemetrySourceError, IRawFrameSource
 {
     private readonly string _fixturePath;
     private readonly AccBroadcastService _broadcast;
@@ -40,7 +40,7 @@ public sealed class ReplayTelemetrySource : ITelemetrySource, ITelemetrySourceEr
         _fixturePath = fixturePath;
         _speed = playbackSpeed;
         _broadcast = new AccBroadcastService(true);
-        _lastFrame = new TelemetrySourceFrame(null, null, null, null, default, false);
+        _lastFrame = new TelemetrySourceFrame(null, null, null, null, default, false, null);
     }
 
     public bool TryConnect()
@@ -111,20 +111,20 @@ public sealed class ReplayTelemetrySource : ITelemetrySource, ITelemetrySourceEr
 
             // Buffers that are too short are skipped, leaving the value from an earlier frame in
             // this batch, or null.
-            if (frame.Physics is { Length: >= 800 } p)
-                physics = AccBufferParser.ParsePhysics(p);
+            if (frame.Physics is { } p && Convert.FromBase64String(p) is { Length: >= 800 } pb)
+                physics = AccBufferParser.ParsePhysics(LastRawPhysics = pb);
 
-            if (frame.Graphics is { Length: var gLen } g && gLen >= Marshal.SizeOf<AccGraphics>())
+            if (frame.Graphics is { } g && Convert.FromBase64String(g) is { Length: var gLen } gb && gLen >= Marshal.SizeOf<AccGraphics>())
             {
-                graphics = AccBufferParser.ParseGraphics(g);
-                accGraphics = AccBufferParser.ParseAccGraphics(g);
+                graphics = AccBufferParser.ParseGraphics(gb);
+                accGraphics = AccBufferParser.ParseAccGraphics(LastRawGraphics = gb);
             }
 
-            if (frame.Static is { Length: >= 512 } s)
+            if (frame.Static is { } s && Convert.FromBase64String(s) is { Length: >= 512 } sb)
             {
                 // Static persists across calls because it is sent far less often than physics and
                 // graphics.
-                _lastStatic = AccBufferParser.ParseStatic(s);
+                _lastStatic = AccBufferParser.ParseStatic(LastRawStatic = sb);
             }
 
             if (frame.Broadcast is { Count: > 0 })
@@ -143,13 +143,22 @@ public sealed class ReplayTelemetrySource : ITelemetrySource, ITelemetrySourceEr
             Graphics: graphics,
             Static: _lastStatic.Track?.Length > 0 ? _lastStatic : null,
             AccGraphics: accGraphics,
-            ReadTime: DateTime.UtcNow,
-            IsNew: true);
+            Timestamp: DateTime.UtcNow,
+            IsNew: true,
+            BroadcastPackets: CaptureRawBuffers ? _broadcast.DrainPackets() : null);
 
         return _lastFrame;
     }
 
     public AccBroadcastService Broadcast => _broadcast;
+
+    /// <summary>While on, the ingested packets are kept and handed on with each frame, so a replay can be recorded.</summary>
+    public bool CaptureRawBuffers { get => _broadcast.LogPackets; set => _broadcast.LogPackets = value; }
+
+    /// <summary>The last frame's raw pages, as decoded from the fixture.</summary>
+    public byte[]? LastRawPhysics { get; private set; }
+    public byte[]? LastRawGraphics { get; private set; }
+    public byte[]? LastRawStatic { get; private set; }
 
     public void Dispose() => Disconnect();
 }

@@ -34,7 +34,7 @@ namespace Telemetry.Core.Server
 
         public EmbeddedTelemetryServer(AppTelemetryHub hub) => _hub = hub;
 
-        // Extra GET routes mapped under /api when the server starts.
+        // Extra GET routes, mapped at their full pattern ("/api/...") when the server starts.
         private readonly List<(string Pattern, Delegate Handler)> _extraRoutes = new();
         public void RegisterGet(string pattern, Delegate handler)
         {
@@ -156,7 +156,7 @@ namespace Telemetry.Core.Server
             // until the server is restarted.
             lock (_extraRoutes)
                 foreach (var (pattern, handler) in _extraRoutes)
-                    telemetry.MapGet(pattern, handler);
+                    app.MapGet(pattern, handler);
 
             telemetry.MapGet("/games", () => Results.Json(
                 // Catalog games in order, then the replay entry last.

@@ -364,13 +364,13 @@ public sealed class MainViewModel : ObservableObject, IDisposable
             string msg;
             if (id == GameCatalog.Replay.Id)
             {
-                // Prefer the latest captured .rslog, else synthesize a fixture.
+                // Prefer the latest captured .ndjson, else synthesize a fixture.
                 var path = hub.FindLatestFixture();
                 if (path is null)
                 {
                     // This name has to match the file AccFixtureGenerator writes for "roundabout",
                     // because the Connect below opens this path.
-                    path = Path.Combine(hub.FixtureDirectory, "ac_roundabout.rslog");
+                    path = Path.Combine(hub.FixtureDirectory, "roundabout.ndjson");
                     AccFixtureGenerator.Write(hub.FixtureDirectory, "roundabout");
                 }
                 var r = hub.Connect(GameCatalog.Replay.Id, path);
