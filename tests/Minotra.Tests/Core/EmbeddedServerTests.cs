@@ -68,6 +68,13 @@ public class EmbeddedServerTests
         Assert.Equal(1, (await http.GetFromJsonAsync<JsonElement>("/api/extra")).GetProperty("extra").GetInt32());
         Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/api/api/extra")).StatusCode);
 
+        // Raw layouts and their coverage need no running game.
+        var physics = (await http.GetFromJsonAsync<JsonElement>("/api/raw/assettocorsac/fields")).GetProperty("physics");
+        Assert.Equal("0x1C", physics.EnumerateArray().Single(f => f.GetProperty("name").GetString() == "SpeedKmh").GetProperty("offsetHex").GetString());
+        var coverage = await http.GetFromJsonAsync<JsonElement>("/api/raw/acc/coverage");
+        Assert.InRange(coverage.GetProperty("mappedInMainApp").GetInt32(), 1, coverage.GetProperty("totalRaw").GetInt32() - 1);
+        Assert.Equal(HttpStatusCode.BadRequest, (await http.GetAsync("/api/raw/nosuchgame/fields")).StatusCode);
+
         var call = new { kind = "box", message = "  Box this lap  " };
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(Post("/api/call", null, call))).StatusCode);
         Assert.Equal(HttpStatusCode.Unauthorized, (await http.SendAsync(Post("/api/call", "wrong", call))).StatusCode);
