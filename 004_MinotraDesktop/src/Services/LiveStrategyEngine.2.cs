@@ -98,7 +98,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private string _lastBrainCall = "";
     private readonly EnergyTracker _energy = new();
     private readonly TyreWearReading _tyreWear = new();
-    private string _standingCall = Minotra.Desktop.Strings.Callout.AllGood;
+    private string _standingCall = Minotra.Desktop.Localisation.Strings.Callout.AllGood;
     private int _lastSpotterSide = -1;
     private string _lastRotationKey = "";
     private string _lastIncidentCall = "";

@@ -1,4 +1,4 @@
-using Minotra.Desktop.Localization;
+using Minotra.Desktop.Localisation;
 using Minotra.Domain.Data;
 using Minotra.Domain.Strategy;
 using Minotra.Domain.Strategy.Brain;

@@ -27,7 +27,7 @@ public static class UpdateService
     {
       Timeout = TimeSpan.FromSeconds(30.0)
     };
-    httpClient.DefaultRequestHeaders.UserAgent.ParseAdd(workAnnotations.emptyStringIntern);
+    httpClient.DefaultRequestHeaders.UserAgent.TryParseAdd(workAnnotations.emptyStringIntern);
     httpClient.DefaultRequestHeaders.Accept.ParseAdd(workAnnotations.CompositeKeyOfArray(24807938U, 24808004U));
     return httpClient;
   }

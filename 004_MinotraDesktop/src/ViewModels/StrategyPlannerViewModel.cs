@@ -1,6 +1,7 @@
 using System.Collections.ObjectModel;
 using System.Runtime.CompilerServices;
 using Minotra.Desktop.Services;
+using Minotra.Desktop.ViewModels.Tones;
 using Minotra.Domain.History;
 using Minotra.Domain.Stints;
 using Minotra.Domain.Strategy;

@@ -1,0 +1,9 @@
+// Table of named caution codes.
+namespace Minotra.Desktop.Services;
+
+/// <summary>Caution codes besides the full-course yellow.</summary>
+public static class CautionPace
+{
+    public const string VirtualCaution = "VSC";
+    public const string CautionClass = "CLASS";
+}
