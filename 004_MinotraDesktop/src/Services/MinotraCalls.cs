@@ -340,9 +340,9 @@ public static class MinotraCalls
     public const string OffPractice2Tail = ", take your time.";
 
     // ---- repair advice: the kinds RepairDecision writes, and the lines ----
-    public const string RepairKindStayOut = "not_worth";
-    public const string RepairKindRepair = "box";
-    public const string RepairKindMarginal = "continue";
+    public const string RepairKindStayOut = "stay_out";
+    public const string RepairKindRepair = "repair";
+    public const string RepairKindMarginal = "marginal";
     public const string RepairStayOut = "Damage is costing you ";
     public const string RepairToFlag = " a lap, ";
     public const string RepairStayOutTail = " to the flag. Not worth a stop, stay out.";
