@@ -4,7 +4,7 @@ namespace Minotra.Desktop.Services;
 
 /// <summary>
 /// Chart colours for one resolved theme. Figure parts use ScottPlot Color; series colours are
-/// strings. WarnLine takes its default when omitted.
+/// strings. WarnLine and AccentPurple take their defaults when omitted.
 /// </summary>
 public sealed record PlotPalette(
     Color FigureBackground,
@@ -15,7 +15,8 @@ public sealed record PlotPalette(
     string[] WheelColors,
     string BestLapColor,
     string AccentLine,
-    string WarnLine = "#f59e0b")
+    string WarnLine = "#f59e0b",
+    string AccentPurple = "#a855f7")
 {
     /// <summary>
     /// Used for every dark token except DefaultTheme, which gets WorkshopDark.

@@ -175,17 +175,17 @@ public sealed class DriverDashViewModel : ObservableObject, IDisposable {
         var ers = (p.EnergyLeft >= 0 && p.EnergyCapacity > 0) ? $"ERS {p.EnergyLeft / p.EnergyCapacity:P0}" : "";
         FuelNote = ers;
 
-        var wear = TyresViewModel.NormalizeWear(o.GameId, p.Tyres.TyreWear);
+        var wear = TyresViewModel.PerCornerLife(o.GameId, p.Tyres.TyreWear);
         var temp = p.Tyres.TyreTemp ?? p.Tyres.TyreTempM;
         var press = p.Tyres.WheelsPressure;
         string[] pos = [Talredex.I18n.Strings.TyreFL, Talredex.I18n.Strings.TyreFR, Talredex.I18n.Strings.TyreRL, Talredex.I18n.Strings.TyreRR]; // index → FL, FR, RL, RR
         Tyres = Enumerable.Range(0, 4).Select(i => new DashTyre(
-            position: pos[i],
-            wear: wear is null ? "" : $"{wear[i] * 100f:0}%",
-            wearColor: wear is null ? Thresholds.Neutral : (wear[i] < 0.50f ? Thresholds.Red : wear[i] < 0.75f ? Thresholds.Amber : Thresholds.Green),
-            temp: temp is { Length: > 3 } tt && tt[i] > 0 ? $"{tt[i]:0}°C" : "",
-            tempColor: temp is { Length: > 3 } tt2 ? TyresViewModel.TempColor(tt2[i]) : Thresholds.Neutral,
-            pressure: press is { Length: > 3 } pp && pp[i] > 0
+            pos[i],
+            wear is null ? "" : $"{wear[i] * 100f:0}%",
+            wear is null ? Thresholds.Neutral : (wear[i] < 0.50f ? Thresholds.Red : wear[i] < 0.75f ? Thresholds.Amber : Thresholds.Green),
+            temp is { Length: > 3 } tt && tt[i] > 0 ? $"{tt[i]:0}°C" : "",
+            temp is { Length: > 3 } tt2 ? TyresViewModel.TempBandColor(tt2[i]) : Thresholds.Neutral,
+            press is { Length: > 3 } pp && pp[i] > 0
                 ? (pp[i] > 60f ? $"{pp[i] * 0.145038:0.0} psi" : $"{pp[i]:0.0} psi")
                 : "")).ToList();
 
@@ -199,7 +199,7 @@ public sealed class DriverDashViewModel : ObservableObject, IDisposable {
         Stops = st.LastStopText;
 
         // Cars around — running order ahead + behind the player, with gap, delta and last lap per row.
-        var running = PitWallViewModel.ToTiming(PitWallViewModel.ReadCars(o), o).OrderBy(c => c.Position).ToList();
+        var running = PitWallViewModel.SmoothedRaceOrder(PitWallViewModel.RaceOrder(o), o).OrderBy(c => c.Position).ToList();
         var playerCar = running.FirstOrDefault(c => c.IsPlayer);
         // With no player row or fewer than two cars, the list is emptied.
         if (playerCar is null || running.Count < 2) Cars = [];
@@ -236,7 +236,7 @@ public sealed class DriverDashViewModel : ObservableObject, IDisposable {
         }
 
         var te = ex.Traffic.FirstOrDefault();
-        Traffic = te is not null ? PitWallViewModel.DescribeTraffic(te).Text + " · " + PitWallViewModel.DescribeTraffic(te).When : "";
+        Traffic = te is not null ? PitWallViewModel.ToTrafficRow(te).Text + " · " + PitWallViewModel.ToTrafficRow(te).When : "";
     }
 
     /// <summary>

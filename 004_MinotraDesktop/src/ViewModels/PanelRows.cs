@@ -12,7 +12,7 @@ public sealed record StintRow(
     bool   InProgress);
 
 /// <summary>
-/// One driver's standing in the live panel; callers may omit PitIn.
+/// One driver's standing in the live panel; callers may omit PitIn and IsPlayer.
 /// </summary>
 public sealed record DriverRow(
     int    Position,
@@ -20,4 +20,5 @@ public sealed record DriverRow(
     string Gap,
     string LastLap,
     bool   IsLeader,
-    string PitIn = "");
+    string PitIn = "",
+    bool   IsPlayer = false);

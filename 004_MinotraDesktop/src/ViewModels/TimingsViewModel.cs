@@ -58,7 +58,7 @@ public sealed class TimingsViewModel : ObservableObject, IDisposable
     private void OnSnapshot(TelemetrySnapshot snap)
     {
         if (_ownStints && snap.Status == GameStatus.Live && !snap.IsStale)
-            lock (_stints) _stints.Update(PitWallViewModel.BuildTimings(snap));
+            lock (_stints) _stints.Update(PitWallViewModel.RaceOrder(snap));
 
         // A hidden page still tracks stints above, and only rendering is skipped.
         if (!IsPageVisible) return;
@@ -109,7 +109,7 @@ public sealed class TimingsViewModel : ObservableObject, IDisposable
                     : ""
         }.Where(x => !string.IsNullOrWhiteSpace(x)));
 
-        var sorted = PitWallViewModel.ResolveTimings(PitWallViewModel.BuildTimings(snap), snap)
+        var sorted = PitWallViewModel.SmoothedRaceOrder(PitWallViewModel.RaceOrder(snap), snap)
             .Where(c => c.Position > 0)
             .OrderBy(c => c.Position).ToList();
         UpdateClasses(sorted, cars.Entries);
@@ -185,7 +185,7 @@ public sealed class TimingsViewModel : ObservableObject, IDisposable
                 cst.InPit ? "" : $"{cst.StintLaps}",
                 cst.InPit ? Labels.StatusInPit : cst.OutLap ? Labels.TrackOutLap : "",
                 c.IsPlayer,
-                GapDelta: gdelta,
+                IsBattle: gdelta,
                 HasGameTiming: opp?.HasGameTiming ?? false,
                 Sectors: FmtSectors(opp?.LastSectors)));
         }

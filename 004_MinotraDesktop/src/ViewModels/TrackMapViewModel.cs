@@ -79,7 +79,7 @@ public sealed class TrackMapViewModel : ObservableObject, IDisposable
         GhostNote = current.GhostNote;
         Rejoin = current.RejoinText;
 
-        Traffic = current.Traffic.Select(PitWallViewModel.A).ToList();
+        Traffic = current.Traffic.Select(PitWallViewModel.ToTrafficRow).ToList();
         TrafficNote = current.Cars.Count == 0 ? "" : Traffic.Count == 0 ? alz.asu.adN() : "";
 
         Redraw?.Invoke();

@@ -137,8 +137,8 @@ public sealed class UndercutViewModel : ObservableObject, IDisposable
     public bool HasRival { get => hasRival; private set => Set(ref hasRival, value); }
 
     /// <summary>The advantage curve.</summary>
-    public IReadOnlyList<(int Stops, float Advantage)> Curve { get; private set; } =
-        Array.Empty<(int Stops, float Advantage)>();
+    public IReadOnlyList<(int Lap, float Gain)> Curve { get; private set; } =
+        Array.Empty<(int Lap, float Gain)>();
 
     /// <summary>Pushed when the curve changes.</summary>
     public event Action? Redraw;
@@ -175,7 +175,7 @@ public sealed class UndercutViewModel : ObservableObject, IDisposable
 
     private void Recompute(TelemetrySnapshot top)
     {
-        if (!PitWallViewModel.HasLiveGrid(top))
+        if (!PitWallViewModel.IsRaceSession(top))
         {
             Rivals = Array.Empty<UndercutRival>();
             // This goes through the setter, so Refresh clears the curve and redraws.
@@ -185,7 +185,7 @@ public sealed class UndercutViewModel : ObservableObject, IDisposable
             return;
         }
 
-        var timings = PitWallViewModel.Timings(PitWallViewModel.CompoundsByCar(top), top);
+        var timings = PitWallViewModel.SmoothedRaceOrder(PitWallViewModel.RaceOrder(top), top);
         var relative = RaceAnalytics.Relative(timings);
         if (relative.Count == 0)
         {

@@ -4,6 +4,7 @@ using System.Windows.Controls;
 using Minotra.Desktop.Controls;
 using Minotra.Desktop.Services;
 using Minotra.Desktop.ViewModels;
+using Minotra.Domain.Strategy;
 using Media = System.Windows.Media;
 
 namespace Minotra.Desktop.Views;
@@ -22,6 +23,8 @@ public partial class DriverMonitorView : UserControl
     /// </summary>
     private string _lastCall = string.Empty;
     private OverlayWindow? _overlay;
+    /// <summary>The tyres tile's view model, made on first use over the main window's wear tracker.</summary>
+    private TyresViewModel? _tyres;
 
     public DriverMonitorView(AppServices services)
     {
@@ -168,7 +171,8 @@ public partial class DriverMonitorView : UserControl
     {
         TileIds.Session => new SessionTileView { DataContext = _monitor },
         TileIds.Race => new RaceTileView { DataContext = _monitor },
-        TileIds.Strategy => new TyresTileView { DataContext = _monitor },
+        TileIds.Strategy => new TyresTileView { DataContext = _tyres ??= new TyresViewModel(_services.Hub, _services.Strategy,
+            (Application.Current.MainWindow?.DataContext as MainViewModel)?.TyreWear ?? new TyreWearTracker()) },
         TileIds.Stint => new StintTileView { DataContext = _monitor },
         TileIds.Gaps => new GapsTileView { DataContext = _monitor },
         TileIds.Call => new CallTileView { DataContext = _monitor },
@@ -177,7 +181,7 @@ public partial class DriverMonitorView : UserControl
 
     private void PopOut(string id)
     {
-        // The factory builds a new tile on each call, and every tile binds to the same _monitor.
+        // The factory builds a new tile on each call; every tile but the tyres one binds to _monitor.
         var window = new WidgetWindow($"MINOTRA DRIVER — {id}", TileTitle(id), _services, () => BuildTile(id));
         window.Show();
     }

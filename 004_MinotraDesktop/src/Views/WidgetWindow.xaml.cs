@@ -32,15 +32,14 @@ public partial class WidgetWindow : Window
         Host.Content = content;
         Closed += (_, _) =>
         {
-            // Geometry is saved only on a close in the Normal state. Otherwise the last saved
-            // entry stays.
+            // The content shares the page's view model, which stays with the page. Geometry is
+            // saved only on a close in the Normal state. Otherwise the last saved entry stays.
             if (WindowState == WindowState.Normal)
             {
                 _services.Settings.PopoutGeometry[_windowId] =
                     new PopoutGeometry(Left, Top, Width, Height);
                 _services.Settings.Save();
             }
-            (content.DataContext as IDisposable)?.Dispose();
         };
     }
 }
