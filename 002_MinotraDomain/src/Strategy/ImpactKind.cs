@@ -14,4 +14,10 @@ public enum ImpactKind
     Contact = Scrape,
     /// <summary>A real hit; the same class as <see cref="Hit"/>.</summary>
     Collision = Hit,
+    /// <summary>A light touch, as the radio words it; the same class as <see cref="Scrape"/>.</summary>
+    Light = Scrape,
+    /// <summary>A heavy hit, as the radio words it; the same class as <see cref="Hit"/>.</summary>
+    Heavy = Hit,
+    /// <summary>A severe impact, as the radio words it; the same class as <see cref="Shunt"/>.</summary>
+    Severe = Shunt,
 }

@@ -23,6 +23,33 @@ public static class CoachStyle
     public static readonly string[] Moods = ["Normal", "Bored", "Sweary", "Angry", "Mad", "Pissed"];
 
     /// <summary>
+    /// The AI engineer's names for the moods (<see cref="EngineerWriter"/>), each the mood of
+    /// <see cref="Moods"/> it speaks for, so the writer's switches match what Effective returns.
+    /// </summary>
+    public const string Normal = "Normal";
+    public const string Zen = "Bored";
+    public const string Roast = "Sweary";
+    public const string Savage = "Angry";
+    public const string Hype = "Mad";
+    public const string Unhinged = "Pissed";
+
+    /// <summary>How each mood comments on the lap's overall pace.</summary>
+    public const string NormalGuidance = "Say plainly whether the lap was good, and what to keep or fix.";
+    public const string ZenGuidance = "Take the lap calmly, whatever it was; put it in perspective and move on.";
+    public const string RoastGuidance = "Tease the lap with one witty jab, then say what to fix.";
+    public const string SavageGuidance = "Be blunt about the lap: no praise it has not earned, no padding.";
+    public const string HypeGuidance = "Get excited about anything good in the lap and fire the driver up for the next one.";
+    public const string UnhingedGuidance = "React to the lap over the top, with wild exaggeration, but keep the facts exact.";
+
+    /// <summary>The voice direction of each mood: its first line is the short form for rewording.</summary>
+    public const string NormalTone = "Tone: calm, clear and professional.\nThink of a steady engineer on a busy race weekend.";
+    public const string ZenTone = "Tone: unhurried and at peace, a few quiet words.\nNothing rattles you, and nothing needs to be proven.";
+    public const string RoastTone = "Tone: dry, witty and cheeky, one zinger at most.\nThe joke never hides the call.";
+    public const string SavageTone = "Tone: terse and hard-edged, no jokes.\nSay what is really going on, straight.";
+    public const string HypeTone = "Tone: loud, fast and buzzing with energy.\nEvery bit of good news is the best thing that ever happened.";
+    public const string UnhingedTone = "Tone: losing it on the radio, big and over the top.\nHyperbole and mischief, never to be taken literally.";
+
+    /// <summary>
     /// Pissed falls back to Sweary unless Profanity is on. Any name not in Moods becomes Normal.
     /// </summary>
     public static string Effective(string mood)

@@ -43,7 +43,7 @@ public sealed class KokoroEngine : IDisposable, IInstallProgress
         "Pocket TTS", "pocket-runtime",
         "pocket_server.py",
         Array.Empty<(string, string, long)>(),
-        new[] { "pocket-tts", "logmmse" },
+        new[] { "-m pip install pocket-tts", "-m pip install logmmse" },
         PocketVoices, "developer", "Pocket TTS on your PC");
 
     private readonly TtsSpec _spec;
@@ -683,7 +683,7 @@ public sealed class KokoroEngine : IDisposable, IInstallProgress
         File.WriteAllText(ServerScript, reader.ReadToEnd());
     }
 
-    private static int RunProcess(string file, string args, TimeSpan? timeout = null)
+    internal static int RunProcess(string file, string args, TimeSpan? timeout = null)
     {
         try
         {
@@ -714,9 +714,9 @@ public sealed class KokoroEngine : IDisposable, IInstallProgress
     /// <summary>
     /// Inner quotes are escaped with a backslash so the venv path survives as one argument.
     /// </summary>
-    private static string Quote(string s) => "\"" + s.Replace("\"", "\\\"") + "\"";
+    internal static string Quote(string s) => "\"" + s.Replace("\"", "\\\"") + "\"";
 
-    private static async Task DownloadFileAsync(string url, string destination, Action<double>? progress = null)
+    internal static async Task DownloadFileAsync(string url, string destination, Action<double>? progress = null)
     {
         var tmp = destination + ".tmp";
         try

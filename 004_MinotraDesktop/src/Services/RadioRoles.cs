@@ -7,6 +7,11 @@ namespace Minotra.Desktop.Services;
 /// </summary>
 public static class RadioRoles
 {
+    /// <summary>The session phases a set of roles is chosen for, as the speaker names them.</summary>
+    public const string Practice = RadioText.Practice;
+    public const string Qualifying = RadioText.Qualifying;
+    public const string Race = RadioText.Race;
+
     /// <summary>
     /// Only "alarm" gets two roles; any other phase, including an empty one, gets the engineer
     /// alone.
@@ -135,5 +140,5 @@ public static class RadioRoles
     /// Roles come out in All order, not in the order they were chosen. None gives an empty string.
     /// </summary>
     public static string Format(RadioRole on) =>
-        string.Join(Strings.ListSeparator, All.Where(on.HasFlag));
+        string.Join(Strings.ListSeparator, All.Where(r => on.HasFlag(r)));
 }

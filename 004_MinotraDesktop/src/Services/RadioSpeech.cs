@@ -62,7 +62,7 @@ public static class RadioSpeech
         // Same carries the original first letter's case, so "S2" becomes "Sector 2" and "s2"
         // becomes "sector 2".
         foreach (var (re, fmt) in Readings)
-            s = re.Replace(s, m => Same(m.Value, fmt));
+            s = re.Replace(s, m => Same(m.Value, string.Format(fmt, m.Groups[1].Value, m.Groups[2].Value)));
         // Only the single digit after the backtick is turned into a word; any digits after it stay
         // as digits.
         s = Backtick.Replace(s, m => Strings.SpNumberFormat + VoiceLines.NumberWords(int.Parse(m.Groups[1].Value)));

@@ -131,6 +131,7 @@ public static class RadioText
         L.KindCurve, L.KindBriefing, L.KindPlanning, L.KindGuidance, L.KindRunning, L.KindLesson, L.KindSector,
         L.KindLapNotes, L.KindTyreNotes, L.KindDebrief, L.KindAdvice, L.KindSummary, L.KindEngineer, L.KindWarmupLap,
         "CornerTrap", "EnduranceOnboard", "incident", "incident_damage", "car_contact",
+        VoiceLines.EventKeys.RepairOffer, VoiceLines.EventKeys.StintStopComplete,
         "coast_early", "fuel_ticket", "position_loss", "combo_break", "track_down", "block", "wrong_way",
         "safety_off", "wall_hit", "driver_off", "course_complete", "lost_no", "double_ticket", "false_ticket",
         "spun", "carry_on",

@@ -22,6 +22,16 @@ public static class VoiceLines
     /// pit target line already in part one.</summary>
     public const float ShortStopSeconds = 15f;
 
+    /// <summary>The kind of the lap read: its lines share their shape lap after lap, so no repeat guard applies.</summary>
+    public const string LapReadKind = "lap_report";
+
+    /// <summary>The kinds of the event calls the live engine announces with these lines.</summary>
+    public static class EventKeys
+    {
+        public const string RepairOffer = "repair_offer";
+        public const string StintStopComplete = "stint_stop_complete";
+    }
+
     /// <summary>Damage below this is not worth naming a part for.</summary>
     const float DamageWorthNaming = 0.03f;
 
