@@ -885,38 +885,6 @@ public sealed class PitWallViewModel : ObservableObject, IDisposable
     internal static bool IsRaceSession(TelemetrySnapshot value) =>
         value.Session.SessionType?.Contains("race", StringComparison.OrdinalIgnoreCase) == true;
 
-    /// <summary>The race order under the name the shared trackers call it by.</summary>
-    internal static List<CarTiming> Map(TelemetrySnapshot value) => RaceOrder(value);
-
-    /// <summary>The race order under the name the live helpers call it by.</summary>
-    internal static List<CarTiming> Ordered(TelemetrySnapshot value) => RaceOrder(value);
-
-    /// <summary>The smoothed race order (player row included) the gap history records.</summary>
-    internal static List<CarTiming> WithPlayer(List<CarTiming> timings, TelemetrySnapshot value) =>
-        SmoothedRaceOrder(timings, value);
-
-    /// <summary>The smoothed race order the live helpers forecast traffic and rejoins on.</summary>
-    internal static List<CarTiming> Classes(List<CarTiming> timings, TelemetrySnapshot value) =>
-        SmoothedRaceOrder(timings, value);
-
-    /// <summary>Whether the session is a race, under the name the engine and the dash use.</summary>
-    internal static bool IsRace(TelemetrySnapshot value) => IsRaceSession(value);
-
-    /// <summary>Whether the helpers may forecast traffic and rejoins: race sessions only.</summary>
-    internal static bool HasApproach(TelemetrySnapshot value) => IsRaceSession(value);
-
-    /// <summary>Whether the snapshot comes from iRacing, whose timing the pages read differently.</summary>
-    internal static bool IsIracing(TelemetrySnapshot value) => value.GameId == GameConstants.IRacing;
-
-    /// <summary>Whether the game is running live, so the race clock can be followed.</summary>
-    internal static bool IsOnTrack(TelemetrySnapshot value) => value.Status == GameStatus.Running;
-
-    /// <summary>Whether the chequered flag is out.</summary>
-    internal static bool RaceOver(TelemetrySnapshot value) => value.Session.Phase == "Checkered";
-
-    /// <summary>Appended to the session type where a page works in race sessions only.</summary>
-    internal const string SessionOnlyNote = " — the undercut applies in races";
-
     public string Caution
     {
         get => _caution;

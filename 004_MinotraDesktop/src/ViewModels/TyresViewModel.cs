@@ -89,15 +89,6 @@ public sealed class TyresViewModel : ObservableObject, System.IDisposable
         return null;
     }
 
-    /// <summary>Per-corner life for the shared wear tracker; see <see cref="PerCornerLife"/>.</summary>
-    internal static float[] NormalizeWear(string gameId, float[] d) => PerCornerLife(gameId, d);
-
-    /// <summary>Per-corner life for the planner's wear figure; see <see cref="PerCornerLife"/>.</summary>
-    internal static float[] NormalizeWearFraction(string gameId, float[] d) => PerCornerLife(gameId, d);
-
-    /// <summary>Per-corner life for the lap log; see <see cref="PerCornerLife"/>.</summary>
-    internal static float[] WearOf(string gameId, float[] d) => PerCornerLife(gameId, d);
-
     /// <summary>
     /// Temperature colour zone: &lt;60 F5F5F5 · 60–75 2979FF · 75–100 00E676 ·
     /// 100–110 FF1744 · &gt;110 AA00FF.

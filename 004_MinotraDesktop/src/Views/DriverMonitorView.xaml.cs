@@ -43,6 +43,8 @@ public partial class DriverMonitorView : UserControl
             }
         };
         services.Strategy.Changed += OnStrategyChanged;
+        // The call card's pop-out button opens the call tile in a widget window.
+        CallCard.PopOutRequested += (_, _) => PopOut(TileIds.Call);
     }
 
     private void ToggleDashMute(object sender, RoutedEventArgs e) => (DataContext as DriverDashViewModel)?.ToggleMute();
