@@ -33,7 +33,18 @@ public sealed record CornerDrive(float TimeS, float? BrakeFrac, float MinSpeedKm
 /// </summary>
 public sealed record CornerCompare(CoachCorner Corner, float LostS,
     float? BrakeDiffM, float MinSpeedDiffKmh, float? GasDiffM,
-    float ExitSpeedDiffKmh, bool WentOff);
+    float ExitSpeedDiffKmh, bool WentOff)
+{
+    /// <summary>The corner's number on the lap.</summary>
+    public int Number => Corner.Number;
+
+    /// <summary>How the car turned through the corner. The coach samples no steering, so
+    /// nothing sets a verdict and it stays <see cref="SteeringVerdict.Neutral"/>.</summary>
+    public SteeringVerdict Steering { get; init; }
+}
+
+/// <summary>How the car turned through a corner, for the lap debrief.</summary>
+public enum SteeringVerdict { Neutral, Understeer, Oversteer }
 
 /// <summary>
 /// A short coaching line at <see cref="Corner"/>: <see cref="Cause"/> names

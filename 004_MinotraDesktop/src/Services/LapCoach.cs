@@ -718,6 +718,9 @@ public sealed class LapCoach
         return alz.asu.Kp();
     }
 
+    /// <summary>A compared corner's short spoken name, for lists of corners.</summary>
+    public static string NameCorner(CornerCompare c) => c.Corner.Short;
+
     /// <summary>
     /// An empty string is returned unchanged.
     /// </summary>

@@ -141,9 +141,9 @@ public sealed class ResampledLap
             straightCut = Math.Max(straightCut, run);
         }
         return new CornerDrive(
-            dt: (MsAt(c.EndFrac) - MsAt(c.StartFrac)) / 1000f,
-            brake: brkStart, minSpeed: Speed[min],
-            gas: gasOn, exitSpeed: Speed[b - 1],
-            offTrack: off, straightCut: straightCut, peakBrake: peak);
+            TimeS: (MsAt(c.EndFrac) - MsAt(c.StartFrac)) / 1000f,
+            BrakeFrac: brkStart, MinSpeedKmh: Speed[min],
+            FullGasFrac: gasOn, ExitSpeedKmh: Speed[b - 1],
+            WentOff: off, CoastS: straightCut, PeakBrake: peak);
     }
 }
