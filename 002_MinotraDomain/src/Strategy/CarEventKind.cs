@@ -40,4 +40,15 @@ public enum CarEventKind
 
     /// <summary>PlayerTrackSurfaceIsInPitStall=True while still at speed — wheel change in progress (§AT.5 SYMPTOM C).</summary>
     WheelOff = 7,
+
+    /// <summary>An impact; the same as <see cref="Contact"/>.</summary>
+    Impact = Contact,
+    /// <summary>A puncture; the same as <see cref="FlatTyre"/>.</summary>
+    Puncture = FlatTyre,
+    /// <summary>An aero or body part lost; the same as <see cref="PartDetached"/>.</summary>
+    Aero = PartDetached,
+    /// <summary>A sheared suspension part; the same as <see cref="WheelOff"/>.</summary>
+    Suspension = WheelOff,
+    /// <summary>The car can't be driven on; the same as <see cref="Undrivable"/>.</summary>
+    Driveability = Undrivable,
 }

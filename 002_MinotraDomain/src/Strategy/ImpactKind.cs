@@ -7,6 +7,8 @@ public enum ImpactKind
     /// Numbered by rising severity, so numeric comparison ranks impacts.
     /// </summary>
     None = 0,
+    /// <summary>An incident with no impact, a spin alone; the same as <see cref="None"/>.</summary>
+    Spin = None,
     Scrape = 1,
     Hit = 2,
     Shunt = 3,

@@ -56,4 +56,7 @@ public sealed record Incident(int Lap, float LapFrac, ImpactKind Impact, bool Sp
     /// Whether nothing in this report was actually an incident - no impact and no spin.
     /// </summary>
     public bool IsNothing => Impact == ImpactKind.None && !Spun;
+
+    /// <summary>Whether an impact was part of it (a contact), rather than a spin alone.</summary>
+    public bool PlayerInvolved => Impact != ImpactKind.None;
 }

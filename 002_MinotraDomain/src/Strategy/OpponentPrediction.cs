@@ -18,4 +18,11 @@ public sealed record OpponentPrediction(
     int RaceNumber = 0,
     int CarId = -1,
     bool Estimated = false,
-    int? StopsLeft = null);
+    int? StopsLeft = null)
+{
+    /// <summary>The same as <see cref="PredictedPitLap"/>.</summary>
+    public int? PitLap => PredictedPitLap;
+
+    /// <summary>The same as <see cref="Name"/>: the driver's name.</summary>
+    public string DriverName => Name;
+}

@@ -14,4 +14,13 @@ public enum PitPhase
 
     /// <summary>Player is stopped inside a pit stall represented by a pit-lane row.</summary>
     Stopped,
+
+    /// <summary>Not in the pit lane; the same as <see cref="OnTrack"/>.</summary>
+    Off = OnTrack,
+    /// <summary>In the pit lane, not yet stopped; the same as <see cref="PitLane"/>.</summary>
+    Entering = PitLane,
+    /// <summary>Stopped in the box; the same as <see cref="Stopped"/>.</summary>
+    InPit = Stopped,
+    /// <summary>The same as <see cref="Stopped"/>.</summary>
+    Stationary = Stopped,
 }

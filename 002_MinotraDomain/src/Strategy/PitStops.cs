@@ -9,7 +9,11 @@ namespace Minotra.Domain.Strategy;
 /// <param name="Planned">The box call was up during the visit.</param>
 /// <param name="IsStop">Stationary time corresponds to serving a stop rather than a garage exit.</param>
 public sealed record PitVisit(int Number, int Lap, float FuelAdded,
-    double StationarySeconds, double LaneSeconds, bool Planned, bool IsStop);
+    double StationarySeconds, double LaneSeconds, bool Planned, bool IsStop)
+{
+    /// <summary>The same as <see cref="IsStop"/>: a stop served, not a garage exit.</summary>
+    public bool IsRealStop => IsStop;
+}
 
 /// <summary>
 /// Turns the car's pit flag plus speed into pit-lane visits with their stationary and total time.

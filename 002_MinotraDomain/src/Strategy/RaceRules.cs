@@ -17,6 +17,15 @@ public sealed record RaceRules(
     int? NewTyreSets = null
 )
 {
+    /// <summary>A race length in laps set for a test run (<c>--set</c>); null when not set.</summary>
+    public int? RaceLaps { get; init; }
+
+    /// <summary>A race length in minutes set for a test run (<c>--set</c>); null when not set.</summary>
+    public int? RaceMin { get; init; }
+
+    /// <summary>The game's fuel-use multiplier for the race; 1 is normal use.</summary>
+    public float FuelMultiplier { get; init; } = 1f;
+
     /// <summary>
     /// Every parameter at its default: no mandatory stop, refuelling allowed, no tyre change, the
     /// "Open" preset and no stint, window or tyre-set limit. It equals the first preset by value.

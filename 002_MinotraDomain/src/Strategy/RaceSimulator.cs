@@ -136,7 +136,7 @@ public static class RaceSimulator
     {
         var lengths = SplitStints(laps, stops + 1, stintCapLaps, reachStintLaps, balanced);
         var stints = new List<SimStint>(lengths.Count);
-        float total = 0, maxFuel = 0;
+        float total = 0, maxFuel = 0, inPits = 0;
         int lapsSoFar = 0;
         for (int i = 0; i < lengths.Count; i++)
         {
@@ -154,7 +154,11 @@ public static class RaceSimulator
                 maxFuel = Math.Max(maxFuel, fuel);
             // The fuel added is this stint's load minus what the previous stint had left over.
             if (i > 0)                           // every stop: pit loss + refuel/tyre jobs
-                total += PitSeconds(input, Math.Max(0, fuel - stints[^1].FuelEnd));
+            {
+                float pit = PitSeconds(input, Math.Max(0, fuel - stints[^1].FuelEnd));
+                total += pit;
+                inPits += pit;
+            }
             // FuelEnd is the fuel beyond this stint's planned burn. It is 0 when the stint carries
             // exactly what it needs.
             stints.Add(new SimStint(len, fuel, Math.Max(0, fuel - planned)));
@@ -165,7 +169,7 @@ public static class RaceSimulator
         float fuelRequired = input.FuelPerLap <= 0 ? 0
             : (HasFuelTank(input) ? maxFuel : input.FuelPerLap * laps)
                 + input.SafetyFuelLiters;
-        return new StrategyCandidate(stops, stints, fuelRequired, total);
+        return new StrategyCandidate(stops, stints, fuelRequired, total) { InPitsSeconds = inPits };
     }
 
     /// <summary>

@@ -8,4 +8,11 @@ public sealed record StintPlan(
     int Laps,
     float FuelLiters,
     float AvgLapTimeSeconds,
-    float TyrePenaltySeconds);
+    float TyrePenaltySeconds)
+{
+    /// <summary>A stint with no set length: it runs to the flag.</summary>
+    public bool OpenEnded => Laps <= 0;
+
+    /// <summary>Stops made before this stint.</summary>
+    public int Stops => StintNumber - 1;
+}

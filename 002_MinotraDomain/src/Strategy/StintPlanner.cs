@@ -4,7 +4,11 @@ namespace Minotra.Domain.Strategy;
 /// <param name="Name">Driver name.</param>
 /// <param name="MinMinutes">Minimum total rotation time the box requires.</param>
 /// <param name="MaxMinutes">Maximum total rotation time; 0 (or negative) means "no maximum".</param>
-public sealed record PlanDriver(string Name, double MinMinutes, double MaxMinutes);
+public sealed record PlanDriver(string Name, double MinMinutes, double MaxMinutes)
+{
+    /// <summary>A driver with a minimum and no maximum.</summary>
+    public PlanDriver(string name, double minMinutes) : this(name, minMinutes, 0) { }
+}
 
 /// <summary>One planned stint in a rotation.</summary>
 /// <param name="Index">1-based stint number.</param>
@@ -15,6 +19,9 @@ public sealed record PlannedStint(int Index, string Driver, double StartSeconds,
 {
     /// <summary>Stint length in seconds.</summary>
     public double Seconds => EndSeconds - StartSeconds;
+
+    /// <summary>Stint length in the unit of its bounds: a rotation given in laps (the test one of <c>--set</c>) counts laps here.</summary>
+    public double StintLaps => EndSeconds - StartSeconds;
 }
 
 /// <summary>One driver's planned total against their teamwork-box bounds.</summary>
@@ -30,7 +37,11 @@ public sealed record DriverTotal(
     double MinSeconds,
     double MaxSeconds,
     bool MeetsMin,
-    bool OverMax);
+    bool OverMax)
+{
+    /// <summary>A total with no teamwork-box bounds: no minimum to meet and no maximum.</summary>
+    public DriverTotal(string name, double plannedSeconds) : this(name, plannedSeconds, 0, 0, true, false) { }
+}
 
 /// <summary>A driver rotation produced by <see cref="StintPlanner"/>.</summary>
 /// <param name="Stints">The planned stints, ordered by race time.</param>

@@ -1,4 +1,5 @@
 using Talredex.Telemetry;
+using Snapshot = Talredex.Telemetry.Snapshot;
 
 namespace Minotra.Desktop.Services;
 

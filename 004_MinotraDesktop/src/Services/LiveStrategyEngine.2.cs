@@ -1,5 +1,4 @@
 using Minotra.Domain;
-using Minotra.Domain.Power;
 using Minotra.Domain.Strategy;
 using Minotra.Domain.Strategy.Brain;
 using Telemetry.Core;
@@ -427,6 +426,19 @@ public sealed partial class LiveStrategyEngine : IDisposable
         _postRestoreLap = 0;
         _nextPlannedBox = null;
         _ageOrigin = null;
+        // The frame watchers start over as well: the lap report takes a new baseline, and the
+        // position, pit, radar, incident and penalty calls hold nothing from the old session.
+        _lapReported = _lapPending = -1;
+        _lastPosition = _prevPosition = _prevBest = 0;
+        _trafficCalledLap = _lastSnapLap = -1;
+        _urgentRepeats = 0;
+        _lastPenalty = _worstTyreWorn = 0f;
+        _prevGapAheadLap = _prevGapBehindLap = 0f;
+        _wasInPitLane = _headingKnown = _ptPart1Fired = _ptPart2Fired = false;
+        _lastPosX = float.NaN;
+        _incidentNearby = null;
+        _lastMinorIncidentAt = DateTime.MinValue;
+        _radar.Reset();
         // State goes back to Disconnected before the outputs are refreshed, so they are rebuilt
         // from the reset values.
         State = StrategyEngineState.Disconnected;

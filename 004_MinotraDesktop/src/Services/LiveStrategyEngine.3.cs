@@ -1077,7 +1077,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         this.AnnounceCall(false);
 
-        this.SpeakPosition(snapshot, ctx.dqe, degFit, undercutGain, nextRivalStop, penalty);
+        this.SpeakPosition(snapshot, ctx.dqe, degFit, undercutGain, lapsLeft, penalty);
         this.RequestStrategistAdvice(snapshot, callKind, windowOpen, windowClose, undercutConfident ? undercutGain : null, undercutTarget,
                nextRivalStop, endOfLifeText, weather.Message, confidenceText, candidateRows, lapsLeft, lapsOfFuel, mandatoryStops);
     }

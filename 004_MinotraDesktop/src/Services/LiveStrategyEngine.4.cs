@@ -407,14 +407,14 @@ public sealed partial class LiveStrategyEngine : IDisposable
         bool wetTyres = p.Tyres.Compound.Contains(alz.asu.Nh(), StringComparison.OrdinalIgnoreCase)
                         || p.Tyres.RainTyres > 0;
         var brief = new VoiceLines.SessionBrief(
-            sessionType: _eraPhase, track: s.TrackName ?? alz.asu.I(),
-            totalLaps: timed ? s.TotalLaps : 0,
-            timeMin: s.SessionTimeLeft > 60f && !timed ? (int)(s.SessionTimeLeft / 60f) : 0,
-            remaining: timed ? Math.Max(0, s.TotalLaps - p.CompletedLaps) : 0, completed: p.CompletedLaps, position: p.Position,
-            airC: p.AirTemp, roadC: p.RoadTemp, weather: s.Weather ?? alz.asu.I(), rain: p.RainIntensity,
-            flag: p.TrackStatus ?? alz.asu.I(), wetTyres: wetTyres,
-            lapsOfFuel: fpl > 0 && p.Fuel > 0 ? p.Fuel / fpl : 0f,
-            compound: p.Tyres.Compound ?? alz.asu.I(), rain10: s.RainIn10Min, rain30: s.RainIn30Min);
+            Phase: _eraPhase, Track: s.TrackName ?? alz.asu.I(),
+            TotalLaps: timed ? s.TotalLaps : 0,
+            MinutesLeft: s.SessionTimeLeft > 60f && !timed ? (int)(s.SessionTimeLeft / 60f) : 0,
+            LapsLeft: timed ? Math.Max(0, s.TotalLaps - p.CompletedLaps) : 0, CompletedLaps: p.CompletedLaps, Position: p.Position,
+            AirC: p.AirTemp, TrackC: p.RoadTemp, Weather: s.Weather ?? alz.asu.I(), RainIntensity: p.RainIntensity,
+            TrackStatus: p.TrackStatus ?? alz.asu.I(), OnWets: wetTyres,
+            FuelLaps: fpl > 0 && p.Fuel > 0 ? p.Fuel / fpl : 0f,
+            Compound: p.Tyres.Compound ?? alz.asu.I(), RainIn10Min: s.RainIn10Min, RainIn30Min: s.RainIn30Min);
         this._lastStayOutLap = s.RainIn10Min; _lastStayOutCallLap = s.RainIn30Min;   // the brief spoke the first values; the forecast alert must not repeat them
         string line = VoiceLines.SessionBriefing(brief);
         if (line.Length == 0) return;

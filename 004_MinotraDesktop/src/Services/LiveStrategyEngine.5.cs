@@ -2,7 +2,6 @@ using Minotra.Desktop.Localisation;
 using Minotra.Domain.Data;
 using Minotra.Domain.Strategy;
 using Minotra.Domain.Strategy.Brain;
-using Minotra.Domain.Telemetry;
 using Telemetry.Core;
 using Talredex.Telemetry.Snapshot;
 
@@ -115,7 +114,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             tyreNote,
             weatherNote,
             paceNote,
-            candidates.Take(3).Select(c => new EngineerWriter.StrategistCandidate(c.Name, c.CarName, c.Interval, c.Position, c.PacePositions, c.Number, c.Starting)).ToList(),
+            candidates.Take(3).Select(c => new EngineerWriter.StrategistCandidate(c.Stops, c.Stints, c.Time, c.Delta)).ToList(),
             live != null
                 ? StatusLine(_eraPhase, live, State)
                 : alz.asu.I(),
@@ -130,8 +129,28 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // was asked.
         int pitted = _pit.StopsMade;
         // The request runs on the thread pool and is not awaited.
-        _ = Task.Run(() => writer.ask(request, answer =>
-            A(answer, pitted)));
+        _ = Task.Run(() => A(request, writer.TryStrategize(request), pitted));
+    }
+
+    /// <summary>
+    /// Takes the strategist's answer: its spoken line becomes the strategist text and the note the
+    /// next request carries, and its box lap opens an advice whose outcome the next note reports
+    /// against the stops made when it was asked. A failed or vetoed request (null) changes nothing.
+    /// </summary>
+    private void A(EngineerWriter.StrategistRequest request, EngineerWriter.StrategistDecision? answer, int pitted)
+    {
+        if (answer is null) return;
+        string line = EngineerWriter.StrategistLine(answer, request);
+        lock (_sync)
+        {
+            _lastCallKey = line;
+            _lastCallLap = request.CompletedLap;
+            _playedCategory = answer.BoxLap;
+            _playedStep = pitted;
+            _lastFuelCall = line;
+            _lastSpokenCall = line;
+        }
+        if (line.Length > 0) Announce(request.EngineCallKind, line);
     }
     private float SecondsSinceHardCornering(Talredex.Telemetry.Snapshot.TelemetrySnapshot snapshot, Talredex.Telemetry.Snapshot.PlayerSection player)
     {

@@ -297,7 +297,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         var total = rot.Stints[rot.Stints.Count - 1].EndSeconds;
         // The target stint keeps the old average, e.g. 14400 s over 4 stints gives 3600 s.
-        var patched = StintPlanner.Plan(total, total / rot.Stints.Count, lineup.Select(n => new PlanDriver(n, 0)).ToList(), 2, ratingSeconds: 0);
+        var patched = StintPlanner.Plan(total, total / rot.Stints.Count, lineup.Select(n => new PlanDriver(n, 0)).ToList(), 2, startOffsetSeconds: 0);
         return patched.Stints.Count > 1 ? patched : null;
     }
 

@@ -6,7 +6,6 @@ using System.Text.Json;
 using Minotra.Desktop.ViewModels;
 using Minotra.Domain.Strategy;
 using Telemetry.Core;
-using Talredex.Telemetry.Live;
 using Talredex.Telemetry.Snapshot;
 
 namespace Minotra.Desktop.Services;
@@ -401,7 +400,6 @@ public sealed partial class LiveStrategyEngine : IDisposable
         OnFasterClassBehind(t, p);
         OnSessionCall(t, p);
         OnTimeToGo(t, p);
-        UpdateDash(t, p);
         FinishCalls(t, p);
 
         /* penalties: a new pit penalty is announced, a growing time penalty too */
@@ -486,6 +484,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
             }
         }
     }
+
+    /// <summary>A lapped car the player is catching: a lap or more down and slower on best lap.</summary>
+    private static bool ClosesOn(OpponentPrediction o, Talredex.Telemetry.Snapshot.PlayerSection p) =>
+        o.Laps < p.CompletedLaps && o.PaceGapToPlayerSeconds > 0f;
 
     private int _lapReported = -1, _lapPending = -1, _lapStartPosition, _lastLapTimeSeen;
     private bool _lapInPit, _prevLapInPit;

@@ -156,12 +156,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
             P.WheelsOffTrack > 2, P.InPitLane, s.Session.TrackLengthM);
         if (_lapCoach.ReferenceChanged && _lastCoachTip.Length > 0)
         {
-            string? notes = _lapCoach.ExportReference();
+            CoachReferenceData? notes = _lapCoach.ExportReference();
             if (notes is not null)
             {
                 string notesPath = CoachNotesPath(_lastCoachTip);
                 // The write is not awaited, so the tick never waits on the disk.
-                _ = System.Threading.Tasks.Task.Run(() => File.WriteAllText(notesPath, notes));
+                _ = System.Threading.Tasks.Task.Run(() => LapCoach.Save(notesPath, notes));
             }
         }
         if (!Coaching)

@@ -1,9 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
-using Minotra.Desktop.Models;
 using Minotra.Domain.Catalog;
-using Minotra.Domain.Telemetry;
 using Minotra.Domain.Strategy;
 using Minotra.Domain.Strategy.Brain;
 using Telemetry.Core;
@@ -196,11 +194,13 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
             return new RemoteCandidateRow(
                 Stops: candidate.Stops,
+                Stints: string.Join("-", candidate.Stints.Select(s => s.Laps)),
+                Fuel: $"{candidate.FuelNeededLiters:F0} L",
                 Time: Minotra.Domain.Strategy.RaceTime.Wall(candidate.TotalSeconds),
                 InPitsText: candidate.InPitsSeconds > 0 ? $"{candidate.InPitsSeconds:F0}s" : "-",
                 Delta: RaceTime.Delta(candidate.TotalSeconds - simulation.Best.TotalSeconds),
                 IsBest: candidate.Stops == simulation.Best.Stops,
-                Stints: source.Count > 0 ? source.Select(x => (TimeSpan.FromSeconds(x.Seconds), x.OnIntermediate || x.OnSoftWeather, x.Driver, 0, (float[])null)).ToList() : null,
+                StintBlocks: source.Count > 0 ? source.Select(x => (TimeSpan.FromSeconds(x.Seconds), x.OnIntermediate || x.OnSoftWeather, x.Driver, 0, (float[])null)).ToList() : null,
                 Drivers: source.GroupBy(x => x.Driver).Select(x => new Minotra.Domain.Strategy.DriverTotal(x.Key, x.Sum(static s => s.Seconds), 0, 0, true, false)).ToList(),
                 FuelEnds: [..candidate.FuelEnds.Select(x => x * FuelWin.Efficiency(Rules.FuelMultiplier))]);
         }).ToList();

@@ -18,7 +18,7 @@ namespace Minotra.Desktop.ViewModels;
 /// race rules, a focus-centred timing tower, fuel pit window, rejoin prediction,
 /// fuel strip and traffic list. Refreshed from the telemetry hub at up to 4 Hz.
 /// </summary>
-public sealed class PitWallViewModel : ObservableObject, IDisposable
+public sealed partial class PitWallViewModel : ObservableObject, IDisposable
 {
     private const string CustomPreset = "Custom";
 
@@ -881,9 +881,6 @@ public sealed class PitWallViewModel : ObservableObject, IDisposable
 
         return (label, string.Join(" · ", parts), color);
     }
-
-    internal static bool IsRaceSession(TelemetrySnapshot value) =>
-        value.Session.SessionType?.Contains("race", StringComparison.OrdinalIgnoreCase) == true;
 
     public string Caution
     {

@@ -268,6 +268,7 @@ public static class asu
     public static string FL() => string.Empty;
     public static string Fm() => string.Empty;
     public static string fm() => string.Empty;
+    public static string FM() => string.Empty;
     public static string FO() => string.Empty;
     public static string Fo() => string.Empty;
     public static string fP() => string.Empty;
@@ -291,6 +292,7 @@ public static class asu
     public static string HR() => string.Empty;
     public static string hW() => string.Empty;
     public static string I() => string.Empty;
+    public static string Ib() => string.Empty;
     public static string iS() => string.Empty;
     public static string it() => string.Empty;
     public static string iV() => string.Empty;

@@ -52,4 +52,6 @@ public enum BrainCallKind
     RainIncoming = 32,
     /// <summary>A warning to heed without stopping: incidents, track limits, damage.</summary>
     Warning = 33,
+    /// <summary>A better stop count offered to the driver; the same as <see cref="PlanAdvisory"/>.</summary>
+    ReplanOffered = PlanAdvisory,
 }

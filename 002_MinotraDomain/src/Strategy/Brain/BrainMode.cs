@@ -25,4 +25,13 @@ public enum BrainMode
 
     /// <summary>Lurker. Brain runs but DRIVER_OVERRIDE_ARG_NONE means no actuator (regardless of action).</summary>
     Remote = 2,
+
+    /// <summary>The settings' default mode name; the same as <see cref="Auto"/>.</summary>
+    Balanced = Auto,
+    /// <summary>The brain runs the plan and may offer replans; the same as <see cref="Auto"/>.</summary>
+    Brain = Auto,
+    /// <summary>The stops follow the plan the brain runs; the same as <see cref="Auto"/>.</summary>
+    Standard = Auto,
+    /// <summary>The driver set the plan (a forced stop count); the same as <see cref="Manual"/>.</summary>
+    SetPlan = Manual,
 }

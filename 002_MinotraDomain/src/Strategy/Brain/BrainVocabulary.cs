@@ -47,6 +47,8 @@ public enum TyreKind
     Dry = 0,
     Inter = 1,
     Wet = 2,
+    /// <summary>A dry tyre; the same as <see cref="Dry"/>.</summary>
+    Slick = Dry,
 }
 
 /// <summary>
@@ -61,6 +63,16 @@ public enum ReplanPolicy
     /// </summary>
     Confirm = 0,
     AutoApply,
+    /// <summary>Replans never apply on their own; the same as <see cref="Confirm"/>.</summary>
+    Never = Confirm,
+    /// <summary>A deviation from the plan is offered for confirmation; the same as <see cref="Confirm"/>.</summary>
+    Deviation = Confirm,
+    /// <summary>Replans apply on their own; the same as <see cref="AutoApply"/>.</summary>
+    Auto = AutoApply,
+    /// <summary>The same as <see cref="AutoApply"/>.</summary>
+    Automatic = AutoApply,
+    /// <summary>Replans apply after a caution, safety car, stop or red flag; the same as <see cref="AutoApply"/>.</summary>
+    SignificantEvent = AutoApply,
 }
 
 /// <summary>
