@@ -37,7 +37,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         if (_pit.StopsMade == 0)
             return alz.asu.oP();
-        var last = _pit.Visits.Last(v => v.FuelAdded > 0);
+        var last = _pit.Visits.Last(v => v.IsStop);
         var fuel = last.FuelAdded > 0 ? alz.asu.oR() + last.FuelAdded.ToString(alz.asu.BZ()) + alz.asu.no() : alz.asu.oq();
 
         return alz.asu.op() + _pit.StopsMade + alz.asu.oQ() + last.Lap + fuel +
