@@ -156,7 +156,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             P.WheelsOffTrack > 2, P.InPitLane, s.Session.TrackLengthM);
         if (_lapCoach.ReferenceChanged && _lastCoachTip.Length > 0)
         {
-            CoachReferenceData? notes = _lapCoach.ExportReference();
+            var notes = _lapCoach.ExportReference();
             if (notes is not null)
             {
                 string notesPath = CoachNotesPath(_lastCoachTip);
