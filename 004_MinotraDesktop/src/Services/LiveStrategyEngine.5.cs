@@ -129,7 +129,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // was asked.
         int pitted = _pit.StopsMade;
         // The request runs on the thread pool and is not awaited.
-        _ = Task.Run(() => A(request, writer.TryStrategize(request), pitted));
+        _ = Task.Run(() => OnStrategistAnswer(request, writer.TryStrategize(request), pitted));
     }
 
     /// <summary>
@@ -137,7 +137,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// next request carries, and its box lap opens an advice whose outcome the next note reports
     /// against the stops made when it was asked. A failed or vetoed request (null) changes nothing.
     /// </summary>
-    private void A(EngineerWriter.StrategistRequest request, EngineerWriter.StrategistDecision? answer, int pitted)
+    private void OnStrategistAnswer(EngineerWriter.StrategistRequest request, EngineerWriter.StrategistDecision? answer, int pitted)
     {
         if (answer is null) return;
         string line = EngineerWriter.StrategistLine(answer, request);
