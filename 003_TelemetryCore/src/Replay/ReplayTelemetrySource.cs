@@ -138,6 +138,10 @@ public sealed class ReplayTelemetrySource : ITelemetrySource, ITelemetrySourceEr
         if (!hadNewFrame)
             return _lastFrame with { IsNew = false };
 
+        // ACC's static page has no session type: as the live ACC reader does, it comes from the
+        // last graphics read.
+        if (accGraphics is { } ag) _lastStatic.Session = (AcEvoSessionType)ag.Session;
+
         _lastFrame = new TelemetrySourceFrame(
             Physics: physics,
             Graphics: graphics,

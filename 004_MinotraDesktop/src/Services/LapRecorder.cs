@@ -23,7 +23,7 @@ public sealed class LapRecorder : IDisposable
     private const int RotateAfterLines = 5000;
 
     /// <summary>
-    /// Unknown game ids are skipped, and iRacing snapshots are skipped unless includeReplay is set.
+    /// Unknown game ids are skipped, and replay snapshots are skipped unless includeReplay is set.
     /// </summary>
     private readonly AppTelemetryHub m_hub;
     private readonly string m_logsDir;
@@ -60,7 +60,7 @@ public sealed class LapRecorder : IDisposable
     private void OnSnapshot(TelemetrySnapshot snap)
     {
         if (snap.GameId == TelemetryGameIds.Unknown) return;
-        if (!m_includeReplay && snap.GameId == TelemetryGameIds.Iracing) return;
+        if (!m_includeReplay && snap.GameId == Talredex.Telemetry.Hub.GameCatalog.ReplayId) return;
         var p = snap.Player;
         // Non-running or stale snapshots return before any lap state changes, so they never
         // advance or reset the lap count.
@@ -90,7 +90,7 @@ public sealed class LapRecorder : IDisposable
         // Skip when this game and epoch already have a row for this lap or a later one.
         if (m_lastRecorded.Game == snap.GameId && m_lastRecorded.Epoch == epoch && lap <= m_lastRecorded.Lap) return;
         m_lastRecorded = (snap.GameId, epoch, lap);
-        var tw = TyresViewModel.WearOf(snap.GameId, p.Tyres.TyreWear);
+        var tw = TyresViewModel.PerCornerLife(snap.GameId, p.Tyres.TyreWear);
         var line = new
         {
             ts = DateTime.Now, game = snap.GameId, epoch = epoch, lap = lap,

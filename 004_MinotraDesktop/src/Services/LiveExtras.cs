@@ -58,7 +58,7 @@ public sealed class LiveExtras : IDisposable
             _outline = LoadOutline(key);
         }
 
-        var cars = PitWallViewModel.Classes(PitWallViewModel.Ordered(snap), snap);
+        var cars = PitWallViewModel.SmoothedRaceOrder(PitWallViewModel.RaceOrder(snap), snap);
         var me = cars.FirstOrDefault(c => c.IsPlayer);
         // Points are only learned on track with a known lap fraction, so pit-lane positions do not
         // enter the outline.
@@ -127,14 +127,14 @@ public sealed class LiveExtras : IDisposable
 
         return new LiveExtrasState(_outline?.Track ?? snap.Session.TrackName, outline, usable, coverage,
             onTrack, entryArc, entryNote,
-            TrafficForecast.Forecast(cars, 5, 8, PitWallViewModel.HasApproach(snap)),
+            TrafficForecast.Forecast(cars, 5, 8, PitWallViewModel.IsRaceSession(snap)),
             Caution(snap, inputs, reference, pitLoss), Rejoin(snap, cars, pitLoss),
             snap.Session.YellowSectors);
     }
 
     private static string Rejoin(TelemetrySnapshot snap, List<CarTiming> cars, double pitLoss)
     {
-        if (!PitWallViewModel.HasApproach(snap)) return UiStrings.minotra_needsApproach;
+        if (!PitWallViewModel.IsRaceSession(snap)) return UiStrings.minotra_needsApproach;
         // A prediction needs at least one other car.
         RejoinPrediction? p = cars.Count >= 2 ? RaceAnalytics.PredictRejoin(cars, (float)pitLoss) : null;
         if (p is null) return UiStrings.minotra_rejoinUnknown;

@@ -20,6 +20,9 @@ public sealed record LiveExtrasState(
     string RejoinText = "",
     int[]? YellowSectors= null)
 {
+    /// <summary>The map id of the player's own car.</summary>
+    public const string SelfRole = "player";
+
     /// <summary>
     /// Collections start empty, not null, so they enumerate without checks; YellowSectors stays
     /// null.

@@ -3,7 +3,6 @@ using Telemetry.Core;
 using Minotra.Desktop.Services;
 using Minotra.Desktop.ViewModels;
 using Talredex.Licensing;
-using Talredex.Telemetry.Derived;
 using Talredex.Telemetry.Snapshot;
 
 namespace Minotra.Desktop.Services;

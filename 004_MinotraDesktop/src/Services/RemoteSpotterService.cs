@@ -25,6 +25,10 @@ public sealed record RemoteSpotterState(
         Blips: Array.Empty<RemoteBlip>());
 }
 
+/// <summary>One car on the remote radar: metres to the player's right and ahead, the distance, the
+/// driver's name, and whether it closes in fast.</summary>
+public sealed record RemoteBlip(double RightM, double AheadM, double DistanceM, string CarName, bool IsClosing);
+
 /// <summary>
 /// Service that listens to finalized telemetry snapshots from the hub,
 /// mathematically recalculates relative radar coordinates using Minotra.Desktop.ViewModels.SpotterMath,
@@ -149,8 +153,8 @@ public sealed class RemoteSpotterService : IDisposable
 
         // Build alerts and keep a short history
         var alerts = SpotterMath.BuildAlerts(radarBlips);
-        // The first real alert wins. An empty list also yields "No alerts".
-        string topAlert = alerts.FirstOrDefault(a => a != "No alerts") ?? "No alerts";
+        // The first real alert wins; with none near, BuildAlerts gives the single "Clear" line.
+        string topAlert = alerts.FirstOrDefault(a => a != UnicodePositions.Clear) ?? UnicodePositions.Clear;
 
         // History records only changes, newest first, capped at 6 entries.
         if (topAlert != _lastAlertText)
@@ -165,7 +169,7 @@ public sealed class RemoteSpotterService : IDisposable
 
         // Any alert containing "TRAFFIC" in any case is TrafficCaution. Every other non-empty
         // alert is StandbyLeft.
-        string colorTag = topAlert == "No alerts"
+        string colorTag = topAlert == UnicodePositions.Clear
             ? "Clear"
             : topAlert.Contains("TRAFFIC", StringComparison.OrdinalIgnoreCase)
                 ? "TrafficCaution"

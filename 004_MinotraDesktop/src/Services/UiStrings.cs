@@ -10,7 +10,7 @@ public static class UiStrings
     public const string minotra_extras = "Live extras: ";
     public const string minotra_trackSave = "Track outline: ";
     public const string minotra_inEllipsis = "… ";
-    public const string minotra_needsApproach = "Rejoin needs the cars' track positions";
+    public const string minotra_needsApproach = "Rejoin prediction runs in race sessions";
     public const string minotra_rejoinUnknown = "Rejoin not known yet";
     public const string minotra_rejoinAhead = " with nobody ahead";
     public const string minotra_cautionFcy = "Full course yellow";
