@@ -220,7 +220,7 @@ public sealed partial class AppServices : IDisposable
         map = new {
             track = x.Track,
             outlineUsable = x.OutlineUsable,
-            outline = x.OutlineUsable ? x.Outline.Select(p => new[] { Math.Round(p.X, 1), Math.Round(p.Y, 1) }) : Array.Empty<double[]>(),
+            outline = x.OutlineUsable ? x.Outline.Select(p => new[] { Math.Round(p.X, 1), Math.Round(p.Z, 1) }) : Array.Empty<double[]>(),
             cars = x.Cars.Select(c => new { label = c.Label, color = c.Color, fraction = Math.Round(c.Fraction, 4), isPlayer = c.IsPlayer, inPit = c.InPit }),
             ghostFraction = x.GhostFraction.HasValue ? Math.Round(x.GhostFraction.Value, 4) : (double?)null,
         },
@@ -266,7 +266,10 @@ public sealed partial class AppServices : IDisposable
     }
 
     /// <summary>The interface the server listens on — all of them when LAN access is on.</summary>
-    public string BindHost => Settings.LanBind ? "+" : "127.0.0.1";
+    public string BindHost => Settings.LanBind ? "0.0.0.0" : "127.0.0.1";
+
+    private const string VoiceCalm = VoiceKeys.DefaultDelivery;
+    private const string VoiceSnappy = "snappy";
 
     /// <summary>
     /// Any value other than the calm or snappy choice, including an empty one, maps to Urgent.
