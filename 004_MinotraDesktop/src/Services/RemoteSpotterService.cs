@@ -25,10 +25,6 @@ public sealed record RemoteSpotterState(
         Blips: Array.Empty<RemoteBlip>());
 }
 
-/// <summary>One car on the remote radar: metres to the player's right and ahead, the distance, the
-/// driver's name, and whether it closes in fast.</summary>
-public sealed record RemoteBlip(double RightM, double AheadM, double DistanceM, string CarName, bool IsClosing);
-
 /// <summary>
 /// Service that listens to finalized telemetry snapshots from the hub,
 /// mathematically recalculates relative radar coordinates using Minotra.Desktop.ViewModels.SpotterMath,

@@ -159,7 +159,4 @@ public sealed partial class PitWallViewModel
 
         return rebuilt;
     }
-
-    internal static bool IsRaceSession(TelemetrySnapshot value) =>
-        value.Session.SessionType?.Contains("race", StringComparison.OrdinalIgnoreCase) == true;
 }

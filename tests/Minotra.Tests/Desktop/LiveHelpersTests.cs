@@ -80,7 +80,7 @@ public class LiveHelpersTests(LiveHelpersReplay replay) : IClassFixture<LiveHelp
         Assert.Contains(seen, s => s is { Connected: true, CurrentAlert: "Clear", CurrentColor: "Clear", Blips.Count: 0 });
         var beside = seen.First(s => s.Blips.Count > 0);
         var blip = Assert.Single(beside.Blips);
-        Assert.Equal("Driver Racer2", blip.CarName);
+        Assert.Equal("Driver Racer2", blip.Name);
         Assert.InRange(Math.Abs(blip.RightM), 3, 5);
         Assert.InRange(blip.AheadM, -1.5, 1.5);
         Assert.StartsWith("Incoming from the ALONGSIDE 4m", beside.CurrentAlert);
