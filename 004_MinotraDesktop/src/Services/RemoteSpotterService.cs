@@ -149,8 +149,8 @@ public sealed class RemoteSpotterService : IDisposable
 
         // Build alerts and keep a short history
         var alerts = SpotterMath.BuildAlerts(radarBlips);
-        // The first real alert wins. An empty list also yields "No alerts".
-        string topAlert = alerts.FirstOrDefault(a => a != "No alerts") ?? "No alerts";
+        // The first real alert wins; with none near, BuildAlerts gives the single "Clear" line.
+        string topAlert = alerts.FirstOrDefault(a => a != UnicodePositions.Clear) ?? UnicodePositions.Clear;
 
         // History records only changes, newest first, capped at 6 entries.
         if (topAlert != _lastAlertText)
@@ -165,7 +165,7 @@ public sealed class RemoteSpotterService : IDisposable
 
         // Any alert containing "TRAFFIC" in any case is TrafficCaution. Every other non-empty
         // alert is StandbyLeft.
-        string colorTag = topAlert == "No alerts"
+        string colorTag = topAlert == UnicodePositions.Clear
             ? "Clear"
             : topAlert.Contains("TRAFFIC", StringComparison.OrdinalIgnoreCase)
                 ? "TrafficCaution"
