@@ -100,8 +100,9 @@ public sealed record DegradationFit(
     /// <summary>
     /// Lap in the stint at which the fitted fall-off reaches the given budget,
     /// or null when there is no fit or the trend is flat or backwards.
+    /// Without a budget, the model's default fall-off budget applies.
     /// </summary>
-    public int? EndOfLifeLapInStint(float budgetSecondsPerLap)
+    public int? EndOfLifeLapInStint(float budgetSecondsPerLap = TyreDegradationModel.DefaultFalloffBudgetSeconds)
     {
         if (!HasFit || SlopePerLap <= 0f)
             return null;

@@ -5,6 +5,7 @@ namespace Minotra.Desktop.Services;
 /// <summary>
 /// Chart colours for one resolved theme. Figure parts use ScottPlot Color; series colours are
 /// strings. WarnLine takes its default when omitted.
+/// AccentPurple, the second accent (call markers, time lost), likewise.
 /// </summary>
 public sealed record PlotPalette(
     Color FigureBackground,
@@ -15,7 +16,8 @@ public sealed record PlotPalette(
     string[] WheelColors,
     string BestLapColor,
     string AccentLine,
-    string WarnLine = "#f59e0b")
+    string WarnLine = "#f59e0b",
+    string AccentPurple = "#a855f7")
 {
     /// <summary>
     /// Used for every dark token except DefaultTheme, which gets WorkshopDark.

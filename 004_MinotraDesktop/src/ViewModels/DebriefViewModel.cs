@@ -216,8 +216,9 @@ public sealed class DebriefViewModel : ObservableObject
         Sessions.Clear();
         if (Directory.Exists(bkq))
         {
-            foreach (var path in Directory.GetFiles(bkq, "telemetry-*.jsonl")
-                .Concat(Directory.GetFiles(bkq, "calls-*.jsonl")))
+            // Sessions come from LapRecorder's lap logs; the calls log is read per session in
+            // Analyse.
+            foreach (var path in Directory.GetFiles(bkq, "laps-*.jsonl"))
             {
                 // Sessions with fewer than 2 laps are never listed.
                 foreach (var g in ReplayParser.GroupSessions(path).Where(x => x.LapCount >= 2))

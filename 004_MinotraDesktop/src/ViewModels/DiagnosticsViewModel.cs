@@ -2,7 +2,6 @@ using System.Collections.ObjectModel;
 using System.Diagnostics;
 using System.IO;
 using System.Windows;
-using Minotra.Desktop.App.Core;
 using Minotra.Desktop.Services;
 using Minotra.Desktop.ViewModels;
 using Telemetry.Core;
@@ -38,7 +37,7 @@ public sealed class DiagnosticsViewModel : ObservableObject
         selectedLogLevel = settings.LogLevel;
         // A saved level that is not in the offered list falls back to the fixed default.
         if (!LogLevels.Contains(selectedLogLevel))
-            selectedLogLevel = "Информация";
+            selectedLogLevel = "Information";
         // This fills the list, which sets the selection and starts the first tail read.
         Refresh();
     }

@@ -1,6 +1,5 @@
 using System.IO;
 using System.Text.Json;
-using Minotra.Desktop.Views.Replay;
 
 namespace Minotra.Desktop.ViewModels;
 

@@ -127,14 +127,14 @@ public sealed class SimulatorViewModel : ObservableObject
 
     private SimulationInput BuildInput() => new(
         LapsRemaining: (float)laps,
-        CurrentLap: 0f,
+        TimeRemainingSeconds: 0f,
         ReferenceLapSeconds: (float)refLap,
         FuelPerLap: (float)burn,
         TankCapacity: (float)tank,
-        PitLossSeconds: (float)pitLoss,
+        PitDeltaSeconds: (float)pitLoss,
         FuelEffectPer10Kg: (float)fuelEff,
-        FalloffPer10Laps: (float)falloff,
-        TireEffectPer10Laps: 2f,
+        TyreFalloffPer10Laps: (float)falloff,
+        SafetyFuelLiters: 2f,
         DamagePenaltySeconds: engine.Inputs?.DamagePenaltySeconds ?? 0f,
         FuelOnBoard: fuelOnBoard,
         RefuelAllowed: refuelAllowed,

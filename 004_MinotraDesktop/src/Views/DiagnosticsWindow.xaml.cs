@@ -36,7 +36,7 @@ public partial class DiagnosticsWindow : Window
     private void OnVmChanged(object? sender, PropertyChangedEventArgs e)
     {
         // Keeps the newest lines in view whenever the shown text changes.
-        if (e.PropertyName == nameof(DiagnosticsViewModel.SelectedText))
+        if (e.PropertyName == nameof(DiagnosticsViewModel.Tail))
             TailBox.ScrollToEnd();
     }
 }
