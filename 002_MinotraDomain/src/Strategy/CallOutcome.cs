@@ -23,4 +23,16 @@ public enum CallOutcome
 
     /// <summary>The stop came before the call, or never.</summary>
     Miscalled = Ignored,
+
+    /// <summary>The debrief's word for a call borne out by the race: it paid off.</summary>
+    Improved = Followed,
+
+    /// <summary>The debrief's word for an early call: it gave up time.</summary>
+    Slower = TooLate,
+
+    /// <summary>The debrief's word for a miscalled stop: it gave up time.</summary>
+    Worse = Ignored,
+
+    /// <summary>The debrief's word for a call with no resolvable outcome.</summary>
+    Unknown = Info,
 }
