@@ -19,8 +19,8 @@ namespace Minotra.Desktop.Views
         private void PopOut_Click(object sender, RoutedEventArgs e)
         {
             var widget = new WidgetWindow(
-                "Pit Comparison Board",
                 "pit-comparison",
+                "Pit Comparison Board",
                 AppServices.Instance,
                 () => new ComparisonSection { DataContext = DataContext });
             // Every click opens a separate window.
