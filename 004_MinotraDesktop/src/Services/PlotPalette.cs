@@ -4,8 +4,7 @@ namespace Minotra.Desktop.Services;
 
 /// <summary>
 /// Chart colours for one resolved theme. Figure parts use ScottPlot Color; series colours are
-/// strings. WarnLine takes its default when omitted.
-/// AccentPurple, the second accent (call markers, time lost), likewise.
+/// strings. WarnLine and AccentPurple take their defaults when omitted.
 /// </summary>
 public sealed record PlotPalette(
     Color FigureBackground,
