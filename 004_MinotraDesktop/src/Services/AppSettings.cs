@@ -327,7 +327,7 @@ public sealed class AppSettings
             // The theme is recorded as seen before ThemeName is changed. The same suite theme is
             // then skipped on later loads, so a local theme picked afterwards survives restarts.
             SuiteThemeSeen = suiteTheme;
-            ThemeName = "catppuccin-mocha";
+            ThemeName = suiteTheme;
         }
 
         return this;
