@@ -14,7 +14,7 @@ namespace Minotra.Desktop
         public MainWindow()
         {
             InitializeComponent();
-            KeyDown += (_, e) => StrategyShellView.HandleMainViewModelKeyDown(DataContext as MainViewModel, e);
+            KeyDown += (_, e) => StrategyShellView.Dispatch(DataContext as MainViewModel, e);
             Loaded += async (_, __) => await PollForUpdatesAsync();
         }
 

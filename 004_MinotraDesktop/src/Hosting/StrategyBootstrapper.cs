@@ -10,11 +10,15 @@ namespace Minotra.Desktop.Hosting;
 /// </summary>
 public static class StrategyBootstrapper
 {
-    /// <summary>Builds the services and makes them <see cref="AppServices.Instance"/>.</summary>
+    /// <summary>
+    /// Builds the services and makes them <see cref="AppServices.Instance"/>; the log level saved
+    /// from the diagnostics window applies from the start.
+    /// </summary>
     public static AppServices CreateServices()
     {
         var services = new AppServices();
         AppServices.Instance = services;
+        AppLog.ApplyLevel(services.Settings.LogLevel);
         return services;
     }
 
