@@ -263,7 +263,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private float? ObserveWear(Talredex.Telemetry.Snapshot.PlayerSection p)
     {
         string game = _lastSnap?.GameId;
-        if (game == "iracing" || game == "lmu")
+        if (game == "iracing" || game == "lemansultimate")
             _tyreWear.KnownDirection(-1);
         float? worn = _tyreWear.Worn(p.Tyres.TyreWear, p.InPitLane);
         // A null reading keeps the last known wear.

@@ -2,6 +2,7 @@ using System.Collections.Concurrent;
 using System.Runtime.InteropServices;
 using System.Text.Json;
 using Minotra.Desktop.Services;
+using Minotra.Domain.Strategy;
 using Minotra.Tests.Core;
 using Talredex.Telemetry.SharedMemory.Structs;
 using Telemetry.Core.Hub;
@@ -16,6 +17,7 @@ public sealed class LiveHelpersReplay : IDisposable
 {
     public readonly string Dir = Directory.CreateTempSubdirectory("minotra-helpers-").FullName;
     public readonly ConcurrentQueue<RemoteSpotterState> Radar = new();
+    public readonly ConcurrentQueue<(LiveExtrasState State, bool InPit)> Extras = new();
     public readonly AppTelemetryHub Hub = new() { AutoDetect = false };
     public readonly RemoteSpotterService Spotter;
 
@@ -33,13 +35,16 @@ public sealed class LiveHelpersReplay : IDisposable
                 BitConverter.TryWriteBytes(g.AsSpan(car), BitConverter.ToSingle(g, me) * 1.004f);
                 BitConverter.TryWriteBytes(g.AsSpan(car + 8), BitConverter.ToSingle(g, me + 8) * 1.004f);
             }
-            return f with { TMs = f.TMs / 2, Graphics = Convert.ToBase64String(g) };
+            return f with { TMs = f.TMs / 3, Graphics = Convert.ToBase64String(g) };
         });
         var path = Path.Combine(Dir, "race.ndjson");
         TelemetryFixture.Write(path, new FixtureHeader(1, "acc", "race", "", "synthetic"), frames);
 
         using var laps = new LapRecorder(Hub, Path.Combine(Dir, "laps"), includeReplay: true);
         using var skipped = new LapRecorder(Hub, Path.Combine(Dir, "app"));
+        using var engine = new LiveStrategyEngine(Hub, null, null, new CalibrationStore(Dir));
+        using var extras = new LiveExtras(Hub, engine, Path.Combine(Dir, "tracks"));
+        extras.Changed += () => Extras.Enqueue((extras.State, Hub.Latest?.Player.InPitLane == true));
         Spotter = new RemoteSpotterService(Hub);
         Hub.SnapshotPublished += _ => Radar.Enqueue(Spotter.Latest);
         Hub.Start();
@@ -55,6 +60,11 @@ public sealed class LiveHelpersReplay : IDisposable
     }
 }
 
+/// <summary>The replay runs alone, after the others: its laps, pit visit and radar need a steady clock.</summary>
+[CollectionDefinition(nameof(LiveHelpersTests), DisableParallelization = true)]
+public class LiveHelpersCollection;
+
+[Collection(nameof(LiveHelpersTests))]
 public class LiveHelpersTests(LiveHelpersReplay replay) : IClassFixture<LiveHelpersReplay>
 {
     [Fact]
@@ -70,6 +80,24 @@ public class LiveHelpersTests(LiveHelpersReplay replay) : IClassFixture<LiveHelp
                 r.GetProperty("fuel").GetDouble(), r.GetProperty("inPit").GetBoolean(), r.GetProperty("game").GetString()!)));
         // The app's own recorder leaves replays out of the lap log.
         Assert.Empty(Directory.GetFiles(Path.Combine(replay.Dir, "app")));
+    }
+
+    [Fact]
+    public void Extras_learn_the_track_outline_and_predict_the_rejoin_after_the_stop()
+    {
+        var states = replay.Extras.ToList();
+        var last = states[^1].State;
+        Assert.Equal("barcelona Grand Prix", last.Track);
+        Assert.True(last.OutlineCoverage > 0.2, $"coverage {last.OutlineCoverage}");
+        Assert.Equal(last.Outline.Count, (int)Math.Round(last.OutlineCoverage * TrackOutline.Bins));
+        // The learnt outline is kept for the next visit to the circuit.
+        var saved = TrackOutline.FromJson(File.ReadAllText(Path.Combine(replay.Dir, "tracks", "barcelona Grand Prix.json")));
+        Assert.True(saved.Coverage >= last.OutlineCoverage);
+        Assert.Contains(last.Cars, c => c is { IsPlayer: true, Id: LiveExtrasState.SelfRole });
+        // Back on track after the stop, the rejoin is predicted against the field.
+        var after = states.SkipWhile(s => !s.InPit).SkipWhile(s => s.InPit).ToList();
+        Assert.NotEmpty(after);
+        Assert.All(after, s => Assert.Matches(@"^P\d+", s.State.RejoinText));
     }
 
     [Fact]
