@@ -141,9 +141,9 @@ public sealed class AppSettings
             : Minotra.Domain.LlmVoiceConfig.DefaultVendorKey;
     }
 
-    /// <summary>Base URL of the OpenAI-compatible LLM server (e.g. <c>http://127.0.0.1:11434</c> for Ollama).</summary>
+    /// <summary>Base URL of the OpenAI-compatible LLM server (e.g. <c>http://127.0.0.1:11434/v1</c> for Ollama).</summary>
     public string LlmEndpoint { get; set; } =
-        $"http://127.0.0.1:{Minotra.Domain.LlmVoiceConfig.DefaultConsolePort}";
+        $"http://127.0.0.1:{Minotra.Domain.LlmVoiceConfig.DefaultConsolePort}/v1";
 
     /// <summary>Model id to request from that server. LM Studio loads GGUFs by their file name.</summary>
     public string LlmModel { get; set; } = "";

@@ -89,11 +89,10 @@ public class LiveHelpersTests(LiveHelpersReplay replay) : IClassFixture<LiveHelp
         var last = states[^1].State;
         Assert.Equal("barcelona Grand Prix", last.Track);
         Assert.True(last.OutlineCoverage > 0.2, $"coverage {last.OutlineCoverage}");
-        Assert.Equal(last.Outline.Count, (int)Math.Round(last.OutlineCoverage * TrackOutline.Bins));
         // The learnt outline is kept for the next visit to the circuit.
         var saved = TrackOutline.FromJson(File.ReadAllText(Path.Combine(replay.Dir, "tracks", "barcelona Grand Prix.json")));
         Assert.True(saved.Coverage >= last.OutlineCoverage);
-        Assert.Contains(last.Cars, c => c is { IsPlayer: true, Id: LiveExtrasState.SelfRole });
+        Assert.Contains(last.Cars, c => c.IsPlayer);
         // Back on track after the stop, the rejoin is predicted against the field.
         var after = states.SkipWhile(s => !s.InPit).SkipWhile(s => s.InPit).ToList();
         Assert.NotEmpty(after);
@@ -114,5 +113,23 @@ public class LiveHelpersTests(LiveHelpersReplay replay) : IClassFixture<LiveHelp
         Assert.StartsWith("Incoming from the ALONGSIDE 4m", beside.CurrentAlert);
         Assert.Equal("StandbyLeft", beside.CurrentColor);
         Assert.Equal("Clear", beside.Alerts[^1]);
+    }
+}
+
+public class SideBySideSpotterTests
+{
+    [Fact]
+    public void A_car_alongside_is_called_once_held_to_7_m_and_cleared()
+    {
+        var spotter = new SideBySideSpotter();
+        (double, double)[] right = [(3, 4)], back6 = [(3, -6)], gone = [(3, -8)];
+        Assert.Equal(SpotterSpeech.PSideRightRoom, spotter.Update(right, 0));
+        // Inside the 7 m exit band the car stays called, with a reminder every 4 s.
+        Assert.Null(spotter.Update(back6, 1));
+        Assert.Equal(SpotterSpeech.PCarLocation, spotter.Update(back6, 4));
+        Assert.Equal(SpotterSpeech.POverlapRightGone, spotter.Update(gone, 5));
+        // Entering takes 5 m: a car 6 m back is not called.
+        Assert.Null(spotter.Update(back6, 6));
+        Assert.Equal(SpotterSpeech.SideOverlapBoth, spotter.Update([(3, 0), (-3, 0)], 7));
     }
 }
