@@ -39,6 +39,51 @@ public class LivePagesTests
         Assert.Equal(["Near", "Far"], page.Relative.Select(r => r.Name));
     }
 
+    /// <summary>Lap 10 of 30 in a race: the player runs third, 1.2 s behind P2, with 40 l on board at 2.5 l a lap.</summary>
+    private static TelemetrySnapshot Race(string game = "acc")
+    {
+        OpponentEntry Car(int pos, float gap) => new()
+        {
+            Index = pos, CarId = pos, Position = pos, DriverName = $"Car {pos}", RaceNumber = pos, GapToLeader = gap, Laps = 10,
+        };
+        var me = new PlayerSection
+        {
+            Position = 3, TotalDrivers = 5, CompletedLaps = 10, Fuel = 40f, FuelPerLap = 2.5f, MaxFuel = 100f,
+            GapAhead = 1.2f, GapBehind = 0.8f, SpeedKmh = 200f, LastLapTimeMs = 120_500, BestLapTimeMs = 120_000,
+        };
+        return Snap(me, new SessionSection { SessionType = "Race", TotalLaps = 30 }, Car(1, 0f), Car(2, 4f), Car(4, 6f), Car(5, 9f)) with { GameId = game };
+    }
+
+    private static LiveStrategyEngine Engine(AppTelemetryHub hub) =>
+        new(hub, null, null, new CalibrationStore(Directory.CreateTempSubdirectory("minotra-pages-").FullName))
+        {
+            RulesByGame = new Dictionary<string, RaceRules>(),
+            SaveRules = () => { },
+        };
+
+    [Fact]
+    public void Pit_wall_centres_the_tower_on_the_player_and_projects_the_fuel_window()
+    {
+        using var hub = new AppTelemetryHub();
+        using var engine = Engine(hub);
+        var snap = Race();
+        engine.ProcessSnapshot(snap);
+        using var page = new PitWallViewModel(hub, engine, new GapHistory());
+        Project(page, "Refresh", snap);
+
+        // The player's own row is made from the car ahead's gap plus the player's gap to it.
+        Assert.True(page.HasTower);
+        Assert.Equal([(1, "-5.2", ""), (2, "-1.2", "4.0"), (3, "P", "1.2"), (4, "+0.8", "0.8"), (5, "+3.8", "3.0")],
+            page.Tower.Select(r => (r.Position, r.Gap, r.Interval)));
+        Assert.Equal([false, false, true, false, false], page.Tower.Select(r => r.IsPlayer));
+        Assert.Equal([false, false, false, true, false], page.Tower.Select(r => r.IsBattle));
+        // 38 usable litres last 15 laps, to lap 25; a full tank covers the rest, so the window is open now.
+        Assert.Equal((20, 100f), (engine.Inputs!.LapsRemaining, engine.Inputs.TankCapacity));
+        Assert.Equal(("Pit laps 10–25", 0d, 0.75), (page.WindowTitle, page.WindowStart, page.WindowEnd));
+        // Until a stop is measured it costs 25 s, which drops the player to the back.
+        Assert.Equal(("P5 (-2)", "21.2s ahead of #5 Car 5", "Clear behind"), (page.RejoinPosition, page.RejoinAhead, page.RejoinBehind));
+    }
+
     [Fact]
     public void Timings_ranks_best_laps_and_splits_the_field_into_class_tabs()
     {
@@ -81,5 +126,45 @@ public class LivePagesTests
         Assert.Equal(("20.0", 0.53), (page.LapsLeft, Math.Round(page.FuelFraction, 2)));
         // With no race distance from the engine there is no stop plan, and outside a race the page says why.
         Assert.Equal(("--", "Practice — fuel strategy applies in races"), (page.Stops, page.Save));
+    }
+
+    [Fact]
+    public void Tyres_shows_the_life_of_each_corner_where_the_game_reports_it()
+    {
+        using var hub = new AppTelemetryHub();
+        using var engine = Engine(hub);
+        using var page = new TyresViewModel(hub, engine, new TyreWearTracker());
+        var snap = Race(GameIds.Forza);
+        Project(page, "Refresh", snap with { Player = snap.Player with { Tyres = new TyreSection { TyreWear = [0.9f, 0.8f, 0.6f, 0.25f] } } });
+
+        Assert.Equal(["90 %", "80 %", "60 %", "25 %"], page.Corners.Select(c => c.Life));
+        Assert.Equal(["#00E676", "#00E676", "#00E676", "#AA00FF"], page.Corners.Select(c => c.LifeColor));
+        Assert.Equal("RR 25 %", page.Worst);
+
+        // A game whose wear field is not a life reading gets none rather than a guess.
+        Project(page, "Refresh", snap with { Player = snap.Player with { Tyres = new TyreSection { TyreWear = [0.9f, 0.8f, 0.6f, 0.25f] } }, GameId = "acc" });
+        Assert.Equal(["—", "—", "—", "—"], page.Corners.Select(c => c.Life));
+        Assert.Equal("—", page.Worst);
+    }
+
+    [Fact]
+    public void Undercut_projects_the_gain_for_each_stop_lap_against_the_nearest_car_ahead()
+    {
+        using var hub = new AppTelemetryHub();
+        using var engine = Engine(hub);
+        using var page = new UndercutViewModel(hub, engine, new CarStintTracker());
+        Project(page, "Recompute", Race());
+
+        // Car 2 is 1.2 s up the road; with no predicted stop it is taken to stop in 5 laps, and a
+        // fresh set is worth 0.8 s a lap against a 1.5 s out-lap.
+        Assert.Equal("Car 2", page.Selected!.Name);
+        Assert.Equal(Enumerable.Range(0, 9), page.Curve.Select(p => p.Lap));
+        Assert.Equal([1.3, 0.5, -0.3, -1.1, -1.9, -1.2, -0.5, -1.3, -2.1], page.Curve.Select(p => Math.Round(p.Gain, 1)));
+        Assert.Equal("Gain 1.3s", page.BoxNow);
+
+        // Outside a race there is no grid to undercut.
+        Project(page, "Recompute", Race() with { Session = new SessionSection { SessionType = "Practice" } });
+        Assert.Null(page.Selected);
+        Assert.Empty(page.Curve);
     }
 }
