@@ -42,11 +42,13 @@ public static class StrategyBootstrapper
     }
 
     /// <summary>
-    /// Disposes the view model, then the services within <paramref name="timeout"/>, and clears
+    /// Writes a settings save still waiting in <see cref="SettingsSaveDebouncer"/>, disposes the
+    /// view model, then the services within <paramref name="timeout"/>, and clears
     /// <see cref="AppServices.Instance"/>. Either may be null when the start stopped early.
     /// </summary>
     public static void Shutdown(MainViewModel? vm, AppServices? services, TimeSpan timeout)
     {
+        SettingsSaveDebouncer.Flush();
         vm?.Dispose();
         if (services is not null && !Task.Run(services.Dispose).Wait(timeout))
             AppLog.Warn($"Services did not stop within {timeout.TotalSeconds:0} s.");
