@@ -1,3 +1,4 @@
+using System.Text.Json;
 using Minotra.Desktop.Services;
 using Minotra.Desktop.ViewModels;
 using Minotra.Domain.Strategy;
@@ -43,5 +44,38 @@ public class PlanningPagesTests
         Assert.True(sim.Rows[0].IsCaution);
         Assert.Equal("+20.0s on winner", sim.Rows.Single(r => r.Name == "1 stop").Delta);
         Assert.StartsWith("Under caution on lap 30, 1 stop · under caution lap 30 beats 1 stop", sim.Summary);
+    }
+
+    [Fact]
+    public void Settings_page_values_survive_save_and_load_and_out_of_range_ones_are_pinned()
+    {
+        var path = Path.Combine(Directory.CreateTempSubdirectory("minotra-settings-").FullName, "settings.json");
+        var saved = new AppSettings(path)
+        {
+            VoiceEngine = VoiceEngines.Kokoro, LlmDevice = VoiceKeys.LlmDeviceGpu, EngineerLines = VoiceKeys.LinesOff,
+            CarBehindAlertSeconds = 1.5, RolesRace = "Engineer,Spotter", ServerPort = 5300,
+            StintPlan = new StintPlanSettings { RaceMinutes = 240, Drivers = [new() { Name = "Ann", MinMinutes = 90 }] },
+        };
+        saved.RoleVoices["kokoro:Spotter"] = "alba";
+        saved.RaceSetup.Track = "Monza";
+        saved.Save();
+
+        // Load reads the file through the same JSON setters the page's writes go through.
+        static AppSettings Read(string text) => JsonSerializer.Deserialize<AppSettings>(text)!;
+        var back = Read(File.ReadAllText(path));
+        Assert.Equal((VoiceEngines.Kokoro, VoiceKeys.LlmDeviceGpu, VoiceKeys.LinesOff, 1.5, "Engineer,Spotter", 5300),
+            (back.VoiceEngine, back.LlmDevice, back.EngineerLines, back.CarBehindAlertSeconds, back.RolesRace, back.ServerPort));
+        Assert.Equal("alba", back.RoleVoices["kokoro:Spotter"]);
+        Assert.Equal((240d, "Ann", 90d, "Monza"), (back.StintPlan.RaceMinutes, back.StintPlan.Drivers.Single().Name,
+            back.StintPlan.Drivers[0].MinMinutes, back.RaceSetup.Track));
+
+        // A hand-edited file with values no picker offers loads pinned to what the app can run.
+        var edited = File.ReadAllText(path)
+            .Replace($"\"{VoiceEngines.Kokoro}\"", "\"mixed-engine\"")
+            .Replace($"\"{VoiceKeys.LlmDeviceGpu}\"", "\"tpu\"")
+            .Replace($"\"{VoiceKeys.LinesOff}\"", "\"chatty\"");
+        var pinned = Read(edited);
+        Assert.Equal((VoiceEngines.Sapi, VoiceKeys.LlmDeviceCpu, RadioText.AiEngineerLines),
+            (pinned.VoiceEngine, pinned.LlmDevice, pinned.EngineerLines));
     }
 }
