@@ -129,7 +129,7 @@ public sealed partial class TyresViewModel : ObservableObject, System.IDisposabl
         // the same tracker state.
         lock (wear)
         {
-            laprate = wear.Rate(window: 5);
+            laprate = wear.Rate(5);
             hist = wear.Laps.ToList();
             setFitted = wear.SetFittedLap;
         }
