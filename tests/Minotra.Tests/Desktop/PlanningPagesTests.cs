@@ -19,6 +19,70 @@ public class PlanningPagesTests
         };
 
     [Fact]
+    public void Race_setup_plans_from_the_acc_catalogue_and_from_telemetry_figures()
+    {
+        using var hub = new AppTelemetryHub { AutoDetect = false };
+        // No live game and nothing saved: the page opens on the acc catalogue, first car and track.
+        var setup = new RaceSetupViewModel(hub);
+        Assert.Equal(("acc", true, "Barcelona"), (setup.SelectedGame, setup.HasCatalogData, setup.SelectedTrack));
+        setup.SelectedCar = "Porsche 911 GT3 R (992)";
+        setup.RaceLapsText = "60";
+        setup.LapTimeText = "100";
+        setup.Calculate();
+        var plan = setup.LastPlan!;
+        Assert.Equal(plan.Stops + 1, setup.Stints.Count);
+        Assert.Equal(60, setup.Stints.Sum(s => s.Laps));
+        Assert.Contains($"{plan.Stops} stop(s)", setup.ResultSummary);
+        // Every stint but the last reads SOFT; an aged set shows the first one as an overcut.
+        Assert.Equal("HARD", setup.Stints[^1].Compound);
+        Assert.All(setup.Stints.SkipLast(1), s => Assert.Equal("SOFT", s.Compound));
+        setup.SelectedTyreSet = TyreSetCondition.AgedSet;
+        setup.Calculate();
+        Assert.Equal("SOFT (Overcut)", setup.Stints[0].FirstCompound);
+
+        // A game with no catalogue plans from the telemetry figures: 50 laps at 2.5 l from a 50 l tank.
+        setup.SelectedGame = "iracing";
+        Assert.False(setup.HasCatalogData);
+        Assert.Empty(setup.Cars);
+        setup.FuelPerLapText = "2.5";
+        setup.TankCapacityText = "50";
+        setup.RaceLapsText = "50";
+        setup.LapTimeText = "90";
+        setup.Calculate();
+        Assert.Equal([17, 17, 16], setup.Stints.Select(s => s.Laps));
+        Assert.Equal(["44.5 L", "44.5 L", "42.0 L"], setup.Stints.Select(s => s.FuelLiters));
+        Assert.StartsWith("Fuel: 2.50 L/lap", setup.ResultSummary);
+    }
+
+    [Fact]
+    public void Stint_plan_builds_the_timeline_and_driver_totals_for_three_drivers()
+    {
+        using var hub = new AppTelemetryHub { AutoDetect = false };
+        var settings = new AppSettings(Path.Combine(Directory.CreateTempSubdirectory("minotra-stints-").FullName, "settings.json"))
+        {
+            StintPlan = new StintPlanSettings
+            {
+                RaceMinutes = 240, StintMinutes = 60, MaxConsecutive = 2,
+                // Cy's 30-minute maximum keeps him out of every 60-minute stint.
+                Drivers = [new() { Name = "Ann", MinMinutes = 90 }, new() { Name = "Bo", MinMinutes = 90 }, new() { Name = "Cy", MaxMinutes = 30 }],
+            },
+        };
+        // Ann has already driven her 90 minutes.
+        var driven = new DriverTimeTracker();
+        for (int t = 0; t <= 5400; t += 2) driven.Update("Ann", t, true);
+
+        var page = new StintPlanViewModel(hub, Engine(hub), settings, driven);
+        Assert.Equal(["Ann", "Bo", "Bo", "Ann"], page.Timeline.Select(b => b.Driver));
+        // Each hour is a quarter of the 820 px bar, less the 2 px gap.
+        Assert.All(page.Timeline, b => Assert.Equal(203, b.Width));
+        Assert.Equal("Stint 2 · Bo · 1h 00–2h 00 · 60 min", page.Timeline[1].Tooltip);
+        Assert.Equal(
+            [("Ann", "2h 00", "1h 30", "✓ met"), ("Bo", "2h 00", "—", "needs min"), ("Cy", "—", "—", "needs min")],
+            page.Totals.Select(t => (t.Name, t.PlannedText, t.LiveText, t.Status)));
+        Assert.Equal("First driver change: 1h 00 → Bo", page.Next);
+    }
+
+    [Fact]
     public void Simulator_ranks_stop_counts_and_prices_a_stop_under_caution()
     {
         using var hub = new AppTelemetryHub { AutoDetect = false };
