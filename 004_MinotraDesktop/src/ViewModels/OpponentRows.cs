@@ -4,6 +4,9 @@ namespace Minotra.Desktop.ViewModels;
 
 public static class OpponentRows
 {
+    /// <summary>The text of an empty cell.</summary>
+    public const string Dash = UiText.Dash;
+
     public static List<DriverRow> Build(OpponentSection opp, float trackLength)
     {
         // Entries with no position (zero or less) are left out.
