@@ -116,8 +116,9 @@ public sealed class ReplayTelemetrySource : ITelemetrySource, ITelemetrySourceEr
 
             if (frame.Graphics is { } g && Convert.FromBase64String(g) is { Length: var gLen } gb && gLen >= Marshal.SizeOf<AccGraphics>())
             {
-                graphics = AccBufferParser.ParseGraphics(gb);
-                accGraphics = AccBufferParser.ParseAccGraphics(LastRawGraphics = gb);
+                var acc = AccBufferParser.ParseAccGraphics(LastRawGraphics = gb);
+                accGraphics = acc;
+                graphics = AccBufferParser.ToEvo(acc);
             }
 
             if (frame.Static is { } s && Convert.FromBase64String(s) is { Length: >= 512 } sb)
