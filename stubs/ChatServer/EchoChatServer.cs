@@ -5,7 +5,6 @@
 // line), cut at the request's max_tokens words with finish_reason "length", as a real server cuts a
 // reply at its token cap.
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
 
@@ -19,10 +18,7 @@ public sealed class EchoChatServer : IDisposable
     /// <summary>Starts listening on a free port of 127.0.0.1.</summary>
     public EchoChatServer()
     {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int port = LicenceServer.RefusingLicenceServer.FreePort();
         Endpoint = $"http://127.0.0.1:{port}/v1";
         _listener.Prefixes.Add($"http://127.0.0.1:{port}/");
         _listener.Start();
