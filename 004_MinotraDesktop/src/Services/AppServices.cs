@@ -122,7 +122,7 @@ public sealed partial class AppServices : IDisposable
         ApplyLlmRouting();
         // Managed + AI engineer: let the local model load up front so the first radio call isn't a cold
         // start. Fire-and-forget.
-        if (Settings.VoiceCalls && Settings.EngineerLines == RadioText.AiEngineerLines && Settings.LlmManaged)
+        if (Settings.VoiceCalls && Settings.EngineerLines == EngineerLinesMode.Ai && Settings.LlmManaged)
             _ = Task.Run(Llm.EnsureReadyAsync);
         // Apply the phone-radio colour.
         RadioFx.Enabled = Settings.RadioEffect;
@@ -131,12 +131,11 @@ public sealed partial class AppServices : IDisposable
         if (Settings.VoiceCalls)
         {
             var eng = Settings.VoiceEngine;
-            // Kokoro is needed for both Kokoro and Pocket (mixed: Kokoro stands behind it), while
-            // Pocket is only warmed when it is chosen.
-            if (eng is VoiceEngines.Kokoro or VoiceEngines.Pocket)
+            // Kokoro is needed for both Kokoro and Mixed, while Pocket is only warmed in Mixed.
+            if (eng is VoiceEngineMode.Kokoro or VoiceEngineMode.Mixed)
                 _ = Task.Run(Kokoro.EnsureReadyAsync);
         }
-        if (Settings.VoiceCalls && Settings.VoiceEngine == VoiceEngines.Pocket)
+        if (Settings.VoiceCalls && Settings.VoiceEngine == VoiceEngineMode.Mixed)
             _ = Task.Run(Pocket.EnsureReadyAsync);
         // Engineer call log — one shared file under Logs for the whole crew.
         CallLog = new CallLogWriter(AppPaths.LogsDir, 1_000_000L);

@@ -64,7 +64,7 @@ public sealed class AppSettings
     public bool MinimizeToTray { get; set; }
     public bool VoiceCalls { get; set; }
 
-    private string _voiceEngine = VoiceEngines.Sapi;
+    private string _voiceEngine = VoiceKeys.EngineSapi;
 
     /// <summary>
     /// TTS engine for live race calls: "sapi" (OS speech synthesizer) or one of the
@@ -75,9 +75,9 @@ public sealed class AppSettings
         get => _voiceEngine;
         // System.Text.Json assigns through this setter, so an unknown or null engine stored in the
         // file also loads as sapi.
-        set => _voiceEngine = value == VoiceEngines.Sapi || value == VoiceEngines.Pocket || value == VoiceEngines.Kokoro
+        set => _voiceEngine = value == VoiceKeys.EngineSapi || value == VoiceKeys.EngineLocal || value == VoiceKeys.EngineKokoro
             ? value
-            : VoiceEngines.Sapi;
+            : VoiceKeys.EngineSapi;
     }
 
     /// <summary>
@@ -111,15 +111,15 @@ public sealed class AppSettings
     /// </summary>
     public string SapiVoice { get; set; } = "";
 
-    private string _engineerLines = RadioText.AiEngineerLines;
+    private string _engineerLines = VoiceKeys.LinesBalanced;
 
-    /// <summary>The engineer's general radio talk; an unrecognised value falls back to the AI engineer's lines.</summary>
+    /// <summary>The engineer's general radio talk; an unrecognised value falls back to balanced.</summary>
     public string EngineerLines
     {
         get => _engineerLines;
-        // Every value other than LinesOff, including null, becomes the AI lines, so the stored value
+        // Every value other than LinesOff, including null, becomes balanced, so the stored value
         // is only ever one of these two.
-        set => _engineerLines = value == VoiceKeys.LinesOff ? VoiceKeys.LinesOff : RadioText.AiEngineerLines;
+        set => _engineerLines = value == VoiceKeys.LinesOff ? VoiceKeys.LinesOff : VoiceKeys.LinesBalanced;
     }
 
     /// <summary>Keep a managed base LLM online when no assistant device is active.</summary>
