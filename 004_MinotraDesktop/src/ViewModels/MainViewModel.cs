@@ -316,7 +316,7 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         // Only attached, fresh snapshots feed the trackers, so stale or detached frames never add
         // laps, fuel or wear samples.
         if (snapshot.Status != GameStatus.Attached || snapshot.IsStale) return;
-        var cars = Minotra.Desktop.ViewModels.PitWallViewModel.Map(snapshot);
+        var cars = Minotra.Desktop.ViewModels.PitWallViewModel.RaceOrder(snapshot);
         // The Reset handlers take the same locks, so an update and a session-change reset of one
         // tracker never interleave.
         lock (_stints) _stints.Update(cars);
@@ -325,10 +325,10 @@ public sealed class MainViewModel : ObservableObject, IDisposable
         lock (_driverTime) _driverTime.Update(opp?.DriverName ?? "",
             Environment.TickCount64 / 1000.0,
             !snapshot.Player.InPitLane || snapshot.Player.SpeedKmh > 1);
-        _gapHistory.Record(snapshot.Player.CompletedLaps, Minotra.Desktop.ViewModels.PitWallViewModel.WithPlayer(cars, snapshot));
+        _gapHistory.Record(snapshot.Player.CompletedLaps, Minotra.Desktop.ViewModels.PitWallViewModel.SmoothedRaceOrder(cars, snapshot));
         lock (_fuelLaps) _fuelLaps.Update(snapshot.Player.CompletedLaps, snapshot.Player.Fuel, snapshot.Player.InPitLane);
         lock (_tyreWear) _tyreWear.Update(snapshot.Player.CompletedLaps,
-            Minotra.Desktop.ViewModels.TyresViewModel.NormalizeWear(snapshot.GameId, snapshot.Player.Tyres.TyreWear), snapshot.Player.InPitLane);
+            Minotra.Desktop.ViewModels.TyresViewModel.PerCornerLife(snapshot.GameId, snapshot.Player.Tyres.TyreWear), snapshot.Player.InPitLane);
         RefreshBrainIfChanged();
     }
     private void ResetFuelLaps()  { lock (_fuelLaps)  _fuelLaps.Reset(); }

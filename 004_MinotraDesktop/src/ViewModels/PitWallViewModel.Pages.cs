@@ -1,4 +1,3 @@
-using Minotra.Domain.Strategy;
 using Talredex.Telemetry.Snapshot;
 
 namespace Minotra.Desktop.ViewModels;
@@ -6,13 +5,6 @@ namespace Minotra.Desktop.ViewModels;
 /// <summary>The Pit Wall's statics that the shell and the other live pages call.</summary>
 public sealed partial class PitWallViewModel
 {
-    /// <summary>The race order, player row included, that the shell feeds the shared trackers.</summary>
-    internal static List<CarTiming> Map(TelemetrySnapshot value) => RaceOrder(value);
-
-    /// <summary>The smoothed race order, player row included, that the gap history records.</summary>
-    internal static List<CarTiming> WithPlayer(List<CarTiming> timings, TelemetrySnapshot value) =>
-        SmoothedRaceOrder(timings, value);
-
     /// <summary>Whether the snapshot comes from iRacing, whose timing board reads time behind the leader.</summary>
     internal static bool IsIracing(TelemetrySnapshot value) => value.GameId == GameConstants.IRacing;
 

@@ -397,7 +397,7 @@ public sealed class StrategyPlannerViewModel : ObservableObject, IDisposable
         TyreCompoundText.Value = player.Tyres.Compound.Length > 0 ? player.Tyres.Compound : player.Tyres.RainTyres > 0 ? "Wets" : OpponentRows.Dash;
 
         var wear = player.Tyres.TyreWear;
-        var norm = TyresViewModel.NormalizeWearFraction(gameId, wear);
+        var norm = TyresViewModel.PerCornerLife(gameId, wear);
         float wearPct;
         // Normalized values are used as remaining fractions, so wear is 100 minus the lowest
         // corner. For example, a lowest corner of 0.72 gives 28%. Raw values are used as worn

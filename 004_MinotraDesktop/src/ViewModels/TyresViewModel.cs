@@ -83,12 +83,6 @@ public sealed partial class TyresViewModel : ObservableObject, System.IDisposabl
     /// <summary>Temp with the user's unit suffixed.</summary>
     internal static string FormatTemp(float c) => UnitService.ToTemp(c).ToString("0.#") + UnitService.TempSuffix;
 
-    /// <summary>Per-corner life for the shared wear tracker; see <see cref="PerCornerLife"/>.</summary>
-    internal static float[] NormalizeWear(string gameId, float[] d) => PerCornerLife(gameId, d);
-
-    /// <summary>Per-corner life for the planner's wear figure; see <see cref="PerCornerLife"/>.</summary>
-    internal static float[] NormalizeWearFraction(string gameId, float[] d) => PerCornerLife(gameId, d);
-
     private void OnSnapshot(TelemetrySnapshot s)
     {
         // Hidden pages return before the throttle, so the timestamp is not advanced while the page
