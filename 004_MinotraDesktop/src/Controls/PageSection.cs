@@ -50,12 +50,6 @@ public class PageSection : ContentControl
         set => SetValue(WrapInCardProperty, value);
     }
 
-    /// <summary>The section brush, under the name the section page binds its accents to.</summary>
-    public System.Windows.Media.Brush? Accent => SectionBrush;
-
-    /// <summary>The accented summary text, under the name the section page shows it by.</summary>
-    public string Section => SummaryAccent;
-
     public PageSection()
     {
     }

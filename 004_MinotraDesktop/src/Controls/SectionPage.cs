@@ -181,7 +181,7 @@ public class SectionPage : UserControl
         var accentStrip = new Border { Width = 3 };
         // Binding to the section itself means the strip recolours whenever the section's Accent
         // changes.
-        accentStrip.SetBinding(Border.BackgroundProperty, new Binding(nameof(PageSection.Accent)) { Source = section });
+        accentStrip.SetBinding(Border.BackgroundProperty, new Binding(nameof(PageSection.SectionBrush)) { Source = section });
         DockPanel.SetDock(accentStrip, Dock.Left);
 
         var arrow = new TextBlock { Text = "▸", FontSize = 14, Margin = new Thickness(8, 0, 0, 0), VerticalAlignment = VerticalAlignment.Center };
@@ -190,7 +190,7 @@ public class SectionPage : UserControl
 
         var titleText = new TextBlock { FontSize = 14, FontWeight = FontWeights.Bold, VerticalAlignment = VerticalAlignment.Center };
         titleText.SetBinding(TextBlock.TextProperty, new Binding(nameof(PageSection.Title)) { Source = section });
-        titleText.SetBinding(TextBlock.ForegroundProperty, new Binding(nameof(PageSection.Accent)) { Source = section });
+        titleText.SetBinding(TextBlock.ForegroundProperty, new Binding(nameof(PageSection.SectionBrush)) { Source = section });
 
         // The docked arrow must be added before the title, because DockPanel fills the remaining
         // space with the last child.
@@ -202,8 +202,8 @@ public class SectionPage : UserControl
         subtitleText.SetResourceReference(TextBlock.ForegroundProperty, ThemeKeys.HeaderBrush);
         var subRun = new System.Windows.Documents.Run();
         // OneWay keeps the run from writing its text back into the section.
-        subRun.SetBinding(System.Windows.Documents.Run.TextProperty, new Binding(nameof(PageSection.Section)) { Source = section, Mode = BindingMode.OneWay });
-        subRun.SetBinding(System.Windows.Documents.Run.ForegroundProperty, new Binding(nameof(PageSection.Accent)) { Source = section });
+        subRun.SetBinding(System.Windows.Documents.Run.TextProperty, new Binding(nameof(PageSection.SummaryAccent)) { Source = section, Mode = BindingMode.OneWay });
+        subRun.SetBinding(System.Windows.Documents.Run.ForegroundProperty, new Binding(nameof(PageSection.SectionBrush)) { Source = section });
         var descRun = new System.Windows.Documents.Run();
         descRun.SetBinding(System.Windows.Documents.Run.TextProperty, new Binding(nameof(PageSection.Description)) { Source = section, Mode = BindingMode.OneWay });
         subtitleText.Inlines.Add(subRun);
@@ -228,7 +228,7 @@ public class SectionPage : UserControl
             Visibility = Visibility.Collapsed,
             Background = new SolidColorBrush(WpfColor.FromArgb(13, 255, 255, 255))
         };
-        active.SetBinding(Border.BorderBrushProperty, new Binding(nameof(PageSection.Accent)) { Source = section });
+        active.SetBinding(Border.BorderBrushProperty, new Binding(nameof(PageSection.SectionBrush)) { Source = section });
         active.SetResourceReference(Border.CornerRadiusProperty, ThemeKeys.SmallCornerRadius);
         // Grid children stack in the order they are added, so the selection overlay draws over the
         // row content.
