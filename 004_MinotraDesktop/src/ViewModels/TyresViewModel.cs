@@ -15,7 +15,7 @@ namespace Minotra.Desktop.ViewModels;
 /// compound projection flag. Wear numbers derive from the TyreWearTracker;
 /// the view only formats. Throttled to ~4 Hz.
 /// </summary>
-public sealed partial class TyresViewModel : ObservableObject, System.IDisposable
+public sealed class TyresViewModel : ObservableObject, System.IDisposable
 {
     public const float LifeFloor = 0.30f;   // below this a tyre is "heavier"
     private static readonly string[] CornerNames = { "FL", "FR", "RL", "RR" };
@@ -68,6 +68,26 @@ public sealed partial class TyresViewModel : ObservableObject, System.IDisposabl
     /// <summary>Fired on the UI thread when the history changes, so the
     /// lap-gain trace redraws.</summary>
     public event System.Action Redraw;
+
+    /// <summary>
+    /// Per-corner life as 0..1 from the first four wear entries, or null when
+    /// the game gives no usable reading. Two games report life as 0..1, one as
+    /// a percentage; every other game is null rather than guessed.
+    /// </summary>
+    internal static float[] PerCornerLife(string gameId, float[] d)
+    {
+        if (d == null || d.Length < 4) return null;
+        // Take(4).ToArray builds a new array, so the result never shares storage with the
+        // snapshot's array.
+        var v = d.Take(4).ToArray();
+        // One out-of-range corner voids all four. The 1.0001 margin lets a full tyre that rounds
+        // slightly above 1 pass.
+        if (gameId is GameIds.Forza or GameIds.Project21)
+            return v.All(x => x > 0 && x <= 1.0001f) ? v : null;        // unusable sentinels
+        if (gameId is GameIds.PredatorBsr)
+            return v.All(x => x > 1f && x <= 100.01f) ? v.Select(x => x / 100f).ToArray() : null;
+        return null;
+    }
 
     /// <summary>
     /// Temperature colour zone: &lt;60 F5F5F5 · 60–75 2979FF · 75–100 00E676 ·
