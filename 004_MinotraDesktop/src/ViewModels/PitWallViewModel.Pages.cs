@@ -5,6 +5,9 @@ namespace Minotra.Desktop.ViewModels;
 /// <summary>The Pit Wall's statics that the shell and the other live pages call.</summary>
 public sealed partial class PitWallViewModel
 {
+    /// <summary>Whether the snapshot's session is a race; the same test as <see cref="IsRaceSession"/>.</summary>
+    internal static bool IsRace(TelemetrySnapshot value) => IsRaceSession(value);
+
     /// <summary>Whether the snapshot comes from iRacing, whose timing board reads time behind the leader.</summary>
     internal static bool IsIracing(TelemetrySnapshot value) => value.GameId == GameConstants.IRacing;
 
