@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using Microsoft.AspNetCore.Http;
+using Stubs.LicenceServer;
 using Telemetry.Core.Hub;
 using Telemetry.Core.Server;
 using Xunit;
@@ -11,15 +12,6 @@ namespace Minotra.Tests.Core;
 
 public class EmbeddedServerTests
 {
-    static int FreePort()
-    {
-        var l = new TcpListener(IPAddress.Loopback, 0);
-        l.Start();
-        int port = ((IPEndPoint)l.LocalEndpoint).Port;
-        l.Stop();
-        return port;
-    }
-
     static HttpRequestMessage Post(string path, string? token, object? body = null)
     {
         var req = new HttpRequestMessage(HttpMethod.Post, path) { Content = body is null ? null : JsonContent.Create(body) };
@@ -37,7 +29,7 @@ public class EmbeddedServerTests
         server.RegisterGet("/api/extra", () => Results.Json(new { extra = 1 }));
         var calls = new List<(string, string)>();
         server.RemoteCallReceived += (kind, msg) => calls.Add((kind, msg));
-        int port = FreePort();
+        int port = RefusingLicenceServer.FreePort();
         await server.StartAsync($"http://127.0.0.1:{port}");
         Assert.Equal($"http://127.0.0.1:{port}", server.Url);
         using var http = new HttpClient { BaseAddress = new Uri(server.Url) };
@@ -99,7 +91,7 @@ public class EmbeddedServerTests
     public async Task A_busy_port_moves_the_server_to_the_next_one()
     {
         using var hub = new AppTelemetryHub { AutoDetect = false };
-        var blocker = new TcpListener(IPAddress.Loopback, FreePort());
+        var blocker = new TcpListener(IPAddress.Loopback, RefusingLicenceServer.FreePort());
         blocker.Start();
         try
         {
