@@ -195,6 +195,7 @@ public partial class App : Application
             }
         };
         w.Closed += (_, _) => window = null; // re-create it if it was closed while minimised to tray
+        w.Closed += (_, _) => w.DataContext = null; // its shell lets go of the cached page, so the next window can show it
         return w;
     }
 

@@ -82,9 +82,9 @@ public static class StintPlanner
         var maxConsec = maxConsecutive;
 
         var warnings = new List<string>();
-        // Names must be unique after blank ones are dropped, because the planned-time dictionary
-        // throws on a duplicate key.
-        var pool = drivers.Where(d => !string.IsNullOrWhiteSpace(d.Name)).ToList();
+        // Blank names are dropped and a repeated name plans with its first driver only, so the
+        // planned-time dictionary keys stay unique.
+        var pool = drivers.Where(d => !string.IsNullOrWhiteSpace(d.Name)).DistinctBy(d => d.Name).ToList();
 
         // No stints or totals are produced here, only this warning.
         if (raceSeconds <= 0 || stintSeconds <= 0 || pool.Count == 0)

@@ -5,5 +5,5 @@ namespace Minotra.Desktop.Services;
 public static class AppLinks
 {
     /// <summary>The community invite shown in the licence window.</summary>
-    public const string DiscordTalredexProvider = "https://discord.gg/talredex";
+    public const string DiscordTalredexProvider = "https://community.example/invite";
 }

@@ -27,10 +27,9 @@ public sealed record PlotPalette(
         new Color(55, 65, 81, 255),
         new Color(38, 45, 58, 255),
         new Color(156, 163, 175, 255),
-        ["", "", "", ""],
-        "",
-        "",
-        "");
+        ["#f87171", "#60a5fa", "#e879f9", "#4ade80"],
+        "#c084fc",
+        "#22d3ee");
 
     public static readonly PlotPalette WorkshopDark = new(
         new Color(35, 38, 41, 255),
@@ -38,10 +37,9 @@ public sealed record PlotPalette(
         new Color(53, 57, 61, 255),
         new Color(42, 45, 49, 255),
         new Color(134, 139, 144, 255),
-        ["", "", "", ""],
-        "",
-        "",
-        "");
+        ["#f87171", "#60a5fa", "#e879f9", "#4ade80"],
+        "#c084fc",
+        "#22d3ee");
 
     public static readonly PlotPalette Light = new(
         new Color(255, 255, 255, 255),
@@ -49,8 +47,7 @@ public sealed record PlotPalette(
         new Color(226, 232, 240, 255),
         new Color(241, 245, 249, 255),
         new Color(71, 85, 105, 255),
-        ["", "", "", ""],
-        "",
-        "",
-        "");
+        ["#dc2626", "#2563eb", "#c026d3", "#16a34a"],
+        "#7c3aed",
+        "#0891b2");
 }

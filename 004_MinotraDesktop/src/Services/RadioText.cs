@@ -102,7 +102,7 @@ public static class RadioText
     public static readonly HashSet<string> PreDrivingKinds =
     [
         RadioKinds.TrackInfo, RadioKinds.Weather, RadioKinds.Countdown, RadioKinds.Start, RadioKinds.Service,
-        "pit_talk",
+        "pit_talk", "say",
     ];
 
     /// <summary>Calls that cut off whatever is being said.</summary>

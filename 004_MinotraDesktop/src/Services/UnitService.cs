@@ -17,7 +17,7 @@ public static class UnitService
 	public static AppSettings? Settings => AppServices.Instance?.Settings;
 
 	public static bool Mph => Settings?.SpeedUnit == "mph";
-	public static bool Fahrenheit => Settings?.TempUnit == "F";
+	public static bool Fahrenheit => string.Equals(Settings?.TempUnit, "f", StringComparison.OrdinalIgnoreCase);
 
 	// ---- 换算本身 ----
 	public static float  ToSpeed(float kmh)     => Mph ? kmh * 0.621371f : kmh;

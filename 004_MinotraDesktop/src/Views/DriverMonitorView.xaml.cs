@@ -65,8 +65,9 @@ public partial class DriverMonitorView : UserControl
 
     private void FireCallDisplay()
     {
-        // A null color falls back to orange.
-        if (_monitor.CallColor.Value is { } hex && Media.ColorConverter.ConvertFromString(hex) is Media.Color colorValue)
+        // A null color, or one that does not convert ("Muted", the hidden table's empty text), falls
+        // back to orange.
+        if (_monitor.CallColor.Value is { } hex && ColorOf(hex) is Media.Color colorValue)
         {
             CallCard.Pulse(colorValue, 1000);
         }
@@ -74,6 +75,12 @@ public partial class DriverMonitorView : UserControl
         {
             CallCard.Pulse(Media.Colors.Orange, 1000);
         }
+    }
+
+    private static object? ColorOf(string hex)
+    {
+        try { return Media.ColorConverter.ConvertFromString(hex); }
+        catch (FormatException) { return null; }
     }
 
     /// <summary>
@@ -144,7 +151,9 @@ public partial class DriverMonitorView : UserControl
         }
     }
 
-    private void TestVoice(object sender, RoutedEventArgs e) => _services.Speaker.Speak("Box this lap.", "test", string.Empty, string.Empty, string.Empty);
+    private void TestVoice(object sender, RoutedEventArgs e) => _services.Speaker.Preview("Box this lap.");
+
+    private void PopOutTile(object sender, RoutedEventArgs e) => PopOut((string)((Button)sender).Tag);
 
     private void OpenRemote(object sender, RoutedEventArgs e)
     {

@@ -22,6 +22,15 @@ public class LivePagesTests
         new("acc", DateTime.UtcNow, GameStatus.Live, false, player, session, new OpponentSection { Entries = [.. cars] }, 1);
 
     [Fact]
+    public void Every_theme_gives_the_chart_pages_series_colours_that_ScottPlot_reads()
+    {
+        // The chart pages pass these to Color.FromHex as they draw; an empty one throws.
+        foreach (var p in new[] { PlotPalette.Dark, PlotPalette.WorkshopDark, PlotPalette.Light })
+            foreach (var hex in p.WheelColors.Concat([p.BestLapColor, p.AccentLine, p.WarnLine]))
+                Assert.Equal(255, ScottPlot.Color.FromHex(hex).A);
+    }
+
+    [Fact]
     public void Spotter_puts_a_blip_where_the_car_sits_around_the_player()
     {
         using var hub = new AppTelemetryHub();

@@ -25,6 +25,9 @@ public class RadioVoiceTests
         // Safety lines are spoken even when no one is tuned.
         Assert.Equal(RadioRole.Engineer, RadioRoles.Speaker("spun", qualifying));
         Assert.Equal(RadioRole.Spotter, RadioRoles.Speaker("wall_hit", RadioRole.Engineer | RadioRole.Spotter));
+        // A remote "say" is the engineer's to speak, also before the driver is out on track.
+        Assert.True(CallSpeaker.IsActionable("say") && RadioText.PreDrivingKinds.Contains("say"));
+        Assert.Equal(RadioRole.Engineer, RadioRoles.Speaker("say", practice));
 
         // Braking hard holds a lap read but not a puncture; down the straight the read goes.
         var window = new RadioWindow();

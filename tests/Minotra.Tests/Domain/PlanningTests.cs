@@ -145,6 +145,14 @@ public class PlanningTests
     }
 
     [Fact]
+    public void A_repeated_driver_name_plans_with_the_first_driver_of_that_name()
+    {
+        var rotation = StintPlanner.Plan(3 * 3600, 3600, [new PlanDriver("Ana", 0, 60), new PlanDriver("Ana", 0, 0), new PlanDriver("Ben", 0, 0)]);
+        Assert.Equal(["Ana", "Ben"], rotation.Totals.Select(t => t.Name));
+        Assert.Equal(3600, rotation.Totals[0].MaxSeconds);
+    }
+
+    [Fact]
     public void Driver_minimums_over_the_race_length_are_warned()
     {
         var rotation = StintPlanner.Plan(3600, 1800, [new PlanDriver("Ana", 45, 0), new PlanDriver("Ben", 45, 0)]);
