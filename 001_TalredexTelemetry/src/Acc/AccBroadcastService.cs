@@ -27,6 +27,7 @@ public sealed class AccBroadcastService : IDisposable
     private readonly object _lock = new();
     private readonly Dictionary<int, CarEntry> _cars = new();
     private readonly List<(DateTime ReceivedAt, byte[] Packet)> _packets = new();
+    private readonly OrderedDictionary<(byte Type, int CarIndex), byte[]> _setupPackets = new();
     private readonly UdpClient? _udp;
     private readonly IPEndPoint? _game;
     private readonly CancellationTokenSource _cts = new();
@@ -72,11 +73,22 @@ public sealed class AccBroadcastService : IDisposable
     public string TrackName { get; private set; } = "";
     public float TrackLengthM { get; private set; }
 
-    /// <summary>While on, every packet is kept for <see cref="DrainPackets"/>; switching off drops the kept ones.</summary>
+    /// <summary>
+    /// While on, every packet is kept for <see cref="DrainPackets"/>, after the last registration, entry list,
+    /// entry-list cars and track data already received; switching off drops the kept ones.
+    /// </summary>
     public bool LogPackets
     {
         get { lock (_lock) return _logPackets; }
-        set { lock (_lock) { _logPackets = value; if (!value) _packets.Clear(); } }
+        set
+        {
+            lock (_lock)
+            {
+                if (value && !_logPackets) _packets.AddRange(_setupPackets.Values.Select(p => (DateTime.UtcNow, p)));
+                _logPackets = value;
+                if (!value) _packets.Clear();
+            }
+        }
     }
 
     /// <summary>The packets kept since the last call, oldest first.</summary>
@@ -127,6 +139,8 @@ public sealed class AccBroadcastService : IDisposable
                     case TrackDataMessage: ReadTrackData(r); break;
                     case EntryListCarMessage: ReadEntryListCar(r); break;
                 }
+                if (data[0] is RegistrationResultMessage or EntryListMessage or TrackDataMessage or EntryListCarMessage)
+                    _setupPackets[(data[0], data[0] == EntryListCarMessage ? BitConverter.ToUInt16(data, 1) : 0)] = data;
             }
             catch (EndOfStreamException)
             {
@@ -155,14 +169,14 @@ public sealed class AccBroadcastService : IDisposable
         }
     }
 
-    // EventIndex u16, SessionIndex u16, Phase u8, SessionType u8, SessionTime f32, SessionEndTime f32,
+    // EventIndex u16, SessionIndex u16, SessionType u8, Phase u8, SessionTime f32, SessionEndTime f32,
     // FocusedCarIndex i32, camera set, camera, HUD page, IsReplayPlaying u8.
     private static RealtimeUpdateInfo ReadRealtimeUpdate(BinaryReader r) => new()
     {
         EventIndex = r.ReadUInt16(),
         SessionIndex = r.ReadUInt16(),
-        Phase = r.ReadByte(),
         SessionType = r.ReadByte(),
+        Phase = r.ReadByte(),
         SessionTime = r.ReadSingle(),
         SessionEndTime = r.ReadSingle(),
         FocusedCarIndex = r.ReadInt32(),
@@ -174,7 +188,7 @@ public sealed class AccBroadcastService : IDisposable
 
     // CarId u16, DriverId u16, DriverCount u8, Gear u8, WorldPosX/Y f32, Yaw f32, CarLocation u8,
     // Kmh u16, Position u16, CupPosition u16, TrackPosition u16, Spline f32, Laps u16, Delta i32 (ms),
-    // then the last, best and current laps. True when the car is not in the entry list yet.
+    // then the best, last and current laps. True when the car is not in the entry list yet.
     private bool ReadCarUpdate(BinaryReader r)
     {
         int carId = r.ReadUInt16(), driverId = r.ReadUInt16();
@@ -188,7 +202,7 @@ public sealed class AccBroadcastService : IDisposable
         int trackPosition = r.ReadUInt16();
         float spline = r.ReadSingle();
         int laps = r.ReadUInt16(), delta = r.ReadInt32();
-        float last = ReadLap(r), best = ReadLap(r), current = ReadLap(r);
+        float best = ReadLap(r), last = ReadLap(r), current = ReadLap(r);
 
         bool unknown = !_cars.TryGetValue(carId, out var car);
         if (car is null) _cars[carId] = car = new CarEntry { CarIndex = carId };
@@ -263,13 +277,13 @@ public sealed class AccBroadcastService : IDisposable
             (car.DriverName, car.DriverSurname, car.ShortName) = drivers[currentDriver < drivers.Length ? currentDriver : 0];
     }
 
-    // ConnectionId i32, track name, track id i32, track length f32 (metres).
+    // ConnectionId i32, track name, track id i32, track length i32 (metres).
     private void ReadTrackData(BinaryReader r)
     {
         r.ReadInt32();
         string name = ReadString(r);
         r.ReadInt32();
-        float length = r.ReadSingle();
+        float length = r.ReadInt32();
         TrackName = name;
         TrackLengthM = length;
     }

@@ -369,7 +369,7 @@ public sealed class TelemetryHub : IDisposable
 		var (playerDto, sessionDto) = SnapshotMapper.Map(frame.Physics, frame.Graphics, frame.Static, frame.AccGraphics);
 
 		// ACC-specific driver info.
-		if (game.Id == "acc" && _broadcast is not null)
+		if (game.Id is "acc" or "replay" && _broadcast is not null)
 		{
 			// With no ACC graphics, the broadcast's focused car is used as the player.
 			int playerCarId = frame.AccGraphics?.PlayerCarID ?? _broadcast.LastRealtimeUpdate.FocusedCarIndex;

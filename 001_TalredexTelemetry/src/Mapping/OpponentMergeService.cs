@@ -80,8 +80,8 @@ public sealed class OpponentMergeService
                 Laps = car.CompletedLaps,
                 Gear = car.Gear,
                 SpeedKmh = car.SpeedKmh,
-                // broadcast track position is in tenths of %
-                TrackPositionPercent = car.TrackPosition > 0 ? car.TrackPosition / 10f : 0f,
+                // the broadcast spline position is the lap fraction (0-1)
+                TrackPositionPercent = car.SplinePosition > 0 ? car.SplinePosition * 100f : 0f,
                 PitStatus = car.PitStatus,
                 GapToLeader = car.DeltaMs > 0 ? car.DeltaMs / 1000f : 0f,
                 HasGameTiming = car.DeltaMs > 0,
@@ -375,7 +375,7 @@ public sealed class OpponentMergeService
         return MergeLmu(new LmuScoring { Vehicles = vehicles });
     }
 
-    /// <summary>rF2: entry dicts carry index, name, laps and position.</summary>
+    /// <summary>rF2: entry dicts carry index, name, laps, place, player and pit flags, and position.</summary>
     public OpponentSection MergeRf2(Dictionary<string, object> values)
     {
         List<OpponentEntry> entries = [];
@@ -391,6 +391,9 @@ public sealed class OpponentMergeService
                         Index = Convert.ToInt32(e.GetValueOrDefault("index") ?? 0),
                         DriverName = e.GetValueOrDefault("name") as string ?? "",
                         Laps = Convert.ToInt32(e.GetValueOrDefault("laps") ?? 0),
+                        Position = Convert.ToInt32(e.GetValueOrDefault("place") ?? 0),
+                        PitStatus = e.GetValueOrDefault("inPits") is true ? "pitlane" : "track",
+                        IsPlayer = e.GetValueOrDefault("isPlayer") is true,
                         PosX = GetF(e, "posX"),
                         PosY = GetF(e, "posY"),
                         PosZ = GetF(e, "posZ")

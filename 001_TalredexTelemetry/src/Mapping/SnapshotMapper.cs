@@ -323,8 +323,8 @@ public static class SnapshotMapper
             Weather = WeatherString(a.RainIntensity, a.TrackStatus),
             RainIn10Min = Math.Clamp(a.RainIntensityIn10min, 0, 5),
             RainIn30Min = Math.Clamp(a.RainIntensityIn30min, 0, 5),
-            DriverStintTimeLeftS = a.DriverStintTimeLeft >= 0 ? a.DriverStintTimeLeft : -1f,
-            DriverTotalTimeLeftS = a.DriverStintTotalTimeLeft >= 0 ? a.DriverStintTotalTimeLeft : -1f,
+            DriverStintTimeLeftS = a.DriverStintTimeLeft >= 0 ? a.DriverStintTimeLeft / 1000f : -1f,
+            DriverTotalTimeLeftS = a.DriverStintTotalTimeLeft >= 0 ? a.DriverStintTotalTimeLeft / 1000f : -1f,
             MandatoryPitsDone = a.MandatoryPitDone,
             MandatoryPitsMissing = a.MissingMandatoryPits,
         };

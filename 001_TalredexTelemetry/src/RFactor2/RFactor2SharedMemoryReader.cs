@@ -24,7 +24,7 @@ public sealed class RFactor2SharedMemoryReader : MappedPagesReader
     /// <summary>The cars of a fresh scoring read, as ParseOpponents gives them; no entries when not connected.</summary>
     public Dictionary<string, object> ReadOpponentsRaw() => ParseOpponents(ReadBuffer(1, ScoringSize) ?? []);
 
-    /// <summary>"entries": one dictionary per car with index (mID), name, laps and posX/posY/posZ.</summary>
+    /// <summary>"entries": one dictionary per car with index (mID), name, laps, place, isPlayer, inPits and posX/posY/posZ.</summary>
     public static Dictionary<string, object> ParseOpponents(byte[] scoring)
     {
         var entries = new List<Dictionary<string, object>>();
@@ -37,6 +37,9 @@ public sealed class RFactor2SharedMemoryReader : MappedPagesReader
                 ["index"] = ReadI32(scoring, v + LmuScoringParser.VsId),
                 ["name"] = ReadStr(scoring, v + LmuScoringParser.VsDriverName, 32),
                 ["laps"] = (int)BitConverter.ToInt16(scoring, v + LmuScoringParser.VsTotalLaps),
+                ["place"] = (int)scoring[v + LmuScoringParser.VsPlace],
+                ["isPlayer"] = scoring[v + LmuScoringParser.VsIsPlayer] == 1,
+                ["inPits"] = scoring[v + LmuScoringParser.VsInPits] != 0,
                 ["posX"] = (float)ReadF64(scoring, v + LmuScoringParser.VsPos),
                 ["posY"] = (float)ReadF64(scoring, v + LmuScoringParser.VsPos + 8),
                 ["posZ"] = (float)ReadF64(scoring, v + LmuScoringParser.VsPos + 16),
@@ -82,7 +85,13 @@ public sealed class RFactor2SharedMemoryReader : MappedPagesReader
     }
 
     LmuScoring? ReadScoring(byte[]? page = null) =>
-        (page ?? ReadBuffer(1, ScoringSize)) is { } p ? LmuScoringParser.Parse(p, p.Length, InfoBase, VehicleBase, 0, -1) : null;
+        (page ?? ReadBuffer(1, ScoringSize)) is { } p ? ParseScoring(p) : null;
+
+    /// <summary>The scoring buffer through LMU's parser; rF2 has no mSessionTimeRemaining, so the time left is mEndET minus mCurrentET.</summary>
+    public static LmuScoring? ParseScoring(byte[] scoring) =>
+        LmuScoringParser.Parse(scoring, scoring.Length, InfoBase, VehicleBase, 0, -1) is { } s
+            ? s with { Info = s.Info with { SessionTimeRemaining = (float)Math.Max(0, s.Info.EndET - s.Info.CurrentET) } }
+            : null;
 
     /// <summary>A copy taken while the plugin was not writing (mVersionUpdateBegin equal to
     /// mVersionUpdateEnd), trying three times; null when not connected or never consistent.</summary>

@@ -434,7 +434,7 @@ public static class AccFixtureGenerator
             w.Write(1); // ConnectionId
             WriteStr(w, "barcelona"); // TrackName
             w.Write(7); // TrackId
-            w.Write(TrackLengthM); // TrackLength
+            w.Write((int)TrackLengthM); // TrackLength (metres, i32)
         });
     }
 
@@ -446,8 +446,8 @@ public static class AccFixtureGenerator
             // Written as ushort, so an event index above 65535 would wrap.
             w.Write((ushort)eventIndex); // EventId
             w.Write((ushort)sessionIndex); // SessionId
-            w.Write((byte)2); // SessionPhase = Race
             w.Write((byte)2); // SessionType = Race
+            w.Write((byte)2); // SessionPhase = Race
             w.Write(eventIndex * 0.1f); // SessionTime
             w.Write(3600f); // SessionEndTime
             w.Write(focusedCar); // FocusedCarIndex
@@ -479,10 +479,10 @@ public static class AccFixtureGenerator
             w.Write(spline); // SplinePosition
             w.Write((ushort)laps); // Laps
             w.Write((int)(gap * 1000)); // Delta
-            // LastLap (BroadcastLapInfo)
-            WriteLapInfo(w, 104000, carIndex, 0);
             // Best (BroadcastLapInfo)
             WriteLapInfo(w, 103200, carIndex, 0);
+            // LastLap (BroadcastLapInfo)
+            WriteLapInfo(w, 104000, carIndex, 0);
             // Current (BroadcastLapInfo)
             WriteLapInfo(w, 0, carIndex, 0);
         });

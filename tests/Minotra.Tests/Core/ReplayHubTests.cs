@@ -44,6 +44,9 @@ public class ReplayHubTests
         // The session switch at frame 1180 restarts laps and fuel.
         Assert.Equal(1, sessions);
         Assert.Equal(("barcelona", 1, 0, 90f), (all[^1].Session.TrackName, all[^1].Session.SessionIndex, all[^1].Player.CompletedLaps, all[^1].Player.Fuel));
+        // The replay's player is named from the broadcast, as ACC's is.
+        Assert.Equal("Driver Player", all[^1].Player.DriverName);
+        Assert.Equal(["Driver Player"], all[^1].Player.CarDrivers);
         // Pit stop: in the lane at 35 km/h, refuelled to 30 l, then back out burning fuel.
         var pit = all.Where(s => s.Player.InPitLane).ToList();
         Assert.NotEmpty(pit);
@@ -64,6 +67,7 @@ public class ReplayHubTests
         Assert.Equal("", hub.StopRecording());
         hub.Start();
         Assert.True(hub.Connect("replay", SyntheticFixture(150)).ok);
+        WaitUntil(() => hub.Broadcast?.TrackName == "barcelona");   // the handshake came before the recording
 
         Assert.True(hub.StartRecording("rec").ok);
         Assert.True(hub.IsRecording);
@@ -82,6 +86,12 @@ public class ReplayHubTests
             // Realtime car updates (type 3) ride along with the pages.
             Assert.Contains(read.Frames.SelectMany(f => f.Broadcast ?? []), p => p.Payload.StartsWith("03"));
             Assert.False(hub.IsRecording);
+            // Played back, the recording still knows the cars and the track.
+            using var replay = new ReplayTelemetrySource(path, 1000);
+            Assert.True(replay.TryConnect());
+            while (replay.TryReadFrame() is not null) { }
+            var car = replay.Broadcast.GetAllCars()[0];
+            Assert.Equal(("barcelona", 4510f, "Racer0", "Apex Racing"), (replay.Broadcast.TrackName, replay.Broadcast.TrackLengthM, car.DriverSurname, car.TeamName));
         }
         finally { File.Delete(path); }
     }

@@ -10,7 +10,7 @@ namespace Minotra.Tests.Telemetry;
 
 public class AccBroadcastTests
 {
-    // Packets in the layout AccFixtureGenerator writes: type byte, body; strings are u16 length + UTF-8.
+    // Packets as layouts.md §9 gives them: type byte, body; strings are u16 length + UTF-8.
     static byte[] Packet(byte type, Action<BinaryWriter> body)
     {
         var ms = new MemoryStream();
@@ -32,19 +32,19 @@ public class AccBroadcastTests
         w.Write((byte)0); w.Write((byte)0); w.Write((ushort)826); w.Write((byte)1);
         Str(w, "Driver"); Str(w, "Racer" + car); Str(w, "DRV"); w.Write((byte)0); w.Write((ushort)826);
     });
-    static byte[] Track() => Packet(5, w => { w.Write(1); Str(w, "barcelona"); w.Write(7); w.Write(4510f); });
+    static byte[] Track() => Packet(5, w => { w.Write(1); Str(w, "barcelona"); w.Write(7); w.Write(4510); });
     static byte[] Realtime() => Packet(2, w =>
     {
-        w.Write((ushort)30); w.Write((ushort)1); w.Write((byte)2); w.Write((byte)2); w.Write(3f); w.Write(3600f);
+        w.Write((ushort)30); w.Write((ushort)1); w.Write((byte)10); w.Write((byte)5); w.Write(3f); w.Write(3600f);
         w.Write(2); Str(w, "0"); Str(w, "TV Cockpit"); Str(w, "1"); w.Write((byte)0);
     });
     static byte[] CarUpdate(int car, int kmh, int position, float spline, int deltaMs) => Packet(3, w =>
     {
         w.Write((ushort)car); w.Write((ushort)0); w.Write((byte)1); w.Write((byte)6);
         w.Write(500f); w.Write(200f); w.Write(0.5f); w.Write((byte)2);
-        w.Write((ushort)kmh); w.Write((ushort)position); w.Write((ushort)position); w.Write((ushort)(spline * 1000f));
+        w.Write((ushort)kmh); w.Write((ushort)position); w.Write((ushort)position); w.Write((ushort)position);
         w.Write(spline); w.Write((ushort)3); w.Write(deltaMs);
-        Lap(w, 104000); Lap(w, 103200); Lap(w, 0);
+        Lap(w, 103200); Lap(w, 104000); Lap(w, 0);   // best, last, current
     });
 
     static AccBroadcastService Replay(params byte[][] packets)
@@ -64,14 +64,16 @@ public class AccBroadcastTests
 
         Assert.True(svc.IsConnected);
         Assert.Equal(("barcelona", 4510f), (svc.TrackName, svc.TrackLengthM));
-        Assert.Equal((1, 2, "TV Cockpit"), (svc.LastRealtimeUpdate.SessionIndex, svc.LastRealtimeUpdate.FocusedCarIndex, svc.LastRealtimeUpdate.ActiveCamera));
+        var rt = svc.LastRealtimeUpdate;
+        Assert.Equal((1, 10, 5, 2, "TV Cockpit"), (rt.SessionIndex, rt.SessionType, rt.Phase, rt.FocusedCarIndex, rt.ActiveCamera));
         var car = svc.GetAllCars()[1];
         Assert.Equal(("Driver", "Racer1", "21", "Team 1", 2), (car.DriverName, car.DriverSurname, car.CarModel, car.TeamName, car.RaceNumber));
         Assert.Equal(["Driver Racer1"], car.AllDrivers);
-        Assert.Equal((2, 170f, 450, 300, 5, "pitlane"), (car.Position, car.SpeedKmh, car.TrackPosition, car.DeltaMs, car.Gear, car.PitStatus));
+        Assert.Equal((2, 170f, 2, 0.45f, 300, 5, "pitlane"), (car.Position, car.SpeedKmh, car.TrackPosition, car.SplinePosition, car.DeltaMs, car.Gear, car.PitStatus));
         Assert.Equal((104f, 103.2f, -1f), (car.LastLapTime, car.BestLapTime, car.CurrentLapTime));
         Assert.NotEmpty(svc.LastError);                 // the cut track packet
-        Assert.Single(svc.DrainPackets());
+        // Logging starts with the registration, entry list, cars and track already received.
+        Assert.Equal([1, 4, 6, 6, 6, 5, 5], svc.DrainPackets().Select(p => p.Packet[0]));
         Assert.Equal(9, svc.MessageCount);
     }
 

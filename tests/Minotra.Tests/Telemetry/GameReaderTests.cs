@@ -156,14 +156,16 @@ public class GameReaderTests
     }
 
     [Fact]
-    public void Rfactor2_scoring_buffer_gives_the_raw_opponents_the_merge_reads()
+    public void Rfactor2_scoring_buffer_gives_the_raw_opponents_the_merge_reads_and_the_time_left()
     {
         var b = new byte[RFactor2SharedMemoryReader.ScoringSize];
         W(b, 12 + 104, 2);
+        D(b, 12 + 68, 600.0); D(b, 12 + 76, 3600.0);   // mCurrentET, mEndET
         for (int i = 0; i < 2; i++)
         {
             int v = 560 + i * 584;
             W(b, v, 10 + i); W(b, v + 4, "Driver " + i); BitConverter.GetBytes((short)(4 + i)).CopyTo(b, v + 100);
+            b[v + 196] = (byte)(i == 0 ? 1 : 0); b[v + 198] = (byte)i; b[v + 199] = (byte)(2 - i);   // mIsPlayer, mInPits, mPlace
             D(b, v + 264, 100.0 * i); D(b, v + 280, -50.0);
         }
 
@@ -171,6 +173,8 @@ public class GameReaderTests
 
         Assert.Equal(["Driver 0", "Driver 1"], e.Select(x => x.DriverName));
         Assert.Equal((11, 5, 100f, -50f), (e[1].Index, e[1].Laps, e[1].PosX, e[1].PosZ));
+        Assert.Equal([(2, true, "track"), (1, false, "pitlane")], e.Select(x => (x.Position, x.IsPlayer, x.PitStatus)));
+        Assert.Equal(3000f, RFactor2SharedMemoryReader.ParseScoring(b)!.Info.SessionTimeRemaining);
     }
 
     [Fact]

@@ -46,7 +46,7 @@ public class SnapshotMapperTests
             SessionTimeLeft = 3588f, IsInPitLane = 1, NumberOfLaps = 12, TyreCompound = "Dry",
             CarCoordinates = new AccCoordinates[60], CarIDs = new int[60], PlayerCarID = 3,
             FuelXLap = 2.4f, UsedFuel = 7.2f, TrackStatus = "Green", CurrentTyreSet = 1, RainIntensity = 1,
-            RainIntensityIn10min = 3, GapAhead = 2500, GapBehind = 1800,
+            RainIntensityIn10min = 3, GapAhead = 2500, GapBehind = 1800, DriverStintTimeLeft = 1_800_000, DriverStintTotalTimeLeft = 3_600_000,
         });
         Assert.Equal(1588, page.Length);
         Assert.Equal(3, BitConverter.ToInt32(page, 1216));      // playerCarID at its public offset
@@ -63,6 +63,7 @@ public class SnapshotMapperTests
         Assert.Equal((3, 4, 105000, 102500), (p.CompletedLaps, p.Position, p.LastLapTimeMs, p.BestLapTimeMs));
         Assert.Equal(("Dry", 1, "Green"), (p.Tyres.Compound, p.Tyres.TyreSet, p.TrackStatus));
         Assert.Equal((1, 12, 3.588f, "Mixed", 3), (s.SessionIndex, s.TotalLaps, s.SessionTimeLeft, s.Weather, s.RainIn10Min));
+        Assert.Equal((1800f, 3600f), (s.DriverStintTimeLeftS, s.DriverTotalTimeLeftS));
     }
 
     [Fact]
