@@ -181,7 +181,7 @@ public sealed class LiveGameSource : ITelemetrySource, IRawFrameSource
         // the mapping lives on (observed in the wild: the Content Manager ACC-CM
         // bridge) — emit nothing new and eventually declare the source lost, so the
         // recorder finalizes and telemetry-start keeps waiting for a real game.
-        if (!physicsOk && !graphicsOk && !staticOk)
+        if (!physicsOk && !graphicsOk)
         {
             // Counts consecutive all-failed frames, and any frame with data resets it below. After
             // 50 in a row, the source drops itself.
