@@ -102,7 +102,8 @@ public sealed class OpponentMergeService
             foreach (Dictionary<string, object> row in mmfEntries)
             {
                 int idx = row.TryGetValue("index", out object? iv) ? Convert.ToInt32(iv) : -1;
-                if (idx == playerCarId)
+                int rowCarId = row.TryGetValue("carId", out object? cv) && cv is int garage && garage >= 0 ? garage : idx;
+                if (rowCarId == playerCarId)
                     continue;
                 entries.Add(new OpponentEntry
                 {

@@ -123,5 +123,9 @@ public class AccBroadcastTests
         Assert.Equal(4.51f, second.GapToLeader, 3);
         Assert.Equal((2.5f, 0f), (timed.GapToLeader, timed.GapToAhead));
         Assert.True(section.BroadcastEnabled);
+
+        // Without broadcast cars the player is dropped by garage id, not by slot index.
+        (acc.CarIDs[1], acc.CarIDs[2]) = (2, 7);
+        Assert.Equal([0, 2, 3], new OpponentMergeService().MergeAcc([], OpponentMergeService.BuildAccGraphicsDict(acc), 2, svc.TrackLengthM).Entries.Select(e => e.Index));
     }
 }
