@@ -19,7 +19,7 @@ public sealed class StintTracker
     /// <summary>
     /// -1 means no positive fuel reading yet, so burn is not accumulated until one arrives.
     /// </summary>
-    private int initialFuel = -1;
+    private float initialFuel = -1;
     private bool wasPitLane;
 
     public bool Enabled { get; set; } = true;
@@ -85,10 +85,10 @@ public sealed class StintTracker
         if (initialFuel > 0 && fuel > 0f && fuel < initialFuel && !inPitLane)
             current = current with { FuelUsed = current.FuelUsed + (initialFuel - fuel), FuelEnd = (int)fuel };
 
-        // Holds the last positive reading, truncated, so the next frame's burn is measured from
+        // Holds the last positive reading, so the next frame's burn is measured from
         // it, e.g. 50 then 49.6 adds 0.4.
         if (fuel > 0f)
-            initialFuel = (int)fuel;
+            initialFuel = fuel;
 
         lastLapCount = laps;
         return new StintUpdate(current, history);

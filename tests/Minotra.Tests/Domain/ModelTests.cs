@@ -185,6 +185,12 @@ public class ModelTests
         var closed = Assert.Single(update.History);
         Assert.Equal((1, 2, 90f, 90.5f, true), (closed.Number, closed.Laps, closed.BestLapSeconds, closed.AvgLapSeconds, closed.HadPitStop));
         Assert.Equal((2, 80), (update.Current.Number, stints.OnFrame(2, 80f, false, 0).Current.FuelStart));
+
+        var burn = new StintTracker();
+        burn.OnFrame(0, 50f, false, 0);
+        burn.OnFrame(0, 49.6f, false, 0);
+        burn.OnFrame(0, 49.2f, false, 0);
+        Assert.Equal(1.2f, burn.OnFrame(0, 48.8f, false, 0).Current.FuelUsed, 3);
     }
 
     [Fact]
