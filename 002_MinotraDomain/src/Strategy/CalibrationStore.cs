@@ -78,13 +78,13 @@ public sealed class CalibrationStore
                     current = new Entry { Samples = 0 };
                 }
                 // A missing value enters as the stored mean, which leaves that mean unchanged. On
-                // a new key that mean is 0, yet it still counts as a sample.
+                // a new key that mean is 0, and the first real value then replaces it.
                 float fuel = ((!(fuelPerLap > 0.0f)) ? current.FuelPerLap : fuelPerLap);
                 float wear = ((!(degPer10Laps > 0.0f)) ? current.DegPer10Laps : degPer10Laps);
                 current = new Entry
                 {
-                    FuelPerLap = (current.FuelPerLap * (float)current.Samples + fuel) / (float)(current.Samples + 1),
-                    DegPer10Laps = (current.DegPer10Laps * (float)current.Samples + wear) / (float)(current.Samples + 1),
+                    FuelPerLap = Average(current.FuelPerLap, current.Samples, fuel),
+                    DegPer10Laps = Average(current.DegPer10Laps, current.Samples, wear),
                     Samples = current.Samples + 1,
                     LapSeconds = current.LapSeconds,
                     BestLapSeconds = current.BestLapSeconds,

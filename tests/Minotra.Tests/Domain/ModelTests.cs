@@ -141,6 +141,9 @@ public class ModelTests
             Assert.Equal(2, profile.Samples);
             Assert.Equal(3.1f, profile.FuelPerLap, 3);
             Assert.Equal(1.0f, profile.DegPer10Laps, 3);
+            store.Record("acc", "BMW M4 GT3", "Monza", "Dry", 0f, 1.0f);
+            store.Record("acc", "BMW M4 GT3", "Monza", "Dry", 3.0f, 0f);
+            Assert.Equal(3.0f, store.Get("acc", "BMW M4 GT3", "Monza", "Dry")!.FuelPerLap, 3);
             Assert.Null(store.Get("acc", "BMW M4 GT3", "Barcelona", "Dry", "hot"));
             Assert.Equal(3.1f, CalibrationStore.Blend(0f, profile, 2.5f), 3);
             Assert.Equal(2.9f, CalibrationStore.Blend(2.9f, profile, 2.5f));
