@@ -69,12 +69,12 @@ public static class DegradationModel
         var natural = budget / adj;
 
         if (cliff <= 0f || natural <= cliff)
-            return (int)Math.Ceiling(natural) + 1;
+            return (int)Math.Ceiling(natural);
 
         var p = cliff + (budget - adj * cliff) / (adj * f.CliffAcceleration);
         // A slope of 0.05, budget 0.5, cliff 8.5 and acceleration 2 give p = 8.5 + 0.075 / 0.1 =
-        // 9.25, which returns 11.
-        return (int)Math.Ceiling(p) + 1;
+        // 9.25, which returns 10.
+        return (int)Math.Ceiling(p);
     }
 
 }
