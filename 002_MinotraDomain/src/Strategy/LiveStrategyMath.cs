@@ -43,7 +43,7 @@ public static class LiveStrategyMath
             return new PitWindow(false, 0f, lapsOfFuel, 0, 0, plannedLapsLeft);
 
         // The window closes when the fuel runs out, or earlier at a planned stop.
-        int closeLap = lapsOfFuel;
+        int closeLap = Math.Max(1, lapsOfFuel);
         if (plannedLapsLeft is { } planned && planned > 0) closeLap = Math.Min(closeLap, planned);
         // Lap counts here run from now. A close of 5 with width 3 opens at 2, and the window never
         // opens before lap 1.
