@@ -66,7 +66,7 @@ public static class RaceDebrief
         // NaN losses and losses of zero or below are left out, so a stop faster than reference
         // never lowers the figure.
         var losses = detected.Where(s => !double.IsNaN(s.LossSeconds) && s.LossSeconds > 0).Select(s => s.LossSeconds).ToList();
-        double? medianLoss = losses.Count > 0 ? losses.Average() : null;
+        double? medianLoss = losses.Count > 0 ? Median(losses) : null;
 
         var stints = BuildStints(laps, laneStops, laneLaps);
         var stopLaps = laneStops.Select(s => s.Lap).ToList();
@@ -193,7 +193,7 @@ public static class RaceDebrief
         {
             bool stopped = stopLaps.Any(s => s >= d.First && s <= d.Last);
             reviews.Add(new CallReview(d.First, d.Last, d.Kind, d.Message,
-                stopped ? CallOutcome.Miscalled : CallOutcome.Confirmed, stopped ? "The stop came in while he was ready." : "Stop came late — no data.", null));
+                stopped ? CallOutcome.Confirmed : CallOutcome.Miscalled, stopped ? "The stop came in while he was ready." : "Stop came late — no data.", null));
         }
         else
         {

@@ -168,7 +168,10 @@ public class ModelTests
 
         var stop = Assert.Single(result.Stops);
         Assert.Equal(10, stop.Lap);
-        Assert.Equal([CallOutcome.Confirmed, CallOutcome.Confirmed, CallOutcome.Info], result.Calls.Select(c => c.Outcome));
+        Assert.Equal([CallOutcome.Confirmed, CallOutcome.Miscalled, CallOutcome.Info], result.Calls.Select(c => c.Outcome));
+        Assert.Equal(CallOutcome.Confirmed, RaceDebrief.Analyse(laps, [new DebriefCall(10, DebriefCallKind.PitReady, "Box next lap")]).Calls[0].Outcome);
+        var threeStops = Enumerable.Range(1, 30).Select(l => new DebriefLap(l, l switch { 8 => 100, 16 => 102, 24 => 140, _ => 90 }, 3, 1, 1, 100 - 3 * l, null, l is 8 or 16 or 24)).ToList();
+        Assert.Equal(12.0, RaceDebrief.Analyse(threeStops, []).PitLoss);
         Assert.Equal(CallOutcome.Miscalled, RaceDebrief.Analyse(laps, [new DebriefCall(12, DebriefCallKind.Pitting, "Box")]).Calls[0].Outcome);
         Assert.Equal(CallOutcome.Early, RaceDebrief.Analyse(laps, [new DebriefCall(3, DebriefCallKind.Pitting, "Box")]).Calls[0].Outcome);
         Assert.Equal("+1.5s", RaceDebrief.Signed(-1.5));
