@@ -22,7 +22,7 @@ public sealed record TyreSetCondition(string Name, float LifeModifier, float Pen
         "new" => New,
         "scrubbed" => Scrubbed,
         "used" => Used,
-        "" or "keep" => KeepExisting,
+        "" or "keep" or "keep existing" => KeepExisting,
         _ => New,
     };
 }
