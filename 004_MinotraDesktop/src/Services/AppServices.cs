@@ -341,6 +341,7 @@ public sealed partial class AppServices : IDisposable
     /// </summary>
     public void Dispose()
     {
+        _suiteWatch.Dispose();
         // Bounded sync teardown so a stuck server can't hold up shutdown.
         Server?.DisposeAsync().AsTask().Wait(TimeSpan.FromSeconds(2));
         Hub.Dispose();
