@@ -273,9 +273,9 @@ public sealed class CallSpeaker : IDisposable
             bool gaps = tagged.StartsWith(GapsTag);
             bool strategy = tagged.StartsWith(StrategyTag);
             if (gaps && (role == RadioRole.Strategist || role == RadioRole.Spotter))
-                kept.Add(part.Substring(GapsTag.Length).Trim());
+                kept.Add(tagged.Substring(GapsTag.Length).Trim());
             if (strategy && role == RadioRole.Strategist)
-                kept.Add(part.Substring(StrategyTag.Length).Trim());
+                kept.Add(tagged.Substring(StrategyTag.Length).Trim());
         }
         return string.Join(RadioText.SentenceBreak, kept.Where(s => s.Length > 0));
     }

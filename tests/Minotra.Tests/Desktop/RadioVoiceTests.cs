@@ -28,6 +28,8 @@ public class RadioVoiceTests
         // A remote "say" is the engineer's to speak, also before the driver is out on track.
         Assert.True(CallSpeaker.IsActionable("say") && RadioText.PreDrivingKinds.Contains("say"));
         Assert.Equal(RadioRole.Engineer, RadioRoles.Speaker("say", practice));
+        // The writer's brief keeps a role's sections whole, text right after the colon or none.
+        Assert.Equal("Lap 5. Car behind", CallSpeaker.SituationForRole("Lap 5§gaps:Car behind§strategy:", RadioRole.Strategist));
 
         // Braking hard holds a lap read but not a puncture; down the straight the read goes.
         var window = new RadioWindow();
