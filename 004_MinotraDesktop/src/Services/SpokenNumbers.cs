@@ -56,7 +56,7 @@ public static class SpokenNumbers
 
 		for (var i = 0; i < words.Count; i++)
 		{
-			if (!TryWord(words[i], out var value))
+			if (words[i] == "percent" || !TryWord(words[i], out var value))
 			{
 				continue;
 			}
@@ -73,21 +73,23 @@ public static class SpokenNumbers
 				j++;
 			}
 
-			// Spelled-out single digits after the joining word are read as the figure's decimals.
-			if (j + 2 < words.Count && words[j + 1] == "hundred")
+			// A single digit before the joining word counts hundreds; a spelled-out figure below a
+			// hundred after it is added on.
+			if (j + 1 < words.Count && words[j + 1] == "hundred" && value is > 0 and < 10)
 			{
-				var sum = new System.Text.StringBuilder();
-				var k = j + 2;
-				while (k < words.Count && !StartsWithDigit(words[k]) && TryWord(words[k], out var digit) && digit is >= 0 and < 10)
+				value *= 100;
+				j++;
+				if (j + 1 < words.Count && words[j + 1] != "percent" && !StartsWithDigit(words[j + 1])
+					&& TryWord(words[j + 1], out var rest) && rest is > 0 and < 100)
 				{
-					sum.Append((int)digit);
-					k++;
-				}
-
-				if (sum.Length > 0)
-				{
-					value = double.Parse($"{value}.{sum}", System.Globalization.CultureInfo.InvariantCulture);
-					j = k - 1;
+					value += rest;
+					j++;
+					if (rest >= 20 && rest % 10 == 0 && j + 1 < words.Count && !StartsWithDigit(words[j + 1])
+						&& TryWord(words[j + 1], out var restUnits) && restUnits is > 0 and < 10)
+					{
+						value += restUnits;
+						j++;
+					}
 				}
 			}
 
