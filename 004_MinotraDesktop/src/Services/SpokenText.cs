@@ -105,7 +105,7 @@ public static class SpokenText
             i => Number(ParseNumber(i.Groups[1].Value)) + " kilograms");
         prepared = Regex.Replace(prepared, @"(?<![A-Za-z])(\d+(?:\.\d+)?)laps\b",
             i => Number(ParseNumber(i.Groups[1].Value)) + " laps");
-        prepared = Regex.Replace(prepared, @"\bP(\d+)\b", i => Whole(int.Parse(i.Groups[1].Value)) + " K P H");
+        prepared = Regex.Replace(prepared, @"\bP(\d+)\b", i => "position " + Whole(int.Parse(i.Groups[1].Value)));
 
         // Whole-word matches only. Case matters except for SQLite and UVIEW.
         foreach ((var pattern, var replacement) in ProtectedTerms)
