@@ -172,7 +172,11 @@ public sealed class DriverMonitorViewModel : ObservableObject, IDisposable
 
     private void OnSessionChanged()
     {
-        _stints.Reset();
+        lock (_stintsLock)
+        {
+            _stints.Reset();
+        }
+
         // Invoke blocks the caller until the stint card has been redrawn for the new session.
         System.Windows.Application.Current?.Dispatcher.Invoke(RebuildStintsUi);
     }
@@ -391,11 +395,14 @@ public sealed class DriverMonitorViewModel : ObservableObject, IDisposable
 
         // The tracker reports a current stint only when it has one. Otherwise the status row and
         // _currentStint keep their previous values.
-        var stints = _stints.OnFrame(p.CompletedLaps, p.Fuel, p.InPitLane, p.LastLapTimeMs);
-        if (stints.Current is { } current)
+        lock (_stintsLock)
         {
-            _currentStint = current;
-            StintStatus.Value = current.InProgress ? $"{PageRows.StintPrefix}{current.Number}{PageRows.StintRunning}" : $"{PageRows.StintPrefix}{current.Number}";
+            var stints = _stints.OnFrame(p.CompletedLaps, p.Fuel, p.InPitLane, p.LastLapTimeMs);
+            if (stints.Current is { } current)
+            {
+                _currentStint = current;
+                StintStatus.Value = current.InProgress ? $"{PageRows.StintPrefix}{current.Number}{PageRows.StintRunning}" : $"{PageRows.StintPrefix}{current.Number}";
+            }
         }
 
         RebuildStintsUi();
