@@ -130,7 +130,7 @@ public sealed class GapperViewModel : ObservableObject, IDisposable
 
             // The sign of CurrentGap picks the wording, and the rate is shown as a magnitude.
             Threats.Add(t.CurrentGap > 0
-                ? $"{car.Name} pulling away at {rate:F2}s/lap ({t.LapsToContact:F1} laps to contact)"
+                ? $"{car.Name} closing at {rate:F2}s/lap ({t.LapsToContact:F1} laps to contact)"
                 : $"{rate:F2}s/lap closing on {car.Name} ({t.LapsToContact:F1} laps to contact)");
         }
 
