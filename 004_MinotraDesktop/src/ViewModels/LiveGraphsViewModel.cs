@@ -17,6 +17,7 @@ public sealed class LiveGraphsViewModel : ObservableObject, IDisposable
     private bool _isLive;
     private bool _showCurrentLapOnly;
     private int _currentLapNumber = -1;
+    private int _lastRecordedLapCount = -1;
     private readonly TelemetryHistoryBuffer _samples;
 
     /// <summary>One sample per tick per channel — the buffer the Live Graphs charts read.</summary>
@@ -121,8 +122,11 @@ public sealed class LiveGraphsViewModel : ObservableObject, IDisposable
             DateTime.UtcNow));
 
         // A time of zero or less is not recorded as a lap.
-        if (p.LastLapTimeMs > 0)
+        if (p.LastLapTimeMs > 0 && p.CompletedLaps != _lastRecordedLapCount)
+        {
+            _lastRecordedLapCount = p.CompletedLaps;
             Laps.AddLap(p.LastLapTimeMs / 1000f, snap.FrameNumber, DateTime.UtcNow);
+        }
     }
 
     /// <summary>
