@@ -1171,8 +1171,8 @@ public sealed partial class PitWallViewModel : ObservableObject, IDisposable
         }
 
         WindowTitle = window.IsOpen
-            ? $"Pit laps {window.EarliestLap}–{window.LatestLap}"
-            : $"Pit now · lap {window.EarliestLap}–{window.LatestLap}";
+            ? $"Pit now · lap {window.EarliestLap}–{window.LatestLap}"
+            : $"Pit laps {window.EarliestLap}–{window.LatestLap}";
         WindowDetail = $"Projected in-window • pit between lap {window.EarliestLap} and lap {window.LatestLap} at the 2 L reserve";
         WindowColor = window.IsOpen ? "#45CF74" : "#546A7A";
     }

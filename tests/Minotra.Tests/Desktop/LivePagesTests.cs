@@ -88,7 +88,7 @@ public class LivePagesTests
         Assert.Equal([false, false, false, true, false], page.Tower.Select(r => r.IsBattle));
         // 38 usable litres last 15 laps, to lap 25; a full tank covers the rest, so the window is open now.
         Assert.Equal((20, 100f), (engine.Inputs!.LapsRemaining, engine.Inputs.TankCapacity));
-        Assert.Equal(("Pit laps 10–25", 0d, 0.75), (page.WindowTitle, page.WindowStart, page.WindowEnd));
+        Assert.Equal(("Pit now · lap 10–25", 0d, 0.75), (page.WindowTitle, page.WindowStart, page.WindowEnd));
         // Until a stop is measured it costs 25 s, which drops the player to the back.
         Assert.Equal(("P5 (-2)", "21.2s ahead of #5 Car 5", "Clear behind"), (page.RejoinPosition, page.RejoinAhead, page.RejoinBehind));
     }
