@@ -186,7 +186,17 @@ public sealed class RaceSetupViewModel : ObservableObject
     // --- Undercut / overcut analysis ---
 
     private string _PittingAnalysisText = string.Empty;
-    public string PittingAnalysisText { get => _PittingAnalysisText; private set => Set(ref _PittingAnalysisText, value); }
+    public string PittingAnalysisText
+    {
+        get => _PittingAnalysisText;
+        private set
+        {
+            if (Set(ref _PittingAnalysisText, value))
+            {
+                Raise(nameof(HasPittingAnalysis));
+            }
+        }
+    }
 
     private string _PittingAnalysisDetail = string.Empty;
     public string PittingAnalysisDetail { get => _PittingAnalysisDetail; private set => Set(ref _PittingAnalysisDetail, value); }
@@ -334,7 +344,7 @@ public sealed class RaceSetupViewModel : ObservableObject
             }
             if (snapshot.Player.Fuel > 0f)
             {
-                CurrentFuelText = $"{snapshot.Player.Fuel:0.0} L";
+                CurrentFuelText = snapshot.Player.Fuel.ToString("0.0", CultureInfo.InvariantCulture) + " L";
             }
             // This text is replaced as soon as UpdateTrackInfo runs again.
             TrackInfo = snapshot.Session.TrackName is { Length: > 0 }
