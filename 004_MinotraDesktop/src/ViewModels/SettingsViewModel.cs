@@ -1254,6 +1254,7 @@ public sealed class SettingsViewModel : ObservableObject
                 return;
             }
             _services.Settings.LanBind = value;
+            _services.Settings.Save();
             // Changing the binding needs the server restarted to take effect.
             _ = RestartAsync();
         }
