@@ -268,6 +268,8 @@ public sealed class SimulatorViewModel : ObservableObject
     {
         var t = TimeSpan.FromSeconds(seconds);
         // For example, 5400 s reads "1:30:00" and 754 s reads "12:34".
-        return t.ToString(seconds >= 3600 ? @"h\:mm\:ss" : @"mm\:ss", CultureInfo.InvariantCulture);
+        return seconds >= 3600
+            ? ((int)t.TotalHours).ToString(CultureInfo.InvariantCulture) + t.ToString(@"\:mm\:ss", CultureInfo.InvariantCulture)
+            : t.ToString(@"mm\:ss", CultureInfo.InvariantCulture);
     }
 }

@@ -108,6 +108,11 @@ public class PlanningPagesTests
         Assert.True(sim.Rows[0].IsCaution);
         Assert.Equal("+20.0s on winner", sim.Rows.Single(r => r.Name == "1 stop").Delta);
         Assert.StartsWith("Under caution on lap 30, 1 stop · under caution lap 30 beats 1 stop", sim.Summary);
+
+        // A run past a day keeps its whole hours: 900 laps of 100 s.
+        sim.Caution = false;
+        sim.LapsRemaining = 900;
+        Assert.Equal("25:24:01", sim.Rows[0].Total);
     }
 
     [Fact]
