@@ -219,6 +219,7 @@ public sealed class StrategyPlannerViewModel : ObservableObject, IDisposable
         historyLastCount = -1;
         historyLastLaps = -1;
         bestTyreComposition = -1f;
+        tyreLifeLapsSeen = 0;
         gapAheadHist.Clear();
         gapBehindHist.Clear();
         stintHistory.Clear();

@@ -94,6 +94,22 @@ public class LivePagesTests
     }
 
     [Fact]
+    public void Strategy_planner_counts_tyre_life_afresh_in_a_new_session()
+    {
+        using var hub = new AppTelemetryHub();
+        using var engine = Engine(hub);
+        using var page = new StrategyPlannerViewModel(hub, engine);
+        TelemetrySnapshot Lap(int lap, float wear) => Snap(
+            new PlayerSection { CompletedLaps = lap, Tyres = new TyreSection { TyreWear = [wear, wear, wear, wear] } }, new SessionSection());
+        for (var lap = 1; lap <= 10; lap++) Project(page, "ApplySnapshot", Lap(lap, 0.03f * lap));
+        page.GetType().GetMethod("OnSessionChanged", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, null);
+
+        // One lap into the new session at 3 % wear: 3 % a lap reaches the 90 % limit 29 laps on.
+        Project(page, "ApplySnapshot", Lap(1, 0.03f));
+        Assert.Equal("Lap 30", page.TyreEolText.Value);
+    }
+
+    [Fact]
     public void Timings_ranks_best_laps_and_splits_the_field_into_class_tabs()
     {
         using var hub = new AppTelemetryHub();
