@@ -121,10 +121,13 @@ public partial class DebriefView : UserControl
         }
 
         Degradation.Plot.Axes.Bottom.Label.Text = "lap";
-        // Integer lap ticks only when there is data, so the empty manual ticks above are not
-        // replaced.
+        // Integer lap ticks and automatic seconds ticks only when there is data, so the empty
+        // manual ticks above are not replaced.
         if (allLaps.Count > 0)
+        {
             Degradation.Plot.Axes.Bottom.TickGenerator = integerTicks();
+            Degradation.Plot.Axes.Left.TickGenerator = new NumericAutomatic();
+        }
         Degradation.Plot.Axes.Left.Label.Text = "seconds";
         Degradation.Refresh();
 
