@@ -50,6 +50,8 @@ public partial class LiveGraphsView : UserControl
         _services.Theme.ThemeChanged += OnThemeChanged;
         Loaded += (_, _) =>
         {
+            _services.Theme.ThemeChanged -= OnThemeChanged;
+            _services.Theme.ThemeChanged += OnThemeChanged;
             _vm = DataContext as LiveGraphsViewModel;
             if (_vm is null) return;
 
@@ -64,6 +66,14 @@ public partial class LiveGraphsView : UserControl
             StyleAxes(P5, Strings.Live_TitleFuel);
             StyleAxes(P6, Strings.Live_TitleInputs);
             StyleAxes(P7, Strings.Live_TitleLapTimes);
+            // A later load restyles the axes (theme or units may have changed while unloaded) but
+            // keeps the series and the Tick handler made on the first one.
+            if (_plots.Count > 0)
+            {
+                _timer.Start();
+                Render();
+                return;
+            }
             string[] wheelColors = _services.Theme.Palette.WheelColors;
             SetupMultiSeries(P2, new[] { Strings.Live_TyreLf, Strings.Live_TyreRf, Strings.Live_TyreLr, Strings.Live_TyreRr }, wheelColors);
             SetupMultiSeries(P4, new[] { Strings.Live_TyreLf, Strings.Live_TyreRf, Strings.Live_TyreLr, Strings.Live_TyreRr }, wheelColors);
@@ -202,7 +212,7 @@ public partial class LiveGraphsView : UserControl
                               Func<TelemetrySample, double> selector)
     {
         double[] ys = _plots[plot][seriesIndex].Ys;
-        for (int i = pad; i < VisiblePoints; i++) ys[i] = double.NaN;
+        for (int i = 0; i < pad; i++) ys[i] = double.NaN;
         // Sample start + i goes to slot pad + i, so the last sample fills slot 599 (x = 0).
         for (int i = 0; i < visible; i++) ys[pad + i] = selector(samples[start + i]);
     }
