@@ -6,6 +6,8 @@ namespace Minotra.Desktop.Views;
 
 public partial class SpotterView : UserControl
 {
+    private ViewModels.SpotterViewModel? _subscribedVm;
+
     public SpotterView()
     {
         InitializeComponent();
@@ -14,12 +16,18 @@ public partial class SpotterView : UserControl
         Loaded += (_, _) =>
         {
             if (DataContext is ViewModels.SpotterViewModel vm)
+            {
                 vm.RadarUpdated += RefreshRadar;
+                _subscribedVm = vm;
+            }
         };
         Unloaded += (_, _) =>
         {
-            if (DataContext is ViewModels.SpotterViewModel vm)
-                vm.RadarUpdated -= RefreshRadar;
+            if (_subscribedVm != null)
+            {
+                _subscribedVm.RadarUpdated -= RefreshRadar;
+                _subscribedVm = null;
+            }
         };
     }
 
