@@ -65,7 +65,7 @@ public sealed class TalredexAccount {
       // until the deadline.
       while (code == null) {
         using TcpClient client = await listener.AcceptTcpClientAsync(deadline.Token);
-        (code, gotState) = await ReadRedirectAsync(client);
+        (code, gotState) = await ReadRedirectAsync(client).WaitAsync(deadline.Token);
       }
     } catch (OperationCanceledException) { return false; }
 
