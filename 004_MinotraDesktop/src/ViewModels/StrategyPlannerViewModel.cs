@@ -214,7 +214,7 @@ public sealed class StrategyPlannerViewModel : ObservableObject, IDisposable
     /// </summary>
     private void OnSessionChanged()
     {
-        tracker.Reset();
+        lock (tracker) tracker.Reset();
         lastCompletedLaps = -1;
         historyLastCount = -1;
         historyLastLaps = -1;
@@ -257,7 +257,8 @@ public sealed class StrategyPlannerViewModel : ObservableObject, IDisposable
     private void ApplySnapshot(TelemetrySnapshot snapshot)
     {
         var player = snapshot.Player;
-        var frozen = tracker.OnFrame(player.CompletedLaps, player.Fuel, player.InPitLane, player.LastLapTimeMs);
+        StintUpdate frozen;
+        lock (tracker) frozen = tracker.OnFrame(player.CompletedLaps, player.Fuel, player.InPitLane, player.LastLapTimeMs);
         var current = frozen.Current;
         if (!wasInPit && player.InPitLane)
             fuelAtPitEntry = fuelAtPitEntry < 0f ? player.Fuel : fuelAtPitEntry;
@@ -315,7 +316,7 @@ public sealed class StrategyPlannerViewModel : ObservableObject, IDisposable
                 gapBehindHist.Add(player.GapBehind);
             }
             UpdateTrends();
-            UpdateHistory(current);
+            lock (tracker) UpdateHistory(current);
         }
 
         UpdateTyreDamage(player, snapshot.GameId);
