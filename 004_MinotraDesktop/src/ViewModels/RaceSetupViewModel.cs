@@ -673,9 +673,14 @@ public sealed class RaceSetupViewModel : ObservableObject
 
     public static string FormatMinutes(double seconds)
     {
-        // Non-positive durations show "—". The "h" field is the hours part only, so a 25 h race
-        // shows as 1:00:00. 5400 s shows as "1:30:00".
-        return seconds <= 0 ? "—" : TimeSpan.FromSeconds(seconds).ToString(@"h\:mm\:ss");
+        // Non-positive durations show "—". Hours are counted in full, so a 25 h race shows as
+        // 25:00:00. 5400 s shows as "1:30:00".
+        if (seconds <= 0)
+        {
+            return "—";
+        }
+        var t = TimeSpan.FromSeconds(seconds);
+        return (int)t.TotalHours + t.ToString(@"\:mm\:ss");
     }
 
     private void ApplySettingsIfPersisting()

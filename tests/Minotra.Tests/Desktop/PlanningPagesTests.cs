@@ -52,6 +52,7 @@ public class PlanningPagesTests
         Assert.Equal([17, 17, 16], setup.Stints.Select(s => s.Laps));
         Assert.Equal(["44.5 L", "44.5 L", "42.0 L"], setup.Stints.Select(s => s.FuelLiters));
         Assert.StartsWith("Fuel: 2.50 L/lap", setup.ResultSummary);
+        Assert.Equal("25:00:00", RaceSetupViewModel.FormatMinutes(90_000));
     }
 
     [Fact]
