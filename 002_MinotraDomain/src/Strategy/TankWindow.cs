@@ -22,7 +22,7 @@ public readonly record struct TankWindow(int StopsNeeded, int OpenLap, int Close
         if (lapsOfFuel >= lapsRemaining) return new TankWindow(0, 0, 0, lapsOfFuel);
         // Without a tank size, one stop is assumed. The window opens up to three laps before the
         // fuel runs out, never before lap 1.
-        if (tank <= 0) return new TankWindow(1, Math.Max(1, lapsOfFuel - 3), lapsOfFuel, lapsOfFuel);
+        if (tank <= 0) return new TankWindow(1, Math.Max(1, lapsOfFuel - 3), Math.Max(1, lapsOfFuel), lapsOfFuel);
         var perTank = Math.Max(1, (int)Math.Floor((tank - reserve) / fuelPerLap));
         var stops = (int)Math.Ceiling((lapsRemaining - lapsOfFuel) / (float)perTank);
         var latest = Math.Max(1, lapsRemaining - stops * perTank);
