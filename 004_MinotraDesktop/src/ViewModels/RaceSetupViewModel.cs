@@ -186,7 +186,17 @@ public sealed class RaceSetupViewModel : ObservableObject
     // --- Undercut / overcut analysis ---
 
     private string _PittingAnalysisText = string.Empty;
-    public string PittingAnalysisText { get => _PittingAnalysisText; private set => Set(ref _PittingAnalysisText, value); }
+    public string PittingAnalysisText
+    {
+        get => _PittingAnalysisText;
+        private set
+        {
+            if (Set(ref _PittingAnalysisText, value))
+            {
+                Raise(nameof(HasPittingAnalysis));
+            }
+        }
+    }
 
     private string _PittingAnalysisDetail = string.Empty;
     public string PittingAnalysisDetail { get => _PittingAnalysisDetail; private set => Set(ref _PittingAnalysisDetail, value); }
@@ -334,7 +344,7 @@ public sealed class RaceSetupViewModel : ObservableObject
             }
             if (snapshot.Player.Fuel > 0f)
             {
-                CurrentFuelText = $"{snapshot.Player.Fuel:0.0} L";
+                CurrentFuelText = snapshot.Player.Fuel.ToString("0.0", CultureInfo.InvariantCulture) + " L";
             }
             // This text is replaced as soon as UpdateTrackInfo runs again.
             TrackInfo = snapshot.Session.TrackName is { Length: > 0 }
@@ -663,9 +673,14 @@ public sealed class RaceSetupViewModel : ObservableObject
 
     public static string FormatMinutes(double seconds)
     {
-        // Non-positive durations show "—". The "h" field is the hours part only, so a 25 h race
-        // shows as 1:00:00. 5400 s shows as "1:30:00".
-        return seconds <= 0 ? "—" : TimeSpan.FromSeconds(seconds).ToString(@"h\:mm\:ss");
+        // Non-positive durations show "—". Hours are counted in full, so a 25 h race shows as
+        // 25:00:00. 5400 s shows as "1:30:00".
+        if (seconds <= 0)
+        {
+            return "—";
+        }
+        var t = TimeSpan.FromSeconds(seconds);
+        return (int)t.TotalHours + t.ToString(@"\:mm\:ss");
     }
 
     private void ApplySettingsIfPersisting()

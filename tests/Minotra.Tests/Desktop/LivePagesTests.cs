@@ -88,9 +88,25 @@ public class LivePagesTests
         Assert.Equal([false, false, false, true, false], page.Tower.Select(r => r.IsBattle));
         // 38 usable litres last 15 laps, to lap 25; a full tank covers the rest, so the window is open now.
         Assert.Equal((20, 100f), (engine.Inputs!.LapsRemaining, engine.Inputs.TankCapacity));
-        Assert.Equal(("Pit laps 10–25", 0d, 0.75), (page.WindowTitle, page.WindowStart, page.WindowEnd));
+        Assert.Equal(("Pit now · lap 10–25", 0d, 0.75), (page.WindowTitle, page.WindowStart, page.WindowEnd));
         // Until a stop is measured it costs 25 s, which drops the player to the back.
         Assert.Equal(("P5 (-2)", "21.2s ahead of #5 Car 5", "Clear behind"), (page.RejoinPosition, page.RejoinAhead, page.RejoinBehind));
+    }
+
+    [Fact]
+    public void Strategy_planner_counts_tyre_life_afresh_in_a_new_session()
+    {
+        using var hub = new AppTelemetryHub();
+        using var engine = Engine(hub);
+        using var page = new StrategyPlannerViewModel(hub, engine);
+        TelemetrySnapshot Lap(int lap, float wear) => Snap(
+            new PlayerSection { CompletedLaps = lap, Tyres = new TyreSection { TyreWear = [wear, wear, wear, wear] } }, new SessionSection());
+        for (var lap = 1; lap <= 10; lap++) Project(page, "ApplySnapshot", Lap(lap, 0.03f * lap));
+        page.GetType().GetMethod("OnSessionChanged", BindingFlags.NonPublic | BindingFlags.Instance)!.Invoke(page, null);
+
+        // One lap into the new session at 3 % wear: 3 % a lap reaches the 90 % limit 29 laps on.
+        Project(page, "ApplySnapshot", Lap(1, 0.03f));
+        Assert.Equal("Lap 30", page.TyreEolText.Value);
     }
 
     [Fact]

@@ -52,6 +52,7 @@ public class PlanningPagesTests
         Assert.Equal([17, 17, 16], setup.Stints.Select(s => s.Laps));
         Assert.Equal(["44.5 L", "44.5 L", "42.0 L"], setup.Stints.Select(s => s.FuelLiters));
         Assert.StartsWith("Fuel: 2.50 L/lap", setup.ResultSummary);
+        Assert.Equal("25:00:00", RaceSetupViewModel.FormatMinutes(90_000));
     }
 
     [Fact]
@@ -108,6 +109,11 @@ public class PlanningPagesTests
         Assert.True(sim.Rows[0].IsCaution);
         Assert.Equal("+20.0s on winner", sim.Rows.Single(r => r.Name == "1 stop").Delta);
         Assert.StartsWith("Under caution on lap 30, 1 stop · under caution lap 30 beats 1 stop", sim.Summary);
+
+        // A run past a day keeps its whole hours: 900 laps of 100 s.
+        sim.Caution = false;
+        sim.LapsRemaining = 900;
+        Assert.Equal("25:24:01", sim.Rows[0].Total);
     }
 
     [Fact]

@@ -28,6 +28,8 @@ public class RadioVoiceTests
         // A remote "say" is the engineer's to speak, also before the driver is out on track.
         Assert.True(CallSpeaker.IsActionable("say") && RadioText.PreDrivingKinds.Contains("say"));
         Assert.Equal(RadioRole.Engineer, RadioRoles.Speaker("say", practice));
+        // The writer's brief keeps a role's sections whole, text right after the colon or none.
+        Assert.Equal("Lap 5. Car behind", CallSpeaker.SituationForRole("Lap 5§gaps:Car behind§strategy:", RadioRole.Strategist));
 
         // Braking hard holds a lap read but not a puncture; down the straight the read goes.
         var window = new RadioWindow();
@@ -57,6 +59,9 @@ public class RadioVoiceTests
         Assert.Equal("Twenty-five point six off in sector two, car number seven",
             SpokenText.Prepare(RadioSpeech.Humanize("", "25,6 off in s2, car #7", true, new Random(1))));
         Assert.Equal("one oh five point three", VoiceLines.SpokenLapTime(65_300));
+        // Figures the facts hold are not invented: spoken hundreds add up, and the unit word is no ten.
+        Assert.False(SpokenNumbers.Invents("Fronts at two hundred and five", "front temps 205"));
+        Assert.False(SpokenNumbers.Invents("Fuel at five percent", "fuel 5"));
     }
 
     [Fact]

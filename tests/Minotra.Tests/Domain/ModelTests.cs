@@ -141,6 +141,9 @@ public class ModelTests
             Assert.Equal(2, profile.Samples);
             Assert.Equal(3.1f, profile.FuelPerLap, 3);
             Assert.Equal(1.0f, profile.DegPer10Laps, 3);
+            store.Record("acc", "BMW M4 GT3", "Monza", "Dry", 0f, 1.0f);
+            store.Record("acc", "BMW M4 GT3", "Monza", "Dry", 3.0f, 0f);
+            Assert.Equal(3.0f, store.Get("acc", "BMW M4 GT3", "Monza", "Dry")!.FuelPerLap, 3);
             Assert.Null(store.Get("acc", "BMW M4 GT3", "Barcelona", "Dry", "hot"));
             Assert.Equal(3.1f, CalibrationStore.Blend(0f, profile, 2.5f), 3);
             Assert.Equal(2.9f, CalibrationStore.Blend(2.9f, profile, 2.5f));
@@ -165,7 +168,10 @@ public class ModelTests
 
         var stop = Assert.Single(result.Stops);
         Assert.Equal(10, stop.Lap);
-        Assert.Equal([CallOutcome.Confirmed, CallOutcome.Confirmed, CallOutcome.Info], result.Calls.Select(c => c.Outcome));
+        Assert.Equal([CallOutcome.Confirmed, CallOutcome.Miscalled, CallOutcome.Info], result.Calls.Select(c => c.Outcome));
+        Assert.Equal(CallOutcome.Confirmed, RaceDebrief.Analyse(laps, [new DebriefCall(10, DebriefCallKind.PitReady, "Box next lap")]).Calls[0].Outcome);
+        var threeStops = Enumerable.Range(1, 30).Select(l => new DebriefLap(l, l switch { 8 => 100, 16 => 102, 24 => 140, _ => 90 }, 3, 1, 1, 100 - 3 * l, null, l is 8 or 16 or 24)).ToList();
+        Assert.Equal(12.0, RaceDebrief.Analyse(threeStops, []).PitLoss);
         Assert.Equal(CallOutcome.Miscalled, RaceDebrief.Analyse(laps, [new DebriefCall(12, DebriefCallKind.Pitting, "Box")]).Calls[0].Outcome);
         Assert.Equal(CallOutcome.Early, RaceDebrief.Analyse(laps, [new DebriefCall(3, DebriefCallKind.Pitting, "Box")]).Calls[0].Outcome);
         Assert.Equal("+1.5s", RaceDebrief.Signed(-1.5));
@@ -185,6 +191,12 @@ public class ModelTests
         var closed = Assert.Single(update.History);
         Assert.Equal((1, 2, 90f, 90.5f, true), (closed.Number, closed.Laps, closed.BestLapSeconds, closed.AvgLapSeconds, closed.HadPitStop));
         Assert.Equal((2, 80), (update.Current.Number, stints.OnFrame(2, 80f, false, 0).Current.FuelStart));
+
+        var burn = new StintTracker();
+        burn.OnFrame(0, 50f, false, 0);
+        burn.OnFrame(0, 49.6f, false, 0);
+        burn.OnFrame(0, 49.2f, false, 0);
+        Assert.Equal(1.2f, burn.OnFrame(0, 48.8f, false, 0).Current.FuelUsed, 3);
     }
 
     [Fact]
