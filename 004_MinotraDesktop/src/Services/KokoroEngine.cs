@@ -55,7 +55,7 @@ public sealed class KokoroEngine : IDisposable, IInstallProgress
     public string CustomVoiceDir => Path.Combine(_runtimeDir, "voices");
 
     /// <summary>Base speaking rate for a delivery — Normal as is, Snappy a little quicker, the rest quicker still.</summary>
-    internal static float A(VoiceDelivery d) => d switch
+    internal static float BaseRate(VoiceDelivery d) => d switch
     {
         VoiceDelivery.Normal  => 1.00f,
         VoiceDelivery.Snappy  => 1.10f,
@@ -202,7 +202,7 @@ public sealed class KokoroEngine : IDisposable, IInstallProgress
         var wav = Path.Combine(Path.GetTempPath(), $"minotra-neutts-{Guid.NewGuid():N}.wav");
         try
         {
-            if (!SynthesizeClausesToFile(text, voiceId, A(delivery), delivery, wav, mood))
+            if (!SynthesizeClausesToFile(text, voiceId, BaseRate(delivery), delivery, wav, mood))
                 return false;
 
             RadioFx.ProcessWav(wav);
@@ -260,7 +260,7 @@ public sealed class KokoroEngine : IDisposable, IInstallProgress
         // Pocket ignores the delivery's rate. Kokoro multiplies it by pace.
         var baseRate = Spec.Folder == PocketSpec.Folder
             ? pace                 // Pocket — one speed for everyone
-            : A(delivery) * pace;
+            : BaseRate(delivery) * pace;
         var parts = new List<byte[]>();   // the clips, kept for the cache
 
         Task.Run(() =>
