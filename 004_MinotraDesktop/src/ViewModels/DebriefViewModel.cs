@@ -17,29 +17,29 @@ namespace Minotra.Desktop.ViewModels;
 /// </remarks>
 public sealed class DebriefViewModel : ObservableObject
 {
-    private readonly string bkq;
-    private DebriefResult bks;
-    private List<DebriefLap> bkr = new();
+    private readonly string _logsDir;
+    private DebriefResult _result;
+    private List<DebriefLap> _laps = new();
 
-    public ObservableCollection<SessionGroup> Sessions => bku;
+    public ObservableCollection<SessionGroup> Sessions => _sessions;
     public event Action? Redraw;
-    private readonly ObservableCollection<SessionGroup> bku = new();
-    private string bkw = "";
-    private string bky = "";
-    private IReadOnlyList<ReplayCall> bla = Array.Empty<ReplayCall>();
-    private string blb = "";
-    private string blc = "";
-    private string bld = "";
-    private string D = "";
-    private string d = "";
-    private string E = "";
-    private IReadOnlyList<DebriefStintRow> ble = Array.Empty<DebriefStintRow>();
-    private IReadOnlyList<DebriefCallRow> blf = Array.Empty<DebriefCallRow>();
-    private string e = "";
-    private IReadOnlyList<DebriefStopChoice> blg = Array.Empty<DebriefStopChoice>();
-    private IReadOnlyList<WhatIfPoint> bli = Array.Empty<WhatIfPoint>();
-    private string F = "";
-    private string f = "";
+    private readonly ObservableCollection<SessionGroup> _sessions = new();
+    private string _coachText = "";
+    private string _coachStatus = "";
+    private IReadOnlyList<ReplayCall> _callMarks = Array.Empty<ReplayCall>();
+    private string _resultText = "";
+    private string _paceText = "";
+    private string _falloffText = "";
+    private string _pitLossText = "";
+    private string _notes = "";
+    private string _emptyText = "";
+    private IReadOnlyList<DebriefStintRow> _stints = Array.Empty<DebriefStintRow>();
+    private IReadOnlyList<DebriefCallRow> _calls = Array.Empty<DebriefCallRow>();
+    private string _callSummary = "";
+    private IReadOnlyList<DebriefStopChoice> _stopChoices = Array.Empty<DebriefStopChoice>();
+    private IReadOnlyList<WhatIfPoint> _whatIfCurve = Array.Empty<WhatIfPoint>();
+    private string _whatIfText = "";
+    private string _whatIfFlag = "";
 
     /// <remarks>
     /// <paramref name="coach"/> is consumed, not owned: the debrief requests a post-race
@@ -47,7 +47,7 @@ public sealed class DebriefViewModel : ObservableObject
     /// </remarks>
     public DebriefViewModel(string logsDir, EngineerWriter? coach = null)
     {
-        bkq = logsDir;
+        _logsDir = logsDir;
         Coach = coach;
         // Lists the recordings and selects one at once, so the debrief is filled when the view
         // opens.
@@ -55,8 +55,8 @@ public sealed class DebriefViewModel : ObservableObject
     }
 
     /// <summary>The shared coach, or null when disabled.</summary>
-    public EngineerWriter? Coach { get => bkv; set { if (!ReferenceEquals(bkv, value)) { bkv = value; Raise(nameof(HasCoach)); } } }
-    private EngineerWriter? bkv;
+    public EngineerWriter? Coach { get => _coach; set { if (!ReferenceEquals(_coach, value)) { _coach = value; Raise(nameof(HasCoach)); } } }
+    private EngineerWriter? _coach;
 
     /// <summary>The coaching button only shows when there is both a coach and a debrief
     /// to summarize.</summary>
@@ -66,27 +66,27 @@ public sealed class DebriefViewModel : ObservableObject
     /// different recording so the coach's note can never be read against the wrong race.</summary>
     public string CoachText
     {
-        get => bkw;
-        private set { if (Set(ref bkw, value)) Raise(nameof(HasCoachText)); }
+        get => _coachText;
+        private set { if (Set(ref _coachText, value)) Raise(nameof(HasCoachText)); }
     }
-    public bool HasCoachText => bkw.Length > 0;
+    public bool HasCoachText => _coachText.Length > 0;
 
     /// <summary>True while the coach is writing the debrief.</summary>
     public bool IsCoaching
     {
-        get => bkx;
-        private set => Set(ref bkx, value);
+        get => _isCoaching;
+        private set => Set(ref _isCoaching, value);
     }
-    private bool bkx;
+    private bool _isCoaching;
 
     /// <summary>What the coach is doing, or why it said nothing when a request returned
     /// no text.</summary>
     public string CoachStatus
     {
-        get => bky;
-        private set { if (Set(ref bky, value)) Raise(nameof(HasCoachStatus)); }
+        get => _coachStatus;
+        private set { if (Set(ref _coachStatus, value)) Raise(nameof(HasCoachStatus)); }
     }
-    public bool HasCoachStatus => bky.Length > 0;
+    public bool HasCoachStatus => _coachStatus.Length > 0;
 
     /// <summary>Free-text prompt the coach summarizes: the report's numbers first, then
     /// up to 15 calls and what came of them, then the best what-if.</summary>
@@ -118,7 +118,7 @@ public sealed class DebriefViewModel : ObservableObject
         var coach = Coach;
         // Captured before the task starts so Finish can tell whether the user has picked another
         // session while the coach was writing.
-        var forSession = bkz;
+        var forSession = _selected;
         IsCoaching = true;
         CoachStatus = "The coach is writing this debrief...";
         Task.Run(() =>
@@ -155,7 +155,7 @@ public sealed class DebriefViewModel : ObservableObject
         IsCoaching = false;
         // A summary for a session that is no longer selected is dropped without touching the
         // current texts.
-        if (!ReferenceEquals(forSession, bkz)) return;
+        if (!ReferenceEquals(forSession, _selected)) return;
         if (summary == null)
             CoachStatus = coach.LastStatus.Length > 0 ? coach.LastStatus : "Couldn't write the debrief this time.";
         else
@@ -168,57 +168,57 @@ public sealed class DebriefViewModel : ObservableObject
     /// <summary>The recorded session being debriefed; picking one analyses it.</summary>
     public SessionGroup? Selected
     {
-        get => bkz;
+        get => _selected;
         set
         {
-            if (Set(ref bkz, value))
+            if (Set(ref _selected, value))
                 Analyse();
         }
     }
-    private SessionGroup? bkz;
+    private SessionGroup? _selected;
 
     /// <summary>Per-lap series for the pace chart, one point per lap.</summary>
-    public IReadOnlyList<DebriefLap> Laps => bkr;
+    public IReadOnlyList<DebriefLap> Laps => _laps;
 
     /// <summary>Radio calls/alerts placed on the pace curve by lap — the ledger in one glance.</summary>
-    public IReadOnlyList<ReplayCall> CallMarks => bla;
+    public IReadOnlyList<ReplayCall> CallMarks => _callMarks;
 
     /// <summary>
     /// Empty until a session has been analysed.
     /// </summary>
     public IReadOnlyList<int> StopLaps
-        => bks?.Stops.Select(s => s.Lap).ToList() ?? new List<int>();
+        => _result?.Stops.Select(s => s.Lap).ToList() ?? new List<int>();
 
-    public string ResultText { get => blb; private set => Set(ref blb, value); }
-    public string PaceText { get => blc; private set => Set(ref blc, value); }
-    public string FalloffText { get => bld; private set => Set(ref bld, value); }
-    public string PitLossText { get => D; private set => Set(ref D, value); }
-    public string Notes { get => d; private set => Set(ref d, value); }
-    public string EmptyText { get => E; private set { if (Set(ref E, value)) Raise(nameof(HasDebrief)); } }
+    public string ResultText { get => _resultText; private set => Set(ref _resultText, value); }
+    public string PaceText { get => _paceText; private set => Set(ref _paceText, value); }
+    public string FalloffText { get => _falloffText; private set => Set(ref _falloffText, value); }
+    public string PitLossText { get => _pitLossText; private set => Set(ref _pitLossText, value); }
+    public string Notes { get => _notes; private set => Set(ref _notes, value); }
+    public string EmptyText { get => _emptyText; private set { if (Set(ref _emptyText, value)) Raise(nameof(HasDebrief)); } }
 
-    public bool HasDebrief => E.Length == 0;
-    public IReadOnlyList<DebriefStintRow> Stints { get => ble; private set => Set(ref ble, value); }
-    public IReadOnlyList<DebriefCallRow> Calls { get => blf; private set => Set(ref blf, value); }
-    public string CallSummary { get => e; private set => Set(ref e, value); }
+    public bool HasDebrief => _emptyText.Length == 0;
+    public IReadOnlyList<DebriefStintRow> Stints { get => _stints; private set => Set(ref _stints, value); }
+    public IReadOnlyList<DebriefCallRow> Calls { get => _calls; private set => Set(ref _calls, value); }
+    public string CallSummary { get => _callSummary; private set => Set(ref _callSummary, value); }
 
-    public IReadOnlyList<DebriefStopChoice> StopChoices { get => blg; private set => Set(ref blg, value); }
-    public DebriefStopChoice? SelectedStop { get => blh; set { if (Set(ref blh, value)) ComputeWhatIf(); } }
-    private DebriefStopChoice? blh;
-    public IReadOnlyList<WhatIfPoint> WhatIfCurve { get => bli; private set => Set(ref bli, value); }
-    public string WhatIfText { get => F; private set => Set(ref F, value); }
-    public string WhatIfFlag { get => f; private set => Set(ref f, value); }
-    public bool HasStops => blg.Count > 0;
+    public IReadOnlyList<DebriefStopChoice> StopChoices { get => _stopChoices; private set => Set(ref _stopChoices, value); }
+    public DebriefStopChoice? SelectedStop { get => _selectedStop; set { if (Set(ref _selectedStop, value)) ComputeWhatIf(); } }
+    private DebriefStopChoice? _selectedStop;
+    public IReadOnlyList<WhatIfPoint> WhatIfCurve { get => _whatIfCurve; private set => Set(ref _whatIfCurve, value); }
+    public string WhatIfText { get => _whatIfText; private set => Set(ref _whatIfText, value); }
+    public string WhatIfFlag { get => _whatIfFlag; private set => Set(ref _whatIfFlag, value); }
+    public bool HasStops => _stopChoices.Count > 0;
 
     /// <summary>Re-scan the folder after a fresh drive. Find a fresh session in one
     /// click, then debrief it in place.</summary>
     public void RefreshSessions()
     {
         Sessions.Clear();
-        if (Directory.Exists(bkq))
+        if (Directory.Exists(_logsDir))
         {
             // Sessions come from LapRecorder's lap logs; the calls log is read per session in
             // Analyse.
-            foreach (var path in Directory.GetFiles(bkq, "laps-*.jsonl"))
+            foreach (var path in Directory.GetFiles(_logsDir, "laps-*.jsonl"))
             {
                 // Sessions with fewer than 2 laps are never listed.
                 foreach (var g in ReplayParser.GroupSessions(path).Where(x => x.LapCount >= 2))
@@ -233,7 +233,7 @@ public sealed class DebriefViewModel : ObservableObject
         // The regrouped sessions are new objects, so the previous pick is found again by file and
         // start time rather than by reference.
         var match = Sessions.FirstOrDefault(g =>
-            bkz != null && g.File == bkz.File && g.Started == bkz.Started);
+            _selected != null && g.File == _selected.File && g.Started == _selected.Started);
         // Fallback order: the same session, then the newest race with at least 3 laps, then the
         // newest session of any kind.
         Selected = match ?? Sessions.FirstOrDefault(g =>
@@ -248,24 +248,24 @@ public sealed class DebriefViewModel : ObservableObject
     {
         // Reset before the null check, so an empty selection keeps no laps, calls or analysis from
         // the last session.
-        bkr = new List<DebriefLap>();
-        bla = Array.Empty<ReplayCall>();
-        bks = null;
+        _laps = new List<DebriefLap>();
+        _callMarks = Array.Empty<ReplayCall>();
+        _result = null;
         // The last summary belongs to its race: once the session changes, the note is
         // about somebody else's numbers.
         CoachText = "";
         CoachStatus = "";
-        if (bkz == null)
+        if (_selected == null)
         {
             EmptyText = "Nothing to debrief yet. Race or run a session with the MINOTRA connected (the Jokers' cut is what it reads) and come back; the recording is already there.";
             Empty();
             return;
         }
 
-        var laps = ReplayParser.ParseLaps(bkz);
+        var laps = ReplayParser.ParseLaps(_selected);
         // When a lap was recorded more than once, the last record for it wins. The list is then in
         // lap order with one entry per lap.
-        bkr = laps
+        _laps = laps
             .Select(l => new DebriefLap(l.Lap, l.LapTimeMs / 1000.0, l.Position, l.GapAhead, l.GapBehind, l.Fuel,
                 l.TyreLife.HasValue ? l.TyreLife.Value : null, l.Pit))
             .GroupBy(l => l.Lap)
@@ -273,42 +273,42 @@ public sealed class DebriefViewModel : ObservableObject
             .OrderBy(l => l.Lap)
             .ToList();
 
-        var callsFile = Path.Combine(bkq, Minotra.Desktop.Services.CallLogWriter.FileNameFor(bkz.Started));
+        var callsFile = Path.Combine(_logsDir, Minotra.Desktop.Services.CallLogWriter.FileNameFor(_selected.Started));
         // If the name from FileNameFor does not exist, the same name with ".jsonl" added is tried.
         if (!File.Exists(callsFile)) callsFile += ".jsonl";
-        var calls = ReplayParser.ParseCalls(callsFile, bkz.Game, bkz.Started, bkz.Ended);
+        var calls = ReplayParser.ParseCalls(callsFile, _selected.Game, _selected.Started, _selected.Ended);
         // The call ledger is for THIS recording. A call is in range only if its lap is
         // inside what we just debriefed (plus the lap before it).
-        var firstLap = bkr.FirstOrDefault()?.Lap ?? 0;
+        var firstLap = _laps.FirstOrDefault()?.Lap ?? 0;
         // Calls are kept from the lap before the first debriefed lap up to the last one. With no
         // laps both bounds fall back to 0, so only laps -1 to 0 pass.
-        bla = calls.Where(c => c.Lap >= firstLap - 1 && c.Lap <= (bkr.LastOrDefault()?.Lap ?? 0)).ToList();
+        _callMarks = calls.Where(c => c.Lap >= firstLap - 1 && c.Lap <= (_laps.LastOrDefault()?.Lap ?? 0)).ToList();
         // Counts every call dropped by that range, on either side.
-        var ignored = calls.Count - bla.Count;
+        var ignored = calls.Count - _callMarks.Count;
 
-        bks = RaceDebrief.Analyse(bkr, bla.Select(c => new DebriefCall(c.Lap, c.Kind, c.Message)).ToList());
+        _result = RaceDebrief.Analyse(_laps, _callMarks.Select(c => new DebriefCall(c.Lap, c.Kind, c.Message)).ToList());
         // Fewer than 3 laps still fills every figure below, but the non-empty note makes
         // HasDebrief false.
-        EmptyText = bkr.Count < 3
+        EmptyText = _laps.Count < 3
             ? "Too short to tell anything meaningful from — a few green laps before a stop, or more of the session, is what a trend wants."
             : "";
         // HasCoach depends on HasDebrief, and the EmptyText setter raises only HasDebrief.
         Raise(nameof(HasCoach));
 
         // Ends and results
-        var first = bkr.FirstOrDefault(l => l.Position > 0);
-        var last = bkr.LastOrDefault(l => l.Position > 0);
+        var first = _laps.FirstOrDefault(l => l.Position > 0);
+        var last = _laps.LastOrDefault(l => l.Position > 0);
         ResultText = first != null && last != null
             ? (last.Position == first.Position ? $"P{last.Position}" : $"P{first.Position} → P{last.Position} ({(last.Position < first.Position ? "gained " : "fell ")}{Math.Abs(first.Position - last.Position)})")
             : "no position reported";
         // A CleanPace of 0 or below means no clean pace was found, and pace and falloff both show
         // "—".
-        PaceText = bks.CleanPace > 0 ? Fmt(bks.CleanPace) : "—";
-        FalloffText = bks.CleanPace > 0 ? (bks.FalloffPerLap > 0 ? $"+{bks.FalloffPerLap:0.00}s / lap" : "at pace") : "—";
-        PitLossText = bks.PitLoss is { } pl ? $"{pl:0.0}s" : (bks.Stops.Count > 0 ? "not reported" : "no stop in this session");
-        Notes = string.Join("; ", bks.Notes) + (ignored > 0 ? $". {ignored} call{(ignored == 1 ? "" : "s")} before this lap are ignored" : "");
+        PaceText = _result.CleanPace > 0 ? Fmt(_result.CleanPace) : "—";
+        FalloffText = _result.CleanPace > 0 ? (_result.FalloffPerLap > 0 ? $"+{_result.FalloffPerLap:0.00}s / lap" : "at pace") : "—";
+        PitLossText = _result.PitLoss is { } pl ? $"{pl:0.0}s" : (_result.Stops.Count > 0 ? "not reported" : "no stop in this session");
+        Notes = string.Join("; ", _result.Notes) + (ignored > 0 ? $". {ignored} call{(ignored == 1 ? "" : "s")} before this lap are ignored" : "");
 
-        Stints = bks.Stints.Select(s => new DebriefStintRow(
+        Stints = _result.Stints.Select(s => new DebriefStintRow(
             $"Stint {s.Index}", $"{s.FirstLap}→{s.LastLap}",
             s.AverageSeconds > 0 ? Fmt(s.AverageSeconds) : "—",
             s.BestSeconds > 0 ? Fmt(s.BestSeconds) : "—",
@@ -316,23 +316,23 @@ public sealed class DebriefViewModel : ObservableObject
 
         // Calls of kind "regime" or "ownpace" are listed only once their outcome is known. Every
         // other call is listed whatever its outcome.
-        Calls = bks.Calls.Where(c => c.Outcome != CallOutcome.Unknown
+        Calls = _result.Calls.Where(c => c.Outcome != CallOutcome.Unknown
                                      || c.Kind is not ("regime" or "ownpace")).Select(c => new DebriefCallRow(
             c.FromLap == c.ToLap ? $"{c.FromLap}" : $"{c.FromLap}→{c.ToLap}",
             c.Kind.Replace('_', ' '), c.Message,
             Glyph(c.Outcome), Label(c.Outcome),
             c.Verdict,
-            bla.FirstOrDefault(x => x.Lap == c.FromLap && x.Kind == c.Kind)?.Confidence ?? ""))
+            _callMarks.FirstOrDefault(x => x.Lap == c.FromLap && x.Kind == c.Kind)?.Confidence ?? ""))
             .ToList();
 
-        var good = bks.Calls.Count(c => c.Outcome == CallOutcome.Improved);
+        var good = _result.Calls.Count(c => c.Outcome == CallOutcome.Improved);
         // The counts use every analysed call, including the rows hidden above.
-        var bad = bks.Calls.Count(c => c.Outcome is CallOutcome.Slower or CallOutcome.Worse);
+        var bad = _result.Calls.Count(c => c.Outcome is CallOutcome.Slower or CallOutcome.Worse);
         CallSummary = good + bad > 0
             ? $"{good} call{(good == 1 ? "" : "s")} tested and paid off, {bad} gave up time"
             : "No call had a resolvable outcome — too few laps after it, or they were issued during a pit/caution.";
         // A NaN loss means the stop's loss is unknown, and the label leaves the figure out.
-        StopChoices = bks.Stops.Select((s, i) => new DebriefStopChoice(i, s.Lap,
+        StopChoices = _result.Stops.Select((s, i) => new DebriefStopChoice(i, s.Lap,
             $"#{i + 1} — lap {s.Lap}" + (double.IsNaN(s.LossSeconds) ? "" : $" ({s.LossSeconds:0.0} s)")))
             .ToList();
         Raise(nameof(HasStops));
@@ -340,7 +340,7 @@ public sealed class DebriefViewModel : ObservableObject
         // Clearing the backing field first makes assigning the first choice always count as a
         // change. Without it, a record equal to the previous session's first stop would leave the
         // old what-if curve in place.
-        blh = null;
+        _selectedStop = null;
         SelectedStop = StopChoices.FirstOrDefault();
         // With no stops SelectedStop stays null and its setter sees no change, so the "no pit
         // stops" text is computed here.
@@ -350,30 +350,30 @@ public sealed class DebriefViewModel : ObservableObject
 
     private void ComputeWhatIf()
     {
-        if (bks == null || blh == null)
+        if (_result == null || _selectedStop == null)
         {
             WhatIfCurve = Array.Empty<WhatIfPoint>();
-            WhatIfText = bks == null ? "" : "No pit stops in this recording.";
+            WhatIfText = _result == null ? "" : "No pit stops in this recording.";
             WhatIfFlag = "";
             Redraw?.Invoke();
             return;
         }
-        var stopLaps = bks.Stops.Select(s => s.Lap).ToList();
-        WhatIfCurve = RaceDebrief.WhatIfCurve(bkr, stopLaps, blh.Index, bks.FalloffPerLap);
+        var stopLaps = _result.Stops.Select(s => s.Lap).ToList();
+        WhatIfCurve = RaceDebrief.WhatIfCurve(_laps, stopLaps, _selectedStop.Index, _result.FalloffPerLap);
         // Laps where the car would run out of fuel are never offered. On equal gains the lap
         // nearest the real stop wins.
-        var best = WhatIfCurve.Where(p => !p.OutOfFuel).OrderBy(p => p.DeltaSeconds).ThenBy(p => Math.Abs(p.Lap - blh.Lap)).FirstOrDefault();
+        var best = WhatIfCurve.Where(p => !p.OutOfFuel).OrderBy(p => p.DeltaSeconds).ThenBy(p => Math.Abs(p.Lap - _selectedStop.Lap)).FirstOrDefault();
         // A gain smaller than 0.05 s is treated as no better than the stop actually taken.
-        if (best == null || best.Lap == blh.Lap || best.DeltaSeconds > -0.05)
+        if (best == null || best.Lap == _selectedStop.Lap || best.DeltaSeconds > -0.05)
         {
-            WhatIfText = $"Lap {blh.Lap} is already the call this data points at (within 0.05 s).";
+            WhatIfText = $"Lap {_selectedStop.Lap} is already the call this data points at (within 0.05 s).";
             WhatIfFlag = "";
         }
         else
         {
-            WhatIfText = $"Lap {best.Lap} vs lap {blh.Lap} is worth {RaceDebrief.Signed(best.DeltaSeconds)} s over the window.";
+            WhatIfText = $"Lap {best.Lap} vs lap {_selectedStop.Lap} is worth {RaceDebrief.Signed(best.DeltaSeconds)} s over the window.";
 
-            var projection = bkr.LastOrDefault();
+            var projection = _laps.LastOrDefault();
             // Compares the best gain with the final lap's gaps. For example, at P4, 1.2 s behind,
             // a gain of 1.8 s reads "1.2 s behind P3 — into range".
             WhatIfFlag = projection == null ? "" :
