@@ -10,28 +10,28 @@ namespace Minotra.Desktop.Services;
 /// <summary>Subscribes to telemetry, computes the live strategy and maintains the race's end conditions.</summary>
 public sealed partial class LiveStrategyEngine : IDisposable
 {
-    private readonly aqw _deltaRate = new();
+    private readonly LapCount _lapCount = new();
     private readonly TyreDegradationModel _tyreModel = new();
     private readonly OpponentStrategyTracker _opponentTracker = new();
     private readonly PitDeltaMeter _pitDeltaMeter = new();
     private readonly FuelRateTracker _fuelRate = new();
     private readonly PitLossModel _pitLoss = new();
-    private float _lapSeconds = DefaultLapSeconds;
+    private float _fuelReserve = DefaultLapSeconds;
     private const float DefaultLapSeconds = 2f;
     private readonly SpeechGate _speechGate = new();
-    private int _lastSpokenLap = -1;
-    private string _lastSpokenCall = "";
+    private int _lastStrategistRequestLap = -1;
+    private string _adviceNote = "";
 
     private readonly object _sync = new();
-    private string _lastCallKey = "";
-    private int _lastCallLap = -1;
+    private string _strategistText = "";
+    private int _strategistLap = -1;
     private string _lastCallMessage = "";
-    private string _lastFuelCall = "";
+    private string _lastStrategistLine = "";
 
-    private int _lastAnnouncedGap = -99;
-    private string _lastStintCall = "";
-    private string _lastTyreCall = "";
-    private string _lastWeatherCall = "";
+    private int _lastAdvisoryLap = -99;
+    private string _lastReplanKey = "";
+    private string _lastOverrideReason = "";
+    private string _lastPaceKey = "";
     private readonly TrackTempTrend _trackTempTrend = new();
 
     private readonly DriverTimeTracker _driverTime = new();
@@ -39,29 +39,29 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private readonly TyreSetTracker _tyreSets = new();
     private readonly WheelOffDetector _wheelOffs = new();
     private DateTime _incidentHoldUntil = DateTime.MinValue;
-    private DateTime _lastCautionCall = DateTime.MinValue;
+    private DateTime _blueFlagHoldUntil = DateTime.MinValue;
     private readonly CautionPaceTracker _cautionPace = new();
     private string _planGame = "", _planCar = "", _planTrack = "", _planCondition = "";
-    private string _remoteCandidateKey = "", _remoteCandidateText = "";
-    private DateTime _lastRemoteUpdate = DateTime.MinValue;
+    private string _announcedKey = "", _previousAnnouncedKey = "";
+    private DateTime _lastAnnounceTime = DateTime.MinValue;
     private DamageReading _damage = DamageReading.NotReported;
-    private double _lastDamageValue = -1;
+    private double _lastHardCorneringS = -1;
     private readonly RaceRoomDamageFilter _raceRoomDamage = new();
     private float[] _wheelValues = { float.NaN, float.NaN, float.NaN, float.NaN };
-    private string _eraPhase = "";
+    private string _sessionPhase = "";
     private int _lastDamageLap = -1, _lastWearLap = -1, _lastTempLap = -1;
     private bool _firstDamageRead = true;
 
     private bool _firstWearRead = true;
-    private string _lastConditionCall = "";
-    private DateTime _lastConditionTime = DateTime.MinValue;
-    private int _lastPitLap = -1;
-    private DateTime _lastPitCall = DateTime.MinValue;
-    private readonly Dictionary<int, DateTime> _rivalPitTimes = new();
+    private string _lastYellowCallout = "";
+    private DateTime _lastYellowCallTime = DateTime.MinValue;
+    private int _lastYellowBucket = -1;
+    private DateTime _lastYellowBucketCall = DateTime.MinValue;
+    private readonly Dictionary<int, DateTime> _yellowSectorCallTimes = new();
     private readonly PitStopTracker _pit = new();
     private readonly CarConditionMonitor _carCondition = new();
-    private DateTime _lastConditionCheck = DateTime.MinValue;
-    private bool _awaitingFirstLap = true;
+    private DateTime _offTrackWarningUntil = DateTime.MinValue;
+    private bool _pitLap = true;
 
     private int _lapsRemaining = -1;
     private DateTime _lastFuelWarning = DateTime.MinValue, _lastEnergyWarning = DateTime.MinValue;
@@ -71,65 +71,65 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// int.MinValue matches no real lap, so SetPlan, RescoreBrain and the session reset put it back
     /// here to make the next update score again.
     /// </summary>
-    private int _stintNumber = 1, _lastScoredLap = int.MinValue;
-    private float _planFuelPerLap = float.NaN, _planLapTime = float.NaN, _planTyreLife = float.NaN, _planPitLoss = float.NaN;
-    private float _liveFuelPerLap = float.NaN, _liveLapTime = float.NaN, _liveTyreLife = float.NaN;
-    private int _lastCandidateLap = -1;
+    private int _stintNumber = 1, _scoredLapsLeft = int.MinValue;
+    private float _scoredPace = float.NaN, _scoredFuelPerLap = float.NaN, _scoredTankCapacity = float.NaN, _scoredStopLoss = float.NaN;
+    private float _scoredFalloff = float.NaN, _scoredDamagePenalty = float.NaN, _scoredFuel = float.NaN;
+    private int _scoredStopsMade = -1;
     private IReadOnlyList<RemoteCandidateRow> _remoteCandidates = Array.Empty<RemoteCandidateRow>();
-    private float _candidateBaseline = float.NaN;
-    private DateTime _lastCandidateRun = DateTime.MinValue, _lastScoreTime = DateTime.MinValue;
+    private float _stintStartFuel = float.NaN;
+    private DateTime _lastOpponentUpdate = DateTime.MinValue, _lastRecompute = DateTime.MinValue;
     private int _lastPublishedLap = -1;
     private StrategyEngineState _state = StrategyEngineState.Disconnected;
     private BrainSettings _brainSettings = BrainSettings.Default;
     private string _calibrationKey = "";
     private readonly List<float> _calibrationSamples = new();
     private int _lastCalibrationLap = -1;
-    private readonly List<int> _excludedLaps = new();
-    private int _lastOptimisedLap = -1;
-    private string _lastOptimiseCall = "";
-    private bool _optimiseArmed = true;
-    private int _lastBoxLap = -1, _lastBoxCallLap = -1;
-    private DateTime _lastBoxCall = DateTime.MinValue;
-    private int _lastStayOutLap = -1, _lastStayOutCallLap = -1;
-    private DateTime _lastStayOutCall = DateTime.MinValue;
+    private readonly List<int> _summaryLapTimesMs = new();
+    private int _lastSummaryLap = -1;
+    private string _lastStartPhase = "";
+    private bool _finishCalled = true;
+    private int _chequeredLap = -1, _lastLapCallLap = -1;
+    private DateTime _lastBriefAt = DateTime.MinValue;
+    private int _lastRainIn10 = -1, _lastRainIn30 = -1;
+    private DateTime _forecastChangeSeenAt = DateTime.MinValue;
     private RaceRules _raceRules = RaceRules.Default;
     private readonly PlanState _planState = new();
     private readonly BrainShadow _brainShadow = new();
-    private string _lastBrainCall = "";
+    private string _rulesGame = "";
     private readonly EnergyTracker _energy = new();
     private readonly TyreWearReading _tyreWear = new();
     private string _standingCall = Minotra.Desktop.Localisation.Strings.Callout.AllGood;
     private int _lastSpotterSide = -1;
     private string _lastRotationKey = "";
-    private string _lastIncidentCall = "";
+    private string _seatedDriver = "";
     private readonly IncidentDetector _incidentDetector = new();
     private readonly List<(Incident Incident, string Speech)> _incidents = new();
     private readonly SideBySideSpotter _radar = new();
     private float _lastPosX = float.NaN, _lastPosZ = float.NaN;
     private long _lastSpotterWarm = -60000;
     private float _lastTrackPosition = -1f;
-    private int _lastPositionCallLap = -1;
+    private int _lastSessionCallLap = -1;
     private float _fuelAtLapStart = -1f, _fuelAtStintStart = -1f, _fuelAtPitEntry = -1f;
     private readonly Dictionary<long, DateTime> _rivalCallTimes = new();
     private DateTime _lastRivalCall = DateTime.MinValue;
-    private string _lastRivalKey = "";
+    private string _lastFlag = "";
     private readonly OpponentSpeeds _opponentSpeeds = new();
-    private DateTime _lastBlueFlagCall = DateTime.MinValue, _lastTrafficCall = DateTime.MinValue;
+    private DateTime _hotTyresSince = DateTime.MinValue, _lastHotTyresCall = DateTime.MinValue;
     private readonly DamageCallCollector _damageCalls = new();
     private readonly LapDelta _lapDelta = new();
     private readonly LapCoach _lapCoach = new();
-    private string _lastCoachTip = "";
-    private int _lastSectorLap = -1, _lastSectorIndex = -1, _lastSectorCallLap = -1;
-    private DateTime _lastDeltaCall = DateTime.MinValue, _lastSectorCall = DateTime.MinValue;
-    private float _deltaWindowSeconds = DefaultLapSeconds;
-    private int _lastPaceLap = -1;
-    private float _referenceLapTime = float.NaN;
+    private string _coachKey = "";
+    private int _splitLap = -1, _lastSplit = -1, _lastSplitCallLap = -1;
+    private DateTime _lastAttackCall = DateTime.MinValue, _lastDefendCall = DateTime.MinValue;
+    private float _carBehindAlertSeconds = DefaultLapSeconds;
+    private int _lastLiveCoachLap = -1;
+    private float _lastSpokenDelta = float.NaN;
     private DateTime _lastPaceCall = DateTime.MinValue;
-    private float _lastLapFuel = -1, _lastLapEnergy = -1, _lastLapWear = -1;
-    private int _lastFlagLap = -1;
-    private DateTime _lastFlagCall = DateTime.MinValue;
-    private readonly Dictionary<int, bool> _flagStates = new();
-    private readonly Dictionary<int, DateTime> _flagTimes = new();
+    private float _lastGapAhead = -1, _lastGapBehind = -1, _lastTimeLeft = -1;
+    private int _lastLapsToGoMark = -1;
+    private DateTime _lastFasterClassCall = DateTime.MinValue;
+    private readonly Dictionary<int, bool> _carInPit = new();
+    private readonly Dictionary<int, DateTime> _carPitCallTimes = new();
     private readonly RaceIncidentWatch _incidentWatch = new();
     private DateTime _lastIncidentWatchCall = DateTime.MinValue;
 
@@ -152,7 +152,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // Installing the same plan instance again does not force a rescore.
         if (ReferenceEquals(_plan, plan)) return;
         _plan = plan;
-        _lastScoredLap = int.MinValue;
+        _scoredLapsLeft = int.MinValue;
     }
 
     /// <summary>Records the session identity.</summary>
@@ -183,8 +183,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// <summary>Persists the pilot's brain settings.</summary>
     public Action<BrainSettings, CautionPolicy>? SaveBrainSettings
     {
-        get => _brainInvalidateCoach;
-        set => _brainInvalidateCoach = value;
+        get => _saveBrainSettings;
+        set => _saveBrainSettings = value;
     }
 
     /// <summary>Loads saved brain settings into the engine straight to the fields, with no persist round-trip.</summary>
@@ -224,7 +224,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (call is not null && ReplanStopCount(call.Reason) is { } n)
         {
             _pitStopsRequired = n + _pit.StopsMade;
-            _driverSwitchesRequired = null;
+            _declinedReplanStops = null;
             LogCall(Strings.Log.BrainOptionNew, Strings.Log.BrainNewStops(n));
         }
         RescoreBrain();
@@ -235,7 +235,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         var call = BrainPlan.PendingReplan;
         // The pending call has to be read before DeclineReplan runs, so its count can be kept in
         // dgc.
-        if (call is not null) _driverSwitchesRequired = ReplanStopCount(call.Reason);
+        if (call is not null) _declinedReplanStops = ReplanStopCount(call.Reason);
         BrainPlan.DeclineReplan();
         RescoreBrain();
     }
@@ -266,8 +266,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         // Both sentinels defeat the lap and time throttles, so the next Update scores again. When
         // dke is set, that happens at once.
-        _lastScoredLap = int.MinValue;
-        _lastScoreTime = DateTime.MinValue;
+        _scoredLapsLeft = int.MinValue;
+        _lastRecompute = DateTime.MinValue;
         if (_lastSnap != null) Update(_lastSnap);
     }
 
@@ -275,14 +275,14 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// Clears on its own 60 s after.</summary>
     public void SubmitRemoteCall(string kind, string message)
     {
-        _straightShotRec = kind;
-        _straightShotMax = message;
+        _remoteCallKind = kind;
+        _remoteCallMessage = message;
         // The call expires 60 s after submission, by local wall-clock time.
-        _pitLapChangedAt = DateTime.Now.AddSeconds(60);
+        _remoteCallUntil = DateTime.Now.AddSeconds(60);
         _log?.LogCall("engineer", 0, kind, message, "");
         // Clears the score throttle so the override appears on this update, not the next scheduled
         // one.
-        _lastScoreTime = DateTime.MinValue;
+        _lastRecompute = DateTime.MinValue;
         if (_lastSnap != null) Update(_lastSnap);
         else
             State = State with
@@ -307,46 +307,46 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private void OnSessionChanged()
     {
         // Shared state is reset first; the resets below cover state that lasts only for a session.
-        ResetReceipts();
+        ResetStrategist();
         _calibrationProfile = null;
         _calibrationKey = "";
         _calibrationDirty = false;
         _calibrationSamples.Clear();
-        _wearDebtS = 0f;
+        _sessionBestLapS = 0f;
         _tyreModel.Reset();
         _opponentTracker.Reset();
         _pitDeltaMeter.Reset();
         _fuelRate.Reset();
         _pitLoss.Reset();
-        _lapSeconds = DefaultLapSeconds;
+        _fuelReserve = DefaultLapSeconds;
         _lastPitStopSec = 0;
         _pit.Reset();
         _carCondition.Reset();
-        _pitVisitOpen = _pitVisitCounts = _pitArmed = false;
+        _offTrackThisLap = _offTrackCarriesOver = _lastLapOffTrack = false;
         _incidentDetector.Reset();
         _incidents.Clear();
-        _lastIncidentCall = "";
+        _seatedDriver = "";
         _pendingSwap = null;
         RotationMismatch = null;
         AutoAdoptedLineup = null;
         _lastRotationKey = "";
-        _awaitingFirstLap = true;
+        _pitLap = true;
         OffLapsExcluded = 0;
-        _optimiseArmed = true;
-        _fuelMarginTight = false;
-        _brainSpeakerMuted = _prevSpotterClear = _flatOutSuppressedByPitReq = _strategistFlatOut = false;
+        _finishCalled = true;
+        _crossedUnderChequered = false;
+        _formationCalled = _lightsCalled = _greenCalled = _lastLapCalled = false;
         _fuelAtStintStart = _fuelAtPitEntry = -1f;
-        _lastLapWear = -1f;
-        _lastFlagLap = -1;
-        _flagStates.Clear();
-        _flagTimes.Clear();
+        _lastTimeLeft = -1f;
+        _lastLapsToGoMark = -1;
+        _carInPit.Clear();
+        _carPitCallTimes.Clear();
         _incidentWatch.Reset();
         _lastIncidentWatchCall = DateTime.MinValue;
-        _pitMarginTight = false;
-        _pitRecUpdatedAt = null;
-        _lastBoxCall = DateTime.MinValue;
-        _lastStayOutLap = _lastStayOutCallLap = -1;
-        _lastStayOutCall = DateTime.MinValue;
+        _voiceReleased = false;
+        _movingSince = null;
+        _lastBriefAt = DateTime.MinValue;
+        _lastRainIn10 = _lastRainIn30 = -1;
+        _forecastChangeSeenAt = DateTime.MinValue;
         // The speaker holds calls until driving resumes, so nothing from the old session is spoken
         // over the new start.
         if (_speaker != null) _speaker.HoldUntilDriving = true;
@@ -355,48 +355,48 @@ public sealed partial class LiveStrategyEngine : IDisposable
         _lapCoach.Reset();
         _coachAdvice = null;
         _coachStrikes = 0;
-        _lastCoachTip = "";
-        _brainMuteRequested = false;
-        _lastLapNum = 0;
-        _lastPositionCallLap = -1;
-        _strategistStrikeExhausted = _pitRequested = _pitServed = false;
+        _coachKey = "";
+        _coachIntroduced = false;
+        _lastProgressCleanLaps = 0;
+        _lastSessionCallLap = -1;
+        _sessionClockSeen = _sessionEndCalled = _sessionLastLapCalled = false;
         _rivalCallTimes.Clear();
-        _lastRivalKey = "";
+        _lastFlag = "";
         _opponentSpeeds.Reset();
-        _lastBrainHeadsUpAt = null;
+        _debriefAt = null;
         // Clears the end-of-race flag so the new session's calls are not treated as after the
         // finish.
         if (_speaker != null) _speaker.Window.RaceOver = false;
         _energy.Reset();
         _tyreWear.Reset();
-        _stintSumS = 0f;
-        _stintLaps = 0;
-        _raceStarted = false;
+        _peakWetness = 0f;
+        _stopsNeeded = 0;
+        _byClass = false;
         _brainShadow.Reset();
         // Clears the plan's mode, locks and pending replan state for the new session.
         BrainPlan.Reset();
-        _strategistPitLap = null;
+        _penaltyLap = null;
         _trackTempTrend.Reset();
-        _recLap = 0;
+        _projectedPosition = 0;
         _raceOdds = null;
         _driverTime.Reset();
         _tyreSets.Reset();
-        _pitLossS = null;
-        _lastPitPredictedS = 0;
+        _wearAtPitEntry = null;
+        _maxTimeLeftS = 0;
         _wheelOffs.Reset();
-        _flatOutActive = false;
+        _savingToFlag = false;
         // Both replan stop counts are dropped, so an accepted or declined option does not carry
         // over.
-        _pitStopsRequired = _driverSwitchesRequired = null;
-        _pitWindowText = null;
-        _lastAnnouncedGap = -99;
-        _lastStintCall = "";
-        _lastSectorIndex = _lastSectorCallLap = -1;
-        _lastLapFuel = _lastLapEnergy = -1f;
-        _raceFinished = _checkeredSeen = false;
-        _lastOptimiseCall = "";
-        _fuelMarginLaps = 0;
-        _lastBoxLap = _lastBoxCallLap = -1;
+        _pitStopsRequired = _declinedReplanStops = null;
+        _lastAdvisoryKey = null;
+        _lastAdvisoryLap = -99;
+        _lastReplanKey = "";
+        _lastSplit = _lastSplitCallLap = -1;
+        _lastGapAhead = _lastGapBehind = -1f;
+        _attackArmed = _defendArmed = false;
+        _lastStartPhase = "";
+        _gridPosition = 0;
+        _chequeredLap = _lastLapCallLap = -1;
         _raceRoomDamage.Reset();
         _lastPitVisit = null;
         _tyreChangeMs = null;
@@ -407,25 +407,25 @@ public sealed partial class LiveStrategyEngine : IDisposable
         _snapshotStops = 0;
         _snapshotArmed = false;
         _stintNumber = 1;
-        _remoteCandidateKey = "";
-        _remoteCandidateText = "";
+        _announcedKey = "";
+        _previousAnnouncedKey = "";
         _remoteCandidates = Array.Empty<RemoteCandidateRow>();
         _brainSimulation = null;
         // The sentinels make the first snapshot of the new session score straight away.
-        _lastScoredLap = int.MinValue;
-        _lastScoreTime = DateTime.MinValue;
-        _candidateBaseline = float.NaN;
+        _scoredLapsLeft = int.MinValue;
+        _lastRecompute = DateTime.MinValue;
+        _stintStartFuel = float.NaN;
         _cleanLaps = 0;
-        _hadLead = false;
-        _lastRemoteUpdate = DateTime.MinValue;
+        _inPitLaneLastFrame = false;
+        _lastAnnounceTime = DateTime.MinValue;
         // The engineer's message and its expiry are cleared, so an unexpired call does not show in
         // the new session.
-        _pitLapChangedAt = null;
-        _straightShotRec = null;
-        _straightShotMax = null;
-        _postRestoreLap = 0;
-        _nextPlannedBox = null;
-        _ageOrigin = null;
+        _remoteCallUntil = null;
+        _remoteCallKind = null;
+        _remoteCallMessage = null;
+        _inLapMs = 0;
+        _pitExitLap = null;
+        _lastRainLap = null;
         // The frame watchers start over as well: the lap report takes a new baseline, and the
         // position, pit, radar, incident and penalty calls hold nothing from the old session.
         _lapReported = _lapPending = -1;

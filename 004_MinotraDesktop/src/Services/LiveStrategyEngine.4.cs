@@ -38,8 +38,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
         var p = snap.Player;
         // More than two laps are needed, which also keeps the division below safe. Starting with
         // 60 and holding 36 after 4 laps gives 6 per lap.
-        if (_cleanLaps <= 2 || _candidateBaseline <= 0f || p.Fuel <= 0f) return;
-        float used = Math.Max(0f, _candidateBaseline - p.Fuel);
+        if (_cleanLaps <= 2 || _stintStartFuel <= 0f || p.Fuel <= 0f) return;
+        float used = Math.Max(0f, _stintStartFuel - p.Fuel);
         // Refuelling leaves more than the start amount; that session is not recorded.
         if (used <= 0f) return;
         float perLap = used / _cleanLaps;
@@ -84,11 +84,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
 
         // dks lets each completed lap be recorded only once.
-        if (p.LastLapTimeMs <= 0 || _awaitingFirstLap || _pitArmed || p.CompletedLaps == _lastCalibrationLap) return;
+        if (p.LastLapTimeMs <= 0 || _pitLap || _lastLapOffTrack || p.CompletedLaps == _lastCalibrationLap) return;
         _lastCalibrationLap = p.CompletedLaps;
         _calibrationSamples.Add(p.LastLapTimeMs / 1000f);
         float best = p.BestLapTimeMs > 0 ? p.BestLapTimeMs / 1000f : 0f;
-        if (best > 0f && (_wearDebtS <= 0f || best < _wearDebtS)) _wearDebtS = best;
+        if (best > 0f && (_sessionBestLapS <= 0f || best < _sessionBestLapS)) _sessionBestLapS = best;
         // Flushes on the 5th, 10th, 15th recorded lap.
         if (_calibrationSamples.Count >= 5 && _calibrationSamples.Count % 5 == 0) FlushSessionProfile();
     }
@@ -123,7 +123,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         float fuelPerLap = _fuelRate.PerLap is { } rate && rate > 0f ? rate : 0f;
         var fit = _tyreModel.Fit();
         float falloff = fit is not null && fit.HasFit ? fit.FalloffPer10Laps : 0f;
-        _memory.RecordSession(key[0], key[1], key[2], key[3], key[4], _eraPhase.Length > 0 ? _eraPhase : alz.asu.aF(), fuelPerLap, falloff, medianLap, _wearDebtS, pitLoss);
+        _memory.RecordSession(key[0], key[1], key[2], key[3], key[4], _sessionPhase.Length > 0 ? _sessionPhase : alz.asu.aF(), fuelPerLap, falloff, medianLap, _sessionBestLapS, pitLoss);
     }
 
     private static float Median(List<float> values)
@@ -177,7 +177,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private float LapTimeEstimateS(PlayerSection p)
     {
         // Upper median of dja when diq is set.
-        if (_pitArmed && _lapTimes.Count > 0) return _lapTimes.OrderBy(v => v).ElementAt(_lapTimes.Count / 2);
+        if (_lastLapOffTrack && _lapTimes.Count > 0) return _lapTimes.OrderBy(v => v).ElementAt(_lapTimes.Count / 2);
         float current = p.LastLapTimeMs > 0 ? p.LastLapTimeMs / 1000f : p.BestLapTimeMs / 1000f;
         if (current > 0f) return current;
         var c = _calibrationProfile;
@@ -187,7 +187,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
     private float FuelPerLapEstimate(PlayerSection p)
     {
-        if (!float.IsNaN(_candidateBaseline) && _candidateBaseline > 0f && p.Fuel > 0f) return Math.Max(0f, _candidateBaseline - p.Fuel);
+        if (!float.IsNaN(_stintStartFuel) && _stintStartFuel > 0f && p.Fuel > 0f) return Math.Max(0f, _stintStartFuel - p.Fuel);
         return 0f;
     }
 
@@ -199,18 +199,18 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         if (_isRace) return;
         // A lap count that goes backwards starts the history over.
-        if (p.CompletedLaps < _lastOptimisedLap) _excludedLaps.Clear();
-        if (p.CompletedLaps == _lastOptimisedLap) return;
-        _lastOptimisedLap = p.CompletedLaps;
+        if (p.CompletedLaps < _lastSummaryLap) _summaryLapTimesMs.Clear();
+        if (p.CompletedLaps == _lastSummaryLap) return;
+        _lastSummaryLap = p.CompletedLaps;
         if (p.LastLapTimeMs <= 0 || p.CompletedLaps < 1) return;
-        _excludedLaps.Add(p.LastLapTimeMs);
+        _summaryLapTimesMs.Add(p.LastLapTimeMs);
         // Speaks on the 4th, 8th, 12th recorded lap.
-        if (_excludedLaps.Count % 4 != 0 || p.BestLapTimeMs <= 0) return;
-        if (_eraPhase == alz.asu.dm() && Coaching && _lapCoach.HasReference) return;
-        int laps = _excludedLaps.Count;
+        if (_summaryLapTimesMs.Count % 4 != 0 || p.BestLapTimeMs <= 0) return;
+        if (_sessionPhase == alz.asu.dm() && Coaching && _lapCoach.HasReference) return;
+        int laps = _summaryLapTimesMs.Count;
         string best = VoiceLines.SpokenLapTime(p.BestLapTimeMs);
         string line;
-        if (_eraPhase == alz.asu.dN())
+        if (_sessionPhase == alz.asu.dN())
         {
             string timeLeft = p.SessionTimeLeft > 0f
                 ? alz.asu.OA() + (p.SessionTimeLeft / 60f).ToString(alz.asu.BZ()) + alz.asu.Oa()
@@ -221,7 +221,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             // Mean of the last three laps against the best. Laps of 92.4, 92.6 and 92.8 s against
             // 92.0 s give 0.6 s.
-            double off = (_excludedLaps.TakeLast(3).Average() - p.BestLapTimeMs) / 1000d;
+            double off = (_summaryLapTimesMs.TakeLast(3).Average() - p.BestLapTimeMs) / 1000d;
             string gap = off < 0.15 ? alz.asu.Od() : alz.asu.Oc() + VoiceLines.SecondsWords((float)off) + alz.asu.OD();
             line = $"{VoiceLines.NumberWords(laps)}{alz.asu.OE()}{best}{alz.asu.Ft()}{gap}{alz.asu.Oe()}";
         }
@@ -236,35 +236,35 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         if (!_isRace) return;
         string phase = snap.Session.Phase ?? alz.asu.I();
-        if (phase != _lastOptimiseCall)
+        if (phase != _lastStartPhase)
         {
-            if (phase == alz.asu.nr() && !_brainSpeakerMuted)
+            if (phase == alz.asu.nr() && !_formationCalled)
             {
-                _brainSpeakerMuted = true;
+                _formationCalled = true;
                 Announce(alz.asu.eB(), VoiceLines.FormationCall(p.Position));
             }
-            else if (phase == alz.asu.ns() && !_prevSpotterClear)
+            else if (phase == alz.asu.ns() && !_lightsCalled)
             {
-                _prevSpotterClear = true;
+                _lightsCalled = true;
                 Announce(alz.asu.eB(), VoiceLines.LightsCall());
             }
-            else if (phase == alz.asu.OF() && !_flatOutSuppressedByPitReq && p.CompletedLaps == 0)
+            else if (phase == alz.asu.OF() && !_greenCalled && p.CompletedLaps == 0)
             {
-                string previous = _lastOptimiseCall;
+                string previous = _lastStartPhase;
                 // Green is only called after a pre-start phase, so a session joined already at
                 // green stays silent.
                 if (previous == alz.asu.ns() || previous == alz.asu.nr() || previous == alz.asu.nS())
                 {
-                    _flatOutSuppressedByPitReq = true;
+                    _greenCalled = true;
                     _pit.Reset();
                     Announce(alz.asu.eB(), VoiceLines.GreenCall());
                 }
             }
-            _lastOptimiseCall = phase;
+            _lastStartPhase = phase;
         }
         // O keeps the last known position before the first lap completes, which the finish call
         // and debrief use as the grid slot.
-        if (p.CompletedLaps == 0 && p.Position > 0) _fuelMarginLaps = p.Position;
+        if (p.CompletedLaps == 0 && p.Position > 0) _gridPosition = p.Position;
     }
 
     /// <summary>Last-lap, finish and post-race debrief calls of a race.</summary>
@@ -273,42 +273,42 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (!_isRace) return;
         // While laps remain and the line has not been crossed under the chequered flag, any
         // earlier finish is undone so a later finish can still be spoken.
-        if (_lapsRemaining > 0 && !_fuelMarginTight)
+        if (_lapsRemaining > 0 && !_crossedUnderChequered)
         {
-            _optimiseArmed = false;
+            _finishCalled = false;
             if (_speaker is not null) _speaker.Window.RaceOver = false;
         }
-        if (_lastBrainHeadsUpAt is { } debriefAt && DateTime.Now >= debriefAt)
+        if (_debriefAt is { } debriefAt && DateTime.Now >= debriefAt)
         {
-            _lastBrainHeadsUpAt = null;
+            _debriefAt = null;
             Announce(alz.asu.eE(), VoiceLines.PostRaceDebrief(new PostRaceFacts(
-                p.Position, _fuelMarginLaps, p.BestLapTimeMs, p.CompletedLaps, _pit.StopsMade,
+                p.Position, _gridPosition, p.BestLapTimeMs, p.CompletedLaps, _pit.StopsMade,
                 _incidents.Count(e => e.Item1.PlayerInvolved),
                 _incidents.Count(e => !e.Item1.PlayerInvolved))));
         }
         bool chequered = snap.Session.Phase == alz.asu.BR() || p.Flag == alz.asu.BR();
         // o holds the lap count at the first sight of the chequered flag; below zero means it has
         // not been seen.
-        if (chequered && _lastBoxLap < 0) _lastBoxLap = p.CompletedLaps;
+        if (chequered && _chequeredLap < 0) _chequeredLap = p.CompletedLaps;
         // One last-lap call per race: on the lap counter reaching one without a chequered flag, or
         // on the lap where the chequered flag first showed, and only once at least one lap is
         // complete.
-        if (((_lapsRemaining == 1 && !chequered) || (chequered && p.CompletedLaps == _lastBoxLap)) && !_strategistFlatOut && !_optimiseArmed && p.CompletedLaps >= 1)
+        if (((_lapsRemaining == 1 && !chequered) || (chequered && p.CompletedLaps == _chequeredLap)) && !_lastLapCalled && !_finishCalled && p.CompletedLaps >= 1)
         {
-            _strategistFlatOut = true;
-            _lastBoxCallLap = p.CompletedLaps;
+            _lastLapCalled = true;
+            _lastLapCallLap = p.CompletedLaps;
             Announce(alz.asu.Ey(), VoiceLines.LastLapCall(p.Position, chequered));
         }
         // Crossing the line after the chequered flag is known only once the lap count passes o.
-        if (chequered && _lastBoxLap >= 0 && p.CompletedLaps > _lastBoxLap) _fuelMarginTight = true;
+        if (chequered && _chequeredLap >= 0 && p.CompletedLaps > _chequeredLap) _crossedUnderChequered = true;
         // The finish is spoken once, when the lap counter hits zero or the line is crossed under
         // the chequered flag.
-        if (!(_lapsRemaining == 0 || _fuelMarginTight) || _optimiseArmed) return;
-        _optimiseArmed = true;
-        Announce(alz.asu.FL(), VoiceLines.FinishCall(p.Position, _fuelMarginLaps));
+        if (!(_lapsRemaining == 0 || _crossedUnderChequered) || _finishCalled) return;
+        _finishCalled = true;
+        Announce(alz.asu.FL(), VoiceLines.FinishCall(p.Position, _gridPosition));
         if (_speaker is not null) _speaker.Window.RaceOver = true;
         // The debrief fires 20 s later, on a later pass through the check above.
-        _lastBrainHeadsUpAt = DateTime.Now.AddSeconds(20);
+        _debriefAt = DateTime.Now.AddSeconds(20);
     }
 
     // ---- pit lane ----
@@ -316,16 +316,16 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private void PitLaneCalls(PlayerSection p)
     {
         // Entering the lane rearms the speeding warning, so it can sound once per visit.
-        if (p.InPitLane && !_deferNoteShown)
+        if (p.InPitLane && !_pitEntrySeen)
         {
-            _staleFuel = false;
+            _speedingCalled = false;
             Announce(alz.asu.ec(), VoiceLines.PitEntryCall(p.PitLimiterOn));
         }
-        _deferNoteShown = p.InPitLane;
+        _pitEntrySeen = p.InPitLane;
         // Speeding means above 85 km/h with the limiter off, outside the box.
-        if (p.InPitLane && !p.PitLimiterOn && p.SpeedKmh > 85f && !_staleFuel && !p.InPitBox)
+        if (p.InPitLane && !p.PitLimiterOn && p.SpeedKmh > 85f && !_speedingCalled && !p.InPitBox)
         {
-            _staleFuel = true;
+            _speedingCalled = true;
             Announce(alz.asu.ee(), VoiceLines.PitSpeedingCall());
         }
     }
@@ -358,17 +358,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// the session brief unless a race is already under way. True once the player drives.</summary>
     private bool DrivingGate(TelemetrySnapshot snap, PlayerSection p)
     {
-        if (_pitMarginTight) return true;
+        if (_voiceReleased) return true;
         // Phase changes are still tracked while the voice is held, so the start calls keep their
         // order.
         RaceStartCalls(snap, p);
         // Speed must stay above 15 km/h for two seconds; dropping below restarts the wait.
         if (p.SpeedKmh > 15f)
         {
-            _pitRecUpdatedAt ??= DateTime.Now;
-            if (DateTime.Now - _pitRecUpdatedAt.Value >= TimeSpan.FromSeconds(2))
+            _movingSince ??= DateTime.Now;
+            if (DateTime.Now - _movingSince.Value >= TimeSpan.FromSeconds(2))
             {
-                _pitMarginTight = true;
+                _voiceReleased = true;
                 if (_speaker is not null) _speaker.HoldUntilDriving = false;
                 bool raceUnderway = false;
                 if (_isRace && p.CompletedLaps == 0)
@@ -383,9 +383,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
         else
         {
-            _pitRecUpdatedAt = null;
+            _movingSince = null;
         }
-        if (!_pitMarginTight)
+        if (!_voiceReleased)
         {
             if (_speaker is not null) _speaker.HoldUntilDriving = true;
             return false;
@@ -407,7 +407,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         bool wetTyres = p.Tyres.Compound.Contains(alz.asu.Nh(), StringComparison.OrdinalIgnoreCase)
                         || p.Tyres.RainTyres > 0;
         var brief = new VoiceLines.SessionBrief(
-            Phase: _eraPhase, Track: s.TrackName ?? alz.asu.I(),
+            Phase: _sessionPhase, Track: s.TrackName ?? alz.asu.I(),
             TotalLaps: timed ? s.TotalLaps : 0,
             MinutesLeft: s.SessionTimeLeft > 60f && !timed ? (int)(s.SessionTimeLeft / 60f) : 0,
             LapsLeft: timed ? Math.Max(0, s.TotalLaps - p.CompletedLaps) : 0, CompletedLaps: p.CompletedLaps, Position: p.Position,
@@ -415,10 +415,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
             TrackStatus: p.TrackStatus ?? alz.asu.I(), OnWets: wetTyres,
             FuelLaps: fpl > 0 && p.Fuel > 0 ? p.Fuel / fpl : 0f,
             Compound: p.Tyres.Compound ?? alz.asu.I(), RainIn10Min: s.RainIn10Min, RainIn30Min: s.RainIn30Min);
-        this._lastStayOutLap = s.RainIn10Min; _lastStayOutCallLap = s.RainIn30Min;   // the brief spoke the first values; the forecast alert must not repeat them
+        this._lastRainIn10 = s.RainIn10Min; _lastRainIn30 = s.RainIn30Min;   // the brief spoke the first values; the forecast alert must not repeat them
         string line = VoiceLines.SessionBriefing(brief);
         if (line.Length == 0) return;
-        _lastBoxCall = DateTime.Now;   // lower-priority lines hold back while the brief is fresh
+        _lastBriefAt = DateTime.Now;   // lower-priority lines hold back while the brief is fresh
         Announce(alz.asu.ef(), line);
     }
 
@@ -430,24 +430,24 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (new10 < 0 && new30 < 0) return;    // no forecast data
         // An unchanged forecast clears any pending change, so a flicker that resolves is never
         // spoken.
-        if (new10 == this._lastStayOutLap && new30 == _lastStayOutCallLap)
+        if (new10 == this._lastRainIn10 && new30 == _lastRainIn30)
         {
-            _lastStayOutCall = DateTime.MinValue;
+            _forecastChangeSeenAt = DateTime.MinValue;
             return;
         }
         // Hold the FIRST change of a streak and need it to persist before announcing —
         // if it's a flicker it resolves back and nothing is said.
         // The brief seeds last-seen WITHOUT announcing, so a forecast already standing when the
         // car goes live is never spoken late.
-        if (_lastStayOutCall == DateTime.MinValue)
+        if (_forecastChangeSeenAt == DateTime.MinValue)
         {
-            _lastStayOutCall = DateTime.Now;
+            _forecastChangeSeenAt = DateTime.Now;
             return;
         }
         // A change must stand for 10 s before it is spoken; reverting sooner resets the hold at
         // the unchanged check.
-        if (DateTime.Now - _lastStayOutCall < TimeSpan.FromSeconds(10)) return;
-        _lastStayOutCall = DateTime.MinValue;
+        if (DateTime.Now - _forecastChangeSeenAt < TimeSpan.FromSeconds(10)) return;
+        _forecastChangeSeenAt = DateTime.MinValue;
         bool wet = snap.Session.Weather == alz.asu.fT() || !(p.RainIntensity < 2);
         bool wetTyres = p.Tyres.Compound.Contains(alz.asu.Nh(), StringComparison.OrdinalIgnoreCase) || p.Tyres.RainTyres > 0;
         int? boxLap = null;
@@ -464,10 +464,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
             }
         }
         // With no earlier forecast on record the first values are stored without a call.
-        string line = this._lastStayOutLap < 0 && _lastStayOutCallLap < 0
+        string line = this._lastRainIn10 < 0 && _lastRainIn30 < 0
             ? alz.asu.I()
-            : VoiceLines.RainForecastCall(new10, new30, this._lastStayOutLap, _lastStayOutCallLap, wet, _isRace, boxLap);
-        this._lastStayOutLap = new10; _lastStayOutCallLap = new30;
+            : VoiceLines.RainForecastCall(new10, new30, this._lastRainIn10, _lastRainIn30, wet, _isRace, boxLap);
+        this._lastRainIn10 = new10; _lastRainIn30 = new30;
         if (line.Length > 0) Announce(alz.asu.eg(), line);
     }
 
@@ -479,7 +479,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         if (_speaker is null) return;
         // Lines of this priority are dropped within 30 s of the brief.
-        if (priority == alz.asu.EX() && DateTime.Now - _lastBoxCall < TimeSpan.FromSeconds(30)) return;
-        _speaker.Speak(priority, text, BuildContextLine(), _eraPhase, alz.asu.I());
+        if (priority == alz.asu.EX() && DateTime.Now - _lastBriefAt < TimeSpan.FromSeconds(30)) return;
+        _speaker.Speak(priority, text, BuildContextLine(), _sessionPhase, alz.asu.I());
     }
 }

@@ -20,11 +20,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
 
         StrategyEngineState core = State;
-        var parts = new List<string> { _eraPhase, alz.asu.ms() + core.CompletedLaps };
+        var parts = new List<string> { _sessionPhase, alz.asu.ms() + core.CompletedLaps };
         var secondary = new List<string>();
         var status = new List<string>();
 
-        if (_eraPhase == alz.asu.ac())
+        if (_sessionPhase == alz.asu.ac())
         {
             parts.Add(alz.asu.mT() + core.Position + alz.asu.mt() + core.TotalDrivers);
             if (player.GapAhead > 0f) secondary.Add(alz.asu.mU() + player.GapAhead.ToString(alz.asu.Ho()) + alz.asu.mu());
@@ -55,7 +55,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (State.Candidates.Count > 0)
             parts.Add(alz.asu.Oi() + string.Join(alz.asu.OJ(), State.Candidates.Take(3).Select(c => c.Name)));
         string note;
-        lock (_sync) note = _lastSpokenCall;
+        lock (_sync) note = _adviceNote;
         if (!string.IsNullOrEmpty(note))
             parts.Add(note);
 
@@ -70,7 +70,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         int laps = snapshot.Player.CompletedLaps;
         // At most one request per completed lap.
-        if (laps == this._lastSpokenLap)
+        if (laps == this._lastStrategistRequestLap)
             return;
         if (callKind != alz.asu.w() && callKind != alz.asu.W() && callKind != alz.asu.x() && callKind != alz.asu.Ff() && callKind != alz.asu.Ew() && callKind != alz.asu.fr())
             return;
@@ -81,7 +81,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         // The lap is claimed only after every guard passes, so a rejected kind or a busy writer
         // does not use up this lap's single request.
-        _lastSpokenLap = laps;
+        _lastStrategistRequestLap = laps;
         int? lastStopLap = _pit.StopsMade > 0 ? _pit.Visits.Last(visit => visit.IsRealStop).Lap : (int?)null;
         // Laps since the last real stop, never negative. For example, lap 12 with a stop on lap 8
         // gives 4.
@@ -91,13 +91,13 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             // Clearing dfx makes the outcome join the note only once. It runs under the same lock
             // BuildAdviceNote reads with.
-            string outcome = EngineerWriter.AdviceOutcome(_playedCategory, _playedStep, _pit.StopsMade, lastStopLap, laps);
+            string outcome = EngineerWriter.AdviceOutcome(_advisedLap, _stopsAtAdvice, _pit.StopsMade, lastStopLap, laps);
             if (outcome.Length > 0)
             {
-                _lastSpokenCall = _lastFuelCall + alz.asu.Oj() + outcome;
-                _playedCategory = null;
+                _adviceNote = _lastStrategistLine + alz.asu.Oj() + outcome;
+                _advisedLap = null;
             }
-            note = _lastSpokenCall;
+            note = _adviceNote;
         }
         PlayerSection? live = _player;
         EngineerWriter.StrategistRequest request = new(
@@ -116,7 +116,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             paceNote,
             candidates.Take(3).Select(c => new EngineerWriter.StrategistCandidate(c.Stops, c.Stints, c.Time, c.Delta)).ToList(),
             live != null
-                ? StatusLine(_eraPhase, live, State)
+                ? StatusLine(_sessionPhase, live, State)
                 : alz.asu.I(),
             speaker.RecentlySpoken(),
             note,
@@ -143,12 +143,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string line = EngineerWriter.StrategistLine(answer, request);
         lock (_sync)
         {
-            _lastCallKey = line;
-            _lastCallLap = request.CompletedLap;
-            _playedCategory = answer.BoxLap;
-            _playedStep = pitted;
-            _lastFuelCall = line;
-            _lastSpokenCall = line;
+            _strategistText = line;
+            _strategistLap = request.CompletedLap;
+            _advisedLap = answer.BoxLap;
+            _stopsAtAdvice = pitted;
+            _lastStrategistLine = line;
+            _adviceNote = line;
         }
         if (line.Length > 0) Announce(request.EngineCallKind, line);
     }
@@ -158,10 +158,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // A combined lateral and longitudinal load of 3.5 g or more counts only above 40 km/h
         // outside the pit lane. For example, (3, 2) gives √13 ≈ 3.61, which counts.
         if (player.AccG is {Length: >= 2} g && !player.InPitLane && player.SpeedKmh >= 40f && MathF.Sqrt(g[0] * g[0] + g[1] * g[1]) >= 3.5f)
-            _lastDamageValue = seconds;
+            _lastHardCorneringS = seconds;
 
         // -1 while dhs is negative.
-        return _lastDamageValue < 0 ? -1 : (float)(seconds - _lastDamageValue);
+        return _lastHardCorneringS < 0 ? -1 : (float)(seconds - _lastHardCorneringS);
     }
     private void LogDamageChange(Talredex.Telemetry.Snapshot.PlayerSection player)
     {
@@ -206,35 +206,35 @@ public sealed partial class LiveStrategyEngine : IDisposable
         bool repeatAllowed = false;
         // An urgent call with an unchanged key may repeat after 30 s, at most twice, since q
         // counts 0→1→2 and resets only when the key changes.
-        if (SpeechGate.IsUrgent(State.CallKind) && key == _remoteCandidateKey && (now - _lastRemoteUpdate).TotalSeconds >= 30 && _urgentRepeats < 2)
+        if (SpeechGate.IsUrgent(State.CallKind) && key == _announcedKey && (now - _lastAnnounceTime).TotalSeconds >= 30 && _urgentRepeats < 2)
             repeatAllowed = true;
 
         if (repeatAllowed)
             _urgentRepeats++;
-        else if (key != _remoteCandidateKey)
+        else if (key != _announcedKey)
             _urgentRepeats = 0;
 
         if (!force && !repeatAllowed)
         {
-            bool gapElapsed = (now - _lastRemoteUpdate).TotalMilliseconds >= 5000;
+            bool gapElapsed = (now - _lastAnnounceTime).TotalMilliseconds >= 5000;
             // Without force or an urgent repeat, a call matching the current or previous key is
             // dropped within 5 s, and one matching the current key is dropped after that too. This
             // stops two alternating calls from flip-flopping, while the previous key may speak
             // again after 5 s.
-            if ((!gapElapsed && (key == _remoteCandidateKey || key == _remoteCandidateText)) || (gapElapsed && key == _remoteCandidateKey))
+            if ((!gapElapsed && (key == _announcedKey || key == _previousAnnouncedKey)) || (gapElapsed && key == _announcedKey))
                 return;
         }
 
         // dhl takes the old key only on a change, so the current and previous keys always differ.
-        if (key != _remoteCandidateKey)
+        if (key != _announcedKey)
         {
-            _remoteCandidateText = _remoteCandidateKey;
-            _remoteCandidateKey = key;
+            _previousAnnouncedKey = _announcedKey;
+            _announcedKey = key;
         }
 
         // The time is stamped even if speech is later suppressed by override or replay, so the 5 s
         // and 30 s gaps count from this attempt.
-        _lastRemoteUpdate = now;
+        _lastAnnounceTime = now;
         bool replaying = false;
         if (State.CallKind == alz.asu.w())
         {
@@ -251,7 +251,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         // Speech is skipped here, but the call log and dkg below still run.
         if (_speaker != null && !State.OverrideActive && !replaying && (_isRace || !VoiceLines.IsRaceOnly(State.CallKind)) && (State.CallKind != alz.asu.EV() || !_hasDriven))
-            _speaker.Speak(State.CallKind, State.CallMessage, BuildContextLine(), _eraPhase, alz.asu.I());
+            _speaker.Speak(State.CallKind, State.CallMessage, BuildContextLine(), _sessionPhase, alz.asu.I());
 
         if (_log != null && State.GameId != alz.asu.I())
             _log.LogCall(State.GameId, State.CompletedLaps, State.CallKind, State.CallMessage, State.ConfidenceText);
@@ -290,9 +290,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // Each blue-flag sighting pushes the shared 6 s hold forward. BuildTrackState extends the
         // same deadline.
         if (_carCondition.BlueFlag)
-            _lastCautionCall = DateTime.Now.AddSeconds(6);
+            _blueFlagHoldUntil = DateTime.Now.AddSeconds(6);
 
-        if (DateTime.Now < _lastCautionCall)
+        if (DateTime.Now < _blueFlagHoldUntil)
             return new StrategyCall(alz.asu.eD(), alz.asu.Oq());
 
         if (_carCondition.Overheating)
@@ -361,10 +361,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private Minotra.Domain.Strategy.Brain.TrackState BuildTrackState(Talredex.Telemetry.Snapshot.TelemetrySnapshot snapshot, Talredex.Telemetry.Snapshot.PlayerSection player, int position, bool finished)
     {
         if (_carCondition.BlueFlag)
-            _lastCautionCall = DateTime.Now.AddSeconds(6);
+            _blueFlagHoldUntil = DateTime.Now.AddSeconds(6);
 
         string sessionType = snapshot.Session.Phase ?? alz.asu.I();
-        return new Minotra.Domain.Strategy.Brain.TrackState(sessionType, string.Equals(player.Flag, alz.asu.Oz(), StringComparison.OrdinalIgnoreCase), DateTime.Now < _lastCautionCall, _isRace && !finished && sessionType == alz.asu.BR(), _isRace && !finished && position == 1 && player.CompletedLaps > 0);
+        return new Minotra.Domain.Strategy.Brain.TrackState(sessionType, string.Equals(player.Flag, alz.asu.Oz(), StringComparison.OrdinalIgnoreCase), DateTime.Now < _blueFlagHoldUntil, _isRace && !finished && sessionType == alz.asu.BR(), _isRace && !finished && position == 1 && player.CompletedLaps > 0);
     }
     private Minotra.Domain.Strategy.Brain.PenaltyState BuildPenaltyState(Talredex.Telemetry.Snapshot.PlayerSection player, Minotra.Domain.Strategy.PenaltyInfo penalty)
     {
@@ -418,7 +418,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (_carCondition.Detached) return alz.asu.oh();
         if (_carCondition.BlueFlag) return alz.asu.ep();
         if (_carCondition.Overheating) return alz.asu.oH();
-        if (DateTime.Now < _lastConditionCheck) return alz.asu.og();
+        if (DateTime.Now < _offTrackWarningUntil) return alz.asu.og();
         return alz.asu.I();
     }
     private StrategyCall BuildFuelCall(PlayerSection player, float fuelPerLap, int lapsLeft)
@@ -433,7 +433,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // For example, a 42.3 finish figure with 20 in the tank needs 22.3. With max 60 the room
         // is 40 and the call says 23. With max 35 the room is 15, the call reports the room and
         // diu becomes 1.
-        float needed = Minotra.Domain.Strategy.LiveStrategyMath.FuelToFinish(lapsLeft, fuelPerLap, _lapSeconds) - player.Fuel;
+        float needed = Minotra.Domain.Strategy.LiveStrategyMath.FuelToFinish(lapsLeft, fuelPerLap, _fuelReserve) - player.Fuel;
         // When MaxFuel is unknown the room is unlimited, so the tank-too-small branch cannot fire.
         float room = player.MaxFuel > 0f ? player.MaxFuel - player.Fuel : float.MaxValue;
         // diu is set before the early returns, so every call with a usable estimate refreshes it.

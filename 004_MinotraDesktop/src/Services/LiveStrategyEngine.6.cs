@@ -58,29 +58,29 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// <summary>Every game's rules, for when the game changes.</summary>
     public Dictionary<string, RaceRules> RulesByGame
     {
-        get => _rulesBySlug;
-        set => _rulesBySlug = value;
+        get => _rulesByGame;
+        set => _rulesByGame = value;
     }
 
     /// <summary>Persists the stored rules.</summary>
     public Action SaveRules
     {
-        get => _brainRetarget;
-        set => _brainRetarget = value;
+        get => _saveRules;
+        set => _saveRules = value;
     }
 
     /// <summary>The game the rules belong to.</summary>
-    public string RulesGame => _lastBrainCall;
+    public string RulesGame => _rulesGame;
 
     /// <summary>Replaces the rules outright, and makes sure they are the ones stored for this game.</summary>
     public void SetRules(RaceRules rules)
     {
         Rules = rules;
-        _lastScoreTime = DateTime.MinValue;
+        _lastRecompute = DateTime.MinValue;
         // Stored and saved only when the game is known and a store has been set.
-        if (RulesByGame != null && _lastBrainCall.Length > 0)
+        if (RulesByGame != null && _rulesGame.Length > 0)
         {
-            RulesByGame[_lastBrainCall] = rules;
+            RulesByGame[_rulesGame] = rules;
             SaveRules?.Invoke();
         }
     }
@@ -90,10 +90,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         // An empty or unchanged game keeps the current rules, so rules set by SetRules aren't
         // replaced on every frame.
-        if (game.Length == 0 || game == _lastBrainCall)
+        if (game.Length == 0 || game == _rulesGame)
             return;
 
-        _lastBrainCall = game;
+        _rulesGame = game;
         Rules = RulesByGame != null && RulesByGame.TryGetValue(game, out var stored)
             ? stored
             : RaceRules.Default;
@@ -161,8 +161,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         // The last argument is 0.75 when saving was on last frame and 0.5 otherwise, so the state
         // keeps to one side near the boundary instead of flipping every frame.
-        var save = FinishFuel.SaveToFlag(laps, fuel, fuelPerLap, margin, _flatOutActive ? 0.75f : 0.5f);
-        _flatOutActive = save.HasValue;
+        var save = FinishFuel.SaveToFlag(laps, fuel, fuelPerLap, margin, _savingToFlag ? 0.75f : 0.5f);
+        _savingToFlag = save.HasValue;
         return save;
     }
 
@@ -189,17 +189,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // The name counts as reported only when the game gives a driver index too; otherwise the
         // remembered driver is used.
         var reported = snap.Player.DriverIndex >= 0 && driver.Length > 0;
-        if (!reported && _lastIncidentCall.Length > 0)
-            driver = _lastIncidentCall;
+        if (!reported && _seatedDriver.Length > 0)
+            driver = _seatedDriver;
 
         // When the game doesn't report who is driving, a swap due within a lap is held until a
         // stop beyond the count at that moment, and then the next driver is taken as seated.
         if (_pendingSwap is { } pending && _pit.StopsMade > pending.Item3)
         {
-            _lastIncidentCall = pending.Item2;
+            _seatedDriver = pending.Item2;
             _pendingSwap = null;
             if (!reported)
-                driver = _lastIncidentCall;
+                driver = _seatedDriver;
         }
 
         // Counts as driving when out of the pit lane or moving above 1 km/h.
@@ -224,13 +224,13 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         // Only ever grows, so it holds the most time left seen this session and isn't thrown off
         // by the clock counting down.
-        _lastPitPredictedS = Math.Max(_lastPitPredictedS, left);
+        _maxTimeLeftS = Math.Max(_maxTimeLeftS, left);
         // The session clock must agree with the rotation's length to within 300 s or 5% of it,
         // whichever is larger. For a 6 h rotation (21600 s) that is 1080 s; for a 1 h rotation 5%
         // is only 180 s, so 300 s applies.
-        if (Math.Abs(_lastPitPredictedS - total) > Math.Max(300.0, total * 0.05))
+        if (Math.Abs(_maxTimeLeftS - total) > Math.Max(300.0, total * 0.05))
         {
-            ExplainRotation(alz.asu.oy() + _lastPitPredictedS.ToString(alz.asu.BZ()) + alz.asu.oZ() + total.ToString(alz.asu.BZ()) + alz.asu.oz() + alz.asu.PA());
+            ExplainRotation(alz.asu.oy() + _maxTimeLeftS.ToString(alz.asu.BZ()) + alz.asu.oZ() + total.ToString(alz.asu.BZ()) + alz.asu.oz() + alz.asu.PA());
             return null;
         }
 
@@ -249,8 +249,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// <summary>Why the rotation can't be followed with the driver in the seat. Null when it can.</summary>
     public string RotationMismatch
     {
-        get => _flatOutTrigger;
-        private set => _flatOutTrigger = value;
+        get => _rotationMismatch;
+        private set => _rotationMismatch = value;
     }
 
     void ExplainRotation(string reason)
@@ -268,8 +268,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// </summary>
     public IReadOnlyList<string>? AutoAdoptedLineup
     {
-        get => _driverNames;
-        private set => _driverNames = value;
+        get => _autoAdoptedLineup;
+        private set => _autoAdoptedLineup = value;
     }
 
     void AdoptRotation(TelemetrySnapshot snap, DriverRotation rot)
@@ -319,7 +319,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             if (entry.IsPlayer || entry.PitStatus == alz.asu.Pc())
                 continue;
-            if (_raceStarted && own != null && entry.ClassName != own.ClassName)
+            if (_byClass && own != null && entry.ClassName != own.ClassName)
                 continue;
 
             var prediction = _opponentTracker.Predictions.FirstOrDefault(pr => pr.DriverName == entry.DriverName);
@@ -335,7 +335,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     // the position in class when racing by class and the field reports it, else the overall one
     int ClassPosition(TelemetrySnapshot snap, PlayerSection player)
     {
-        if (_raceStarted && snap.Opponents?.Entries.FirstOrDefault(e => e.IsPlayer) is { PositionInClass: > 0 } own)
+        if (_byClass && snap.Opponents?.Entries.FirstOrDefault(e => e.IsPlayer) is { PositionInClass: > 0 } own)
             return own.PositionInClass;
         return player.Position;
     }
@@ -343,7 +343,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     // the gap to the car ahead, in class when racing by class
     float GapAhead(TelemetrySnapshot snap, PlayerSection player)
     {
-        if (!_raceStarted)
+        if (!_byClass)
             return player.GapAhead;
 
         var own = snap.Opponents?.Entries.FirstOrDefault(e => e.IsPlayer);

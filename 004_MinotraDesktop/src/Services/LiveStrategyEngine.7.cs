@@ -95,8 +95,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // Spins never set these flags; the second one needs LapFrac of 0.85 or more.
         if (inc.Impact != ImpactKind.Spin)
         {
-            _pitVisitOpen = true;
-            if (inc.LapFrac >= 0.85f) _pitVisitCounts = true;
+            _offTrackThisLap = true;
+            if (inc.LapFrac >= 0.85f) _offTrackCarriesOver = true;
         }
         _incidentFollowUpAt = DateTime.MinValue;
 
@@ -185,7 +185,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
        ============================================================= */
     private void UpdateRadar(TelemetrySnapshot t, PlayerSection p)
     {
-        bool spotterOn = _speaker != null && _speaker.RolesFor(_eraPhase).HasFlag(RadioRole.Spotter);
+        bool spotterOn = _speaker != null && _speaker.RolesFor(_sessionPhase).HasFlag(RadioRole.Spotter);
         bool placed = Math.Abs(p.PosX) > 0.1 || Math.Abs(p.PosZ) > 0.1;
         OpponentSection opp = t.Opponents;
         if (!spotterOn || !placed || p.InPitLane || p.SpeedKmh < 30f || opp == null || opp.IsStale)
@@ -325,7 +325,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         int needStops = -1; float topUp = 0f;
         if (_isRace && r > 0 && per > 0 && p.MaxFuel > 0)
         {
-            float need = LiveStrategyMath.FuelToFinish(r, per, _lapSeconds);
+            float need = LiveStrategyMath.FuelToFinish(r, per, _fuelReserve);
             if (need <= p.MaxFuel) { needStops = 0; topUp = Math.Max(0, need - p.Fuel); }
             else
             {
@@ -336,7 +336,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
         var fit = _tyreModel.Fit();
         return new VoiceLines.PitTalkFacts(
-            _eraPhase, p.Position, r,
+            _sessionPhase, p.Position, r,
             s.SessionTimeLeft > 60 ? (int)(s.SessionTimeLeft / 60f) : 0,
             _pit.StopsMade + 1, needStops, topUp,
             Rules.RefuelAllowed, _cleanLaps >= 2 ? PtPaceRef(p).GetValueOrDefault() : 0f,
@@ -346,7 +346,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             per, OffLapsExcluded,
             "",
             VoiceLines.ForecastWords(s.RainIn10Min, s.RainIn30Min,
-                p.RainIntensity > 0, _eraPhase))
+                p.RainIntensity > 0, _sessionPhase))
         {
             GapAhead = _isRace && p.Position > 1 ? _ptGapAheadAtIn : 0f,
             GapBehind = _isRace ? _ptGapBehindAtIn : 0f,
@@ -381,7 +381,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private void SpeakPosition(Talredex.Telemetry.Snapshot.TelemetrySnapshot t, Talredex.Telemetry.Snapshot.PlayerSection p, DegradationFit fit, float? fuelPlanLocal, int? lapsLocal, PenaltyInfo penalty)
     {
         _isRace = PitWallViewModel.IsRace(t);
-        _eraPhase = EngineerWriter.PhaseOf(t.Session.SessionType, _isRace);
+        _sessionPhase = EngineerWriter.PhaseOf(t.Session.SessionType, _isRace);
         _player = p;
         if (_speaker == null) return;
         if (!DrivingGate(t, p)) return;

@@ -27,29 +27,29 @@ public sealed partial class LiveStrategyEngine : IDisposable
         float left = s.Session.SessionTimeLeft > 0 ? s.Session.SessionTimeLeft : P.SessionTimeLeft;
         // The flag latches once the clock has been seen above zero, so a session whose clock never
         // ran is not declared over by a zero reading.
-        if (left > 0) _strategistStrikeExhausted = true;
+        if (left > 0) _sessionClockSeen = true;
 
         // The game's own flag or phase ends it; a timed session also ends once
         // its clock, seen running, has run out.
         bool over = s.Session.Phase == alz.asu.BR()
                  || P.Flag == alz.asu.BR()
-                 || (_strategistStrikeExhausted && left <= 0);
+                 || (_sessionClockSeen && left <= 0);
 
         // The lap count is stored before the returns below, so a crossing made in the pit lane is
         // used up and not replayed on a later tick.
-        bool newLap = P.CompletedLaps != _lastPositionCallLap;
-        _lastPositionCallLap = P.CompletedLaps;
-        if (!newLap || P.InPitLane || _pitRequested) return;
+        bool newLap = P.CompletedLaps != _lastSessionCallLap;
+        _lastSessionCallLap = P.CompletedLaps;
+        if (!newLap || P.InPitLane || _sessionEndCalled) return;
 
         if (over)
         {
-            _pitRequested = true;
+            _sessionEndCalled = true;
             bool won = Classify(s) == alz.asu.Ne();
             Announce(alz.asu.eH(), VoiceLines.SessionEndCall(won, P.Position, P.BestLapTimeMs));
         }
-        else if (!_pitServed && left > 0 && PtPaceRef(P) is float need && left < need)
+        else if (!_sessionLastLapCalled && left > 0 && PtPaceRef(P) is float need && left < need)
         {
-            _pitServed = true;
+            _sessionLastLapCalled = true;
             Announce(alz.asu.Ey(), VoiceLines.SessionLastLapCall(Classify(s) == alz.asu.Ne()));
         }
     }
@@ -61,15 +61,15 @@ public sealed partial class LiveStrategyEngine : IDisposable
         DateTime now = DateTime.Now;
         // Called only on the change to this flag, only when the game gives no yellow sectors or
         // distance, and at most every 20 s.
-        if (!P.InPitLane && P.Flag == alz.asu.BQ() && _lastRivalKey != alz.asu.BQ()
+        if (!P.InPitLane && P.Flag == alz.asu.BQ() && _lastFlag != alz.asu.BQ()
             && s.Session.YellowSectors.Length == 0 && s.Session.YellowDistanceM < 0
-            && now - _lastConditionTime >= TimeSpan.FromSeconds(20) && !OwnIncident)
+            && now - _lastYellowCallTime >= TimeSpan.FromSeconds(20) && !OwnIncident)
         {
             Announce(alz.asu.Fk(), VoiceLines.YellowFlagShown());
-            _lastConditionTime = now;
+            _lastYellowCallTime = now;
         }
         // The previous flag is updated on every tick, so the change is found on the next one.
-        _lastRivalKey = P.Flag;
+        _lastFlag = P.Flag;
 
         // The speed tracker is fed before the early returns so its readings stay current;
         // TickCount64 is monotonic, unlike the wall clock.
@@ -118,12 +118,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
     string CoachMood => CoachStyle.Normalize(_speaker?.Writer?.Mood);
 
     /// <summary>The session phase the engineer is working to.</summary>
-    public string Phase => _eraPhase;
+    public string Phase => _sessionPhase;
 
     /// <summary>Is the coach up to speaking in this phase? The radio must be on,
     /// the coach role set for the phase, and the voice not silenced.</summary>
     bool Coaching => _speaker is { Enabled: true }
-        && _speaker.RolesFor(_eraPhase).HasFlag(RadioRole.Coach)
+        && _speaker.RolesFor(_sessionPhase).HasFlag(RadioRole.Coach)
         && _speaker.Window.Level != Chattiness.Silent;
 
     /// <summary>Where a track+car+game's coach notes live on disk.</summary>
@@ -137,16 +137,16 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string car = s.Opponents?.Entries.FirstOrDefault(e => e.IsPlayer)?.CarModel ?? alz.asu.I();
         string track = LapCoach.KeyFor(s.GameId, s.Session.TrackName ?? alz.asu.I(),
                                        s.Session.TrackConfiguration ?? alz.asu.I(), car);
-        if (track != _lastCoachTip)
+        if (track != _coachKey)
         {
             // A new key is adopted only once the track name is known; until then the old key and
             // its state stay.
             if ((s.Session.TrackName ?? alz.asu.I()).Length > 0)
             {
                 // A new track+car+game: start over and restore its saved reference lap.
-                _lastCoachTip = track;
+                _coachKey = track;
                 _lapCoach.Reset();
-                _coachAdvice = null; _coachStrikes = 0; _brainMuteRequested = false; _lastLapNum = 0;
+                _coachAdvice = null; _coachStrikes = 0; _coachIntroduced = false; _lastProgressCleanLaps = 0;
                 string notesPath = CoachNotesPath(track);
                 if (_lapCoach.ImportReference(LapCoach.Load(notesPath)))
                     Telemetry.Core.AppLog.Info(alz.asu.pB() + _lapCoach.ReferenceLapS.ToString(alz.asu.iS()) + alz.asu.pb() + track);
@@ -154,12 +154,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
         LapReview? review = _lapCoach.Sample(P.CompletedLaps, frac, P.CurrentLapTimeMs, P.SpeedKmh, P.Gas, P.Brake,
             P.WheelsOffTrack > 2, P.InPitLane, s.Session.TrackLengthM);
-        if (_lapCoach.ReferenceChanged && _lastCoachTip.Length > 0)
+        if (_lapCoach.ReferenceChanged && _coachKey.Length > 0)
         {
             var notes = _lapCoach.ExportReference();
             if (notes is not null)
             {
-                string notesPath = CoachNotesPath(_lastCoachTip);
+                string notesPath = CoachNotesPath(_coachKey);
                 // The write is not awaited, so the tick never waits on the disk.
                 _ = System.Threading.Tasks.Task.Run(() => LapCoach.Save(notesPath, notes));
             }
@@ -172,9 +172,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
 
         // Introduce the coach once, when the car first moves on a known track.
-        if (!_brainMuteRequested && P.SpeedKmh > 30 && _lastCoachTip.Length > 0)
+        if (!_coachIntroduced && P.SpeedKmh > 30 && _coachKey.Length > 0)
         {
-            _brainMuteRequested = true;
+            _coachIntroduced = true;
             string refSpoken = _lapCoach.HasReference
                 ? alz.asu.pc() + VoiceLines.SpokenLapTime((int)(_lapCoach.ReferenceLapS * 1000)) + alz.asu.pD()
                 : alz.asu.pC();
@@ -182,7 +182,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 CoachStyle.Wrap(CoachMood, alz.asu.Jm(), refSpoken),
                 alz.asu.pd() + (_lapCoach.HasReference
                     ? alz.asu.pe() + _lapCoach.ReferenceLapS.ToString(alz.asu.iS()) + alz.asu.pF()
-                    : alz.asu.pE()), _eraPhase,
+                    : alz.asu.pE()), _sessionPhase,
                 _lapCoach.HasReference
                     ? alz.asu.pG() + _lapCoach.ReferenceLapS.ToString(alz.asu.iS()) + alz.asu.pg()
                     : alz.asu.pf());
@@ -204,10 +204,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
         bool sameSpot = _coachAdvice?.Corner == live.Corner.Number;
         // A new corner gets one live call per lap; more advice on the same corner as the last one
         // is not limited.
-        if (!sameSpot && _lastPaceLap == lap) return;  // one live call a lap, then the debrief's turn
-        if (!sameSpot) _lastPaceLap = lap;
+        if (!sameSpot && _lastLiveCoachLap == lap) return;  // one live call a lap, then the debrief's turn
+        if (!sameSpot) _lastLiveCoachLap = lap;
 
-        _speaker.Speak(alz.asu.ea(), advice.Spoken, alz.asu.pH() + CoachMood + alz.asu.ph(), _eraPhase, advice.Facts);
+        _speaker.Speak(alz.asu.ea(), advice.Spoken, alz.asu.pH() + CoachMood + alz.asu.ph(), _sessionPhase, advice.Facts);
     }
 
     private void VoiceLapCall(LapReview review)
@@ -215,13 +215,13 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string mood = CoachMood;
         CoachProgress? progress = _lapCoach.Progress();
         // Every four clean laps, a progress read takes the place of the lap debrief.
-        if (progress is not null && _lapCoach.CleanLaps >= _lastLapNum + 4)
+        if (progress is not null && _lapCoach.CleanLaps >= _lastProgressCleanLaps + 4)
         {
-            _lastLapNum = _lapCoach.CleanLaps;
+            _lastProgressCleanLaps = _lapCoach.CleanLaps;
             var push = LapCoach.ProgressAdvice(progress, mood);
             // A logging failure is swallowed so it cannot stop the spoken call.
             try { _log?.LogCall(State.GameId, review.Lap, alz.asu.eI(), push.Facts, alz.asu.I()); } catch { }
-            _speaker!.Speak(alz.asu.eI(), push.Spoken, PackageReview(review, push.Facts, progress), _eraPhase, push.Facts);
+            _speaker!.Speak(alz.asu.eI(), push.Spoken, PackageReview(review, push.Facts, progress), _sessionPhase, push.Facts);
             return;
         }
 
@@ -241,7 +241,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                     CoachStyle.Wrap(mood, alz.asu.Kj(), lab),
                     PackageReview(review, alz.asu.pJ() + review.IdealS.ToString(alz.asu.iS()) + alz.asu.pj()
                         + review.ReferenceS.ToString(alz.asu.iS()) + alz.asu.pF(), progress),
-                    _eraPhase, alz.asu.pK() + review.IdealS.ToString(alz.asu.iS()) + alz.asu.pk()
+                    _sessionPhase, alz.asu.pK() + review.IdealS.ToString(alz.asu.iS()) + alz.asu.pk()
                         + review.ReferenceS.ToString(alz.asu.iS()) + alz.asu.pL() + alz.asu.pl()
                         + string.Join(alz.asu.HK(), review.Corners.OrderByDescending(c => c.LostS).Take(2).Select(LapCoach.NameCorner))
                         + alz.asu.Cx());
@@ -258,7 +258,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
 
         try { _log?.LogCall(State.GameId, review.Lap, alz.asu.eI(), advice.Facts, alz.asu.I()); } catch { }
-        _speaker!.Speak(alz.asu.eI(), advice.Spoken, PackageReview(review, advice.Facts, progress), _eraPhase,
+        _speaker!.Speak(alz.asu.eI(), advice.Spoken, PackageReview(review, advice.Facts, progress), _sessionPhase,
             advice.Kind + alz.asu.bg() + advice.Cause + alz.asu.pM() + advice.Facts);
     }
 
@@ -285,8 +285,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
     /// <summary>How close a car behind must be, in seconds, for the defend call.</summary>
     public float CarBehindAlertSeconds
     {
-        get => _deltaWindowSeconds;
-        set => _deltaWindowSeconds = value;
+        get => _carBehindAlertSeconds;
+        set => _carBehindAlertSeconds = value;
     }
 
     /// <summary>The per-tick watchers. <c>t</c> is the car's lap fraction (-1 when
@@ -303,25 +303,25 @@ public sealed partial class LiveStrategyEngine : IDisposable
         int third = t >= (2f / 3) ? 2 : t >= (1f / 3) ? 1 : 0;
         // A new lap resets the third to 0, and the third only moves up, so calls come at the 1/3
         // and 2/3 marks, each at most once a lap.
-        if (_lastSectorLap != P.CompletedLaps) { _lastSectorLap = P.CompletedLaps; _lastSectorIndex = 0; }
-        if (third > _lastSectorIndex)
+        if (_splitLap != P.CompletedLaps) { _splitLap = P.CompletedLaps; _lastSplit = 0; }
+        if (third > _lastSplit)
         {
-            _lastSectorIndex = third;
+            _lastSplit = third;
             if (_lapDelta.DeltaNow(t, P.CurrentLapTimeMs) is float d)
             {
                 Chattiness level = _speaker!.Window.Level;
                 // Big means 0.25 s gained or 0.8 s lost; moved needs 0.3 s of change from the last
                 // spoken delta, and NaN counts as moved.
                 bool big = d <= -0.25f || d >= 0.8f;
-                bool moved = float.IsNaN(_referenceLapTime) || Math.Abs(d - _referenceLapTime) >= 0.3f;
+                bool moved = float.IsNaN(_lastSpokenDelta) || Math.Abs(d - _lastSpokenDelta) >= 0.3f;
                 // chatty calls the small ones too; normal only the big ones
                 if ((level == Chattiness.Chatty || (level == Chattiness.Normal && big))
                     && moved
-                    && _lastSectorCallLap != P.CompletedLaps)
+                    && _lastSplitCallLap != P.CompletedLaps)
                 {
                     // Both marks are checked, but this lap stamp allows only one split call per
                     // lap.
-                    _lastSectorCallLap = P.CompletedLaps; _referenceLapTime = d;
+                    _lastSplitCallLap = P.CompletedLaps; _lastSpokenDelta = d;
                     Announce(alz.asu.ei(), VoiceLines.SplitCall(d, _isRace));
                 }
             }
@@ -342,19 +342,19 @@ public sealed partial class LiveStrategyEngine : IDisposable
             {
                 // The reading must stay hot for 15 s in a row; any cool or missing reading
                 // restarts the wait.
-                if (_lastBlueFlagCall == DateTime.MinValue) _lastBlueFlagCall = DateTime.Now;
-                if (DateTime.Now - _lastBlueFlagCall > TimeSpan.FromSeconds(15)
-                    && DateTime.Now - _lastTrafficCall > TimeSpan.FromMinutes(3))
+                if (_hotTyresSince == DateTime.MinValue) _hotTyresSince = DateTime.Now;
+                if (DateTime.Now - _hotTyresSince > TimeSpan.FromSeconds(15)
+                    && DateTime.Now - _lastHotTyresCall > TimeSpan.FromMinutes(3))
                 {
-                    _lastTrafficCall = DateTime.Now;
+                    _lastHotTyresCall = DateTime.Now;
                     // The hottest corner's index is 0–3; on a tie, the first one is taken.
                     int worst = Array.IndexOf(tp, tp.Max());
                     Announce(alz.asu.eC(), VoiceLines.HotTyresCall(worst));
                 }
             }
-            else _lastBlueFlagCall = DateTime.MinValue;
+            else _hotTyresSince = DateTime.MinValue;
         }
-        else _lastBlueFlagCall = DateTime.MinValue;
+        else _hotTyresSince = DateTime.MinValue;
 
         if (!_isRace || P.CompletedLaps < 1) return;
 
@@ -364,32 +364,32 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         // Attack: a clear gap ahead arms the call, closing it in speaks it.
         if (P.GapAhead >= 1.3f)
-            _raceFinished = true;
+            _attackArmed = true;
 
         // Hysteresis: the gap must first open to 1.3 s, then close to 0.2–1.0 s; the flag is
         // cleared on speaking, so the gap must open again before a repeat.
-        if (_raceFinished && attackIdle && P.GapAhead is >= 0.2f and < 1f && P.Position > 1
-            && now - _lastDeltaCall > TimeSpan.FromSeconds(45))
+        if (_attackArmed && attackIdle && P.GapAhead is >= 0.2f and < 1f && P.Position > 1
+            && now - _lastAttackCall > TimeSpan.FromSeconds(45))
         {
-            _raceFinished = false; _lastDeltaCall = now;
+            _attackArmed = false; _lastAttackCall = now;
             Announce(alz.asu.Fj(), VoiceLines.AttackCall(P.GapAhead));
         }
 
         // Defend: the same two gates for a car closing in behind.
         if (P.GapBehind >= CarBehindAlertSeconds + 0.3f)
-            _checkeredSeen = true;
+            _defendArmed = true;
 
         // With a 1.0 s alert, the call is armed at 1.3 s and fires between 0.2 and 1.0 s.
-        if (_checkeredSeen && attackIdle && P.GapBehind >= 0.2f && P.GapBehind < CarBehindAlertSeconds
-            && now - _lastSectorCall > TimeSpan.FromSeconds(45))
+        if (_defendArmed && attackIdle && P.GapBehind >= 0.2f && P.GapBehind < CarBehindAlertSeconds
+            && now - _lastDefendCall > TimeSpan.FromSeconds(45))
         {
-            _checkeredSeen = false; _lastSectorCall = now;
+            _defendArmed = false; _lastDefendCall = now;
             Announce(alz.asu.FJ(), VoiceLines.DefendCall(P.GapBehind));
         }
 
         // Zero or negative gaps are not stored; the last positive one stays.
-        if (P.GapAhead > 0) _lastLapFuel = P.GapAhead;
-        if (P.GapBehind > 0) _lastLapEnergy = P.GapBehind;
+        if (P.GapAhead > 0) _lastGapAhead = P.GapAhead;
+        if (P.GapBehind > 0) _lastGapBehind = P.GapBehind;
     }
 
     // Minutes to go in a timed race (20, 10, 5), laps to go in a lap race
@@ -401,7 +401,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // is not called on leaving.
         if (!_isRace || P.InPitLane)
         {
-            _lastLapWear = left;
+            _lastTimeLeft = left;
             return;
         }
 
@@ -409,21 +409,21 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // A lap count of 10000 or more is treated as a timed race.
         bool lapBased = totalLaps > 0 && totalLaps < 10000;
         string? call = null;
-        if (!lapBased && left > 0 && _lastLapWear > 0)
+        if (!lapBased && left > 0 && _lastTimeLeft > 0)
         {
             // A mark is called when the previous and current readings straddle it; if one tick
             // crosses several, the last one in the list wins.
             foreach (int minutes in new[] { 20, 10, 5 })
-                if (_lastLapWear > minutes * OverrideHoldSeconds && left <= minutes * OverrideHoldSeconds)
+                if (_lastTimeLeft > minutes * OverrideHoldSeconds && left <= minutes * OverrideHoldSeconds)
                     call = VoiceLines.MinutesToGo(minutes);
         }
-        else if (lapBased && (_lapsRemaining == 5 || _lapsRemaining == 10) && _lapsRemaining != _lastFlagLap && P.CompletedLaps >= 1)
+        else if (lapBased && (_lapsRemaining == 5 || _lapsRemaining == 10) && _lapsRemaining != _lastLapsToGoMark && P.CompletedLaps >= 1)
         {
             // Each lap mark (10, then 5) is called once.
-            _lastFlagLap = _lapsRemaining;
+            _lastLapsToGoMark = _lapsRemaining;
             call = VoiceLines.LapsToGo(_lapsRemaining);
         }
-        _lastLapWear = left;
+        _lastTimeLeft = left;
         if (call is null) return;
 
         Announce(alz.asu.eb(), call + alz.asu.bc() + VoiceLines.FuelVerdict(P.Fuel, _fuelPerLap, _lapsRemaining));
@@ -433,12 +433,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private void OnFasterClassBehind(TelemetrySnapshot s, PlayerSection P)
     {
         if (s.Opponents is null || P.InPitLane || P.SpeedKmh < 60) return;
-        if (DateTime.Now - _lastFlagCall < TimeSpan.FromSeconds(40)) return;
+        if (DateTime.Now - _lastFasterClassCall < TimeSpan.FromSeconds(40)) return;
 
         var behind = ClassTraffic.FasterClassBehind(s.Opponents.Entries, P.TrackPosition, s.Session.TrackLengthM, 3f, _opponentSpeeds.Kmh, P.SpeedKmh);
         if (behind is null) return;
 
-        _lastFlagCall = DateTime.Now;
+        _lastFasterClassCall = DateTime.Now;
         Announce(alz.asu.eK(), VoiceLines.FasterClassCall(behind.Value.Item1, behind.Value.Item2, behind.Value.Item3));
     }
 
@@ -458,8 +458,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
             bool inPit = ps == alz.asu.Pc() || ps == alz.asu.Pp();
             // Pit state is stored for every car before any filter, so "just went in" is always
             // judged against the previous tick.
-            bool wasInPit = _flagStates.TryGetValue(car, out bool was) && was;
-            _flagStates[car] = inPit;
+            bool wasInPit = _carInPit.TryGetValue(car, out bool was) && was;
+            _carInPit[car] = inPit;
 
             if (!inPit || wasInPit || !_isRace || P.CompletedLaps < 1 || P.InPitLane || me is null) continue;
             if (multiClass && e.ClassName != me.ClassName) continue;
@@ -474,8 +474,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
                         : null;
             if (who is null) continue;
 
-            if (_flagTimes.TryGetValue(car, out var last) && DateTime.Now - last < TimeSpan.FromMinutes(2)) continue;
-            _flagTimes[car] = DateTime.Now;
+            if (_carPitCallTimes.TryGetValue(car, out var last) && DateTime.Now - last < TimeSpan.FromMinutes(2)) continue;
+            _carPitCallTimes[car] = DateTime.Now;
             Announce(alz.asu.ek(), VoiceLines.OpponentPitCall(who, e.DriverName));
         }
     }

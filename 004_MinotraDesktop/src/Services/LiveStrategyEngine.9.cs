@@ -17,14 +17,14 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         if (snapshot.Session.Caution == YellowLine.lR())
         {
-            if (!_lapBaseIsHint)
+            if (!_fullCourseYellow)
                 Announce(YellowLine.Fk(), VoiceLines.FullCourseYellow());
-            _lapBaseIsHint = true;
+            _fullCourseYellow = true;
             return;
         }
-        if (_lapBaseIsHint)
+        if (_fullCourseYellow)
         {
-            _lapBaseIsHint = false;
+            _fullCourseYellow = false;
             Announce(YellowLine.FM(), VoiceLines.GreenFlag());
         }
         if (snapshot.Session.YellowDistanceM >= 0 && snapshot.Session.TrackLengthM > 0 && !player.InPitLane)
@@ -50,18 +50,18 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 // s unless it moves to another bucket.
                 if (OwnIncident || nearAndSlow)
                 {
-                    _lastPitLap = yellowBucket;
-                    _lastPitCall = now;
+                    _lastYellowBucket = yellowBucket;
+                    _lastYellowBucketCall = now;
                     return;
                 }
                 // Speaks only within 1 km ahead, for a new bucket or after 60 s, and never within
                 // 8 s of the last callout.
-                if (distanceAhead > 0 && distanceAhead < 1000 && (yellowBucket != _lastPitLap || now - _lastPitCall >= TimeSpan.FromSeconds(60)) && now - _lastConditionTime >= TimeSpan.FromSeconds(8))
+                if (distanceAhead > 0 && distanceAhead < 1000 && (yellowBucket != _lastYellowBucket || now - _lastYellowBucketCall >= TimeSpan.FromSeconds(60)) && now - _lastYellowCallTime >= TimeSpan.FromSeconds(8))
                 {
                     Announce(YellowLine.Fk(), VoiceLines.YellowAheadMetres(distanceAhead));
-                    _lastPitLap = yellowBucket;
-                    _lastPitCall = now;
-                    _lastConditionTime = now;
+                    _lastYellowBucket = yellowBucket;
+                    _lastYellowBucketCall = now;
+                    _lastYellowCallTime = now;
                 }
                 // While distance data is usable, the sector-based callouts below are never
                 // reached.
@@ -73,7 +73,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         // leaving the pits.
         if (sector < 1 || sector > 3 || player.InPitLane)
         {
-            _lastConditionCall = YellowLine.I();
+            _lastYellowCallout = YellowLine.I();
             return;
         }
         if (OwnIncident)
@@ -81,8 +81,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
             // Stamps every yellow sector so the 90 s per-sector hold mutes the player's own
             // incident.
             foreach (var yellowSector in snapshot.Session.YellowSectors)
-                _rivalPitTimes[yellowSector] = DateTime.Now;
-            _lastConditionCall = snapshot.Session.YellowSectors.Contains(sector) ? $"{YellowLine.Ib()}{sector}" : YellowLine.I();
+                _yellowSectorCallTimes[yellowSector] = DateTime.Now;
+            _lastYellowCallout = snapshot.Session.YellowSectors.Contains(sector) ? $"{YellowLine.Ib()}{sector}" : YellowLine.I();
             return;
         }
         // Sector 3 wraps to 1.
@@ -94,17 +94,17 @@ public sealed partial class LiveStrategyEngine : IDisposable
         var alertTime = DateTime.Now;
         // A callout needs to be non-empty and differ from the last one, at least 30 s after any
         // callout, and at least 90 s after this sector's last alert.
-        if (callout.Length > 0 && callout != _lastConditionCall && alertTime - _lastConditionTime >= TimeSpan.FromSeconds(30) && (!_rivalPitTimes.TryGetValue(alertSector, out var lastAlert) || alertTime - lastAlert >= TimeSpan.FromSeconds(90)))
+        if (callout.Length > 0 && callout != _lastYellowCallout && alertTime - _lastYellowCallTime >= TimeSpan.FromSeconds(30) && (!_yellowSectorCallTimes.TryGetValue(alertSector, out var lastAlert) || alertTime - lastAlert >= TimeSpan.FromSeconds(90)))
         {
             Announce(YellowLine.Fk(), callout.StartsWith(YellowLine.Ib()) ? VoiceLines.YellowHere() : VoiceLines.YellowAhead(nextSector));
-            _rivalPitTimes[alertSector] = alertTime;
-            _lastConditionTime = alertTime;
+            _yellowSectorCallTimes[alertSector] = alertTime;
+            _lastYellowCallTime = alertTime;
         }
         // Stored even when muted, so a held callout is not replayed later unless it changes.
-        _lastConditionCall = callout;
+        _lastYellowCallout = callout;
     }
 
-    private IReadOnlyList<RemoteCandidateRow> A(
+    private IReadOnlyList<RemoteCandidateRow> ScoreCandidates(
       TelemetrySnapshot snapshot,
       PlayerSection player,
       DegradationFit fit,
@@ -135,19 +135,19 @@ public sealed partial class LiveStrategyEngine : IDisposable
         Inputs = new StrategyInputs(fuelPerLap, fuelNeed, stopLoss, _pitDeltaMeter.StopCount > 0, lapsLeft, paceSeconds, falloff, rainRate, trackTemp, fuelOnBoard, Rules.RefuelAllowed, mandatoryLeft, Rules.MaxStintLaps ?? 0);
         // Rounded inputs let small telemetry jitter reuse the cached rows. The int.MinValue check
         // forces a first run, and Inputs is set before this so it stays current.
-        if (lapsLeft == _lastScoredLap && MathF.Round(paceSeconds, 1) == _planFuelPerLap && MathF.Round(fuelPerLap, 2) == _planLapTime && MathF.Round(fuelNeed, 1) == _planTyreLife && MathF.Round(stopLoss, 1) == _planPitLoss && MathF.Round(falloff, 3) == _liveFuelPerLap && MathF.Round(trackTemp, 2) == _liveLapTime && MathF.Round(player.Fuel) == _liveTyreLife && _pit.StopsMade == _lastCandidateLap && Rules == _candidateRules && _pitLapOutput == SelectedStops && _lastScoredLap != int.MinValue)
+        if (lapsLeft == _scoredLapsLeft && MathF.Round(paceSeconds, 1) == _scoredPace && MathF.Round(fuelPerLap, 2) == _scoredFuelPerLap && MathF.Round(fuelNeed, 1) == _scoredTankCapacity && MathF.Round(stopLoss, 1) == _scoredStopLoss && MathF.Round(falloff, 3) == _scoredFalloff && MathF.Round(trackTemp, 2) == _scoredDamagePenalty && MathF.Round(player.Fuel) == _scoredFuel && _pit.StopsMade == _scoredStopsMade && Rules == _scoredRules && _scoredSelectedStops == SelectedStops && _scoredLapsLeft != int.MinValue)
             return _remoteCandidates;
-        _lastScoredLap = lapsLeft;
-        _planFuelPerLap = MathF.Round(paceSeconds, 1);
-        _planLapTime = MathF.Round(fuelPerLap, 2);
-        _planTyreLife = MathF.Round(fuelNeed, 1);
-        _planPitLoss = MathF.Round(stopLoss, 1);
-        _liveFuelPerLap = MathF.Round(falloff, 3);
-        _liveLapTime = MathF.Round(trackTemp, 2);
-        _liveTyreLife = MathF.Round(player.Fuel);
-        _lastCandidateLap = _pit.StopsMade;
-        _candidateRules = Rules;
-        _pitLapOutput = SelectedStops;
+        _scoredLapsLeft = lapsLeft;
+        _scoredPace = MathF.Round(paceSeconds, 1);
+        _scoredFuelPerLap = MathF.Round(fuelPerLap, 2);
+        _scoredTankCapacity = MathF.Round(fuelNeed, 1);
+        _scoredStopLoss = MathF.Round(stopLoss, 1);
+        _scoredFalloff = MathF.Round(falloff, 3);
+        _scoredDamagePenalty = MathF.Round(trackTemp, 2);
+        _scoredFuel = MathF.Round(player.Fuel);
+        _scoredStopsMade = _pit.StopsMade;
+        _scoredRules = Rules;
+        _scoredSelectedStops = SelectedStops;
         // Only 85% of the modelled tyre life is used.
         var tyreLife = fit.HasFit ? DegradationModel.TyreLifeLaps(fit, new DegradationFactors(20f, null, 0f, 0f, 0.15f, 2f), 0f) * 0.85f : 0f;
         var hasEnergy = player.EnergyCapacity > 0f && _energy.PerLap > 0f;
@@ -160,7 +160,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             stopLoss,
             rainRate,
             falloff,
-            _lapSeconds,
+            _fuelReserve,
             trackTemp,
             fuelOnBoard,
             Rules.RefuelAllowed,
@@ -210,16 +210,16 @@ public sealed partial class LiveStrategyEngine : IDisposable
     public void Dispose()
     {
         // Repeat calls do nothing.
-        if (_driverInCar)
+        if (_disposed)
             return;
-        _driverInCar = true;
+        _disposed = true;
         FlushSessionProfile();
         // New delegates on the same target and method still match the subscribed handlers.
         _hub.SnapshotPublished -= new Action<TelemetrySnapshot>(Update);
         _hub.SessionChanged -= new Action(OnSessionChanged);
     }
 
-    internal static int d(string kind)
+    internal static int PitRelationOrder(string kind)
     {
         // Any kind not matched below maps to 3.
         if (kind != YellowLine.nf())
@@ -235,8 +235,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
             return 0;
     }
 
-    private sealed class aqw
+    private sealed class LapCount
     {
-        public int A = -1;
+        public int Laps = -1;
     }
 }

@@ -17,31 +17,31 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private readonly CallLogWriter       _log;
     private readonly CalibrationStore    _memory;
 
-    private int? _playedCategory;
-    private int  _playedStep;
+    private int? _advisedLap;
+    private int  _stopsAtAdvice;
     private StrategyPlan? _plan;
     private int?  _pitStopsRequired;
-    private int?  _driverSwitchesRequired;
-    private string? _pitWindowText;
-    private int?  _strategistPitLap;
+    private int?  _declinedReplanStops;
+    private string? _lastAdvisoryKey;
+    private int?  _penaltyLap;
     private RaceOddsResult _raceOdds;
     private DriverRotation? _driverRotation;
-    private float? _pitLossS;
-    private double _lastPitPredictedS;
-    private float _fuelUsedPerLap;
-    private bool  _fuelLocked;
+    private float? _wearAtPitEntry;
+    private double _maxTimeLeftS;
+    private float _damageAtPitEntry;
+    private bool  _repairedAtStop;
     internal const double OddsHorizonLaps = 20d;
     internal const float  MaxPitLossS     = 250f;
     internal const float  MinStintSeconds = 60f;
-    private bool  _flatOutActive;
+    private bool  _savingToFlag;
     public const float CautionChancePerLap = 0.005f;
     public const float ReplanMinWinShare   = 0.55f;
     private Func<RaceRules, RaceRules>? _testRaceRules;
-    private int _recLap;
+    private int _projectedPosition;
     private SimulationResult _lastSimulation;
-    private System.DateTime? _pitLapChangedAt;
-    private string? _straightShotRec;
-    private string? _straightShotMax;
+    private System.DateTime? _remoteCallUntil;
+    private string? _remoteCallKind;
+    private string? _remoteCallMessage;
     private int   _lastPitStopSec;
     private bool  _isRace;
     private const float AmberStart = 3.5f;
@@ -51,10 +51,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private DateTime _sessionStart;
     private int   _completedLaps;
     private int   _lapBase;
-    private bool  _lapBaseIsHint;
-    private bool  _pitVisitOpen;
-    private bool  _pitVisitCounts;
-    private bool  _pitArmed;
+    private bool  _fullCourseYellow;
+    private bool  _offTrackThisLap;
+    private bool  _offTrackCarriesOver;
+    private bool  _lastLapOffTrack;
     private PitVisit?  _lastPitVisit;
     private int?  _tyreChangeMs;
     private float _fuelPerLap;
@@ -63,52 +63,52 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private (int, int, int)? _snapshotKey;
     private int   _snapshotStops;
     private bool  _snapshotArmed;
-    private int   _postRestoreLap;
-    private int?  _nextPlannedBox;
-    private RaceRules _candidateRules;
-    private int?  _pitLapOutput;
+    private int   _inLapMs;
+    private int?  _pitExitLap;
+    private RaceRules _scoredRules;
+    private int?  _scoredSelectedStops;
     private SimulationResult _brainSimulation;
     private int _cleanLaps;
-    private bool _hadLead;
-    private int? _ageOrigin;
+    private bool _inPitLaneLastFrame;
+    private int? _lastRainLap;
     private float _peakAmberS;
     private Talredex.Telemetry.Snapshot.TelemetrySnapshot? _lastSnap;
-    private bool _driverInCar;
+    private bool _disposed;
     private long _lastStateTicks;
-    private System.Action<BrainSettings, CautionPolicy>? _brainInvalidateCoach;
+    private System.Action<BrainSettings, CautionPolicy>? _saveBrainSettings;
     private CalibrationProfile _calibrationProfile;
     private bool _calibrationDirty;
-    private float _wearDebtS;
+    private float _sessionBestLapS;
     private const int   PaceMinLaps = 5;
     private const int BrainCallsPerMinute = 4;
-    private bool _brainSpeakerMuted;
-    private bool _prevSpotterClear;
-    private bool _flatOutSuppressedByPitReq;
-    private bool _strategistFlatOut;
-    private bool _fuelMarginTight;
-    private int  _fuelMarginLaps;
-    private System.DateTime? _lastBrainHeadsUpAt;
-    private bool _deferNoteShown;
-    private bool  _staleFuel;
+    private bool _formationCalled;
+    private bool _lightsCalled;
+    private bool _greenCalled;
+    private bool _lastLapCalled;
+    private bool _crossedUnderChequered;
+    private int  _gridPosition;
+    private System.DateTime? _debriefAt;
+    private bool _pitEntrySeen;
+    private bool  _speedingCalled;
     private const float FuelWarnPercent = 85f;
-    private bool _pitMarginTight;
-    private System.DateTime? _pitRecUpdatedAt;
+    private bool _voiceReleased;
+    private System.DateTime? _movingSince;
     private int    _stintBase;
     internal const int MinRotationStints = 2;
     private const long RebuildIntervalMs = 5_000;
     private (int,int,float,float,float) _brainFp;
     private long _lastBrainRebuildTicks;
-    private Dictionary<string, RaceRules>? _rulesBySlug;
-    private System.Action? _brainRetarget;
-    private bool _raceStarted;
-    private int   _stintLaps;
-    private float _stintSumS;
+    private Dictionary<string, RaceRules>? _rulesByGame;
+    private System.Action? _saveRules;
+    private bool _byClass;
+    private int   _stopsNeeded;
+    private float _peakWetness;
     internal const float  MinPaceDeltaS      = 1f;
     internal const float  HalfLapWeight      = 0.5f;
     internal const double DegradationMinLaps = 6d;
     internal const float  MaxPitLaneS        = 120f;
-    private string? _flatOutTrigger;
-    private IReadOnlyList<string>? _driverNames;
+    private string? _rotationMismatch;
+    private IReadOnlyList<string>? _autoAdoptedLineup;
     private (int, string, int)? _pendingSwap;
     private float _worstDamageFrac;
     private string? _pitNowReason;
@@ -121,18 +121,18 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private bool  _forcedPitUntrusted;
     private float _pitFuelStart;
     private float _pitFuelAdded;
-    private bool _strategistStrikeExhausted;
-    private bool _pitRequested;
-    private bool _pitServed;
+    private bool _sessionClockSeen;
+    private bool _sessionEndCalled;
+    private bool _sessionLastLapCalled;
     private const float MaxFuelPercent = 110f;
     private CoachAdvice? _coachAdvice;
     private float _lastCoachSuppression;
     private int   _coachStrikes;
-    private bool _brainMuteRequested;
-    private int   _lastLapNum;
+    private bool _coachIntroduced;
+    private int   _lastProgressCleanLaps;
     private const float WearDeltaThreshold = 0.3f;
-    private bool _raceFinished;
-    private bool _checkeredSeen;
+    private bool _attackArmed;
+    private bool _defendArmed;
 
     public Minotra.Domain.Strategy.DegradationFit DegradationFit => _tyreModel.Fit();
 
@@ -141,11 +141,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
     public StrategyInputs Inputs { get; private set; }
 
     public EngineerWriter? StrategistWriter {get;set;}
-    private (string,int) ServedKeys()
-    {lock(_sync) return (_lastCallKey, _lastCallLap);}
-    private void ResetReceipts()
-    {lock(_sync){_lastSpokenLap=-1;_lastSpokenCall=alz.asu.I();_lastCallKey=alz.asu.I();_lastCallLap=-1;
-     _lastCallMessage=alz.asu.I();_playedCategory=null;_playedStep=0;_lastFuelCall=alz.asu.I();}}
+    private (string,int) StrategistTextAndLap()
+    {lock(_sync) return (_strategistText, _strategistLap);}
+    private void ResetStrategist()
+    {lock(_sync){_lastStrategistRequestLap=-1;_adviceNote=alz.asu.I();_strategistText=alz.asu.I();_strategistLap=-1;
+     _lastCallMessage=alz.asu.I();_advisedLap=null;_stopsAtAdvice=0;_lastStrategistLine=alz.asu.I();}}
     private bool OwnIncident=>DateTime.Now<_incidentHoldUntil;
     public void ApplyTest(string spec)
     {
