@@ -27,7 +27,7 @@ public static class CompoundCatalog
     public const string Soft = "dry_soft";
     public const string Medium = "dry_medium";
     public const string Hard = "dry_hard";
-    public const string VisualWetPrefix = "dry_";
+    public const string DryPrefix = "dry_";
 
     /// <summary>
     /// Null, blank or unknown keys all fall back to Dry Medium, and key matching is exact and

@@ -35,7 +35,7 @@ public static class CompoundAdvisor
     {
         // Keep the compounds whose key starts with the catalogue prefix.
         var dryAvailable = (availableCompounds ?? [])
-            .Where(c => c.StartsWith(CompoundCatalog.VisualWetPrefix, StringComparison.OrdinalIgnoreCase))
+            .Where(c => c.StartsWith(CompoundCatalog.DryPrefix, StringComparison.OrdinalIgnoreCase))
             .ToList();
 
         // Fall back to the non-rain compounds if none matched, and last-resort to Medium.
