@@ -143,7 +143,7 @@ public sealed class CalibrationStore
         {
             if (!(current <= 0.0f) && count > 0)
             {
-                return (current * (float)count + incoming) / (float)(count + 1);
+                return (current * count + incoming) / (count + 1);
             }
             return incoming;
         }

@@ -335,7 +335,7 @@ public static class AccFixtureGenerator
         {
             // Maps the spline onto a circle of radius 1000 in the X/Z plane. Example: 0.25 gives
             // (0, 1000).
-            double angle = (double)splines[i] * Math.PI * 2;
+            double angle = splines[i] * Math.PI * 2;
             graphics.CarCoordinates[i] = new AccCoordinates
             {
                 X = (float)(1000 * Math.Cos(angle)),
