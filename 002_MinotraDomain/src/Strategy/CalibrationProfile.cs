@@ -11,12 +11,12 @@ public sealed record CalibrationProfile(string GameId, string CarKey, string Tra
     {
         // Running mean: 3 samples averaging 2.0 plus an incoming 3.0 give (6 + 3) / 4 = 2.25 over
         // 4 samples.
-        int num = current.Samples + 1;
+        int samples = current.Samples + 1;
         return current with
         {
-            FuelPerLap = (current.FuelPerLap * current.Samples + fuelPerLap) / num,
-            DegPer10Laps = (current.DegPer10Laps * current.Samples + degPer10Laps) / num,
-            Samples = num
+            FuelPerLap = (current.FuelPerLap * current.Samples + fuelPerLap) / samples,
+            DegPer10Laps = (current.DegPer10Laps * current.Samples + degPer10Laps) / samples,
+            Samples = samples
         };
     }
 }

@@ -41,7 +41,7 @@ public static class UpdateService
     }
   }
 
-  public static async Task<AppUpdate?> CheckAsync(CancellationToken ct = default (CancellationToken))
+  public static async Task<AppUpdate?> CheckAsync(CancellationToken ct = default)
   {
     try
     {
@@ -59,8 +59,8 @@ public static class UpdateService
         if (asset == null)
           return null;
         string? digest = asset.Digest;
-        string? shA256Hex = digest == null || !digest.StartsWith(workAnnotations.CompositeKeyOfArray(27422727U), StringComparison.OrdinalIgnoreCase) ? null : digest.Substring(7);
-        return new AppUpdate(version, release.TagName, asset.BrowserDownloadUrl, asset.Name, asset.Size, shA256Hex, release.Body ?? workAnnotations.emptyStringIntern, release.HtmlUrl ?? workAnnotations.emptyStringIntern);
+        string? sha256Hex = digest == null || !digest.StartsWith(workAnnotations.CompositeKeyOfArray(27422727U), StringComparison.OrdinalIgnoreCase) ? null : digest.Substring(7);
+        return new AppUpdate(version, release.TagName, asset.BrowserDownloadUrl, asset.Name, asset.Size, sha256Hex, release.Body ?? workAnnotations.emptyStringIntern, release.HtmlUrl ?? workAnnotations.emptyStringIntern);
       }
     }
     catch (Exception ex)
@@ -80,18 +80,18 @@ public static class UpdateService
   {
     if (tag == null || !tag.StartsWith(workAnnotations.CompositeKeyOfArray(27363884U), StringComparison.OrdinalIgnoreCase))
       return null;
-    string input = tag.Substring(workAnnotations.CompositeKeyOfArray(27363884U).Length);
-    return input.Contains('-') || !Version.TryParse(input, out Version? result) ? null : result;
+    string versionText = tag.Substring(workAnnotations.CompositeKeyOfArray(27363884U).Length);
+    return versionText.Contains('-') || !Version.TryParse(versionText, out Version? result) ? null : result;
   }
 
   public static async Task DownloadAndRunAsync(
     AppUpdate update,
     IProgress<int>? progress = null,
-    CancellationToken ct = default (CancellationToken))
+    CancellationToken ct = default)
   {
-    string str1 = Path.Combine(Path.GetTempPath(), workAnnotations.CompositeKeyOfArray(27422972U));
-    Directory.CreateDirectory(str1);
-    string dest = Path.Combine(str1, update.InstallerName);
+    string folder = Path.Combine(Path.GetTempPath(), workAnnotations.CompositeKeyOfArray(27422972U));
+    Directory.CreateDirectory(folder);
+    string dest = Path.Combine(folder, update.InstallerName);
     using (HttpResponseMessage httpResponseMessage = await UpdateService.Http.GetAsync(update.InstallerUrl, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
     {
       httpResponseMessage.EnsureSuccessStatusCode();
@@ -100,13 +100,13 @@ public static class UpdateService
       {
         await using (FileStream fileStream = new FileStream(dest, FileMode.Create, FileAccess.Write, FileShare.None, 81920, true))
         {
-          byte[] numArray = new byte[81920];
+          byte[] buffer = new byte[81920];
           long done = 0;
-          int num;
-          while ((num = await stream.ReadAsync((Memory<byte>) numArray, ct).ConfigureAwait(false)) > 0)
+          int read;
+          while ((read = await stream.ReadAsync(buffer, ct).ConfigureAwait(false)) > 0)
           {
-            await fileStream.WriteAsync(new ReadOnlyMemory<byte>(numArray, 0, num), ct).ConfigureAwait(false);
-            done += num;
+            await fileStream.WriteAsync(new ReadOnlyMemory<byte>(buffer, 0, read), ct).ConfigureAwait(false);
+            done += read;
             if (expected > 0L)
               progress?.Report((int) (done * 100L / expected));
           }
@@ -115,12 +115,12 @@ public static class UpdateService
     }
     if (update.Size > 0L && new FileInfo(dest).Length != update.Size)
       throw new IOException(workAnnotations.CompositeKeyOfArray(27422998U));
-    string? expected1 = update.Sha256;
-    if (expected1 != null)
+    string? sha256 = update.Sha256;
+    if (sha256 != null)
     {
       await using (FileStream fileStream = File.OpenRead(dest))
       {
-        if (!Convert.ToHexString(await SHA256.HashDataAsync(fileStream, ct).ConfigureAwait(false)).Equals(expected1, StringComparison.OrdinalIgnoreCase))
+        if (!Convert.ToHexString(await SHA256.HashDataAsync(fileStream, ct).ConfigureAwait(false)).Equals(sha256, StringComparison.OrdinalIgnoreCase))
           throw new IOException(workAnnotations.CompositeKeyOfArray(27423055U));
       }
     }
