@@ -3,16 +3,13 @@ using System.Text.Json.Serialization;
 namespace Minotra.Domain.Strategy;
 
 /// <summary>
-/// Phase 8b — kinds of disruption Step 5 (<c>CarHealthTracker</c>) reports to
-/// Step 6 (the <c>StrategyBrainPolicy</c>). Independent of MINOTRA's existing
+/// Kinds of disruption the tracker (<c>CarHealthTracker</c>) reports to
+/// the <c>StrategyBrainPolicy</c>. Independent of MINOTRA's existing
 /// <c>CarStatus</c> enum (which is the iRacing-native binary OK / DAMAGED /
 /// BROKEN classification); CarEventKind is the policy-domain typed disruption
 /// signal the brain decides against, with finer granularity — most notably the
 /// <see cref="WheelOff"/> case where the wheel-on/wheel-off flag flips but
-/// iRacing's coarse <c>PlrIsInPitStall</c> is still false (§AT.5 SYMPTOM C).
-///
-/// Phase 8b ships the enum contract + IPC alloc only; the policy / tracker
-/// that uses it lands in Steps 5–6.
+/// iRacing's coarse <c>PlrIsInPitStall</c> is still false.
 /// </summary>
 [JsonConverter(typeof(JsonStringEnumConverter))]
 public enum CarEventKind
@@ -20,13 +17,13 @@ public enum CarEventKind
     /// <summary>A racing-incident contact (recent SessionTimeWindow bump with non-trivial severity).</summary>
     Contact = 0,
 
-    /// <summary>A flat tyre. Inferred by Step 5 because iRacing does NOT expose FlatTyreLF/RF/LR/RR SDK vars (§AT.3 gap #1).</summary>
+    /// <summary>A flat tyre. Inferred by the tracker because iRacing does NOT expose FlatTyreLF/RF/LR/RR SDK vars.</summary>
     FlatTyre = 1,
 
-    /// <summary>One or more wheel-attached parts detached (bodywork/spoiler/etc., not bumper per §AT.8 §5).</summary>
+    /// <summary>One or more wheel-attached parts detached (bodywork/spoiler/etc., not bumper).</summary>
     PartDetached = 2,
 
-    /// <summary>Approaching the pre-stop heat zone (water or oil). Step 5 trends VelocityMs to infer this (no SDK off-track / temp channels).</summary>
+    /// <summary>Approaching the pre-stop heat zone (water or oil). The tracker trends VelocityMs to infer this (no SDK off-track / temp channels).</summary>
     Overheating = 3,
 
     /// <summary>A blue flag is currently active.</summary>
@@ -35,10 +32,10 @@ public enum CarEventKind
     /// <summary>Sustained slow progress aligned with Contact — the typical off-track signature.</summary>
     OffTrack = 5,
 
-    /// <summary>Inferred all-wheels-off driveline damage. NOT exposed directly by SDK; inferred from sustained-low-speed-without-flag heuristic in Step 5.</summary>
+    /// <summary>Inferred all-wheels-off driveline damage. NOT exposed directly by SDK; inferred from sustained-low-speed-without-flag heuristic in the tracker.</summary>
     Undrivable = 6,
 
-    /// <summary>PlayerTrackSurfaceIsInPitStall=True while still at speed — wheel change in progress (§AT.5 SYMPTOM C).</summary>
+    /// <summary>PlayerTrackSurfaceIsInPitStall=True while still at speed — wheel change in progress.</summary>
     WheelOff = 7,
 
     /// <summary>An impact; the same as <see cref="Contact"/>.</summary>

@@ -6,16 +6,16 @@ using Telemetry.Core;
 
 namespace Minotra.Desktop.Services;
 
-/// <summary>Phase 3 shadow observer: runs the pure <see cref="StrategyBrain"/>
+/// <summary>Shadow observer: runs the pure <see cref="StrategyBrain"/>
 /// beside the live chain and records its decision when it DIFFERS from the
-/// live call — the first real data for phase 4's "calls now defend the plan"
-/// (and for phase 5's widget win lines, which share the reason text). Reads
+/// live call — the first real data for "calls now defend the plan"
+/// (and for the widget win lines, which share the reason text). Reads
 /// only: the brain's output never fires a call or reaches the feed from here,
 /// so shipping this can't move race behavior, and a shadow-path exception can
 /// never touch the live path. Production caller is the desk presenter.</summary>
 public sealed class BrainShadow
 {
-    /// <summary>The brain's most recent opinion (shown to the user in phase 4).</summary>
+    /// <summary>The brain's most recent opinion.</summary>
     public BrainDecision? Last { get; private set; }
 
     /// <summary>How many observed calls disagreed — a quick "does the brain

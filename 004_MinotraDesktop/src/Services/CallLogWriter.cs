@@ -6,7 +6,7 @@ namespace Minotra.Desktop.Services;
 /// <summary>
 /// Appends one <c>calls-YYYY-MM-DD.jsonl</c> line per strategy call into the
 /// given logs directory. Writer only — analysis/review of call quality and
-/// retesting of thresholds lands with the strategy rebuild (#713). The call
+/// retesting of thresholds lands with the strategy rebuild. The call
 /// text is a product artifact until we can judge what good looks like.
 /// </summary>
 public sealed class CallLogWriter

@@ -28,7 +28,7 @@ public sealed class RaceSetupSettings
     public string StintStrategy { get; set; } = alz.asu.ET();
     public string FuelOverride { get; set; } = alz.asu.I();
     public string TankOverride { get; set; } = alz.asu.I();
-    /// <summary>Your signed on-grid pre-race ballast (#1072) as the raw field
+    /// <summary>Your signed on-grid pre-race ballast as the raw field
     /// value — "62kg" today, the number "62" if iRacing ever exports bare.
     /// Days apart on-grid, multi-driver efforts compared blind; this carries
     /// the number between sessions so the head-to-head accounts for it.

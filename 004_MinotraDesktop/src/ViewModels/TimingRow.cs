@@ -15,7 +15,7 @@ namespace Minotra.Desktop.ViewModels;
 /// court-roll mode) rather than this car's own fastest.</param>
 /// <param name="ClassColor">Hex colour for the class dot; empty when the game
 /// didn't supply one.</param>
-/// <param name="ClassPosition">P3.4 #17: position among cars sharing this
+/// <param name="ClassPosition">Position among cars sharing this
 /// row's ClassColor. 0 when no color present.</param>
 public sealed record TimingRow(
     int Position,

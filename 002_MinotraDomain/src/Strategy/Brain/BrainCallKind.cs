@@ -1,7 +1,7 @@
 namespace Minotra.Domain.Strategy.Brain;
 
 /// <summary>
-/// Phase 8c — typed, structured calls emitted by the Strategy Brain. The wire
+/// Typed, structured calls emitted by the Strategy Brain. The wire
 /// `message` is a thin default rendering of (kind, args); tone packs reshape
 /// `args` (e.g. PitLap → yamsPitLap) without touching this contract. The
 /// numeric values are the COMPILE manifest's `integerValues` and travel

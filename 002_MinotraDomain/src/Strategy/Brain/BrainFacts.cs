@@ -1,5 +1,5 @@
 // The numeric context behind an outcome's reason string — the deterministic
-// layer of a ranked recommendation (decision-tree design §3), also read by
+// layer of a ranked recommendation, also read by
 // the "why" sheet (shape E). Copy-with-style value type so the internal
 // deduction passes (LimiterResolution.Mark, PenaltyHandling.MarkPenalty,
 // RaceRules) can each fill in their own facts; NOT a full schema v1 — just

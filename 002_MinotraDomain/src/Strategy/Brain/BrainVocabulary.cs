@@ -37,7 +37,7 @@ public enum PaceMode
 }
 
 /// <summary>
-/// Brain-side tyre compound for the §V.6 stint vocabulary. Distinct from
+/// Brain-side tyre compound for the stint vocabulary. Distinct from
 /// the YAMS core TyreCompound, which wire-couples to the YAMS enum
 /// upstream — conflating the two would force the YAMS WAV pack to own a
 /// non-YAMS concept.
@@ -76,7 +76,7 @@ public enum ReplanPolicy
 }
 
 /// <summary>
-/// Active-mode event-log entry kind. Schema sub-shape pinned in §V.9.
+/// Active-mode event-log entry kind.
 /// </summary>
 public enum BrainEventKind
 {
@@ -113,7 +113,7 @@ public enum FeedHealth
 }
 
 /// <summary>
-/// V.2 §16 — qualitative battle-pressure signal. Used for the cover/overcut
+/// Qualitative battle-pressure signal. Used for the cover/overcut
 /// UX and arbitration hints.
 /// </summary>
 public enum BattleKind
