@@ -106,19 +106,19 @@ public static class CoachStyle
         // only for the follow-up after the model.
         var core = kind switch
         {
-            L.KindCurve or "CornerTrap" => afterModel ? L.FlavTrapTurn : L.I,
+            L.KindCurve or "CornerTrap" => afterModel ? L.FlavTrapTurn : L.NoFlavour,
             L.KindBriefing or L.KindPlanning or L.KindGuidance => L.FlavOwnCall,
             L.KindRunning or L.KindLesson => L.RunBenchmark,
             L.KindSector or L.KindLapNotes or L.KindTyreNotes or L.KindDebrief or L.KindAdvice
                 or "Damage" or "EnduranceOnboard" or L.KindSummary or L.KindEngineer or L.KindWarmupLap
                 => L.FlavKeeper,
-            _ => L.I,
+            _ => L.NoFlavour,
         };
         // With no flavour kind the line goes out untouched.
         if (core.Length == 0) return line;
         // The flavour kind becomes Wrap's kind and the line becomes its core. A null mood still
         // passes through Normalize. TrimEnd drops trailing whitespace left by the appended tail.
-        return Wrap(mood ?? L.I, core, line).TrimEnd();
+        return Wrap(mood ?? L.NoFlavour, core, line).TrimEnd();
     }
 
     /// <summary>
@@ -145,7 +145,7 @@ public static class CoachStyle
                 L.FlavLate => core + " " + Pick(L.PissedLate1, L.PissedLate2),
                 L.FlavOwnCall => core + " " + Pick(L.PissedOwnCall1, L.PissedOwnCall2),
                 L.RunBenchmark => core + " " + Pick(L.PissedRun1, L.PissedRun2, L.PissedRun3),
-                L.FlavKeeper => core + " " + Pick(L.PissedKeeper1, L.PissedKeeper2, L.I),
+                L.FlavKeeper => core + " " + Pick(L.PissedKeeper1, L.PissedKeeper2, L.NoFlavour),
                 L.FlavTrapTurn => core + " " + Pick(L.PissedTrap1, L.PissedTrap2),
                 _ => core,
             },
@@ -164,7 +164,7 @@ public static class CoachStyle
                 L.FlavStint => core + " " + Pick(L.SwearyStint1, L.SwearyStint2),
                 L.FlavReview => core + L.SwearyReviewTail,
                 L.FlavOwnCall => core + " " + Pick(L.SwearyOwnCall1, L.SwearyOwnCall2),
-                L.FlavKeeper => core + " " + Pick(L.SwearyKeeper1, L.SwearyKeeper2, L.I),
+                L.FlavKeeper => core + " " + Pick(L.SwearyKeeper1, L.SwearyKeeper2, L.NoFlavour),
                 _ => core,
             },
             "Mad" => kind switch
@@ -182,12 +182,12 @@ public static class CoachStyle
                 L.FlavStint => core + " " + Pick(L.MadStint1, L.MadStint2),
                 L.FlavReview => core + " " + Pick(L.MadReview1, L.MadReview2),
                 L.FlavOwnCall => core + " " + Pick(L.MadOwnCall1, L.MadOwnCall2, L.MadOwnCall3),
-                L.FlavKeeper => core + " " + Pick(L.MadKeeper1, L.MadKeeper2, L.I),
+                L.FlavKeeper => core + " " + Pick(L.MadKeeper1, L.MadKeeper2, L.NoFlavour),
                 _ => core,
             },
             "Normal" => kind switch
             {
-                L.FlavFast => Pick(L.NormalFastLead1, L.NormalFastLead2, L.I) + core + " "
+                L.FlavFast => Pick(L.NormalFastLead1, L.NormalFastLead2, L.NoFlavour) + core + " "
                     + Pick(L.NormalFast1, L.NormalFast2, L.NormalFast3),
                 L.RunBenchmark => core + " " + Pick(L.NormalRun1, L.NormalRun2),
                 L.FlavPlan => core + " " + Pick(L.NormalPlan1, L.NormalPlan2, L.NormalPlan3),
@@ -197,7 +197,7 @@ public static class CoachStyle
                 L.FlavStint => core + " " + Pick(L.NormalStint1, L.NormalStint2, L.NormalStint3),
                 L.FlavReview => core + " " + Pick(L.NormalReview1, L.NormalReview2, L.NormalReview3),
                 L.FlavOwnCall => core + " " + Pick(L.NormalOwnCall1, L.NormalOwnCall2, L.NormalOwnCall3),
-                L.FlavKeeper => core + " " + Pick(L.NormalKeeper1, L.NormalKeeper2, L.I),
+                L.FlavKeeper => core + " " + Pick(L.NormalKeeper1, L.NormalKeeper2, L.NoFlavour),
                 _ => core,
             },
             _ => core,

@@ -11,7 +11,7 @@ namespace Minotra.Desktop.Services;
 public static class L
 {
     /// <summary>No flavour: the line goes out untouched.</summary>
-    public const string I = "";
+    public const string NoFlavour = "";
 
     // Kinds of coach line.
     public const string KindCurve = "Curve";
