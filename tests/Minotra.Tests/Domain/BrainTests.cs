@@ -25,7 +25,7 @@ public class BrainTests
         Assert.Equal((BrainCallKind.BoxWindowOpen, 12), (decision.Call.Kind, decision.Call.TargetLap));
         Assert.Equal(legacy.Kind, StrategyBrain.LegacyKind(decision.Call.Kind));
         Assert.Equal(legacy.Message, BrainCallText.Message(decision.Call));
-        Assert.Equal(10, decision.Call.F.LapsOfFuel);
+        Assert.Equal(10, decision.Call.FactsOrNone.LapsOfFuel);
     }
 
     [Theory]

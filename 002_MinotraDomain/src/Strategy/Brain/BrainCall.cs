@@ -14,5 +14,5 @@ public sealed record BrainCall(
     bool IsAdvisory = false)
 {
     /// <summary>The facts this decision was made from; empty when none were recorded.</summary>
-    public BrainFacts F => Facts ?? BrainFacts.None;
+    public BrainFacts FactsOrNone => Facts ?? BrainFacts.None;
 }

@@ -8,7 +8,7 @@ public static class BrainCallText
 {
     public static string Message(BrainCall c)
     {
-        var f = c.F;
+        var f = c.FactsOrNone;
         var lim = f.Limiter;
         // ReasonShort gives the lap count only when it is above zero. One lap is worded apart, and
         // zero or missing falls back to the general line. ReasonNotEnough needs a gain of at least
@@ -276,17 +276,17 @@ public static class BrainCallText
     /// </summary>
     public static bool OwnsWording(BrainCall c)
     {
-        bool direct = c.IsOverride || c.F.CleanAirLap is not null || c.F.Repair is true
-            || (c.F.TyreSetsLeft == 0 && Gap(c))
+        bool direct = c.IsOverride || c.FactsOrNone.CleanAirLap is not null || c.FactsOrNone.Repair is true
+            || (c.FactsOrNone.TyreSetsLeft == 0 && Gap(c))
             || c.Reason is Connect.ReasonWins or Connect.ReasonRain or Connect.ReasonCrossover
-            || (c.Reason == Connect.ReasonMust && c.F.Compound == Connect.CompoundWet);
+            || (c.Reason == Connect.ReasonMust && c.FactsOrNone.Compound == Connect.CompoundWet);
         var r = c.Reason;
         var by_name = r == Connect.ReasonConfirm || r == Connect.ReasonRisk
                       || r == Connect.ReasonWatch || r == Connect.Clear
                       || r == Connect.ReasonSave || r == Connect.ReasonRuns;
         // ReasonSets counts only when a gain is reported; without one Message falls back to "The
         // stop is not timed".
-        return direct || by_name || (r == Connect.ReasonSets && c.F.GainSeconds is not null) || OwnsEventuality(r);
+        return direct || by_name || (r == Connect.ReasonSets && c.FactsOrNone.GainSeconds is not null) || OwnsEventuality(r);
     }
     /// <summary>
     /// Reasons whose wording Message fully settles on its own, fixed or built from the facts.
@@ -301,7 +301,7 @@ public static class BrainCallText
                  or Connect.ReasonLimiter;
     public static string Advisory(BrainCall c)
     {
-        var f = c.F;
+        var f = c.FactsOrNone;
         string line = c.Reason switch
         {
             Connect.ReasonUndercut => $"An undercut on {Person(f.RivalName, "the car ahead")} in lap {c.TargetLap} gains {f.GainSeconds:0.0}s",

@@ -654,7 +654,7 @@ namespace Minotra.Domain.Strategy.Brain
             // target 12 on lap 14 becomes target 15.
             if (IsFinal(call.Kind) && (close is null || close <= currentLap))
                 close = currentLap < int.MaxValue ? currentLap + 1 : currentLap;
-            return call with { TargetLap = close, Facts = ForecastFacts(call.F) };
+            return call with { TargetLap = close, Facts = ForecastFacts(call.FactsOrNone) };
         }
 
         private static bool IsFinal(BrainCallKind kind) =>
@@ -729,7 +729,7 @@ namespace Minotra.Domain.Strategy.Brain
             }
 
             if (call.Kind is not (BrainCallKind.BoxWindowOpen or BrainCallKind.MandatoryStop)
-                || call.F.WindowCloseLap is not { } priorityClose
+                || call.FactsOrNone.WindowCloseLap is not { } priorityClose
                 || stored.TargetLap is not { } storedTarget)
             {
                 return false;
