@@ -19,7 +19,7 @@ public static class UpdateService
 {
   public const string PublicRepo = "TalreDexTech/RaceStrategy";
   private const string TagPrefix = "strat-v";
-  private static readonly HttpClient Http = UpdateService.CreateHttp();
+  private static readonly HttpClient Http = CreateHttp();
 
   private static HttpClient CreateHttp()
   {
@@ -45,17 +45,17 @@ public static class UpdateService
   {
     try
     {
-      using (HttpResponseMessage response = await UpdateService.Http.GetAsync(workAnnotations.CompositeKeyOfArray(24808069U), ct).ConfigureAwait(false))
+      using (HttpResponseMessage response = await Http.GetAsync(workAnnotations.CompositeKeyOfArray(24808069U), ct).ConfigureAwait(false))
       {
         if (!response.IsSuccessStatusCode)
           return null;
-        UpdateService.ReleaseInfo? release = await JsonSerializer.DeserializeAsync<UpdateService.ReleaseInfo>(await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false), (JsonSerializerOptions?) null, ct).ConfigureAwait(false);
+        ReleaseInfo? release = await JsonSerializer.DeserializeAsync<ReleaseInfo>(await response.Content.ReadAsStreamAsync(ct).ConfigureAwait(false), (JsonSerializerOptions?) null, ct).ConfigureAwait(false);
         if (release == null || release.Draft || release.Prerelease)
           return null;
-        Version? version = UpdateService.ParseTag(release.TagName);
-        if (version == null || version <= UpdateService.CurrentVersion)
+        Version? version = ParseTag(release.TagName);
+        if (version == null || version <= CurrentVersion)
           return null;
-        UpdateService.ReleaseAsset? asset = release.Assets == null ? null : release.Assets.FirstOrDefault(UpdateService.IsInstaller);
+        ReleaseAsset? asset = release.Assets == null ? null : release.Assets.FirstOrDefault(IsInstaller);
         if (asset == null)
           return null;
         string? digest = asset.Digest;
@@ -70,7 +70,7 @@ public static class UpdateService
     return null;
   }
 
-  private static bool IsInstaller(UpdateService.ReleaseAsset asset)
+  private static bool IsInstaller(ReleaseAsset asset)
   {
     return asset.Name.StartsWith(alz.asu.akb(), StringComparison.OrdinalIgnoreCase) && asset.Name.EndsWith(alz.asu.akC(), StringComparison.OrdinalIgnoreCase);
   }
@@ -92,7 +92,7 @@ public static class UpdateService
     string folder = Path.Combine(Path.GetTempPath(), workAnnotations.CompositeKeyOfArray(27422972U));
     Directory.CreateDirectory(folder);
     string dest = Path.Combine(folder, update.InstallerName);
-    using (HttpResponseMessage httpResponseMessage = await UpdateService.Http.GetAsync(update.InstallerUrl, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
+    using (HttpResponseMessage httpResponseMessage = await Http.GetAsync(update.InstallerUrl, HttpCompletionOption.ResponseHeadersRead, ct).ConfigureAwait(false))
     {
       httpResponseMessage.EnsureSuccessStatusCode();
       long expected = httpResponseMessage.Content.Headers.ContentLength ?? update.Size;
@@ -158,7 +158,7 @@ public static class UpdateService
     public bool Prerelease { get; set; }
 
     [JsonPropertyName("assets")]
-    public List<UpdateService.ReleaseAsset>? Assets { get; set; }
+    public List<ReleaseAsset>? Assets { get; set; }
   }
 
   private sealed class ReleaseAsset
