@@ -23,7 +23,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         LiveStrategyEngine.FrameScope ctx = new LiveStrategyEngine.FrameScope();
         ctx.Player = snapshot.Player;
         // A spectated car is not the driver's, so all tracking is skipped. The call is reset only
-        // once, so dkg fires only on the change, while dkh fires on every spectated frame.
+        // once, so Changed fires only on the change, while StateUpdated fires on every spectated frame.
         if (snapshot.Session.Spectating)
         {
             if (this.State.CallKind != alz.asu.ND())
@@ -40,7 +40,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             return;
         }
 
-        // Read before Update so a phase change can be seen. On a change dkc is reset, which lets
+        // Read before Update so a phase change can be seen. On a change _lastRecompute is reset, which lets
         // this frame through the recompute throttle.
         PitPhase phaseBefore = this._pit.Phase;
         // Time is in seconds from TickCount64, so wall-clock changes do not affect it. The last
@@ -68,7 +68,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             bool isRace = snapshot.Session.SessionType.Contains(alz.asu.gQ(), StringComparison.OrdinalIgnoreCase);
             // A position outside 0 to 1 becomes 0, which fails the > 0.1 test. The last flag needs
-            // a race session, on track, not did, and past the first 10 % of the lap.
+            // a race session, on track, not _firstDamageRead, and past the first 10 % of the lap.
             float radioPosition = ctx.Player.TrackPosition; float radioFraction = radioPosition >= 0f && radioPosition <= 1f ? ctx.Player.TrackPosition : 0f;
             this._speaker.Window.Update(ctx.Player.Gas, ctx.Player.Brake, ctx.Player.SteerAngle, ctx.Player.SpeedKmh,
                 ctx.Player.InPitLane,
@@ -95,7 +95,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             damageScope.LoadLost = this._wheelOffs.Update(ctx.Player.Tyres.WheelLoad, ctx.Player.SpeedKmh, this._damage.SuspensionArray,
                 ctx.Player.InPitLane, Environment.TickCount64 / 1000d);
             bool[]? detached = ctx.Player.DetachedWheels;
-            // Game flags are used only with exactly four entries. Otherwise dgs's per-wheel result
+            // Game flags are used only with exactly four entries. Otherwise _wheelOffs's per-wheel result
             // from wheel load is used.
             bool[] wheelsLost = (detached != null && detached.Length == 4)
                 ? detached.Select(new Func<bool, int, bool>(damageScope.IsWheelLost)).ToArray()
@@ -117,8 +117,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 if (carEvent.Kind == CarEventKind.Aero || carEvent.Kind == CarEventKind.Suspension
                     || carEvent.Kind == CarEventKind.Impact || carEvent.Kind == CarEventKind.Puncture)
                 {
-                    // Each event pushes dgt 20 s past itself, so a run of events keeps extending
-                    // it.
+                    // Each event pushes _incidentHoldUntil 20 s past itself, so a run of events
+                    // keeps extending it.
                     this._incidentHoldUntil = DateTime.Now.AddSeconds(20.0);
                 }
                 // Impacts are always queued. Aero events are queued only when the frame has no
@@ -134,11 +134,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
                     this._incidentHoldUntil = DateTime.Now.AddSeconds(20.0);
                     this._offTrackThisLap = true;
                     float offPosition = ctx.Player.TrackPosition;
-                    // An excursion in the last 15 % of the lap (0.85 to 1.0) sets dip. At lap
-                    // completion dip becomes dio, so the lap that starts next is also treated as
-                    // an off-track lap.
+                    // An excursion in the last 15 % of the lap (0.85 to 1.0) sets _offTrackCarriesOver. At
+                    // lap completion _offTrackCarriesOver becomes _offTrackThisLap, so the lap that starts
+                    // next is also treated as an off-track lap.
                     if (offPosition >= 0.85f && offPosition <= 1f) this._offTrackCarriesOver = true;
-                    // Spoken only on track, above 20 km/h, and while dmh is not collecting.
+                    // Spoken only on track, above 20 km/h, and while _incidentDetector is not collecting.
                     if (!ctx.Player.InPitLane && ctx.Player.SpeedKmh > 20f && !this._incidentDetector.Collecting)
                     {
                         this.Announce(alz.asu.Fm(), VoiceLines.OffTrackCall(this._carCondition.OffTracks, this._isRace, Classify(snapshot) == alz.asu.Ne()));
@@ -154,16 +154,16 @@ public sealed partial class LiveStrategyEngine : IDisposable
             }
         }
 
-        // djy still holds the previous frame's pit-lane flag here. It is overwritten at 139, so
-        // the entry and exit edges below compare against wasInPitLane.
+        // _inPitLaneLastFrame still holds the previous frame's pit-lane flag here. It is overwritten after the
+        // pit-exit block, so the entry and exit edges below compare against wasInPitLane.
         bool wasInPitLane = this._inPitLaneLastFrame;
         if (wasInPitLane && !ctx.Player.InPitLane)
         {
             this._cleanLaps = 0;
             BrainPlan.WithdrawReplan();
             this._tyreSets.OnStop(this._wearAtPitEntry, this.ObserveWear(ctx.Player));
-            // dgq holds dmj from pit entry (210). A rise of 0.1 or more across the stop excludes
-            // it from the stop-loss measurement.
+            // _damageAtPitEntry holds _worstDamageFrac from pit entry. A rise of 0.1 or more across
+            // the stop excludes it from the stop-loss measurement.
             this._repairedAtStop = this._damageAtPitEntry - this._worstDamageFrac >= 0.1f;
             this._wearAtPitEntry = null;
             this._stintStartFuel = ctx.Player.Fuel;
@@ -171,7 +171,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             this._tyreModel.Reset();
         }
         this._inPitLaneLastFrame = ctx.Player.InPitLane;
-        // Seeds djw from the first on-track frame with fuel while it is still NaN.
+        // Seeds _stintStartFuel from the first on-track frame with fuel while it is still NaN.
         if (!this._inPitLaneLastFrame && float.IsNaN(this._stintStartFuel) && ctx.Player.Fuel > 0f)
         {
             this._stintStartFuel = ctx.Player.Fuel;
@@ -179,7 +179,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         // ── Pit / lap strategy ───────────────────────────────────────────────
         bool lapCompleted = ctx.Player.CompletedLaps != this._lapCount.Laps;
-        // Any pit-lane frame during a lap marks it as a pit lap. At lap completion dir restarts
+        // Any pit-lane frame during a lap marks it as a pit lap. At lap completion _pitLap restarts
         // from the current pit flag, so a lap that begins in the pit lane is marked too.
         if (!lapCompleted && ctx.Player.InPitLane)
         {
@@ -200,11 +200,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 && snapshot.Session.Caution != alz.asu.lR() && snapshot.Session.Caution != alz.asu.lr()
                 && snapshot.Session.Caution != alz.asu.lS());
             this._trackTempTrend.LapCompleted(ctx.Player.RoadTemp);
-            // dio restarts from the carry-over flag. The lap just closed was already read into
+            // _offTrackThisLap restarts from the carry-over flag. The lap just closed was already read into
             // offTrackLap above.
             this._offTrackThisLap = this._offTrackCarriesOver;
             this._offTrackCarriesOver = false;
-            // Laps without a positive lap time do not advance djx.
+            // Laps without a positive lap time do not advance _cleanLaps.
             if (!ctx.Player.InPitLane && ctx.Player.LastLapTimeMs > 0)
             {
                 this._cleanLaps++;
@@ -215,14 +215,14 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 else if (!pitLap)
                 {
                     this._lapTimes.Add(ctx.Player.LastLapTimeMs / 1000f);
-                    // dja keeps only the last three clean laps. After 90.1, 90.4, 90.2 and 90.6 it
+                    // _lapTimes keeps only the last three clean laps. After 90.1, 90.4, 90.2 and 90.6 it
                     // holds 90.4, 90.2 and 90.6.
                     if (this._lapTimes.Count > 3)
                     {
                         this._lapTimes.RemoveAt(0);
                     }
 
-                    // djx, reset to 0 at pit exit, is the lap index within the stint for the
+                    // _cleanLaps, reset to 0 at pit exit, is the lap index within the stint for the
                     // degradation fit.
                     this._tyreModel.AddLap(this._cleanLaps, ctx.Player.LastLapTimeMs / 1000f);
                 }
@@ -233,12 +233,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
                     // the sample is rejected below.
                     this._pitExitLap = null;
                     float fuelledPace = this.PtPaceRef(ctx.Player) ?? this.LapTimeEstimateS(ctx.Player);
-                    // Skipped when dgr is set, that is, when dmj rose by 0.1 or more during the
-                    // stop. It is also skipped without an entry lap time, a positive pace, or on
-                    // an off-track lap.
+                    // Skipped when _repairedAtStop is set, that is, when _worstDamageFrac rose by
+                    // 0.1 or more during the stop. It is also skipped without an entry lap time, a
+                    // positive pace, or on an off-track lap.
                     if (this._inLapMs > 0 && ctx.Player.LastLapTimeMs > 0 && fuelledPace > 0f && !offTrackLap && !this._repairedAtStop)
                     {
-                        // djh is the lap time captured at pit entry (213), converted from ms to
+                        // _inLapMs is the lap time captured at pit entry, converted from ms to
                         // seconds.
                         float? stopLoss = this._pitDeltaMeter.AddStop(this._inLapMs / 1000f,
                                                    ctx.Player.LastLapTimeMs / 1000f, fuelledPace);
@@ -268,7 +268,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             }
         }
         // Set after the lap block, so a lap completion on the exit frame cannot close the stop
-        // measurement at once. The block at 128 tests the same edge, but it runs before the lap
+        // measurement at once. The earlier exit block tests the same edge, but it runs before the lap
         // block.
         if (wasInPitLane && !ctx.Player.InPitLane)
         {
@@ -296,7 +296,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 List<OpponentFrame> frames = classEntries.Select(new Func<OpponentEntry, OpponentFrame>(classScope.ToFrame)).ToList();
                 float bestLap = ctx.Player.BestLapTimeMs > 0 ? ctx.Player.BestLapTimeMs / 1000f : 0f;
                 int fuelShortLaps = 0;
-                // div and dfo are written on the previous recompute (315, 327), so this uses last
+                // _fuelPerLap and _fuelReserve are written on the previous recompute, so this uses last
                 // cycle's rate and reserve. Example: need 12, reserve 2, 3 per lap gives floor(10
                 // / 3) = 3 short laps.
                 if (this._fuelPerLap > 0f)
@@ -311,7 +311,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             }
         }
 
-        // Stored before the throttle return so dke always holds the newest frame, even when the
+        // Stored before the throttle return so _lastSnap always holds the newest frame, even when the
         // recompute is skipped.
         this._lastSnap = snapshot;
 
@@ -319,7 +319,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (ctx.Player.CompletedLaps == this._lastPublishedLap)
         {
             // Throttle: within the same lap, frames less than 100 ms after the last recompute stop
-            // here. A new completed-lap count always recomputes. Setting dkc to DateTime.MinValue
+            // here. A new completed-lap count always recomputes. Setting _lastRecompute to DateTime.MinValue
             // anywhere forces the next frame through.
             if ((DateTime.Now - this._lastRecompute).TotalMilliseconds < 100.0)
             {
@@ -363,8 +363,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 int stopsLeft = refuelStops + Math.Max(0, this.Rules.MandatoryStops - this._pit.StopsMade - refuelStops);
                 if (stopsLeft > 0)
                 {
-                    // Laps are recounted with stopsLeft times this.H() as extra time, so each stop
-                    // shortens the lap count.
+                    // Laps are recounted with stopsLeft times this.PitLossSeconds() as extra time,
+                    // so each stop shortens the lap count.
                     lapsLeft = TimedRace.LapsRemaining(timeLeft, lapPace, lapFraction, referencePace, referenceOffset,
                         stopsLeft * this.PitLossSeconds());
                 }
@@ -388,7 +388,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         float fuelPerLap = FuelLapEstimate.Resolve(ctx.Player.FuelPerLap, this._cleanLaps, this.FuelPerLapEstimate(ctx.Player), this._calibrationProfile, ctx.Player.Fuel,
                                              ctx.Player.FuelEstimatedLaps, this._fuelRate.PerLap);
-        // lapsLeft is -1 when unknown, so only an exact 0 (or dlb) means finished.
+        // lapsLeft is -1 when unknown, so only an exact 0 (or _crossedUnderChequered) means finished.
         bool finished = lapsLeft == 0 || this._crossedUnderChequered;
         // Kept for the opponent block, which runs before the throttle on later frames.
         this._fuelPerLap = fuelPerLap;
@@ -401,7 +401,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string energyKind = alz.asu.cW();
         float fuelAvailable = ctx.Player.Fuel + lapFraction * fuelPerLap;
         float perLap = fuelPerLap, tankCapacity = this.TankCapacity(ctx.Player, fuelPerLap);
-        // Reserve comes from dfm only when rate and laps are known, with laps capped at whole laps
+        // Reserve comes from _fuelRate only when rate and laps are known, with laps capped at whole laps
         // in the tank. Example: 30 left, 20 L at 3 L per lap gives min(30, 6) = 6. Otherwise it is
         // 2.
         float reserve = (fuelPerLap > 0f && lapsLeft > 0)
@@ -437,7 +437,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 stopNeeded = tankWindow.StopsNeeded > 0;
                 if (stopNeeded)
                 {
-                    // A positive value from this.E() can only move the close earlier, never later.
+                    // A positive value from this.SelectedStopsLive() can only move the close earlier, never later.
                     int closeLap = this.SelectedStopsLive() is int lockedClose && lockedClose > 0 ? Math.Min(tankWindow.CloseLap, lockedClose) : tankWindow.CloseLap;
                     // Last boxable lap: a critical fuel margin pulls the close forward.
                     closeLap = Math.Max(1, closeLap - (FuelCritical.Laps(this.LapTimeEstimateS(ctx.Player)) - 1));
@@ -534,7 +534,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             float surfaceTemp = ctx.Player.RoadTemp > 0f ? ctx.Player.RoadTemp : ctx.Player.AirTemp;
             int lapsSinceRain = raining ? 0 : Math.Max(0, ctx.Player.CompletedLaps - rainLap);
             DryingAdvice drying = WeatherAdvisor.AssessDrying(wetness, surfaceTemp, lapsSinceRain);
-            // djz is refreshed on every raining frame, so a dry switch needs at least one
+            // _lastRainLap is refreshed on every raining frame, so a dry switch needs at least one
             // completed lap after the rain was last seen.
             switchToDry = onWets && !raining && drying.RecommendedCompound == alz.asu.Ni()
                 && ctx.Player.CompletedLaps - rainLap >= 1;
@@ -683,7 +683,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 cleanAirLap = Racecraft.CleanAirLap(ctx.Player.CompletedLaps, cleanOpen, cleanClose, pitLoss, rivals);
             }
 
-            // The diagnostic record is written once per completed lap, tracked in s.
+            // The diagnostic record is written once per completed lap, tracked in _lastSnapLap.
             if (ctx.Player.CompletedLaps != this._lastSnapLap)
             {
                 this._lastSnapLap = ctx.Player.CompletedLaps;
@@ -714,9 +714,9 @@ public sealed partial class LiveStrategyEngine : IDisposable
             }
         }
 
-        // A null from this.E(ctx.Player) passes, because the lifted comparison is false.
+        // A null from this.ObserveWear(ctx.Player) passes, because the lifted comparison is false.
         bool tyreLifeKnown = degFit.HasFit && degFit.SampleCount >= 5 && !(this.ObserveWear(ctx.Player) < 0.5f);
-        // Example: end of life at stint lap 18 with djx 16 leaves 2 laps, so tyres are near the
+        // Example: end of life at stint lap 18 with _cleanLaps 16 leaves 2 laps, so tyres are near the
         // end.
         bool tyresNearEnd = tyreLifeKnown
             && DegradationModel.EndOfLifeLapInStint(degFit, factors, 0f, 0f) is int endOfLife
@@ -811,7 +811,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         }
 
         string why = decision.Events.FirstOrDefault(new Func<BrainEvent, bool>(LiveStrategyEngine.Filters.Instance.IsLockOverride))?.Reason ?? alz.asu.I();
-        // Logged only when the reason changes and is not empty. dgg also records empty, so a
+        // Logged only when the reason changes and is not empty. _lastOverrideReason also records empty, so a
         // reason that returns later is logged again.
         if (why != this._lastOverrideReason && why != alz.asu.I())
         {
@@ -889,7 +889,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         bool amnestyBroken = amnesty && call.Kind == alz.asu.v()
             && (call.Message.Contains(alz.asu.cW(), StringComparison.OrdinalIgnoreCase)
                 || call.Message.Contains(alz.asu.Nx(), StringComparison.OrdinalIgnoreCase));
-        // All three amnesty fields clear together, so dhj never outlives the deadline.
+        // All three amnesty fields clear together, so _remoteCallMessage never outlives the deadline.
         if (amnestyBroken || amnestyExpired)
         {
             this._remoteCallUntil = null;
@@ -993,7 +993,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             int bestStops = simulation.Best.Stops;
             float? winShare = this._raceOdds?.For(bestStops)?.WinShare;
             // A missing win share counts as 1, so it never blocks the offer. The same best count
-            // as dgc is not offered again.
+            // as _declinedReplanStops is not offered again.
             if (advice != null && bestStops != this._declinedReplanStops && winShare.GetValueOrDefault(1f) >= ReplanMinWinShare)
             {
                 BrainCall replanCall = new BrainCall(BrainCallKind.ReplanOffered, BrainPriority.Strategic,
@@ -1004,7 +1004,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 bool proposed = BrainPlan.ProposeReplan(replanCall, BrainSettings.Replan);
                 if (proposed)
                 {
-                    // dgb is the total for the race, including stops already made.
+                    // _pitStopsRequired is the total for the race, including stops already made.
                     this._pitStopsRequired = bestStops + this._pit.StopsMade;
                 }
                 string replanSpoken = BrainCallText.Replan(bestStops, advice.ExpectedGainSeconds, proposed, winShare);
@@ -1067,7 +1067,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             BrainPlan.PendingReplan != null ? replanDetail : alz.asu.I(), SaveDetail(BrainPlan.EffectiveLocks), paceText,
             finishText, this.OddsLine(), fuelConfidence, driverSwap);
 
-        // 2,500,000 ticks of 100 ns is 0.25 s, so dkh fires at most four times a second however
+        // 2,500,000 ticks of 100 ns is 0.25 s, so StateUpdated fires at most four times a second however
         // often State is rebuilt.
         if (DateTime.UtcNow.Ticks - this._lastStateTicks >= 2500000L)
         {
