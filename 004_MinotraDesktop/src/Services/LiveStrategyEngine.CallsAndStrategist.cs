@@ -89,8 +89,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string note;
         lock (_sync)
         {
-            // Clearing dfx makes the outcome join the note only once. It runs under the same lock
-            // BuildAdviceNote reads with.
+            // Clearing _advisedLap makes the outcome join the note only once. It runs under the
+            // same lock BuildAdviceNote reads with.
             string outcome = EngineerWriter.AdviceOutcome(_advisedLap, _stopsAtAdvice, _pit.StopsMade, lastStopLap, laps);
             if (outcome.Length > 0)
             {
@@ -160,7 +160,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (player.AccG is {Length: >= 2} g && !player.InPitLane && player.SpeedKmh >= 40f && MathF.Sqrt(g[0] * g[0] + g[1] * g[1]) >= 3.5f)
             _lastHardCorneringS = seconds;
 
-        // -1 while dhs is negative.
+        // -1 while _lastHardCorneringS is negative.
         return _lastHardCorneringS < 0 ? -1 : (float)(seconds - _lastHardCorneringS);
     }
     private void LogDamageChange(Talredex.Telemetry.Snapshot.PlayerSection player)
@@ -204,8 +204,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
         string key = State.CallKind + alz.asu.Bs() + State.CallMessage;
         DateTime now = DateTime.Now;
         bool repeatAllowed = false;
-        // An urgent call with an unchanged key may repeat after 30 s, at most twice, since q
-        // counts 0→1→2 and resets only when the key changes.
+        // An urgent call with an unchanged key may repeat after 30 s, at most twice, since
+        // _urgentRepeats counts 0→1→2 and resets only when the key changes.
         if (SpeechGate.IsUrgent(State.CallKind) && key == _announcedKey && (now - _lastAnnounceTime).TotalSeconds >= 30 && _urgentRepeats < 2)
             repeatAllowed = true;
 
@@ -225,7 +225,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 return;
         }
 
-        // dhl takes the old key only on a change, so the current and previous keys always differ.
+        // _previousAnnouncedKey takes the old key only on a change, so the current and previous keys always differ.
         if (key != _announcedKey)
         {
             _previousAnnouncedKey = _announcedKey;
@@ -241,7 +241,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             var current = _lastPitWindow;
             // A tyre call counts as a replay when Item2 is within 1, Item1 has not dropped by more
             // than 1 and Item3 matches. For example, last (10, 20, x) and now (9, 21, x) is a
-            // replay. djc is kept then, so drift is measured against the last call actually taken.
+            // replay. _snapshotKey is kept then, so drift is measured against the last call actually taken.
             if (_snapshotKey is var lastTyre && lastTyre is {} t && Math.Abs(current.Item2 - t.Item2) <= 1 && current.Item1 >= t.Item1 - 1 && current.Item3 == t.Item3)
                 replaying = true;
 
@@ -249,7 +249,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 _snapshotKey = current;
         }
 
-        // Speech is skipped here, but the call log and dkg below still run.
+        // Speech is skipped here, but the call log and Changed below still run.
         if (_speaker != null && !State.OverrideActive && !replaying && (_isRace || !VoiceLines.IsRaceOnly(State.CallKind)) && (State.CallKind != alz.asu.EV() || !_hasDriven))
             _speaker.Speak(State.CallKind, State.CallMessage, BuildContextLine(), _sessionPhase, alz.asu.I());
 
@@ -432,11 +432,11 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
         // For example, a 42.3 finish figure with 20 in the tank needs 22.3. With max 60 the room
         // is 40 and the call says 23. With max 35 the room is 15, the call reports the room and
-        // diu becomes 1.
+        // _tyreChangeMs becomes 1.
         float needed = Minotra.Domain.Strategy.LiveStrategyMath.FuelToFinish(lapsLeft, fuelPerLap, _fuelReserve) - player.Fuel;
         // When MaxFuel is unknown the room is unlimited, so the tank-too-small branch cannot fire.
         float room = player.MaxFuel > 0f ? player.MaxFuel - player.Fuel : float.MaxValue;
-        // diu is set before the early returns, so every call with a usable estimate refreshes it.
+        // _tyreChangeMs is set before the early returns, so every call with a usable estimate refreshes it.
         _tyreChangeMs = needed > 0.5f && needed > room ? 1 : 0;
         // Shortfalls up to 0.5 are treated as already covered.
         if (needed <= 0.5f)

@@ -234,7 +234,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     {
         var call = BrainPlan.PendingReplan;
         // The pending call has to be read before DeclineReplan runs, so its count can be kept in
-        // dgc.
+        // _declinedReplanStops.
         if (call is not null) _declinedReplanStops = ReplanStopCount(call.Reason);
         BrainPlan.DeclineReplan();
         RescoreBrain();
@@ -265,7 +265,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
     private void RescoreBrain()
     {
         // Both sentinels defeat the lap and time throttles, so the next Update scores again. When
-        // dke is set, that happens at once.
+        // _lastSnap is set, that happens at once.
         _scoredLapsLeft = int.MinValue;
         _lastRecompute = DateTime.MinValue;
         if (_lastSnap != null) Update(_lastSnap);

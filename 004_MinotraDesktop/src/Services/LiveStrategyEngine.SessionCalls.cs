@@ -83,7 +83,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             _calibrationDirty = false;
         }
 
-        // dks lets each completed lap be recorded only once.
+        // _lastCalibrationLap lets each completed lap be recorded only once.
         if (p.LastLapTimeMs <= 0 || _pitLap || _lastLapOffTrack || p.CompletedLaps == _lastCalibrationLap) return;
         _lastCalibrationLap = p.CompletedLaps;
         _calibrationSamples.Add(p.LastLapTimeMs / 1000f);
@@ -176,7 +176,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
     private float LapTimeEstimateS(PlayerSection p)
     {
-        // Upper median of dja when diq is set.
+        // Upper median of _lapTimes when _lastLapOffTrack is set.
         if (_lastLapOffTrack && _lapTimes.Count > 0) return _lapTimes.OrderBy(v => v).ElementAt(_lapTimes.Count / 2);
         float current = p.LastLapTimeMs > 0 ? p.LastLapTimeMs / 1000f : p.BestLapTimeMs / 1000f;
         if (current > 0f) return current;
@@ -262,8 +262,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
             }
             _lastStartPhase = phase;
         }
-        // O keeps the last known position before the first lap completes, which the finish call
-        // and debrief use as the grid slot.
+        // _gridPosition keeps the last known position before the first lap completes, which the
+        // finish call and debrief use as the grid slot.
         if (p.CompletedLaps == 0 && p.Position > 0) _gridPosition = p.Position;
     }
 
@@ -287,8 +287,8 @@ public sealed partial class LiveStrategyEngine : IDisposable
                 _incidents.Count(e => !e.Item1.PlayerInvolved))));
         }
         bool chequered = snap.Session.Phase == alz.asu.BR() || p.Flag == alz.asu.BR();
-        // o holds the lap count at the first sight of the chequered flag; below zero means it has
-        // not been seen.
+        // _chequeredLap holds the lap count at the first sight of the chequered flag; below zero
+        // means it has not been seen.
         if (chequered && _chequeredLap < 0) _chequeredLap = p.CompletedLaps;
         // One last-lap call per race: on the lap counter reaching one without a chequered flag, or
         // on the lap where the chequered flag first showed, and only once at least one lap is
@@ -299,7 +299,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
             _lastLapCallLap = p.CompletedLaps;
             Announce(alz.asu.Ey(), VoiceLines.LastLapCall(p.Position, chequered));
         }
-        // Crossing the line after the chequered flag is known only once the lap count passes o.
+        // Crossing the line after the chequered flag is known only once the lap count passes _chequeredLap.
         if (chequered && _chequeredLap >= 0 && p.CompletedLaps > _chequeredLap) _crossedUnderChequered = true;
         // The finish is spoken once, when the lap counter hits zero or the line is crossed under
         // the chequered flag.
