@@ -116,10 +116,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
         if (paceSeconds <= 0)
             return Array.Empty<RemoteCandidateRow>();
         var fuelPerLap = FuelLapEstimate.Resolve(player.FuelPerLap, _cleanLaps, FuelPerLapEstimate(player), _calibrationProfile, player.Fuel, player.FuelEstimatedLaps, _fuelRate.PerLap);
-        var fuelNeed = TankCapacity(player, fuelPerLap);
+        var tankCapacity = TankCapacity(player, fuelPerLap);
         var stopLoss = PitLossSeconds();
-        var rainRate = snapshot.GameId == YellowLine.Eq() ? 0.03f : 0f;
-        var trackTemp = DamagePenaltyPerLap(snapshot);
+        var fuelEffect = snapshot.GameId == YellowLine.Eq() ? 0.03f : 0f;
+        var damagePenalty = DamagePenaltyPerLap(snapshot);
         float falloff;
         if (!fit.HasFit)
         {
@@ -132,18 +132,18 @@ public sealed partial class LiveStrategyEngine : IDisposable
         falloff *= _trackTempTrend.FalloffScale(lapsLeft);
         var fuelOnBoard = player.Fuel > 0 ? player.Fuel : 0f;
         var mandatoryLeft = Math.Max(0, Rules.MandatoryStops - _pit.StopsMade);
-        Inputs = new StrategyInputs(fuelPerLap, fuelNeed, stopLoss, _pitDeltaMeter.StopCount > 0, lapsLeft, paceSeconds, falloff, rainRate, trackTemp, fuelOnBoard, Rules.RefuelAllowed, mandatoryLeft, Rules.MaxStintLaps ?? 0);
+        Inputs = new StrategyInputs(fuelPerLap, tankCapacity, stopLoss, _pitDeltaMeter.StopCount > 0, lapsLeft, paceSeconds, falloff, fuelEffect, damagePenalty, fuelOnBoard, Rules.RefuelAllowed, mandatoryLeft, Rules.MaxStintLaps ?? 0);
         // Rounded inputs let small telemetry jitter reuse the cached rows. The int.MinValue check
         // forces a first run, and Inputs is set before this so it stays current.
-        if (lapsLeft == _scoredLapsLeft && MathF.Round(paceSeconds, 1) == _scoredPace && MathF.Round(fuelPerLap, 2) == _scoredFuelPerLap && MathF.Round(fuelNeed, 1) == _scoredTankCapacity && MathF.Round(stopLoss, 1) == _scoredStopLoss && MathF.Round(falloff, 3) == _scoredFalloff && MathF.Round(trackTemp, 2) == _scoredDamagePenalty && MathF.Round(player.Fuel) == _scoredFuel && _pit.StopsMade == _scoredStopsMade && Rules == _scoredRules && _scoredSelectedStops == SelectedStops && _scoredLapsLeft != int.MinValue)
+        if (lapsLeft == _scoredLapsLeft && MathF.Round(paceSeconds, 1) == _scoredPace && MathF.Round(fuelPerLap, 2) == _scoredFuelPerLap && MathF.Round(tankCapacity, 1) == _scoredTankCapacity && MathF.Round(stopLoss, 1) == _scoredStopLoss && MathF.Round(falloff, 3) == _scoredFalloff && MathF.Round(damagePenalty, 2) == _scoredDamagePenalty && MathF.Round(player.Fuel) == _scoredFuel && _pit.StopsMade == _scoredStopsMade && Rules == _scoredRules && _scoredSelectedStops == SelectedStops && _scoredLapsLeft != int.MinValue)
             return _remoteCandidates;
         _scoredLapsLeft = lapsLeft;
         _scoredPace = MathF.Round(paceSeconds, 1);
         _scoredFuelPerLap = MathF.Round(fuelPerLap, 2);
-        _scoredTankCapacity = MathF.Round(fuelNeed, 1);
+        _scoredTankCapacity = MathF.Round(tankCapacity, 1);
         _scoredStopLoss = MathF.Round(stopLoss, 1);
         _scoredFalloff = MathF.Round(falloff, 3);
-        _scoredDamagePenalty = MathF.Round(trackTemp, 2);
+        _scoredDamagePenalty = MathF.Round(damagePenalty, 2);
         _scoredFuel = MathF.Round(player.Fuel);
         _scoredStopsMade = _pit.StopsMade;
         _scoredRules = Rules;
@@ -156,12 +156,12 @@ public sealed partial class LiveStrategyEngine : IDisposable
             0f,
             paceSeconds,
             fuelPerLap,
-            fuelNeed,
+            tankCapacity,
             stopLoss,
-            rainRate,
+            fuelEffect,
             falloff,
             _fuelReserve,
-            trackTemp,
+            damagePenalty,
             fuelOnBoard,
             Rules.RefuelAllowed,
             mandatoryLeft,
