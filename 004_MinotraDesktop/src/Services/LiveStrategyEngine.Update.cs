@@ -295,19 +295,19 @@ public sealed partial class LiveStrategyEngine : IDisposable
 
                 List<OpponentFrame> frames = classEntries.Select(new Func<OpponentEntry, OpponentFrame>(classScope.ToFrame)).ToList();
                 float bestLap = ctx.Player.BestLapTimeMs > 0 ? ctx.Player.BestLapTimeMs / 1000f : 0f;
-                int fuelShortLaps = 0;
+                int stintLaps = 0;
                 // _fuelPerLap and _fuelReserve are written on the previous recompute, so this uses last
-                // cycle's rate and reserve. Example: need 12, reserve 2, 3 per lap gives floor(10
-                // / 3) = 3 short laps.
+                // cycle's rate and reserve. Example: tank 12, reserve 2, 3 per lap gives floor(10
+                // / 3) = 3 stint laps.
                 if (this._fuelPerLap > 0f)
                 {
-                    float fuelNeed = this.TankCapacity(ctx.Player, this._fuelPerLap);
-                    if (fuelNeed > this._fuelReserve)
+                    float tankSize = this.TankCapacity(ctx.Player, this._fuelPerLap);
+                    if (tankSize > this._fuelReserve)
                     {
-                        fuelShortLaps = (int)Math.Floor((fuelNeed - this._fuelReserve) / this._fuelPerLap);
+                        stintLaps = (int)Math.Floor((tankSize - this._fuelReserve) / this._fuelPerLap);
                     }
                 }
-                this._opponentTracker.Update(frames, snapshot.Session.TotalLaps, bestLap, fuelShortLaps);
+                this._opponentTracker.Update(frames, snapshot.Session.TotalLaps, bestLap, stintLaps);
             }
         }
 
