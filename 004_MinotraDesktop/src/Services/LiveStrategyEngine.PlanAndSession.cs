@@ -278,7 +278,7 @@ public sealed partial class LiveStrategyEngine : IDisposable
         _remoteCallKind = kind;
         _remoteCallMessage = message;
         // The call expires 60 s after submission, by local wall-clock time.
-        _remoteCallUntil = DateTime.Now.AddSeconds(60);
+        _remoteCallUntil = DateTime.Now.AddSeconds(OverrideHoldSeconds);
         _log?.LogCall("engineer", 0, kind, message, "");
         // Clears the score throttle so the override appears on this update, not the next scheduled
         // one.
