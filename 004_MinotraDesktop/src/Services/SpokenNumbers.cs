@@ -62,16 +62,7 @@ public static class SpokenNumbers
 			}
 
 			var j = i;
-			// A round tens word followed by a spelled-out single digit is one figure; a written
-			// digit after it is not joined.
-			if (value >= 20 && value < 100 && value % 10 == 0
-				&& i + 1 < words.Count && TryWord(words[i + 1], out var units)
-				&& units is > 0 and < 10 && !StartsWithDigit(words[i + 1]))
-			{
-				// "twenty two" becomes 22, while "twenty 2" stays 20 and 2.
-				value += units;
-				j++;
-			}
+			value = JoinUnits(value, ref j);
 
 			// A single digit before the joining word counts hundreds; a spelled-out figure below a
 			// hundred after it is added on.
@@ -82,14 +73,8 @@ public static class SpokenNumbers
 				if (j + 1 < words.Count && words[j + 1] != "percent" && !StartsWithDigit(words[j + 1])
 					&& TryWord(words[j + 1], out var rest) && rest is > 0 and < 100)
 				{
-					value += rest;
 					j++;
-					if (rest >= 20 && rest % 10 == 0 && j + 1 < words.Count && !StartsWithDigit(words[j + 1])
-						&& TryWord(words[j + 1], out var restUnits) && restUnits is > 0 and < 10)
-					{
-						value += restUnits;
-						j++;
-					}
+					value += JoinUnits(rest, ref j);
 				}
 			}
 
@@ -116,6 +101,22 @@ public static class SpokenNumbers
 		}
 
 		return values;
+
+		// A round tens word followed by a spelled-out single digit is one figure; a written
+		// digit after it is not joined.
+		double JoinUnits(double tens, ref int at)
+		{
+			if (tens >= 20 && tens < 100 && tens % 10 == 0
+				&& at + 1 < words.Count && TryWord(words[at + 1], out var units)
+				&& units is > 0 and < 10 && !StartsWithDigit(words[at + 1]))
+			{
+				// "twenty two" becomes 22, while "twenty 2" stays 20 and 2.
+				at++;
+				return tens + units;
+			}
+
+			return tens;
+		}
 	}
 
 	private static bool StartsWithDigit(string word) => word.Length > 0 && char.IsDigit(word[0]);
