@@ -98,14 +98,15 @@ public sealed class TimingsViewModel : ObservableObject, IDisposable
         var iracing = PitWallViewModel.IsIracing(snap);
         GapHeader = iracing ? Labels.Time : Labels.Gap;
         var s = snap.Session;
-        // Blank parts are dropped so no separators dangle. For example, 5400 s left shows "1:30".
+        // Blank parts are dropped so no separators dangle. For example, 5400 s left shows "1:30",
+        // and a day and an hour left shows "25:00".
         SessionLine = string.Join(" · ", new[]
         {
             s.SessionType,
             s.TrackName,
             s.TotalLaps > 0 ? $"{s.TotalLaps} {Labels.TimingsLaps}"
                 : s.SessionTimeLeft > 0
-                    ? $"{TimeSpan.FromSeconds(s.SessionTimeLeft):h\\:mm}{Labels.TimingsRemaining}"
+                    ? $"{(int)(s.SessionTimeLeft / 3600)}:{(int)(s.SessionTimeLeft % 3600 / 60):00}{Labels.TimingsRemaining}"
                     : ""
         }.Where(x => !string.IsNullOrWhiteSpace(x)));
 

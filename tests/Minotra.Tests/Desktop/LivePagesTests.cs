@@ -119,7 +119,7 @@ public class LivePagesTests
             Index = pos, CarId = pos, Position = pos, DriverName = name, RaceNumber = pos + 10, ClassColor = color,
             ClassName = cls, BestLapTime = best, LastLapTime = best + 0.5f, Laps = 10, IsPlayer = me,
         };
-        var snap = Snap(new PlayerSection { Position = 3 }, new SessionSection { SessionType = "Practice", TrackName = "Spa" },
+        var snap = Snap(new PlayerSection { Position = 3 }, new SessionSection { SessionType = "Practice", TrackName = "Spa", SessionTimeLeft = 90_000 },
             Car(1, "Alpha", "#111111", "gt3", 90f), Car(2, "Bravo", "#222222", "gt4", 95f), Car(3, "Charlie", "#111111", "gt3", 91.2f, me: true));
         Project(page, "RenderRows", snap);
 
@@ -128,6 +128,8 @@ public class LivePagesTests
             page.Rows.Select(r => (r.Name, r.Gap, r.Interval)));
         Assert.True(page.Rows[2].IsPlayer);
         Assert.Equal(["OVERALL", "GT3", "GT4"], page.Classes.Select(c => c.Label));
+        // A session of more than a day keeps its whole hours.
+        Assert.Equal("Practice · Spa · 25:00 remaining", page.SessionLine);
 
         // A class tab keeps the deficit to the overall best and measures the interval within the class.
         page.SelectedClass = page.Classes[1];
