@@ -42,8 +42,8 @@ public static class GameDataCatalog
             {
                 cars.Add(new CarModelInfo(
                     item.GetProperty("key").GetString() ?? string.Empty,
-                    item.GetProperty("carId").GetString() ?? string.Empty,
                     item.GetProperty("label").GetString() ?? string.Empty,
+                    item.GetProperty("carId").GetString() ?? string.Empty,
                     item.GetProperty("averageDryQualifyingLapSpeedKph").GetSingle(),
                     item.GetProperty("averageDryRaceSpeedKph").GetSingle()));
             }

@@ -103,9 +103,9 @@ public sealed class LapRecorder : IDisposable
             fuel = Math.Round((double)p.Fuel, 1), fuelPerLap = Math.Round((double)p.FuelPerLap, 2),
             maxWear = p.Tyres.TyreWear is { Length: > 0 } ? Math.Round((double)(p.Tyres.TyreWear.Max() * 100f), 1) : 0d,
         };
-        EnsureCurrentFile();
         try
         {
+            EnsureCurrentFile();
             File.AppendAllText(m_currentFileName!, JsonSerializer.Serialize(line) + Environment.NewLine);
             m_linesWritten++;
             if (m_linesWritten >= RotateAfterLines)

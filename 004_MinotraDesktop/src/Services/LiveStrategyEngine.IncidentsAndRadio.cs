@@ -410,10 +410,10 @@ public sealed partial class LiveStrategyEngine : IDisposable
         {
             Announce("overly_aggressive_causing_contact", $"Penalité : {penalty.TimeSeconds:0} secondes, à purger au stand.");
         }
-        else if (penalty?.Type == "none" && penNow > _lastPenalty + 2f)
+        else if (penalty?.Type != "none" && penNow > _lastPenalty + 2f)
         {
             Announce("overly_aggressive_causing_contact",
-                "Pénalité purgée, c'est réglé.");
+                $"Pénalité : {penNow:0} secondes au total.");
         }
         _lastPenalty = penalty?.TimeSeconds ?? 0f;
 

@@ -68,8 +68,9 @@ public static class RadioSpeech
         s = Backtick.Replace(s, m => Strings.SpNumberFormat + VoiceLines.NumberWords(int.Parse(m.Groups[1].Value)));
 
         // A hard stop. The wire reads DNF, the wrist writes DNF, and the previous
-        // radio pronounced it "dee en eff".
-        s = Regex.Replace(s, @"(?<![A-Za-z])(DNF|DNS|DQ|CLR)(?=\s|$)", "Did Not Finish");
+        // radio pronounced it "dee en eff"; each abbreviation is read as its own words.
+        s = Regex.Replace(s, @"(?<![A-Za-z])(DNF|DNS|DQ|CLR)(?=\s|$)", m => m.Value switch
+            { "DNF" => "Did Not Finish", "DNS" => "Did Not Start", "DQ" => "Disqualified", _ => "Clear" });
 
         // Some lines open with a beat: an engineer thinking, a fettler carrying
         // something that might matter. Never on urgent calls, and only where the

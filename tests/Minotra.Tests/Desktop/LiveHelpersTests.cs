@@ -20,6 +20,7 @@ public sealed class LiveHelpersReplay : IDisposable
     public readonly ConcurrentQueue<(LiveExtrasState State, bool InPit)> Extras = new();
     public readonly AppTelemetryHub Hub = new() { AutoDetect = false };
     public readonly RemoteSpotterService Spotter;
+    public int Published;
 
     public LiveHelpersReplay()
     {
@@ -40,6 +41,11 @@ public sealed class LiveHelpersReplay : IDisposable
         var path = Path.Combine(Dir, "race.ndjson");
         TelemetryFixture.Write(path, new FixtureHeader(1, "acc", "race", "", "synthetic"), frames);
 
+        // A lap log the recorder can't read: every snapshot still reaches the listeners after it.
+        Hub.SnapshotPublished += _ => Interlocked.Increment(ref Published);
+        var lockedDir = Directory.CreateDirectory(Path.Combine(Dir, "locked")).FullName;
+        using var lockedLog = File.Open(Path.Combine(lockedDir, LapRecorder.FileNameFor(DateTime.Now)), FileMode.Create, FileAccess.Write, FileShare.None);
+        using var locked = new LapRecorder(Hub, lockedDir, includeReplay: true);
         using var laps = new LapRecorder(Hub, Path.Combine(Dir, "laps"), includeReplay: true);
         using var skipped = new LapRecorder(Hub, Path.Combine(Dir, "app"));
         using var engine = new LiveStrategyEngine(Hub, null, null, new CalibrationStore(Dir));
@@ -80,6 +86,7 @@ public class LiveHelpersTests(LiveHelpersReplay replay) : IClassFixture<LiveHelp
                 r.GetProperty("fuel").GetDouble(), r.GetProperty("inPit").GetBoolean(), r.GetProperty("game").GetString()!)));
         // The app's own recorder leaves replays out of the lap log.
         Assert.Empty(Directory.GetFiles(Path.Combine(replay.Dir, "app")));
+        Assert.Equal(replay.Published, replay.Radar.Count);
     }
 
     [Fact]

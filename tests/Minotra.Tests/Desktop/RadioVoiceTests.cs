@@ -59,6 +59,8 @@ public class RadioVoiceTests
         Assert.Equal("Twenty-five point six off in sector two, car number seven",
             SpokenText.Prepare(RadioSpeech.Humanize("", "25,6 off in s2, car #7", true, new Random(1))));
         Assert.Equal("one oh five point three", VoiceLines.SpokenLapTime(65_300));
+        Assert.Equal("Leader Did Not Start and rival Disqualified and track Clear",
+            RadioSpeech.Humanize("", "Leader DNS and rival DQ and track CLR", true, new Random(1)));
         // Figures the facts hold are not invented: spoken hundreds add up, and the unit word is no ten.
         Assert.False(SpokenNumbers.Invents("Fronts at two hundred and five", "front temps 205"));
         Assert.False(SpokenNumbers.Invents("Fuel at five percent", "fuel 5"));
